@@ -1,0 +1,6 @@
+using mChat.Controls.mgsView;
+using System.Windows.Forms;
+
+namespace mChat.Core
+{
+}

@@ -1,0 +1,22 @@
+using mChat.Core;
+
+namespace Evteto.Interface
+{
+	public class mgsDefaultDialogCreator
+	{
+		public mgsDefaultDialogCreator()
+		{
+			mChatDialogInfo dialogInfo = new mChatDialogInfo();
+			dialogInfo.DialogCreator = new mgsDialogCreate(this.OnNewDialogCreate);
+			Global.RegisteredDialogs.Add("default",dialogInfo);
+		}
+	
+		//---------------------------------
+		public ImgsChatDialogControl OnNewDialogCreate(ContactItem owner)
+		{
+			mgsDefaultDialog dialog = new mgsDefaultDialog();
+			return dialog;
+		}
+	//---------------------------------
+	}
+}

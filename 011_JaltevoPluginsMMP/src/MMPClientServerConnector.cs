@@ -1,0 +1,35 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Jaltevo.Plugins.MMP
+{
+	internal class MMPClientServerConnector
+	{
+		public string RealAddr = string.Empty;
+
+		public event MMPEvent OnServerConnect;
+
+		public event MMPEvent OnNetworkError;
+
+		public void ConnectToServer()
+		{
+			try
+			{
+				string[] addrParts = this.RealAddr.Split(new char[] { ':' });
+				IPAddress serverAddress = IPAddress.Parse(addrParts[0]);
+				IPEndPoint remoteEP = new IPEndPoint(serverAddress, Convert.ToInt32(addrParts[1]));
+				Socket s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				s.Connect(remoteEP);
+
+				if (this.OnServerConnect != null)
+					this.OnServerConnect(this, s);
+			}
+			catch(Exception e)
+			{
+				if (this.OnNetworkError != null)
+					this.OnNetworkError(this, e);
+			}
+		}
+	}
+}
