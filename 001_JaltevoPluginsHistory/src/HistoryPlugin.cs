@@ -602,7 +602,7 @@ namespace Jaltevo.Plugins.History
 			for (int i = startfromrec; i < totalcount; i++)
 			{
 				mChatMessage m = new mChatMessage();
-				m.direction = mChatMessageDirection.cmdLocal;
+				m.direction = mChatMessageDirection.HistIncoming;
 				m.frommsg = ci;
 				m.tomsg = ci;
 				string mstr = h[i];
@@ -626,11 +626,11 @@ namespace Jaltevo.Plugins.History
 
 							m.DenyProtocolSend = true;
 							m.DenyWriteToHistory = true;
-							m.InterfaceNotification = mChatMessageNotificationType.NotNotify;
+							m.InterfaceNotification = mChatMessageNotificationType.Silent;
 
 							if (isoutgoing)
 							{
-								m.direction = mChatMessageDirection.cmdToUser;
+								m.direction = mChatMessageDirection.HistOutgoing;
 								m.frommsg = me;
 								Global.NotifyQueue.onOutgoingMessage(m);
 							}
@@ -659,7 +659,7 @@ namespace Jaltevo.Plugins.History
 			mChatMessage csi = (mChatMessage)eventdata;
 			if (csi.DenyWriteToHistory) return;
 
-			if (csi.type != mChatMessageType.cmtPlain) return;
+			if (csi.type != mChatMessageType.None) return;
 
 			LogMess(true, csi.frommsg, csi.msgtext);
 		}
@@ -755,37 +755,37 @@ namespace Jaltevo.Plugins.History
                     configpath_ropenwith,
                     lang_ropenwith,
                     40,
-                    mgsView.mgsViewControlTypes.SelectFileName,
+                    mChat.Controls.mgsView.mgsViewControlTypes.Textbox,
                     ""),
                 ConfigParser.Instance.ConstructCItem(bhead1.name,
                     configpath_utf8pr,
                     lang_utf8pr,
                     10,
-                    mgsView.mgsViewControlTypes.Boolean,
+                    mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     "True"),
 				ConfigParser.Instance.ConstructCItem(bhead1.name,
                     configpath_utf8hi,
                     lang_utf8hi,
                     10,
-                    mgsView.mgsViewControlTypes.Boolean,
+                    mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     "False"),
 				ConfigParser.Instance.ConstructCItem(bhead1.name,
                     configpath_wrhist,
                     lang_wrhist,
                     10,
-                    mgsView.mgsViewControlTypes.Boolean,
+                    mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     ConfigParser.Instance.ReadBoolValue(configpath_wrhist, true).ToString()),
 				ConfigParser.Instance.ConstructCItem(bhead1.name,
                     configpath_rdhist,
                     lang_rdhist,
                     10,
-                    mgsView.mgsViewControlTypes.Boolean,
+                    mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     ConfigParser.Instance.ReadBoolValue(configpath_rdhist, true).ToString()),
 				ConfigParser.Instance.ConstructCItem(bhead1.name,
                     configpath_rdcoun,
                     lang_rdcoun,
                     10,
-                    mgsView.mgsViewControlTypes.SelectFileName,
+                    mChat.Controls.mgsView.mgsViewControlTypes.Textbox,
                     ConfigParser.Instance.ReadConfigValue(configpath_rdcoun, "10"))
 			};
 

@@ -5,6 +5,7 @@
  */
 using mChat.Controls;
 using mChat.Core;
+using mgsView = mChat.Controls.mgsView;
 
 namespace Jaltevo.Plugins.KeepAlive
 {
@@ -41,6 +42,7 @@ namespace Jaltevo.Plugins.KeepAlive
 			if (ka != null)
 			{
 				ka.Dispose();
+				ka = null;
 			}
 		}
 		#endregion
@@ -53,7 +55,7 @@ namespace Jaltevo.Plugins.KeepAlive
 			mgsViewTreeSettings_Section section = new mgsViewTreeSettings_Section();
 			section.name = ConfigParser.Instance.GetLangValue("[plug.keepalive]keepalive");
 			section.value = new string[]{
-				ConfigParser.Instance.ConstructCItem(section.name, "plug_keepalive_enable", "[plug.keepalive]enabled", 10, mgsView.mgsViewControlTypes.CheckBox, _enable_ka.ToString())};
+				ConfigParser.Instance.ConstructCItem(section.name, "plug_keepalive_enable", "[plug.keepalive]enabled", 10, mgsView.mgsViewControlTypes.Checkbox, _enable_ka.ToString())};
 			return section;
 		}
 

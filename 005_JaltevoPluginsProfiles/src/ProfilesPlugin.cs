@@ -67,7 +67,7 @@ namespace Jaltevo.Plugins.Profiles {
 				TabItem.tabsheet.Controls.Add( l);
 				l.Left = 0x02;
 				l.Top = TopPos; 
-				l.Text = ConfigParser.Instance.GetLangValue("[plug.profiles]]profilename");
+				l.Text = ConfigParser.Instance.GetLangValue("[plug.profiles]profilename");
 				l.Height = l.Height * scale;
 				l.Width = TabItem.tabsheet.ClientRectangle.Width;
 				TopPos = TopPos + l.Height;
@@ -170,7 +170,7 @@ namespace Jaltevo.Plugins.Profiles {
 			ConfigParser.Instance["profiles_current"] = pname;
 			Global.Contacts.Load( ConfigParser.Instance.settings_apppath+pname+".cdb");
 			mChatProtocolStatusMessage p1 = new mChatProtocolStatusMessage();
-				p1.status = mChatProtocolState.MULTI;
+				p1.status = mChatProtocolState.ContactsChanged;
 			Global.NotifyQueue.onProtocolNotify( p1);
 			foreach( mChatPlugin p in Global.Plugins._plugins.Values) {
 				string fnm = ConfigParser.Instance.settings_apppath + @"Plugins\" + p.GetType().Assembly.GetName().Name + "." + ConfigParser.Instance["interface_langfile"];
@@ -208,20 +208,20 @@ namespace Jaltevo.Plugins.Profiles {
 						(o as mChatConfigControlPlugin).ReadConfig();
 					}
 				}
-				ConfigParser.Instance.settings_HistoryPath = "History_"+pname;
-				Directory.CreateDirectory( ConfigParser.Instance.settings_apppath + ConfigParser.Instance.settings_HistoryPath);
 				_profiles.Add( pname, pname);
 				SaveProfilesList();
 				RefreshMenu();
 				cb.Items.Add( pname);
 				cb.Text = pname;
 				SaveCurrentProfile();
+				ConfigParser.Instance.settings_HistoryPath = "History_"+pname;
+				Directory.CreateDirectory( ConfigParser.Instance.settings_apppath + ConfigParser.Instance.settings_HistoryPath);
 				ConfigParser.Instance["profiles_current"] = pname;
 				ChangeProfile( pname);
 				RefreshMenu();
 				Global.Contacts.Clear();
 				mChatProtocolStatusMessage p1 = new mChatProtocolStatusMessage();
-					p1.status = mChatProtocolState.MULTI;
+					p1.status = mChatProtocolState.ContactsChanged;
 				Global.NotifyQueue.onProtocolNotify( p1);
 			} else {
 				//switch profile

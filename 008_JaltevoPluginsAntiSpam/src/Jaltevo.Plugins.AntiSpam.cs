@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using mChat.Controls;
 using mChat.Core;
+using mgsView = mChat.Controls.mgsView;
 
 #endregion
 
@@ -39,7 +40,7 @@ namespace Jaltevo.Plugins.AntiSpam {
             // remove contacts still blocked by the filter
             Hashtable remove_contacts = new Hashtable();
             foreach (ContactItem item in Global.Contacts.Items.Values) {
-                if (item.nsave.AsBool("AntiSpamBlock")) {
+                if (item.options.AsBool("AntiSpamBlock")) {
                     remove_contacts.Add(item, item);
                 }
             }
@@ -55,23 +56,23 @@ namespace Jaltevo.Plugins.AntiSpam {
             section.name = ConfigParser.Instance.GetLangValue("[plug.antispam]antispamtab");
             section.value = new string[] {
                 ConfigParser.Instance.ConstructCItem(section.name, "plug_antispam_authfail", "",
-                    99, mgsView.mgsViewControlTypes.TextBoxControl, _authfail),
+                    99, mgsView.mgsViewControlTypes.Textbox, _authfail),
                 ConfigParser.Instance.ConstructCItem(section.name, "", "[plug.antispam]authfail",
-                    1, mgsView.mgsViewControlTypes.LabelControl, ""),
+                    1, mgsView.mgsViewControlTypes.Label, ""),
                 ConfigParser.Instance.ConstructCItem(section.name, "plug_antispam_authpassed", "",
-                    99, mgsView.mgsViewControlTypes.TextBoxControl, _authpassed),
+                    99, mgsView.mgsViewControlTypes.Textbox, _authpassed),
                 ConfigParser.Instance.ConstructCItem(section.name, "", "[plug.antispam]authpassed",
-                    1, mgsView.mgsViewControlTypes.LabelControl, ""),
+                    1, mgsView.mgsViewControlTypes.Label, ""),
                 ConfigParser.Instance.ConstructCItem(section.name, "plug_antispam_authreply", "",
-                    99, mgsView.mgsViewControlTypes.TextBoxControl, _authreply),
+                    99, mgsView.mgsViewControlTypes.Textbox, _authreply),
                 ConfigParser.Instance.ConstructCItem(section.name, "", "[plug.antispam]reply",
-                    1, mgsView.mgsViewControlTypes.LabelControl, ""),
+                    1, mgsView.mgsViewControlTypes.Label, ""),
                 ConfigParser.Instance.ConstructCItem(section.name, "plug_antispam_authrequest", "",
-                    99, mgsView.mgsViewControlTypes.TextBoxControl, _authrequest),
+                    99, mgsView.mgsViewControlTypes.Textbox, _authrequest),
                 ConfigParser.Instance.ConstructCItem(section.name, "", "[plug.antispam]request",
-                    1, mgsView.mgsViewControlTypes.LabelControl, ""),
+                    1, mgsView.mgsViewControlTypes.Label, ""),
                 ConfigParser.Instance.ConstructCItem(section.name, "plug_antispam_enable",
-                    "[plug.antispam]enable", 10, mgsView.mgsViewControlTypes.CheckBoxControl,
+                    "[plug.antispam]enable", 10, mgsView.mgsViewControlTypes.Checkbox,
                     _enable_antispam.ToString()),
             };
 
@@ -102,7 +103,7 @@ namespace Jaltevo.Plugins.AntiSpam {
             // sees the exchange.
             msg.DenyWriteToHistory = true;
             msg.DenyInterfaceShow = true;
-            msg.direction = mChatMessageDirection.mL_INTERNAL_MESSAGE;
+            msg.direction = mChatMessageDirection.Internal;
             msg.tomsg = to;
             msg.msgtext = text;
             Global.NotifyQueue.onOutgoingMessage(msg);

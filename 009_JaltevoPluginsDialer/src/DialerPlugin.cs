@@ -12,6 +12,7 @@ using System.Threading;
 using Microsoft.Win32;
 using mChat.Core;
 using mChat.Controls;
+using mgsView = mChat.Controls.mgsView;
 
 namespace Jaltevo.Plugins.Dialer
 {
@@ -46,7 +47,7 @@ namespace Jaltevo.Plugins.Dialer
 		{
 			// Redials only when a destination was picked in Network_Connect and the flag says
 			// connected while the manager reports DISCONNECTED.
-			if(connected & man.Status == ConnectionStatus.DISCONNECTED)
+			if(connected & man.Status == ConnectionStatus.Disconnected)
 			{
 				man.Connect(selected_dest.guid,false, ConnectionMode.DESTINATION);
 			}
@@ -84,7 +85,7 @@ namespace Jaltevo.Plugins.Dialer
 		private void NotifyQueue_OnNetworkError(object eventdata)
 		{
 			mChatNetworkErrorMessage e = (mChatNetworkErrorMessage)eventdata;
-			if(e.status!=mChatNetworkStatus.DOWN) return;
+			if(e.status!=mChatNetworkStatus.NetworkError) return;
 			// Remembered so that man_OnConnect can reconnect this protocol once the link is up.
 			prot = e.protocol;
 			Network_Connect();
@@ -149,7 +150,7 @@ namespace Jaltevo.Plugins.Dialer
 			}
 			mgsViewTreeSettings_Section ret = new mgsViewTreeSettings_Section();
 			ret.name = ConfigParser.Instance.GetLangValue("[plug.dialer]sectname");
-			ret.value = new string[]{ConfigParser.Instance.ConstructCItem(ret.name,"dialer_connection","[plug.dialer]connection",30,mgsView.mgsViewControlTypes.COMBOBOX_EDIT,dent)};
+			ret.value = new string[]{ConfigParser.Instance.ConstructCItem(ret.name,"dialer_connection","[plug.dialer]connection",30,mgsView.mgsViewControlTypes.Combobox,_connection+"|"+dent)};
 
 			return ret;
 		}

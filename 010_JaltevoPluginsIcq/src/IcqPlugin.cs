@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using mChat.Core;
 using mChat.Controls;
 using System.IO;
+using mgsView = mChat.Controls.mgsView;
 
 namespace Jaltevo.Plugins.Icq {
 	public class IcqPlugin: Control, mChatProtocolPlugin, mChatPlugin, mChatConfigControlPlugin {
@@ -36,6 +37,9 @@ namespace Jaltevo.Plugins.Icq {
 			// Subscriptions, protocol registration and menus are created once; later Start calls
 			// only reload settings, so no event is handled twice.
 			if(_first_init) {
+				// The plugin is a Control that no form holds: its handle is made here, on the UI
+				// thread, so the Invoke calls from the client's thread can reach it.
+				this.CreateHandle();
 
 				// Menus are built only when the host provides a connect menu; otherwise
 				// menuStatus, menuDopStatus and cm stay null and the status handlers would fail on
@@ -164,7 +168,7 @@ namespace Jaltevo.Plugins.Icq {
 			mChatProtocolStatusMessage tmp = (mChatProtocolStatusMessage)eventdata;
 			// Only status notices for this protocol drive the menu check marks.
 			if (tmp.protocol != GetProtocolID()) return;
-			if (tmp.status != mChatProtocolState.PS_STATUS) return;
+			if (tmp.status != mChatProtocolState.ChangeProtocolState) return;
 
 			this.CheckStatus(tmp.data);
 		}
@@ -265,8 +269,8 @@ namespace Jaltevo.Plugins.Icq {
 
 			section.name = ConfigParser.Instance.GetLangValue("ICQ");
 			section.value = new String[]{ 
-				ConfigParser.Instance.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, mgsView.mgsViewControlTypes.TYPE_PASSWORD, this.ic.loginPass),
-				ConfigParser.Instance.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.loginUIN),
+				ConfigParser.Instance.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, mgsView.mgsViewControlTypes.PasswordText, this.ic.loginPass),
+				ConfigParser.Instance.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginUIN),
 			};
 			return section;
 		}
@@ -281,7 +285,7 @@ namespace Jaltevo.Plugins.Icq {
 			string automsg = ConfigParser.Instance.GetLangValue("[plug.icq]automsg");
 
 			section.name = ConfigParser.Instance.GetLangValue("ICQ");
-			string serv_item = ConfigParser.Instance.ConstructCItem(netsect, "icq_server", "[plug.icq]loginserver", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.loginServer.ToString());
+			string serv_item = ConfigParser.Instance.ConstructCItem(netsect, "icq_server", "[plug.icq]loginserver", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginServer.ToString());
 			
 			// Each non-empty line of this optional file becomes an extra combo box entry after the
 			// current server, joined with "|". Any read failure is logged and the plain edit box
@@ -298,55 +302,55 @@ namespace Jaltevo.Plugins.Icq {
 						ln = fs.ReadLine();
 					}
 					fs.Close();
-					serv_item = ConfigParser.Instance.ConstructCItem(netsect, "icq_server", "[plug.icq]loginserver", 60,mgsView.mgsViewControlTypes.TYPE_COMBOBOX, val);
+					serv_item = ConfigParser.Instance.ConstructCItem(netsect, "icq_server", "[plug.icq]loginserver", 60,mgsView.mgsViewControlTypes.Combobox, val);
 				} catch(Exception e) {
 					ConfigParser.Instance.LogException("icqPlugin.cs:StartConfig", e);
 				}
 			}
 
 			section.value = new String[]{ 
-				ConfigParser.Instance.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, mgsView.mgsViewControlTypes.TYPE_PASSWORD, this.ic.loginPass),
-				ConfigParser.Instance.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.loginUIN),
+				ConfigParser.Instance.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, mgsView.mgsViewControlTypes.PasswordText, this.ic.loginPass),
+				ConfigParser.Instance.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginUIN),
 				
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_webaware", "[plug.icq]webaware", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, "False"),
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_showip", "[plug.icq]showip", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, "False"),
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_disablesrvlist2", "[plug.icq]disablesrvlist", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_disablesrvlist.ToString()),
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_md5login", "[plug.icq]md5login", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.use_md5_login.ToString()),
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_typingnotify", "[plug.icq]typingnotify", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.typing_notify_support.ToString()),
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_use_utf8_if_possible", "[plug.icq]use_utf8", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_use_utf8_if_possible.ToString()),
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_public_utf8_property", "[plug.icq]public_utf8", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_public_utf8_property.ToString()), 
-				ConfigParser.Instance.ConstructCItem(protsect, "icq_autoconnect", "[plug.icq]autoconnect", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, "False"),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_webaware", "[plug.icq]webaware", 10, mgsView.mgsViewControlTypes.Checkbox, "False"),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_showip", "[plug.icq]showip", 10, mgsView.mgsViewControlTypes.Checkbox, "False"),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_disablesrvlist2", "[plug.icq]disablesrvlist", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_disablesrvlist.ToString()),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_md5login", "[plug.icq]md5login", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.use_md5_login.ToString()),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_typingnotify", "[plug.icq]typingnotify", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.typing_notify_support.ToString()),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_use_utf8_if_possible", "[plug.icq]use_utf8", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_use_utf8_if_possible.ToString()),
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_public_utf8_property", "[plug.icq]public_utf8", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_public_utf8_property.ToString()), 
+				ConfigParser.Instance.ConstructCItem(protsect, "icq_autoconnect", "[plug.icq]autoconnect", 10, mgsView.mgsViewControlTypes.Checkbox, "False"),
 
-				ConfigParser.Instance.ConstructCItem(kasect, "icq_ka_timeout", "[plug.icq]ka_timeout", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.settings_KA_Timeout.ToString()),
-				ConfigParser.Instance.ConstructCItem(kasect, "icq_ka_interval", "[plug.icq]ka_interval", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.settings_KA_interval.ToString()),
-				ConfigParser.Instance.ConstructCItem(kasect, "icq_send_ka", "[plug.icq]sendka", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_SendKA.ToString()),
+				ConfigParser.Instance.ConstructCItem(kasect, "icq_ka_timeout", "[plug.icq]ka_timeout", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_KA_Timeout.ToString()),
+				ConfigParser.Instance.ConstructCItem(kasect, "icq_ka_interval", "[plug.icq]ka_interval", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_KA_interval.ToString()),
+				ConfigParser.Instance.ConstructCItem(kasect, "icq_send_ka", "[plug.icq]sendka", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_SendKA.ToString()),
 
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_autoreconnect", "[plug.icq]autoreconnect", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_autoreconnect.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_connect_timeout", "[plug.icq]icq_connect_timeout", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.settings_connect_timeout.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_enable_connect_timeout.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_autoreconnect", "[plug.icq]autoreconnect", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_autoreconnect.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_connect_timeout", "[plug.icq]icq_connect_timeout", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_connect_timeout.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_enable_connect_timeout.ToString()),
 
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, mgsView.mgsViewControlTypes.TYPE_PASSWORD, this.ic.settings_proxypass.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.settings_proxylogin.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.settings_proxyport.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.settings_proxyaddress.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxytype", "[plug.icq]proxytype", 30, mgsView.mgsViewControlTypes.TYPE_COMBOBOX, "socks5|socks5|http"),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy", 10, mgsView.mgsViewControlTypes.TYPE_CHECKBOX, this.ic.settings_connectviaproxy.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_serverport", "[plug.icq]loginport", 30, mgsView.mgsViewControlTypes.TYPE_EDITBOX, this.ic.loginPort.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, mgsView.mgsViewControlTypes.PasswordText, this.ic.settings_proxypass.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxylogin.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxyport.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxyaddress.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxytype", "[plug.icq]proxytype", 30, mgsView.mgsViewControlTypes.Combobox, "socks5|socks5|http"),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_connectviaproxy.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_serverport", "[plug.icq]loginport", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginPort.ToString()),
 				serv_item,
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_xstatus_message", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX,  ConfigParser.Instance.ReadConfigValue("icq_xstatus_message","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[plug.icq]icq_xstatus_message", 1, mgsView.mgsViewControlTypes.TYPE_LBL,  ""),
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_xstatus_title", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX,  ConfigParser.Instance.ReadConfigValue("icq_xstatus_title","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[plug.icq]icq_xstatus_title",1 , mgsView.mgsViewControlTypes.TYPE_LBL,  ""),
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_away", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX,  ConfigParser.Instance.ReadConfigValue("icq_automessage_away","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]AWAY",1 ,  mgsView.mgsViewControlTypes.TYPE_LBL,  ""),
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_occupied", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX,  ConfigParser.Instance.ReadConfigValue("icq_automessage_occupied","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]OCCUPIED",1 , mgsView.mgsViewControlTypes.TYPE_LBL,  ""),
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_dnd", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX,  ConfigParser.Instance.ReadConfigValue("icq_automessage_dnd","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]DND",1 ,mgsView.mgsViewControlTypes.TYPE_LBL,  ""),
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_freeforchat", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX,  ConfigParser.Instance.ReadConfigValue("icq_automessage_freeforchat","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]FREEFORCHAT",1 , mgsView.mgsViewControlTypes.TYPE_LBL,  ""),
-				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_na", "", 99, mgsView.mgsViewControlTypes.TYPE_EDITBOX, ConfigParser.Instance.ReadConfigValue("icq_automessage_na","")),
-				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]NA",1, mgsView.mgsViewControlTypes.TYPE_LBL, "")
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_xstatus_message", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_xstatus_message","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[plug.icq]icq_xstatus_message", 1, mgsView.mgsViewControlTypes.Label,  ""),
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_xstatus_title", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_xstatus_title","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[plug.icq]icq_xstatus_title",1 , mgsView.mgsViewControlTypes.Label,  ""),
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_away", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_automessage_away","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]AWAY",1 ,  mgsView.mgsViewControlTypes.Label,  ""),
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_occupied", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_automessage_occupied","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]OCCUPIED",1 , mgsView.mgsViewControlTypes.Label,  ""),
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_dnd", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_automessage_dnd","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]DND",1 ,mgsView.mgsViewControlTypes.Label,  ""),
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_freeforchat", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_automessage_freeforchat","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]FREEFORCHAT",1 , mgsView.mgsViewControlTypes.Label,  ""),
+				ConfigParser.Instance.ConstructCItem(automsg, "icq_automessage_na", "", 99, mgsView.mgsViewControlTypes.Textbox, ConfigParser.Instance.ReadConfigValue("icq_automessage_na","")),
+				ConfigParser.Instance.ConstructCItem(automsg, "", "[ST]NA",1, mgsView.mgsViewControlTypes.Label, "")
 			};
 			return section;
 		}
@@ -368,7 +372,7 @@ namespace Jaltevo.Plugins.Icq {
 
 			if (Global.RunningDevice != "MSP") {
 				mgsToolbarButton tlb = new mgsToolbarButton();
-				tlb.ButtonType = mChatToolBarButtonType.TOOLBARBUTTON_TYPE_SECTION;
+				tlb.ButtonType = mChatToolBarButtonType.ProtocolState;
 				tlb.SectionName = "protocols";
 				tlb.FunctionName = GetProtocolID();
 				tlb.ImageIndex = Global.GetStatusImageIndex(GetProtocolID(), GetProtocolID(), mChatProtocolStatus.Offline);
@@ -420,7 +424,7 @@ namespace Jaltevo.Plugins.Icq {
 				ConfigParser.Instance.GetLangValue("[ST]INVISIBLE"), 
 				ConfigParser.Instance.GetLangValue("[ST]OFFLINE"), 
 			};
-			mChatProtocolStatus[] Scode = new mChatProtocolStatus[] {mChatProtocolStatus.Online, mChatProtocolStatus.Away, mChatProtocolStatus.Na, mChatProtocolStatus.Occupied,
+			mChatProtocolStatus[] Scode = new mChatProtocolStatus[] {mChatProtocolStatus.Online, mChatProtocolStatus.Away, mChatProtocolStatus.NA, mChatProtocolStatus.Occupied,
 				mChatProtocolStatus.DND, mChatProtocolStatus.Invisible, mChatProtocolStatus.Offline};
 
 			for (int i = 0; i < Stext.Length; i++) {
@@ -456,7 +460,7 @@ namespace Jaltevo.Plugins.Icq {
 				ConfigParser.Instance.GetLangValue("[ST]WORKING"), 
 			};
 			mChatProtocolStatus[] dopScode = new mChatProtocolStatus[] {mChatProtocolStatus.FreeForChat,  
-				mChatProtocolStatus.Eating, mChatProtocolStatus.Evil, mChatProtocolStatus.Depression, mChatProtocolStatus.Home, mChatProtocolStatus.Working};
+				mChatProtocolStatus.Eating, mChatProtocolStatus.Evil, mChatProtocolStatus.Depression, mChatProtocolStatus.House, mChatProtocolStatus.Working};
 
 			for (int i = 0; i < dopStext.Length; i++) {
 				itm = new GSMenuItem();
@@ -500,9 +504,9 @@ namespace Jaltevo.Plugins.Icq {
 				ConfigParser.Instance.GetLangValue("[ST]HOUSE"), 
 				ConfigParser.Instance.GetLangValue("[ST]WORKING"), 
 				ConfigParser.Instance.GetLangValue("[ST]OFFLINE"), };
-			mChatProtocolStatus[] Scode = new mChatProtocolStatus[] {mChatProtocolStatus.Online, mChatProtocolStatus.Away, mChatProtocolStatus.Na, mChatProtocolStatus.Occupied,
+			mChatProtocolStatus[] Scode = new mChatProtocolStatus[] {mChatProtocolStatus.Online, mChatProtocolStatus.Away, mChatProtocolStatus.NA, mChatProtocolStatus.Occupied,
 				mChatProtocolStatus.DND, mChatProtocolStatus.Invisible, mChatProtocolStatus.FreeForChat,  
-				mChatProtocolStatus.Eating, mChatProtocolStatus.Evil, mChatProtocolStatus.Depression, mChatProtocolStatus.Home, mChatProtocolStatus.Working, mChatProtocolStatus.Offline};
+				mChatProtocolStatus.Eating, mChatProtocolStatus.Evil, mChatProtocolStatus.Depression, mChatProtocolStatus.House, mChatProtocolStatus.Working, mChatProtocolStatus.Offline};
 
 			for (int i = 0; i < Stext.Length; i++) {
 				itm = new GSMenuItem();
@@ -1017,7 +1021,7 @@ namespace Jaltevo.Plugins.Icq {
 			if (itm.SCode == mChatProtocolStatus.Offline) {
 				this.ic.SrvDisconnect(true);
 				mChatProtocolStatusMessage evdata = new mChatProtocolStatusMessage();
-				evdata.status = mChatProtocolState.PS_STATUS;
+				evdata.status = mChatProtocolState.ChangeProtocolState;
 				evdata.data = mChatProtocolStatus.Offline;
 				evdata.protocol = "ICQ";
 				Global.NotifyQueue.onProtocolNotify(evdata);

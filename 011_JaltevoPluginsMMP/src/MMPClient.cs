@@ -97,6 +97,7 @@ namespace Jaltevo.Plugins.MMP
 		{
 			MMPClientRealServerGet s = new MMPClientRealServerGet();
 			s.OnGetRealServer += new MMPEvent(MMPClientRealServerGet_OnGetRealServer);
+			s.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
 			s.ConnectPort = ConnectPort;
 			s.ConnectServer = ConnectServer;
 			Thread thr = new Thread(new ThreadStart(s.GetServer));
@@ -108,6 +109,7 @@ namespace Jaltevo.Plugins.MMP
 			MMPClientServerConnector s = new MMPClientServerConnector();
 			s.RealAddr = (string)args;
 			s.OnServerConnect += new MMPEvent(MMPClientServerConnector_OnServerConnect);
+			s.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
 			Thread thr = new Thread(new ThreadStart(s.ConnectToServer));
 			thr.Start();
 		}
@@ -203,13 +205,17 @@ namespace Jaltevo.Plugins.MMP
 
 		private void ServerData_OnNetworkError(object Sender, object args)
 		{
+			//a link that was up, or a connect that failed; not the echo of our own SrvDisconnect
+			bool lost = this._connected || Sender is MMPClientRealServerGet || Sender is MMPClientServerConnector;
 			if (this._connected)
 				SrvDisconnect(false);
-			this.SendProtocolOnlineStatus(mChatProtocolStatus.OFFLINE,0);
+			this.SendProtocolOnlineStatus(mChatProtocolStatus.Offline,0);
 			mChatNetworkErrorMessage emsg = new mChatNetworkErrorMessage();
-			emsg.status=mChatNetworkStatus.DISCONNECTED;
+			emsg.status=mChatNetworkStatus.NetworkError;
 			emsg.ErrorString = "network error";
 			emsg.protocol="MMP";
+			if (lost)
+				Global.NotifyQueue.onNetworkError(emsg);
 		}
 		#endregion
 
@@ -234,7 +240,7 @@ namespace Jaltevo.Plugins.MMP
 		private void MRIM_CS_LOGIN_ACK(MMPPacket packet)
 		{
 			_authentificated=true;
-			SendProtocolOnlineStatus(mChatProtocolStatus.ONLINE,0);
+			SendProtocolOnlineStatus(mChatProtocolStatus.Online,0);
 		}
 
 		private void MRIM_CS_LOGIN_REJ(MMPPacket packet)
@@ -283,7 +289,7 @@ namespace Jaltevo.Plugins.MMP
 					msg.msgtime = DateTime.Now.ToShortTimeString();
 					if(bSMS)
 						msg.type = mChatMessageType.SMS;
-					msg.direction = mChatMessageDirection.INCOMING;
+					msg.direction = mChatMessageDirection.Incoming;
 
 					Global.NotifyQueue.onIncomingMessage(msg);
 				}
@@ -301,7 +307,7 @@ namespace Jaltevo.Plugins.MMP
 					msg.frommsg = ci;
 					msg.msgtext = mfrom+". "+mtext;
 					msg.msgtime = DateTime.Now.ToShortTimeString();
-					msg.direction = mChatMessageDirection.INCOMING;
+					msg.direction = mChatMessageDirection.Incoming;
 
 					Global.NotifyQueue.onIncomingMessage(msg);
 				}
@@ -376,23 +382,23 @@ namespace Jaltevo.Plugins.MMP
 				ulong cstatus = (ulong)contact[5];
 				if(cstatus==STATUS_OFFLINE)
 				{
-					ci.status = mChatProtocolStatus.OFFLINE;
+					ci.status = mChatProtocolStatus.Offline;
 				}
 				else if(cstatus==STATUS_ONLINE)
 				{
-					ci.status = mChatProtocolStatus.ONLINE;
+					ci.status = mChatProtocolStatus.Online;
 				}
 				else if(cstatus==(STATUS_AWAY))
 				{
-					ci.status = mChatProtocolStatus.AWAY;
+					ci.status = mChatProtocolStatus.Away;
 				}
 				else if(cstatus==STATUS_INVISIBLE)
 				{
-					ci.status = mChatProtocolStatus.INVISIBLE;
+					ci.status = mChatProtocolStatus.Invisible;
 				}
 				else
 				{
-					ci.status = mChatProtocolStatus.OFFLINE;
+					ci.status = mChatProtocolStatus.Offline;
 				}
 				contact.Clear();
 			}
@@ -400,7 +406,7 @@ namespace Jaltevo.Plugins.MMP
 			{
 				mChatProtocolStatusMessage msg = new mChatProtocolStatusMessage();
 				msg.protocol = "MMP";
-				msg.status = mChatProtocolState.UPDATE_CONTACTS;
+				msg.status = mChatProtocolState.ContactsChanged;
 				Global.NotifyQueue.onProtocolNotify(msg);
 			}
 		}
@@ -448,18 +454,18 @@ namespace Jaltevo.Plugins.MMP
 			switch(stat)
 			{
 				case STATUS_OFFLINE:
-					ci.status = mChatProtocolStatus.OFFLINE;
+					ci.status = mChatProtocolStatus.Offline;
 					break;
 				case STATUS_INVISIBLE:
-					ci.status = mChatProtocolStatus.INVISIBLE;
+					ci.status = mChatProtocolStatus.Invisible;
 					break;
 				case STATUS_AWAY:
-					ci.status = mChatProtocolStatus.AWAY;
+					ci.status = mChatProtocolStatus.Away;
 					break;
 				case STATUS_ONLINE:
-					ci.status = mChatProtocolStatus.ONLINE;
+					ci.status = mChatProtocolStatus.Online;
 					break;
-				default:	ci.status = mChatProtocolStatus.ONLINE;
+				default:	ci.status = mChatProtocolStatus.Online;
 					break;
 			}
 			Global.NotifyQueue.onContactChangeStatus(ci);
@@ -528,7 +534,7 @@ namespace Jaltevo.Plugins.MMP
 			msg.frommsg = ci;
 			msg.msgtext = content;
 			msg.msgtime = dt.ToShortTimeString();
-			msg.direction = mChatMessageDirection.INCOMING;
+			msg.direction = mChatMessageDirection.Incoming;
 			Global.NotifyQueue.onIncomingMessage(msg);
 		}
 
@@ -613,7 +619,7 @@ namespace Jaltevo.Plugins.MMP
 			msg.frommsg = ci;
 			msg.msgtext = mtext;
 			msg.msgtime = DateTime.Now.ToShortTimeString();
-			msg.direction = mChatMessageDirection.INCOMING;
+			msg.direction = mChatMessageDirection.Incoming;
 			Global.NotifyQueue.onIncomingMessage(msg);
 
 		}
@@ -664,7 +670,7 @@ namespace Jaltevo.Plugins.MMP
 			msg.frommsg = ci;
 			msg.msgtext = mtext;
 			msg.msgtime = DateTime.Now.ToShortTimeString();
-			msg.direction = mChatMessageDirection.INCOMING;
+			msg.direction = mChatMessageDirection.Incoming;
 			Global.NotifyQueue.onIncomingMessage(msg);
 		}
 
@@ -712,7 +718,7 @@ namespace Jaltevo.Plugins.MMP
 			msg.frommsg = ci;
 			msg.msgtext = mtext;
 			msg.msgtime = DateTime.Now.ToShortTimeString();
-			msg.direction = mChatMessageDirection.INCOMING;
+			msg.direction = mChatMessageDirection.Incoming;
 			Global.NotifyQueue.onIncomingMessage(msg);
 		}
 		#endregion
@@ -840,7 +846,8 @@ namespace Jaltevo.Plugins.MMP
 		/// <param name="reason">"Authorized by {name} or {name} is not an authorized contact</param>
 		public void SendAuthMessage(string email,bool auth,string reason)
 		{
-			MRIM_CS_AUTHORIZE(email);
+			if(auth)
+				MRIM_CS_AUTHORIZE(email);
 		}
 		/// <summary>
 		/// Sends user CS_CHANGE_STATUS command
@@ -852,17 +859,17 @@ namespace Jaltevo.Plugins.MMP
 			MMPClientPacketBuilder mb = new MMPClientPacketBuilder(CS_CHANGE_STATUS,sequence);
 			switch(stat)
 			{
-				case mChatProtocolStatus.AWAY:
+				case mChatProtocolStatus.Away:
 				{
 					mb.AddUL(STATUS_AWAY);
 					break;
 				}
-				case mChatProtocolStatus.INVISIBLE:
+				case mChatProtocolStatus.Invisible:
 				{
 					mb.AddUL(STATUS_INVISIBLE);
 					break;
 				}
-				case mChatProtocolStatus.ONLINE:
+				case mChatProtocolStatus.Online:
 				{
 					mb.AddUL(STATUS_ONLINE);
 					break;
@@ -872,6 +879,7 @@ namespace Jaltevo.Plugins.MMP
 					break;
 			}
 			srvsend.SendPacket(mb);
+			SendProtocolOnlineStatus(stat,0);
 		}
 		/// <summary>
 		/// Sends MRIM_REQUEST_AUTH, for send authorization request;does not works in custom clients
@@ -883,7 +891,7 @@ namespace Jaltevo.Plugins.MMP
 		private void SendProtocolOnlineStatus(mChatProtocolStatus status,int code)
 		{
 			mChatProtocolStatusMessage msg = new mChatProtocolStatusMessage();
-			msg.status = mChatProtocolState.CHANGED_STATUS;
+			msg.status = mChatProtocolState.ChangeProtocolState;
 			msg.data = status;
 			msg.idata[0] = (int)sequence;
 			msg.protocol = "MMP";

@@ -60,7 +60,7 @@ namespace Jaltevo.Plugins.MMP
 			if (mChat.Core.Global.RunningDevice != "MSP")
 			{
 				mChat.Controls.mgsToolbarButton tbbutton = new mChat.Controls.mgsToolbarButton();
-				tbbutton.ButtonType = mChat.Controls.mChatToolBarButtonType.DropDownButton;
+				tbbutton.ButtonType = mChat.Controls.mChatToolBarButtonType.ProtocolState;
 				tbbutton.SectionName = "protocols";
 				tbbutton.FunctionName = this.GetProtocolID();
 				tbbutton.ImageIndex = mChat.Core.Global.GetStatusImageIndex(this.GetProtocolID(), this.GetProtocolID(), mChat.Core.mChatProtocolStatus.Offline);
@@ -141,7 +141,7 @@ namespace Jaltevo.Plugins.MMP
 			if(ci.options["Proto"] != this.GetProtocolID() )
 				return;
 
-			this.mc.SendAuthMessage(ci.ID, true, reason);
+			this.mc.SendAuthMessage(ci.ID, val, reason);
 		}
 
 		public string GetProtocolID()
@@ -163,13 +163,13 @@ namespace Jaltevo.Plugins.MMP
 			mChat.Controls.mgsViewTreeSettings_Section tsection = new mChat.Controls.mgsViewTreeSettings_Section();
 			tsection.name = mChat.Core.ConfigParser.Instance.GetLangValue("MMP");
 		
-			tsection.value = new string[] { mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_ka_offset","[plug.mmp]ka_offset", 30, mChat.Controls.mgsView.mgsViewControlTypes.Edit, this.mc.ka_offset.ToString()),
-											   mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_serverport","[plug.mmp]loginport", 30, mChat.Controls.mgsView.mgsViewControlTypes.Edit, this.mc.ConnectPort.ToString()),
-											   mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_server","[plug.mmp]loginserver", 30, mChat.Controls.mgsView.mgsViewControlTypes.Edit, this.mc.ConnectServer),
-											   mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_disable_mail_notify","[plug.mmp]disable_mail_notify", 10, mChat.Controls.mgsView.mgsViewControlTypes.CheckBox, this.mc.DisableMailNotify.ToString()),
-													 mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_autoconnect","[plug.mmp]autoconnect", 10, mChat.Controls.mgsView.mgsViewControlTypes.CheckBox, "False"),
-												     mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_password","[plug.icq]loginpass", 30, mChat.Controls.mgsView.mgsViewControlTypes.EditPassword, this.mc._userpass),
-												     mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_uin","[plug.mmp]loginuin", 30, mChat.Controls.mgsView.mgsViewControlTypes.Edit, this.mc._username)
+			tsection.value = new string[] { mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_ka_offset","[plug.mmp]ka_offset", 30, mChat.Controls.mgsView.mgsViewControlTypes.Textbox, this.mc.ka_offset.ToString()),
+											   mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_serverport","[plug.mmp]loginport", 30, mChat.Controls.mgsView.mgsViewControlTypes.Textbox, this.mc.ConnectPort.ToString()),
+											   mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_server","[plug.mmp]loginserver", 30, mChat.Controls.mgsView.mgsViewControlTypes.Textbox, this.mc.ConnectServer),
+											   mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_disable_mail_notify","[plug.mmp]disable_mail_notify", 10, mChat.Controls.mgsView.mgsViewControlTypes.Checkbox, this.mc.DisableMailNotify.ToString()),
+													 mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_autoconnect","[plug.mmp]autoconnect", 10, mChat.Controls.mgsView.mgsViewControlTypes.Checkbox, "False"),
+												     mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_password","[plug.icq]loginpass", 30, mChat.Controls.mgsView.mgsViewControlTypes.PasswordText, this.mc._userpass),
+												     mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_uin","[plug.mmp]loginuin", 30, mChat.Controls.mgsView.mgsViewControlTypes.Textbox, this.mc._username)
 									   
 			};
 
@@ -181,8 +181,8 @@ namespace Jaltevo.Plugins.MMP
 			mChat.Controls.mgsViewTreeSettings_Section tsection = new mChat.Controls.mgsViewTreeSettings_Section();
 			tsection.name = mChat.Core.ConfigParser.Instance.GetLangValue("MMP");
 		
-			tsection.value = new string[] { mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_password","[plug.icq]loginpass", 30, mChat.Controls.mgsView.mgsViewControlTypes.EditPassword, this.mc._userpass),
-												     mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_uin","[plug.mmp]loginuin", 30, mChat.Controls.mgsView.mgsViewControlTypes.Edit, this.mc._username)};
+			tsection.value = new string[] { mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_password","[plug.icq]loginpass", 30, mChat.Controls.mgsView.mgsViewControlTypes.PasswordText, this.mc._userpass),
+												     mChat.Core.ConfigParser.Instance.ConstructCItem(tsection.name, "mmp_uin","[plug.mmp]loginuin", 30, mChat.Controls.mgsView.mgsViewControlTypes.Textbox, this.mc._username)};
 
 			return tsection;
 		}
@@ -225,7 +225,7 @@ namespace Jaltevo.Plugins.MMP
 			if (smi.SCode != mChat.Core.mChatProtocolStatus.Online)
 			{
 				mChat.Core.mChatProtocolStatusMessage status = new mChat.Core.mChatProtocolStatusMessage();
-				status.status  = mChat.Core.mChatProtocolState.Connecting;
+				status.status  = mChat.Core.mChatProtocolState.ConnectingState;
 				status.data  = smi.SCode;
 				status.protocol = GetProtocolID();
 				mChat.Core.Global.NotifyQueue.onProtocolNotify(status);

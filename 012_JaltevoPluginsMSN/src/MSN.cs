@@ -17,6 +17,7 @@ namespace Jaltevo.Plugins.MSN
         ///////////////////////////////////////////////////////////////////////////
         // Events
         public event MSNEvent OnSuccessLogin;
+        public event MSNEvent OnNetworkError;
 
         ///////////////////////////////////////////////////////////////////////////
         // Members
@@ -36,11 +37,13 @@ namespace Jaltevo.Plugins.MSN
             }
             if (result == -1)
             {
+                LoginFailed();
                 return;
             }
             result = SecondStage();
             if (result == -1)
             {
+                LoginFailed();
                 return;
             }
             if (result == 1)
@@ -49,6 +52,14 @@ namespace Jaltevo.Plugins.MSN
                 {
                     OnSuccessLogin(this, null);
                 }
+            }
+        }
+
+        private void LoginFailed()
+        {
+            if (OnNetworkError != null)
+            {
+                OnNetworkError(this, null);
             }
         }
 
@@ -127,7 +138,7 @@ namespace Jaltevo.Plugins.MSN
         {
             
             //first, determine NexusURL
-            WebRequest webRequest = System.Net.WebRequest.Create(@"https://nexus.passport.com:443/rdr/pprdr.asp");
+            WebRequest webRequest = System.Net.WebRequest.Create(owner.nexus_url);
             HttpWebResponse webResponse;
             try
             {
@@ -153,13 +164,14 @@ namespace Jaltevo.Plugins.MSN
                     }
                 }
             }
+            webResponse.Close();
             if (DALoginUrl == string.Empty)
             {
                 return -1;
             }
             // 2nd request: send authentication step
-            DALoginUrl = "login.passport.com/login2.srf";
-            webRequest = System.Net.WebRequest.Create("https://" + DALoginUrl);
+            DALoginUrl = owner.login_url;
+            webRequest = System.Net.WebRequest.Create(DALoginUrl);
             webRequest.Headers.Add("Authorization:");		// Tricky...
             string ss = "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in={0},pwd={1},{2}";
             ss = string.Format(ss, 
@@ -192,6 +204,7 @@ namespace Jaltevo.Plugins.MSN
             if (webResponse.StatusCode == HttpStatusCode.OK)
             {
                 string stringResponse = webResponse.Headers["Authentication-Info"];
+                webResponse.Close();
                 string[] stringres = stringResponse.Split('\'');
                 string tweenerChallenge = stringres[1];
                 string cvr = "USR {0} TWN S {1}\r\n";

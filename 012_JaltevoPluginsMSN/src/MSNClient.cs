@@ -49,6 +49,10 @@ namespace Jaltevo.Plugins.MSN
 
 		public string passport = "";
 		public string password = "";
+		public string server = "";
+		public int port;
+		public string nexus_url = "";
+		public string login_url = "";
 
 		int _sequence = 1;
 
@@ -58,6 +62,8 @@ namespace Jaltevo.Plugins.MSN
 		{
 			this._sequence = 1;
 			MSNClientServerConnector connector = new MSNClientServerConnector ();
+			connector.server = this.server;
+			connector.port = this.port;
 			connector.OnNetworkError +=
 				new MSNEvent (connector_OnNetworkError);
 			connector.OnServerConnect +=
@@ -101,6 +107,8 @@ namespace Jaltevo.Plugins.MSN
 			login.owner = this;
 			login.OnSuccessLogin +=
 				new MSNEvent (login_sequence_OnSuccessLogin);
+			login.OnNetworkError +=
+				new MSNEvent (connector_OnNetworkError);
 
 			Thread thr = new Thread (new ThreadStart (login.StartLoginSequence));
 			thr.Start ();
@@ -217,7 +225,7 @@ namespace Jaltevo.Plugins.MSN
 				MSNContact contact = new MSNContact ();
 				contact.passport = packet.parsed[2];
 				contact.status = packet.parsed[1];
-				contact.name = packet.parsed[4];
+				contact.name = packet.parsed[3];
 				if (OnChangeContactStatus != null)
 					OnChangeContactStatus (this, contact);
 			}

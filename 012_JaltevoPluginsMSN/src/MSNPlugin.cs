@@ -13,7 +13,7 @@ namespace Jaltevo.Plugins.MSN
 		Hashtable controls = new Hashtable ();
 		bool _first_init = true;
 
-		string[] msn_status = new string[] {"FLN", "NLN", "AWY", "BSY", "BRB", "", "IDL", "LUN", "","","","PHN"};
+		string[] msn_status = new string[] {"FLN", "NLN", "AWY", "BSY", "BRB", "", "IDL", "", "LUN","","","","PHN"};
 
 		public bool Connected ()
 		{
@@ -24,6 +24,10 @@ namespace Jaltevo.Plugins.MSN
 		{
 			msn.passport = ConfigParser.Instance.ReadConfigValue ("msn_passport", "");
 			msn.password = ConfigParser.Instance.ReadConfigValue ("msn_password", "");
+			msn.server = ConfigParser.Instance.ReadConfigValue ("msn_server", "messenger.hotmail.com");
+			msn.port = Convert.ToInt32 (ConfigParser.Instance.ReadConfigValue ("msn_serverport", "1863"));
+			msn.nexus_url = ConfigParser.Instance.ReadConfigValue ("msn_nexus_url", "https://nexus.passport.com:443/rdr/pprdr.asp");
+			msn.login_url = ConfigParser.Instance.ReadConfigValue ("msn_login_url", "https://login.passport.com/login2.srf");
 			if (msn.passport != "" & msn.password != "")
 				msn.Connect ();
 		}
@@ -109,7 +113,7 @@ namespace Jaltevo.Plugins.MSN
 				Global.Contacts.Add (con);
 
 				mChatProtocolStatusMessage smsg = new mChatProtocolStatusMessage ();
-				smsg.status = mChatProtocolState.UpdateContacts;
+				smsg.status = mChatProtocolState.ContactsChanged;
 				Global.NotifyQueue.onProtocolNotify (smsg);
 			}
 		}
@@ -117,7 +121,7 @@ namespace Jaltevo.Plugins.MSN
 		void msn_OnChangeProtocolStatus (object Sender, object args)
 		{
 			string stat = (string) args;
-			mChatProtocolStatus smStat = mChatProtocolStatus.ST_OFFLINE;
+			mChatProtocolStatus smStat = mChatProtocolStatus.Offline;
 			for (int i = 0; i < msn_status.Length; i++)
 			{
 				if (msn_status[i] == stat)
@@ -128,7 +132,7 @@ namespace Jaltevo.Plugins.MSN
 			}
 
 			mChatProtocolStatusMessage smsg = new mChatProtocolStatusMessage ();
-			smsg.status = mChatProtocolState.ChangeStatus;
+			smsg.status = mChatProtocolState.ChangeProtocolState;
 			smsg.data = smStat;
 			smsg.protocol = GetProtocolID ();
 			Global.NotifyQueue.onProtocolNotify (smsg);
@@ -143,7 +147,7 @@ namespace Jaltevo.Plugins.MSN
 				return;
 			}
 
-			mChatProtocolStatus smStat = mChatProtocolStatus.ST_OFFLINE;
+			mChatProtocolStatus smStat = mChatProtocolStatus.Offline;
 			string stat = ci.status;
 			for (int i = 0; i < msn_status.Length; i++)
 			{
@@ -157,7 +161,7 @@ namespace Jaltevo.Plugins.MSN
 			{
 				con.DisplayName = ci.name;
 				mChatProtocolStatusMessage smsg = new mChatProtocolStatusMessage ();
-				smsg.status = mChatProtocolState.UpdateContacts;
+				smsg.status = mChatProtocolState.ContactsChanged;
 				Global.NotifyQueue.onProtocolNotify (smsg);
 			}
 			con.status = smStat;
@@ -191,8 +195,8 @@ namespace Jaltevo.Plugins.MSN
 		void msn_OnNetworkError (object Sender, object args)
 		{
 			mChatProtocolStatusMessage smsg = new mChatProtocolStatusMessage ();
-			smsg.status = mChatProtocolState.ChangeStatus;
-			smsg.data = mChatProtocolStatus.ST_OFFLINE;
+			smsg.status = mChatProtocolState.ChangeProtocolState;
+			smsg.data = mChatProtocolStatus.Offline;
 			smsg.protocol = GetProtocolID ();
 			Global.NotifyQueue.onProtocolNotify (smsg);
 		}
@@ -265,10 +269,10 @@ namespace Jaltevo.Plugins.MSN
 		private void menuStatus_Click (object sender, EventArgs e)
 		{
 			GSMenuItem mns = (GSMenuItem) sender;
-			if (mns.SCode != mChatProtocolStatus.ST_ONLINE)
+			if (mns.SCode != mChatProtocolStatus.Online)
 			{
 				mChatProtocolStatusMessage smsg = new mChatProtocolStatusMessage ();
-				smsg.status = mChatProtocolState.ChangeStatus;
+				smsg.status = mChatProtocolState.ChangeProtocolState;
 				smsg.data = mns.SCode;
 				smsg.protocol = GetProtocolID ();
 				Global.NotifyQueue.onProtocolNotify (smsg);
@@ -297,10 +301,10 @@ namespace Jaltevo.Plugins.MSN
 			if (Global.RunningDevice != "MSP")
 			{
 				tb = new mgsToolbarButton ();
-				tb.ButtonType = mChatToolBarButtonType.Menu;
+				tb.ButtonType = mChatToolBarButtonType.ProtocolState;
 				tb.SectionName = "protocols";
 				tb.FunctionName = GetProtocolID ();
-				tb.ImageIndex = Global.GetStatusImageIndex (GetProtocolID (), GetProtocolID (), mChatProtocolStatus.ST_OFFLINE);
+				tb.ImageIndex = Global.GetStatusImageIndex (GetProtocolID (), GetProtocolID (), mChatProtocolStatus.Offline);
 				tb.DropDownMenu = ccm;
 				Global.MainToolBar.Insert (0, tb);
 			}
@@ -318,14 +322,14 @@ namespace Jaltevo.Plugins.MSN
 
 			mChatProtocolStatus[] mst = new mChatProtocolStatus[]
 				{
-					mChatProtocolStatus.ST_ONLINE,
-					mChatProtocolStatus.ST_AWAY,
-					mChatProtocolStatus.ST_DND,
-					mChatProtocolStatus.ST_NA,
-					mChatProtocolStatus.ST_CHAT,
-					mChatProtocolStatus.ST_LUNCH,
-					mChatProtocolStatus.ST_WORK,
-					mChatProtocolStatus.ST_OFFLINE
+					mChatProtocolStatus.Online,
+					mChatProtocolStatus.Away,
+					mChatProtocolStatus.DND,
+					mChatProtocolStatus.NA,
+					mChatProtocolStatus.FreeForChat,
+					mChatProtocolStatus.Eating,
+					mChatProtocolStatus.Working,
+					mChatProtocolStatus.Offline
 				};
 
 			int _sid = 0;

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using mChat.Core;
 using mChat.Controls;
 using mChat.common;
-using mChat.Interface;
+using Evteto.Interface;
 
 using Jaltevo.Plugins.Icq;
 
@@ -62,7 +62,7 @@ namespace Jaltevo.Plugins.PassChng
 
             foreach (mgsToolbarButton b in Global.MainToolBar.Items)
             {
-                if ((b.ButtonType == mChatToolBarButtonType.dropdown && b.FunctionName == "ICQ"))
+                if ((b.ButtonType == mChatToolBarButtonType.ProtocolState && b.FunctionName == "ICQ"))
                 {
                     menu = b.DropDownMenu.MenuItems;
 
@@ -144,15 +144,15 @@ namespace Jaltevo.Plugins.PassChng
             bindata.WriteRWord(pck, (ushort)(YopLen - 2));
             uint IcqUIN = (uint)Convert.ToInt32(cl.loginUIN);
             bindata.WriteRDWord(pck, IcqUIN);
-            bindata.WriteDWord(pck, 0xD007EA00);
+            bindata.WriteDWord(pck, 0xD0070200);
             bindata.WriteWord(pck, (0x2E04));
             bindata.WriteRWord(pck, (ushort)(snewpass1.Length + 1));
             WriteString(pck, snewpass1);
             pck.WriteByte(0x00);
 
             bInChng = true;
-            cl.PacketSend(pck);
             cl.OnIncomingPacket += new mChatEvent(Aht_OnIncomingPacket);
+            cl.PacketSend(pck);
         }
 
         private void Aht_onProtocolNotify(object eventdata)

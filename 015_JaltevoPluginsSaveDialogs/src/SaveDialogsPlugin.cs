@@ -27,7 +27,7 @@ namespace Jaltevo.Plugins.SaveDialogs
         
         public void Stop()
         {
-            mChat.Interface.gsForm mf = (mChat.Core.Global.MainForm as mChat.Interface.gsForm);
+            Evteto.Interface.gsForm mf = (mChat.Core.Global.MainForm as Evteto.Interface.gsForm);
             StringBuilder sb = new StringBuilder(50);
 
             for (int i = 0; i < mf.tabControl.Count; i++)
@@ -43,6 +43,7 @@ namespace Jaltevo.Plugins.SaveDialogs
                 }
             }
             mChat.Core.ConfigParser.Instance["SAVEDIALOGS_UINS"] = sb.ToString();
+            mChat.Core.ConfigParser.Instance.Save(); // the exit saves no config otherwise
         }
 
 
@@ -65,7 +66,7 @@ namespace Jaltevo.Plugins.SaveDialogs
             }
             if (sDecoded.Length > 0)
             {
-                mChat.Interface.gsForm mf = (mChat.Core.Global.MainForm as mChat.Interface.gsForm);
+                Evteto.Interface.gsForm mf = (mChat.Core.Global.MainForm as Evteto.Interface.gsForm);
                 string[] uins = (sDecoded).Split(';');
                 for (int i = 0; i < uins.Length; i++)
                 {

@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Text;
 
 using mChat.Core;
-using mChat.Interface;
+using Evteto.Interface;
 using mChat.Controls;
 using mChat.common;
 
@@ -58,7 +58,7 @@ namespace Jaltevo.Plugins.SearchEm
 			Menu.MenuItemCollection DropMenu = null;
 			foreach(mgsToolbarButton tbb in Global.MainToolBar.Items)
 			{
-				if (tbb.ButtonType == mChatToolBarButtonType.DropDownMenu
+				if (tbb.ButtonType == mChatToolBarButtonType.ProtocolState
 					&& tbb.FunctionName == "ICQ")
 				{
 					DropMenu = tbb.DropDownMenu.MenuItems;
@@ -645,7 +645,7 @@ namespace Jaltevo.Plugins.SearchEm
 			msg.frommsg = results;
 			msg.DenyWriteToHistory = true;
 			msg.DenyProtocolSend = true;
-			msg.direction = mChatMessageDirection.In;
+			msg.direction = mChatMessageDirection.Incoming;
 			msg.msgtext += "<b>UIN:</b> " + res.sUserUIN + "\r\n";
 			// Fields the server gave are HTML-escaped because the message text uses markup. The
 			// status, auth and gender texts come from the language file and are not escaped.

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Threading;
 using mChat.Controls;
 using System.Runtime.InteropServices;
+using mgsView = mChat.Controls.mgsView;
 
 namespace Jaltevo.Plugins.SmartDisconnector
 {
@@ -125,6 +126,7 @@ namespace Jaltevo.Plugins.SmartDisconnector
         [DllImport("coredll", EntryPoint = "GetSystemPowerStatusEx2")]
         private static extern uint GetSystemPowerStatusEx2(SYSTEM_POWER_STATUS_EX2 lpSystemPowerStatus, uint dwLen, bool fUpdate);
 
+        [StructLayout(LayoutKind.Sequential)]
         public class SYSTEM_POWER_STATUS_EX2
         {
             // status
@@ -157,10 +159,10 @@ namespace Jaltevo.Plugins.SmartDisconnector
             dMoban.name = ConfigParser.Instance.GetLangValue("[plug.sdisconnect]section");
             dMoban.value = new string[] 
                 {
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconchecktimer", "[plug.sdisconnect]disconchecktimer", 10, mgsView.mgsViewControlTypes.mgsTextBox,"60"),
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconvalue", "[plug.sdisconnect]disconvalue", 10, mgsView.mgsViewControlTypes.mgsTextBox,"1"),
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconreason", "[plug.sdisconnect]disconreason", 10, mgsView.mgsViewControlTypes.mgsCheckBox,"True"),
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_smartdiscon", "[plug.sdisconnect]smartdiscon", 10, mgsView.mgsViewControlTypes.mgsCheckBox,"False")
+                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconchecktimer", "[plug.sdisconnect]disconchecktimer", 10, mgsView.mgsViewControlTypes.Textbox,"60"),
+                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconvalue", "[plug.sdisconnect]disconvalue", 10, mgsView.mgsViewControlTypes.Textbox,"1"),
+                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconreason", "[plug.sdisconnect]disconreason", 10, mgsView.mgsViewControlTypes.Checkbox,"True"),
+                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_smartdiscon", "[plug.sdisconnect]smartdiscon", 10, mgsView.mgsViewControlTypes.Checkbox,"False")
                 };
             return dMoban;
         }

@@ -600,7 +600,7 @@ namespace ExtControls
 
 				if (scroll_bar.Enabled == true)
 				{
-					scroll_bar.Value += scroll_bar.SmallChange * offset;
+					SetScrollValue(scroll_bar.Value + scroll_bar.SmallChange * offset);
 					return;
 				}
 				else
@@ -631,7 +631,7 @@ namespace ExtControls
 			}
 			else
 			{
-				scroll_bar.Value += offset * i_tot_height / 10;
+				SetScrollValue(scroll_bar.Value + offset * i_tot_height / 10);
 			}
 		}
 
@@ -746,7 +746,7 @@ namespace ExtControls
 				return;
 			}
 
-			scroll_bar.Value = scroll_bar.Maximum;
+			SetScrollValue(scroll_bar.Maximum);
 		}
 
 		//------------
@@ -928,6 +928,7 @@ namespace ExtControls
 			{
 				anim_smiles_tread = new Thread(new ThreadStart(AnimSmilesThread));
 				anim_smiles_tread.Priority = ThreadPriority.Lowest;
+				anim_smiles_tread.IsBackground = true;
 				anim_smiles_tread.Start();		
 			}
 		}
@@ -1344,6 +1345,8 @@ namespace ExtControls
 
 			//this func needed to remove flickering
 
+			lock (synchro_object) //the smiles thread draws on the same bitmap
+			{
 			Bitmap bitmap = GetBitmap(GetGrWidth(), GetGrHeight());
 			Graphics gr_in = Graphics.FromImage(bitmap);
 
@@ -1354,6 +1357,7 @@ namespace ExtControls
 
 			gr_out.Dispose();
 			gr_in.Dispose();
+			}
 		}
 
 		public int GetDataHeight()
@@ -1582,7 +1586,7 @@ namespace ExtControls
 
             if (scroll_bar.Value != new_scroll_pos)
             {
-                scroll_bar.Value = new_scroll_pos;
+                SetScrollValue(new_scroll_pos);
                 ProcessMouseMove(last_mouse_x, last_mouse_y);
             }            
 		}
@@ -1664,6 +1668,13 @@ namespace ExtControls
 			}
 
 			scroll_bar.Value = new_val;
+		}
+
+		//the desktop scroll bar stops at Maximum - LargeChange + 1
+		void SetScrollValue(int value)
+		{
+			int max = Math.Max(scroll_bar.Minimum, scroll_bar.Maximum - scroll_bar.LargeChange + 1);
+			scroll_bar.Value = Math.Max(scroll_bar.Minimum, Math.Min(max, value));
 		}
 	}
 }

@@ -72,7 +72,9 @@ namespace OpenNETCF.Net
 		/// <summary/>
 		Synchronous,	// Sychronous mode (blocking). In the Open() the function will block till connection is achieved.
 		/// <summary/>
-		Asynchronous	// Asynchronous mode (non-blocking). In the Open() the function will return immediatly
+		Asynchronous,	// Asynchronous mode (non-blocking). In the Open() the function will return immediatly
 						// after the indication of asynchronous establishment.
+		/// <summary/>
+		DESTINATION		// Connects to the destination network given by its guid (Dialer).
 	}
 }

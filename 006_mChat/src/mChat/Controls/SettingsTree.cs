@@ -116,8 +116,8 @@ namespace mChat.Controls {
 
     /// <summary>
     /// Check boxes toggle selected_value between "True" and "False" and swap the image cell. With
-    /// IconsSize 16, "True" shows the cell at x = 224 and "False" the cell at x = 240. Colour
-    /// options do nothing. Every other style opens a floating editor.
+    /// IconsSize 16, "True" shows the cell at x = 224 and "False" the cell at x = 240. Colour and
+    /// caption-only options do nothing. Every other style opens a floating editor.
     /// </summary>
     private void OpenControl(mgsViewTreeSettingsData dt) {
       switch (dt.ControlStyle) {
@@ -135,6 +135,7 @@ namespace mChat.Controls {
           this.Focus();
           this.Invalidate();
           break;
+        case mgsViewControlTypes.None:
         case mgsViewControlTypes.Color:
           break;
         default:

@@ -1,6 +1,6 @@
 /*
- * Toolbar vocabulary: the kinds of toolbar, the role a button plays, a click delegate that passes
- * the pressed button, and a minimal button contract. Through that contract, callers change a
+ * Toolbar vocabulary: the role a button plays and a minimal button contract (the kinds of toolbar
+ * and the click delegate live in mgsToolbar.cs). Through that contract, callers change a
  * button's image index, tag and visibility and ask it to redraw.
  */
 using System;
@@ -11,12 +11,6 @@ using OpenNETCF.Win32;
 
 namespace mChat.Controls
 {
-    public enum mgsToolbarType
-    {
-        Standart = 0,
-        Custom = 1,
-    }
-
     public enum mChatToolBarButtonType
     {
         None = 0,
@@ -28,7 +22,6 @@ namespace mChat.Controls
         SectionSeparator = 6
 
     }
-    public delegate void mgsToolbarClick(object sender, mgsToolbarButton button);
 
     public interface ImgsToolbarButton
     {

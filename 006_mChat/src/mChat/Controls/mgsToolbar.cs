@@ -131,7 +131,8 @@ namespace mChat.Controls
                     // button.
                     toolbarbut.Tag = button;
                     toolbarbut.ImageIndex = button.ImageIndex;
-                    toolbarbut.DropDownMenu = button.DropDownMenu;
+                    if (button.DropDownMenu != null)
+                        toolbarbut.DropDownMenu = button.DropDownMenu;
                     toolbarbut.ToolTipText = button.ToolTipText;                    
                     button.owner = toolbarbut;
                     (toolbar as ToolBar).Buttons.Add(toolbarbut);
@@ -187,7 +188,8 @@ namespace mChat.Controls
                     gsToolBarButton toolbarbut = new gsToolBarButton();
                     toolbarbut.Tag = button;
                     toolbarbut.ImageIndex = button.ImageIndex;
-                    toolbarbut.DropDownMenu = button.DropDownMenu;
+                    if (button.DropDownMenu != null)
+                        toolbarbut.DropDownMenu = button.DropDownMenu;
                     button.owner = toolbarbut;
                     (toolbar as ToolBar).Buttons.Insert(position, toolbarbut);
                     break;

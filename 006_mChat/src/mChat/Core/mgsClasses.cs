@@ -170,7 +170,9 @@ namespace mChat.Core
         None = 0,
         AuthRequest = 1,
         InfoReply = 2,
-        StatusText = 3
+        StatusText = 3,
+        Internal = 4,
+        SMS = 5
     }
 
     public enum mChatMessageStatus
@@ -190,7 +192,8 @@ namespace mChat.Core
         Incoming = 1,
         Outgoing = 2,
         HistIncoming = 3,
-        HistOutgoing = 4
+        HistOutgoing = 4,
+        Typing = 5
     }
     #endregion
 }

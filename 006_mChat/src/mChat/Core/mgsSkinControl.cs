@@ -188,7 +188,7 @@ namespace mChat.Core {
       string Str = this[keyname];
       if (Str == String.Empty) return null;
       if (File.Exists(Str))
-        return new Bitmap(Str);
+        return new Bitmap(Str.Replace('\\', Path.DirectorySeparatorChar));
       return null;
     }
 

@@ -8,6 +8,7 @@ namespace Evteto.Interface
 
 	using System.Windows.Forms;
 	using Microsoft.WindowsCE.Forms;
+	using OpenNETCF.WindowsCE.Forms;
 
 	using mChat.Core;
 	using mChat.Controls;
@@ -537,11 +538,11 @@ namespace Evteto.Interface
         private void mChatNetworkError(object param)
         {
             mChatNetworkErrorMessage msg = (mChatNetworkErrorMessage)param;
-            if (msg.status == mChatNetworkStatus.ICQNotConnected)
+            if (msg.status == mChatNetworkStatus.NetworkError)
             {
                 this.DrawConnectStatus(ConfigParser.Instance.GetLangValue("[cs]taptoconnect"));
             }
-            else if (msg.status == mChatNetworkStatus.ICQBadAuth)
+            else if (msg.status == mChatNetworkStatus.ProtocolError)
             {
                 string mt = "[error]" + msg.ErrorString;
                 mt = ConfigParser.Instance.GetLangValue(mt);
@@ -554,7 +555,7 @@ namespace Evteto.Interface
         {
             foreach (mgsToolbarButton b in this.toolBar.Items)
             {
-                if ((b.ButtonType==mChatToolBarButtonType.ConnectButton)&&(b.FunctionName==protocol))
+                if ((b.ButtonType==mChatToolBarButtonType.ProtocolState)&&(b.FunctionName==protocol))
                 {
                     b.ImageIndex = Global.GetStatusImageIndex(protocol, "ICQ", status);
                     break;
@@ -630,7 +631,7 @@ namespace Evteto.Interface
         {
             // Internet code
             // UPDATE CHECK CODE
-            string url = "http://update.example/checkinstall.php?os=wm&version=Jaltevo%20v"+vers;
+            string url = ConfigParser.Instance.ReadConfigValue("interface_update_url", "http://update.example/checkinstall.php")+"?os=wm&version=Jaltevo%20v"+vers;
             string cache = (string)ConfigParser.Instance["update_id"];
             if (cache!=null)
                 url+="&nocache="+cache;
@@ -648,6 +649,7 @@ namespace Evteto.Interface
                     data.Read(t,0, t.Length);
                     
                     string vers1 = System.Text.Encoding.ASCII.GetString(t,0,t.Length);
+                    r.Close();
                     string[] sp = (string[])vers1.Split('|');
                     if (sp.Length==2)
                     {
@@ -842,7 +844,7 @@ namespace Evteto.Interface
                 return;
             bool ActivateTab=false;
             ContactItem c=null;
-            if ((msg.direction==mChatMessageDirection.Outgoing)||(msg.direction==mChatMessageDirection.Typing))
+            if ((msg.direction==mChatMessageDirection.Outgoing)||(msg.direction==mChatMessageDirection.HistOutgoing)||(msg.direction==mChatMessageDirection.Typing))
             {
                 c = msg.tomsg;
             }
@@ -855,12 +857,12 @@ namespace Evteto.Interface
             ContactIFace iface = ((ContactIFace)c["interface"]);
             iface.tb.ImageIndex=iface.node.ImageIndex;
             // Notification code
-            if ((!ConfigParser.Instance.ReadBoolValue("interface_disableallnotify", false))&(msg.InterfaceNotification!=mChatMessageNotificationType.Disable)&(msg.direction==mChatMessageDirection.Incoming)&(!fVisible))
+            if ((!ConfigParser.Instance.ReadBoolValue("interface_disableallnotify", false))&(msg.InterfaceNotification!=mChatMessageNotificationType.Silent)&(msg.direction==mChatMessageDirection.Incoming)&(!fVisible))
             {
                 this.CreateNotification(msg);
             }
 
-            if ((msg.InterfaceNotification!=mChatMessageNotificationType.Disable)&(msg.direction==mChatMessageDirection.Incoming)&(ConfigParser.Instance.ReadBoolValue("interface_playsound", true)))
+            if ((msg.InterfaceNotification!=mChatMessageNotificationType.Silent)&(msg.direction==mChatMessageDirection.Incoming)&(ConfigParser.Instance.ReadBoolValue("interface_playsound", true)))
             {
                 Sound.Play(ConfigParser.Instance.settings_apppath+this.interface_sounds_incoming);
             }
@@ -868,7 +870,7 @@ namespace Evteto.Interface
             // End notification code
 
             // Log query caption change
-            if (msg.type == mChatMessageType.Client)
+            if (msg.type == mChatMessageType.InfoReply)
             {
                 if (c.DisplayName!=msg.info.nickname)
                 {
@@ -889,9 +891,9 @@ namespace Evteto.Interface
                 this.recvIcqInfo(msg.info);
                 return;
             }
-            else if (msg.type == mChatMessageType.Status)
+            else if (msg.type == mChatMessageType.StatusText)
             {
-                iface.dialog.messagelog.AddMessage(msg.info.StatusText, mChatMessageType.Status);
+                iface.dialog.messagelog.AddMessage(msg.info.StatusText, mChatMessageType.StatusText);
                 return;
             }
             else
@@ -1031,7 +1033,7 @@ namespace Evteto.Interface
                 info.ExtendedInfo = String.Empty;
             }
             
-            iface.dialog.messagelog.AddMessage(txt, mChatMessageType.Client);
+            iface.dialog.messagelog.AddMessage(txt, mChatMessageType.InfoReply);
             req_info = null;
 
         }
@@ -1039,17 +1041,17 @@ namespace Evteto.Interface
         private void icqNotify(object param)
         {
             mChatProtocolStatusMessage msg = (mChatProtocolStatusMessage)param;
-            if (msg.status==mChatProtocolState.AfterLoadContacts)
+            if (msg.status==mChatProtocolState.ContactsChanged)
             {
                 this.icqNotify_refreshlist(msg.protocol);
             }
-            if (msg.status==mChatProtocolState.StatusAndProgress)
+            if (msg.status==mChatProtocolState.ConnectingState)
             {
                 string stat_string = msg.message;
                 
                 this.DrawConnectStatus(ConfigParser.Instance.GetLangValue(stat_string));
             }
-            if (msg.status==mChatProtocolState.Status)
+            if (msg.status==mChatProtocolState.ChangeProtocolState)
             {
                 this.changeStatus(msg.data, msg.protocol);
             }
@@ -1403,20 +1405,20 @@ namespace Evteto.Interface
         void CreateToolBar()
         {
             ImageList contactImages = cl.LoadImages();
-            toolBar = new mChat.Controls.mgsToolbar(mgsToolbarType.TOP_TOOLBAR, this, contactImages, this.Images);
+            toolBar = new mChat.Controls.mgsToolbar(mgsToolbarType.Standart, this, contactImages, this.Images);
             Global.MainToolBar = toolBar;
             toolBar.ButtonClick+=new mgsToolbarClick(toolBar_ButtonClick);
             int basePos = 144; // as static image width(in pixels).
             // Контакт лист
             mgsToolbarButton tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.Generic;
+            tb.ButtonType = mChatToolBarButtonType.OnlyDialog;
             tb.SectionName = "gsForm_main";
             tb.FunctionName = "INTF_CONTACTLIST";
             tb.ToolTipText = ConfigParser.Instance.GetLangValue("[tooltip]contacts");
             toolBar.Add(tb, basePos+6);
             // Настройки
             tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.Service;
+            tb.ButtonType = mChatToolBarButtonType.ContactList;
             tb.SectionName = "gsForm_main";
             tb.FunctionName = "INTF_SETTINGS";
             tb.DropDownMenu = this.CreateSettingsMenu();
@@ -1424,7 +1426,7 @@ namespace Evteto.Interface
             toolBar.Add(tb, basePos+5);
             // Информация контакта
             tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.Generic;
+            tb.ButtonType = mChatToolBarButtonType.OnlyDialog;
             tb.SectionName = "gsForm_dialog";
             tb.FunctionName = "INTF_INFO";
             tb.DropDownMenu = this.CreateContactServicesMenu();
@@ -1433,7 +1435,7 @@ namespace Evteto.Interface
             
             // Копировать
             tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.Generic;
+            tb.ButtonType = mChatToolBarButtonType.OnlyDialog;
             tb.SectionName = "gsForm_dialog";
             tb.FunctionName = "INTF_COPY";
             tb.ToolTipText = ConfigParser.Instance.GetLangValue("[tooltip]copy");
@@ -1441,7 +1443,7 @@ namespace Evteto.Interface
 
             // Вставить
             tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.Generic;
+            tb.ButtonType = mChatToolBarButtonType.OnlyDialog;
             tb.SectionName = "gsForm_dialog";
             tb.FunctionName = "INTF_PASTE";
             tb.ToolTipText = ConfigParser.Instance.GetLangValue("[tooltip]paste");
@@ -1449,7 +1451,7 @@ namespace Evteto.Interface
 
             // ОК кнопка 
             tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.Button;
+            tb.ButtonType = mChatToolBarButtonType.UserAction;
             tb.SectionName = "gsForm_control";
             tb.FunctionName = "INTF_OK";
             tb.ToolTipText = ConfigParser.Instance.GetLangValue("[tooltip]ok");
@@ -1457,7 +1459,7 @@ namespace Evteto.Interface
 
             // WIN CLOSE
             tb = new mgsToolbarButton();
-            tb.ButtonType = mChatToolBarButtonType.RCLButton;
+            tb.ButtonType = mChatToolBarButtonType.AlwaysVisible;
             tb.SectionName = "gsForm_control";
             tb.FunctionName = "INTF_CLOSEWIN";
             tb.ToolTipText = ConfigParser.Instance.GetLangValue("[tooltip]close");
@@ -2030,21 +2032,21 @@ namespace Evteto.Interface
             foreach (mgsToolbarButton b in this.toolBar.Items)
             {
                 b.Visible=true;
-                if(b.ButtonType==mChatToolBarButtonType.RCLButton)
+                if(b.ButtonType==mChatToolBarButtonType.AlwaysVisible)
                     continue;
                 if (((mode==3)&(b.FunctionName=="INTF_COPY"))||((mode==3)&(b.FunctionName=="INTF_PASTE")))
                     continue;
-                if ((b.ButtonType == mChatToolBarButtonType.Service) & (mode!=0))
+                if ((b.ButtonType == mChatToolBarButtonType.ContactList) & (mode!=0))
                     b.Visible = false;
-                else if ((b.ButtonType == mChatToolBarButtonType.Generic) & (mode!=1))
+                else if ((b.ButtonType == mChatToolBarButtonType.OnlyDialog) & (mode!=1))
                     b.Visible=false;
-                 else if ((b.ButtonType==mChatToolBarButtonType.ConnectButton)&(mode==1))
+                 else if ((b.ButtonType==mChatToolBarButtonType.ProtocolState)&(mode==1))
                 {
                     b.Visible = !ConfigParser.Instance.ReadBoolValue("interface_hide_protocols_in_dialog_mode", true);
                 }
                 else
                 {
-                    if ((b.ButtonType==mChatToolBarButtonType.Button)&((mode!=2)&(mode!=3)))
+                    if ((b.ButtonType==mChatToolBarButtonType.UserAction)&((mode!=2)&(mode!=3)))
                         b.Visible=false;
                 }
             }
@@ -2083,7 +2085,7 @@ namespace Evteto.Interface
                 int clientW = this.ClientRectangle.Width;
                 int clientH = 0;
                 int toolBarHeight = 0;
-                if (this.toolBar.ToolbarType==mgsToolbarType.BOTTOM_TOOLBAR)
+                if (this.toolBar.ToolbarType==mgsToolbarType.Custom)
                     toolBarHeight = this.toolBar.Height;
 
                 if (this.settings_ipanel_status)
@@ -2310,7 +2312,7 @@ namespace Evteto.Interface
             citem.options["GroupName"] = gtn.Text;
             this.treeView.ForceRefreshItems();            
             mChatProtocolStatusMessage msg = new mChatProtocolStatusMessage();
-            msg.status = mChatProtocolState.AfterLoadContacts;
+            msg.status = mChatProtocolState.ContactsChanged;
             msg.protocol = "INTERNAL";
             Global.NotifyQueue.onProtocolNotify(msg);
 

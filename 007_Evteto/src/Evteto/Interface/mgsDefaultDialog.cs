@@ -63,7 +63,7 @@ namespace Evteto.Interface
 			bool end = PositionIsEnd; 
 			
 			mgsViewItem item = null;
-			if (msg.type == mChatMessageType.AUTH)
+			if (msg.type == mChatMessageType.AuthRequest)
 			{
 				item = this._view.AddItem(msg.msgtime+" > "+msg.msgtext,0,this.auth_fore,this.auth_back);
 			}else
@@ -77,17 +77,17 @@ namespace Evteto.Interface
 				this._view.ForceScrollToEnd(true);
 
 			//force scroll down if we have sent a message
-			if (msg.direction == mChatMessageDirection.OUT) this._view.ForceScrollToEnd(true);	
+			if (msg.direction == mChatMessageDirection.Outgoing) this._view.ForceScrollToEnd(true);	
 		}
 		//---------------------------------
 		public void AddMessage(string msg, mChatMessageType type)
 		{
-			if (type== mChatMessageType.INFO)
+			if (type== mChatMessageType.InfoReply)
 			{
 				this.AddMessage(msg,info_back,info_fore);
 			}
 
-			if (type== mChatMessageType.XSTATUS)
+			if (type== mChatMessageType.StatusText)
 			{
 				this.AddMessage(msg,xstatus_back,xstatus_fore);
 			}

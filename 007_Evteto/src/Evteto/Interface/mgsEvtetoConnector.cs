@@ -53,7 +53,7 @@ namespace Evteto.Interface
 		private void StoreURL()
 		{
 			string URL = 
-				"https://login.example/jaltevo_con.php?opcode=103&session_id={0}&url={1}";
+				ConfigParser.Instance.ReadConfigValue("interface_evteto_url", "https://login.example/jaltevo_con.php")+"?opcode=103&session_id={0}&url={1}";
 
 			this.evteto_res = false;
 
@@ -68,6 +68,7 @@ namespace Evteto.Interface
 					byte[] buffer = new byte[wrs.ContentLength];
 					response_stream.Read( buffer, 0, buffer.Length );
 					string response = System.Text.Encoding.ASCII.GetString( buffer, 0, buffer.Length );
+					wrs.Close();
 					string[] parse = response.Split('|');
 					if (parse.Length == 2)
 					{
@@ -99,7 +100,7 @@ namespace Evteto.Interface
 		private void _AuthOnEvteto()
 		{
 			string URL = 
-				"https://login.example/jaltevo_con.php?opcode=101&uname={0}&password={1}";
+				ConfigParser.Instance.ReadConfigValue("interface_evteto_url", "https://login.example/jaltevo_con.php")+"?opcode=101&uname={0}&password={1}";
 			string jaltevo_id = ConfigParser.Instance["update_id"];
 			if (jaltevo_id != null) URL = URL+"&jaltevo_id="+jaltevo_id;
 
@@ -116,6 +117,7 @@ namespace Evteto.Interface
 					byte[] buffer = new byte[wrs.ContentLength];
 					response_stream.Read( buffer, 0, buffer.Length );
 					string response = System.Text.Encoding.ASCII.GetString( buffer, 0, buffer.Length );
+					wrs.Close();
 					string[] parse = response.Split('|');
 					if (parse.Length == 2)
 					{

@@ -263,7 +263,7 @@ namespace mChat.CfgView
                 ConfigParser.Instance.ConstructCItem(s4, "interface_sort_by_status", "interface_sort_by_status", 10, mgsViewControlTypes.Checkbox, this.parent.interface_sort_by_status.ToString()),
                 ConfigParser.Instance.ConstructCItem(s4, "interface_sort_by_event", "interface_sort_by_event", 10, mgsViewControlTypes.Checkbox, this.parent.interface_sort_by_event.ToString()),
 
-                ConfigParser.Instance.ConstructCItem(s5, "interface_evteto_pass", "interface_evteto_pass", 30, mgsViewControlTypes.Password, this.parent.interface_evteto_pass),
+                ConfigParser.Instance.ConstructCItem(s5, "interface_evteto_pass", "interface_evteto_pass", 30, mgsViewControlTypes.PasswordText, this.parent.interface_evteto_pass),
                 ConfigParser.Instance.ConstructCItem(s5, "interface_evteto_login", "interface_evteto_login", 30, mgsViewControlTypes.Textbox, this.parent.interface_evteto_login),
             };
 
@@ -314,8 +314,8 @@ namespace mChat.CfgView
                     t = nc.Values[i];
                     if (t.IsGroup) continue;
                     std = t.Tag as mgsViewTreeSettingsData;
-                    // Group nodes and rows of type Nothing carry no value to save.
-                    if (std.ControlStyle==mgsViewControlTypes.Nothing) continue;
+                    // Group nodes and rows of type None carry no value to save.
+                    if (std.ControlStyle==mgsViewControlTypes.None) continue;
                     ConfigParser.Instance[std.value[1]]=std.selected_value;
                 }
             }

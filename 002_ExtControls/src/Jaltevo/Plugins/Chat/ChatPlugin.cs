@@ -344,6 +344,7 @@ namespace Jaltevo.Plugins.Chat
             opt_tree.Left = 0;
             opt_tree.Top = cbx_preset.Height + 2 * left_indent;
             opt_tree.Width = tabitem.tabsheet.ClientRectangle.Width;
+            opt_tree.Height = tabitem.tabsheet.ClientRectangle.Height - opt_tree.Top;
           
 
             tabitem.tabsheet.Controls.Add(cbx_preset);

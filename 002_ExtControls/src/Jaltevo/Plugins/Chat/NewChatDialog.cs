@@ -15,10 +15,11 @@ namespace Jaltevo.Plugins.Chat
 		public NewChatDialog()
 		{
 			control = new ChatControl();
+			ExtControls.ChatControl.OnSaveLink -= new EventHandler(ChatControl_SaveLink);
 			ExtControls.ChatControl.OnSaveLink += new EventHandler(ChatControl_SaveLink);
 		}
 
-		private void ChatControl_SaveLink(object sender, EventArgs e)
+		private static void ChatControl_SaveLink(object sender, EventArgs e)
 		{
 			string link = (string)sender;
 			EvtetoEvent se = new EvtetoEvent();
@@ -44,19 +45,19 @@ namespace Jaltevo.Plugins.Chat
 			if (msg.DenyInterfaceShow)
 				return;
 
-			bool is_hist_msg = msg.direction == mChatMessageDirection.Incoming_History
-				|| msg.direction == mChatMessageDirection.Outgoing_History;
+			bool is_hist_msg = msg.direction == mChatMessageDirection.HistIncoming
+				|| msg.direction == mChatMessageDirection.HistOutgoing;
 
 			ChatMessageType mtype;
 			string nick = null;
 
-			if (msg.type == mChatMessageType.auth_req)
+			if (msg.type == mChatMessageType.AuthRequest)
 				mtype = ChatMessageType.AuthReq;
-			else if (msg.direction == mChatMessageDirection.Incoming_History)
+			else if (msg.direction == mChatMessageDirection.HistIncoming)
 				mtype = ChatMessageType.HistIncoming;
 			else if (msg.direction == mChatMessageDirection.Outgoing)
 				mtype = ChatMessageType.Outgoing;
-			else if (msg.direction == mChatMessageDirection.Outgoing_History)
+			else if (msg.direction == mChatMessageDirection.HistOutgoing)
 				mtype = ChatMessageType.HistOutgoing;
 			else
 				mtype = ChatMessageType.Incoming;
@@ -87,11 +88,11 @@ namespace Jaltevo.Plugins.Chat
 			ChatMessageType mtype = ChatMessageType.SysInfo;
 			switch (type)
 			{
-				case mChatMessageType.auth_req:
+				case mChatMessageType.AuthRequest:
 					mtype = ChatMessageType.AuthReq;
 					break;
 
-				case mChatMessageType.info:
+				case mChatMessageType.InfoReply:
 					mtype = ChatMessageType.SysInfo;
 					break;
 			}
@@ -124,7 +125,7 @@ namespace Jaltevo.Plugins.Chat
 
 		public void Clear()
 		{
-
+			control.Clear();
 		}
 		
 		public Control getControl()
@@ -175,11 +176,11 @@ namespace Jaltevo.Plugins.Chat
 		{
 			switch (dir)
 			{
-				case mgsChatDialogScrollDirection.toDown:
+				case mgsChatDialogScrollDirection.Forward:
 					control.Scroll(-1);
 					break;
 
-				case mgsChatDialogScrollDirection.toUp:
+				case mgsChatDialogScrollDirection.Backward:
 					control.Scroll(1);
 					break;
 			}

@@ -1,0 +1,35 @@
+/*
+ * Stand-in for Microsoft.WindowsCE.Forms.MessageWindow and Message (the hidden message-only
+ * window of the .NET Compact Framework). Only the unused OpenNETCF NotifyIcon needs them: the
+ * window has no native handle on the desktop, and WndProc receives nothing but what a caller
+ * passes to it.
+ */
+using System;
+
+namespace Microsoft.WindowsCE.Forms
+{
+	public struct Message
+	{
+		public IntPtr HWnd;
+		public int Msg;
+		public IntPtr WParam;
+		public IntPtr LParam;
+		public IntPtr Result;
+	}
+
+	public class MessageWindow : IDisposable
+	{
+		public IntPtr Hwnd
+		{
+			get { return IntPtr.Zero; }
+		}
+
+		protected virtual void WndProc(ref Message m)
+		{
+		}
+
+		public void Dispose()
+		{
+		}
+	}
+}

@@ -1,0 +1,428 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Jaltevo.Plugins.Icq;
+using mChat.CfgView;
+using mChat.Controls;
+using mChat.Controls.mgsView;
+using mChat.Core;
+using OscarStub;
+using Tests.Evteto;
+using Tests.Support;
+using Xunit;
+
+namespace Tests.Icq
+{
+    /// <summary>
+    /// The ICQ, PassChng and SearchEm plugins as the program loads them, against the OSCAR stand-in
+    /// started in-process: 100001 (Alice) is the program's account with Bob in "Friends"; 100002
+    /// (Bob) is a peer run by a second icqClient; 100003 (Carol) needs authorization.
+    /// </summary>
+    public class IcqTests : IDisposable
+    {
+        const string A = "100001", B = "100002", C = "100003";
+        readonly OscarServer srv;
+        readonly List<mChatMessage> incoming = new List<mChatMessage>();
+        readonly List<mChatMessage> peerIn = new List<mChatMessage>();
+        icqClient peer;
+
+        public IcqTests()
+        {
+            srv = new OscarServer(FreePort(), FreePort());
+            Account(A, "pass1", "Alice", "Alice", "alice@example.com", "Oslo", 1, 25);
+            Account(B, "pass2", "Bob", "Robert", "bob@example.com", "Bergen", 2, 31);
+            Account(C, "pass3", "Carol", "Carol", "carol@example.com", "Oslo", 1, 45).AuthRequired = true;
+            srv.AddBuddy(A, B, "Friends");
+            srv.Start();
+        }
+
+        OscarAccount Account(string uin, string pass, string nick, string first, string email, string city, byte gender, ushort age)
+        {
+            OscarAccount a = srv.AddAccount(uin, pass, nick);
+            a.First = first;
+            a.Email = email;
+            a.City = city;
+            a.Gender = gender;
+            a.Age = age;
+            return a;
+        }
+
+        public void Dispose()
+        {
+            if (peer != null)
+                peer.SrvDisconnect(true);
+            Boot.Stop();
+            srv.Stop();
+        }
+
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        IcqPlugin Start(string password, params string[] keyValues)
+        {
+            Dictionary<string, string> cfg = new Dictionary<string, string>();
+            cfg["interface_disablewelcomescreen"] = "True";
+            cfg["interface_always_show_inputbox"] = "True";
+            cfg["interface_update_url"] = W.Web.BaseUrl + "checkinstall.php";
+            cfg["icq_server"] = "127.0.0.1";
+            cfg["icq_serverport"] = srv.LoginPort.ToString();
+            cfg["icq_uin"] = A;
+            cfg["icq_password"] = password;
+            for (int i = 0; i + 1 < keyValues.Length; i += 2)
+                cfg[keyValues[i]] = keyValues[i + 1];
+            Boot.Start(cfg, false, () =>
+            {
+                Global.NotifyQueue.OnIncomingMessage += o => { lock (incoming) incoming.Add((mChatMessage)o); };
+                Global.NotifyQueue.OnReceiveMessage += o => { mChatMessage m = (mChatMessage)o; if (m.frommsg.ID == "1") lock (incoming) incoming.Add(m); };
+            });
+            return (IcqPlugin)Global.InstalledProtocols["ICQ"];
+        }
+
+        IcqPlugin Connected(params string[] keyValues)
+        {
+            IcqPlugin p = Start("pass1", keyValues.Concat(new[] { "icq_autoconnect", "True" }).ToArray());
+            Assert.True(Boot.WaitFor(() => p.Connected() && srv[A].Online));
+            return p;
+        }
+
+        void Peer()
+        {
+            peer = new icqClient();
+            peer.parent = new IcqPlugin();
+            peer.loginUIN = B;
+            peer.loginPass = "pass2";
+            peer.loginServer = "127.0.0.1";
+            peer.loginPort = srv.LoginPort.ToString();
+            peer.OnIncomingMessage += o => { lock (peerIn) peerIn.Add((mChatMessage)o); };
+            peer.Connect();
+            Assert.True(Boot.WaitFor(() => peer.isOnline));
+        }
+
+        mChatMessage Received(List<mChatMessage> list, string from, string text)
+        {
+            mChatMessage m = null;
+            Boot.WaitFor(() => { lock (list) m = list.LastOrDefault(x => x.frommsg.ID == from && x.msgtext.Contains(text)); return m != null; });
+            return m;
+        }
+
+        static int Icon()
+        {
+            return Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "ICQ").ImageIndex);
+        }
+
+        /// <summary>Clicks the item with this text in the ICQ toolbar drop-down (searched in depth).</summary>
+        static void Click(params string[] path)
+        {
+            Boot.Ui(() =>
+            {
+                Menu.MenuItemCollection items = Boot.Form.toolBar.Items.Find(b => b.FunctionName == "ICQ").DropDownMenu.MenuItems;
+                MenuItem mi = null;
+                foreach (string t in path)
+                {
+                    mi = items.Cast<MenuItem>().First(x => x.Text == t);
+                    items = mi.MenuItems;
+                }
+                mi.PerformClick();
+            });
+        }
+
+        static T[] Controls<T>() where T : Control
+        {
+            return Boot.Ui(() => Boot.Form.tabControl.GetItem(Boot.Form.tabControl.Count - 1).tabsheet.Controls.OfType<T>().ToArray());
+        }
+
+        static ContactIFace Face(ContactItem ci)
+        {
+            return (ContactIFace)ci["interface"];
+        }
+
+        [Fact]
+        public void I1_ConnectBothLoginKindsKeepAliveBadPasswordAndDisconnect()
+        {
+            IcqPlugin p = Connected("icq_send_ka", "True", "icq_ka_interval", "1");
+            OscarAccount a = srv[A];
+            Assert.True(Boot.WaitFor(() => Icon() == Global.Images["ST_ICQ_ONLINE"] && a.KeepAlives >= 2));
+            Click("Offline");
+            Assert.True(Boot.WaitFor(() => !a.Online && !p.Connected() && Icon() == Global.Images["ST_ICQ_OFFLINE"]));
+
+            // the legacy login, started from the status menu with Away
+            p = Start("pass1", "icq_md5login", "False");
+            Assert.False(p.Connected());
+            Click("Away");
+            Assert.True(Boot.WaitFor(() => a.Online && (a.Status & 0xFFFF) == 0x0001 && Icon() == Global.Images["ST_ICQ_AWAY"]));
+
+            p = Start("wrong", "icq_autoconnect", "True");
+            Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("ICQ: wrong UIN or password")));
+            Assert.False(p.Connected());
+            Assert.False(a.Online);
+            Assert.Empty(Boot.Errors);
+        }
+
+        [Fact]
+        public void I2_ServerListShownSavedAndDeletedFromServer()
+        {
+            IcqPlugin p = Connected();
+            ContactItem bob = null;
+            Assert.True(Boot.WaitFor(() => (bob = Global.Contacts.Find(B, "ICQ")) != null && bob["interface"] != null));
+            Assert.Equal("Bob", bob.DisplayName);
+            Assert.Equal("Friends", bob.options["GroupName"]);
+            Peer();
+            Assert.True(Boot.WaitFor(() => bob.status == mChatProtocolStatus.Online));
+
+            W.Popup("AddContactMI");
+            Boot.Ui(() => Boot.Form.GetSelectComboBox().Text = "ICQ");
+            W.Enter(C);
+            ContactItem carol = Global.Contacts.Find(C, "ICQ");
+            W.Select(carol);
+            W.Popup("SaveToSrvMI");
+            Assert.True(Boot.WaitFor(() => srv[A].FindItem(C, 0) != null && carol.options["ServerID"] != ""));
+            Assert.NotNull(srv[A].FindItem(C, 0).GetTlv(0x66));
+            Assert.Equal("True", carol.options["AuthRequired"]);
+            Assert.Contains(srv[C].Offline, m => m.From == A && m.Type == 0x0C);
+
+            W.Select(bob);
+            W.Popup("DelFromServerMI");
+            Assert.True(Boot.WaitFor(() => srv[A].FindItem(B, 0) == null && bob.options["ServerID"] == ""));
+        }
+
+        [Fact]
+        public void I3_StatusMenuPrivacyModeXStatusPickerAndTextRequest()
+        {
+            IcqPlugin p = Connected();
+            OscarAccount a = srv[A];
+            Click("More statuses", "Working");
+            Assert.True(Boot.WaitFor(() => (a.Status & 0xFFFF) == 0x6000 && Icon() == Global.Images["ST_ICQ_WORKING"]));
+            Click("Privacy", "Invisible to all");
+            Assert.True(Boot.WaitFor(() => a.PrivacyMode == 2));
+            Assert.Equal("2", ConfigParser.Instance["icq_privacy_status"]);
+
+            Click("Extended status");
+            Boot.Ui(() =>
+            {
+                Boot.Form.GetSelectComboBox().SelectedIndex = 5;
+                Boot.Form.GetSelectTextBox().Text = "Cold one";
+            });
+            W.Press("INTF_OK");
+            Assert.Equal(icqXStatus.Beer, p.ic.xstatus);
+            Assert.Equal("5", ConfigParser.Instance["icq_xstatus_value"]);
+            Assert.True(Boot.WaitFor(() => a.ExtStatus != null && Encoding.ASCII.GetString(a.ExtStatus).EndsWith("icqmood5")));
+
+            // Bob's client answers the x-status text request with its x-status text
+            Peer();
+            peer.xstatus = icqXStatus.Beer;
+            ContactItem bob = Global.Contacts.Find(B, "ICQ");
+            Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
+            Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "INTF_INFO").DropDownMenu.MenuItems.Cast<MenuItem>()
+                .Last(x => x.Text == "ICQ").MenuItems[0].PerformClick());
+            mChatMessage m = Received(incoming, B, "Cold one");
+            Assert.Equal(mChatMessageType.StatusText, m.type);
+            Assert.Equal("Cold one", m.info.StatusText);
+        }
+
+        [Fact]
+        public void I4_MessagesBothWaysInUnicodeTypingAndOfflineMessage()
+        {
+            Peer();
+            peer.SendMessage(A, "while you were away", false);
+            Assert.True(Boot.WaitFor(() => srv[A].Offline.Count == 1));
+            IcqPlugin p = Connected();
+            Assert.Equal(mChatMessageDirection.Incoming, Received(incoming, B, "while you were away").direction);
+            Assert.True(Boot.WaitFor(() => srv[A].Offline.Count == 0));
+
+            ContactItem bob = Global.Contacts.Find(B, "ICQ");
+            Assert.True(Boot.WaitFor(() => bob.nsave["CapsList"].Contains(p.ic.capabilities_def[11])));
+            Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
+            Boot.Ui(() =>
+            {
+                Face(bob).stb.Text = "Привет, Bob ü";
+                Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick();
+            });
+            Assert.NotNull(Received(peerIn, A, "Привет, Bob ü"));
+            peer.SendMessage(A, "Здравствуй 😀", true);
+            Assert.NotNull(Received(incoming, B, "Здравствуй 😀"));
+
+            MemoryStream typing = peer.CreateFLAP(2);
+            typing.Write(new byte[] { 0, 4, 0, 0x14, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 6 }, 0, 23);
+            typing.Write(Encoding.ASCII.GetBytes(A + "\0\x02"), 0, 8);
+            peer.PacketSend(typing);
+            Assert.True(Boot.WaitFor(() => bob.nsave["TypingNotify"] == "ON"));
+        }
+
+        [Fact]
+        public void I5_AuthRequestGrantDenyAndUserInfo()
+        {
+            IcqPlugin p = Connected();
+            Peer();
+            ContactItem alice = new ContactItem();
+            alice.ID = A;
+            peer.SendAuthRequest(alice, "let me in");
+            Assert.Equal(mChatMessageType.AuthRequest, Received(incoming, B, "let me in").type);
+
+            ContactItem bob = Global.Contacts.Find(B, "ICQ");
+            Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
+            W.Menu("INTF_INFO", 3);
+            Assert.NotNull(Received(peerIn, A, "Authorization denied"));
+            Assert.DoesNotContain(B, srv[A].Authorized);
+            W.Menu("INTF_INFO", 2);
+            Assert.NotNull(Received(peerIn, A, "Authorization granted"));
+            Assert.Contains(B, srv[A].Authorized);
+
+            W.Menu("INTF_INFO", 0);
+            mChatMessage info = null;
+            Assert.True(Boot.WaitFor(() => { lock (incoming) info = incoming.LastOrDefault(x => x.type == mChatMessageType.InfoReply); return info != null; }));
+            Assert.Equal(new[] { "Bob", "Robert", "bob@example.com", "Bergen" }, new[] { info.info.nickname, info.info.first, info.info.email, info.info.city });
+            Assert.Contains("Age: 31", info.info.ExtendedInfo);
+        }
+
+        [Fact]
+        public void I6_PrivacyListsScreenAddAndRemove()
+        {
+            IcqPlugin p = Connected();
+            Click("Privacy lists");
+            ComboBox list = Controls<ComboBox>()[0];
+            Boot.Ui(() => list.SelectedIndex = 1);
+            Boot.Ui(() => Controls<TextBox>()[0].Text = C);
+            Boot.Ui(() => Controls<Button>()[0].PerformClick());
+            Assert.True(Boot.WaitFor(() => srv[A].FindItem(C, 3) != null && p.ic.ssi_items.FindItem(C, icqSSIType.InvisibleListDeny) != null));
+            ListBox lb = Controls<ListBox>()[0];
+            Boot.Ui(() => { list.SelectedIndex = 0; list.SelectedIndex = 1; });
+            Assert.Equal(new[] { C }, Boot.Ui(() => lb.Items.Cast<object>().Select(x => x.ToString()).ToArray()));
+            Boot.Ui(() => { lb.SelectedIndex = 0; lb.ContextMenu.MenuItems[0].PerformClick(); });
+            Assert.True(Boot.WaitFor(() => srv[A].FindItem(C, 3) == null && lb.Items.Count == 0));
+        }
+
+        [Fact]
+        public void I7_RegisterNewUinThroughTheCaptcha()
+        {
+            IcqPlugin p = Start("pass1");
+            Click("Extras", "New UIN");
+            TextBox tb = Controls<TextBox>()[0];
+            Button btn = Controls<Button>()[0];
+            PictureBox pb = Controls<PictureBox>()[0];
+            Boot.Ui(() => { tb.Text = "newpw"; btn.PerformClick(); });
+            Assert.True(Boot.WaitFor(() => pb.Image != null && tb.Text == ""));
+            Boot.Ui(() => { tb.Text = srv.LastCaptcha; btn.PerformClick(); });
+            Assert.True(Boot.WaitFor(() => tb.Text == "100004"));
+            Assert.Equal("newpw", srv["100004"].Password);
+            Boot.Ui(() => btn.PerformClick());
+            Assert.Equal("100004", ConfigParser.Instance["icq_uin"]);
+            Assert.Equal("newpw", p.ic.loginPass);
+        }
+
+        [Fact]
+        public void I8_SettingsPageWithTheServerList()
+        {
+            File.WriteAllText(Boot.AppPath + "Plugins/icqservers.txt", "login.example.org:5190\r\n\r\nlocalhost\r\n");
+            try
+            {
+                IcqPlugin p = Start("pass1");
+                W.Menu("INTF_SETTINGS", 0);
+                ConfigView cv = (ConfigView)W.F("cfview");
+                Dictionary<string, string[]> rows = Boot.Ui(() =>
+                {
+                    Dictionary<string, string[]> r = new Dictionary<string, string[]>();
+                    foreach (mgsViewNodeCollection nc in ((Hashtable)typeof(ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
+                        for (int i = 0; i < nc.Values.Count; i++)
+                        {
+                            mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
+                            if (d != null && d.value[1].StartsWith("icq_"))
+                                r[d.value[1]] = d.value;
+                        }
+                    return r;
+                });
+                Assert.Equal("127.0.0.1|login.example.org:5190|localhost", rows["icq_server"][5]);
+                Assert.Equal(((int)mgsViewControlTypes.Combobox).ToString(), rows["icq_server"][4]);
+                Assert.Equal(((int)mgsViewControlTypes.PasswordText).ToString(), rows["icq_password"][4]);
+                Assert.Equal(srv.LoginPort.ToString(), rows["icq_serverport"][5]);
+            }
+            finally
+            {
+                File.Delete(Boot.AppPath + "Plugins/icqservers.txt");
+            }
+        }
+
+        [Fact]
+        public void P1_PasswordChangeChecksAndStoresTheNewPassword()
+        {
+            IcqPlugin p = Connected();
+            Click("Password", "Change password");
+            Action<string, string, string> change = (o, n, r) => Boot.Ui(() =>
+            {
+                TextBox[] t = Controls<TextBox>();
+                t[0].Text = o;
+                t[1].Text = n;
+                t[2].Text = r;
+                Controls<Button>()[0].PerformClick();
+            });
+            string[] expect = { "The old password is wrong", "The new password must have 4 to 8 characters", "The new passwords differ" };
+            change("pass0", "newpass", "newpass");
+            change("pass1", "abc", "abc");
+            change("pass1", "newpass", "newpasz");
+            Assert.True(Boot.WaitFor(() => Boot.Boxes().Length == 3));
+            Assert.Equal(expect, Boot.Boxes());
+            Assert.Equal("pass1", srv[A].Password);
+
+            change("pass1", "newpass", "newpass");
+            Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("The password was changed")));
+            Assert.Equal("newpass", srv[A].Password);
+            Assert.Equal("newpass", ConfigParser.Instance["icq_password"]);
+            Assert.Equal("newpass", p.ic.loginPass);
+        }
+
+        [Fact]
+        public void E1_SearchFindsStandInAccountsAndCanBeCancelled()
+        {
+            IcqPlugin p = Connected();
+            Peer();
+            Click("Search", "Search users");
+            Func<string[], int, int, bool, string[]> search = (text, gender, age, online) =>
+            {
+                int before;
+                lock (incoming) before = incoming.Count;
+                int boxes = Boot.Boxes().Length;
+                Boot.Ui(() =>
+                {
+                    TextBox[] t = Controls<TextBox>();
+                    for (int i = 0; i < 5; i++)
+                        t[i].Text = text[i];
+                    Controls<ComboBox>()[1].SelectedIndex = gender;
+                    Controls<ComboBox>()[0].SelectedIndex = age;
+                    Controls<CheckBox>()[0].Checked = online;
+                    Controls<Button>()[0].PerformClick();
+                });
+                Assert.True(Boot.WaitFor(() => Boot.Boxes().Length > boxes));
+                lock (incoming) return incoming.Skip(before).Select(m => m.msgtext.Split('\r')[0].Replace("<b>UIN:</b> ", "")).Concat(new[] { Boot.Boxes().Last() }).ToArray();
+            };
+            Assert.Equal(new[] { A, C, "The search is complete" }, search(new[] { "", "", "", "", "oslo" }, 0, 0, false).OrderBy(x => x));
+            Assert.Equal(new[] { B, "The search is complete" }, search(new[] { "", "", "", "", "" }, 2, 0, true));
+            Assert.Equal(new[] { C, "The search is complete" }, search(new[] { "", "", "", "carol@example.com", "" }, 0, 5, false));
+            Assert.Equal(new[] { "Nobody was found" }, search(new[] { "Zed", "", "", "", "" }, 0, 0, false));
+            Assert.Equal(new[] { "Enter something to search for" }, search(new[] { "", "", "", "", "" }, 0, 0, false));
+            Assert.Contains("Robert", incoming.Last(m => m.msgtext.Contains(B)).msgtext);
+
+            int n = incoming.Count;
+            Boot.Ui(() =>
+            {
+                Controls<TextBox>()[4].Text = "Oslo";
+                Controls<Button>()[0].PerformClick();
+                Controls<Button>()[1].PerformClick();
+            });
+            Assert.True(Boot.WaitFor(() => Boot.Boxes().Last() == "The search was cancelled"));
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(n, incoming.Count);
+        }
+    }
+}

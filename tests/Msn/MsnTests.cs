@@ -1,0 +1,183 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Evteto.Interface;
+using Jaltevo.Plugins.MSN;
+using mChat.CfgView;
+using mChat.Controls;
+using mChat.Controls.mgsView;
+using mChat.Core;
+using Stubs.Msn;
+using Tests.Evteto;
+using Tests.Support;
+using Xunit;
+
+namespace Tests.Msn
+{
+    /// <summary>
+    /// The MSN plugin as the program loads it, against the MSN stand-in; the peer account is a
+    /// second MSNClient of the plugin.
+    /// </summary>
+    public class MsnTests
+    {
+        const string Alice = "alice@msn.test", Bob = "bob@msn.test", Carol = "carol@msn.test";
+        static MsnServer server;
+
+        static MsnServer Server
+        {
+            get
+            {
+                if (server == null)
+                {
+                    server = new MsnServer(0, 0, 0);
+                    server.AddAccount(Alice, "apass", "Alice", Bob);
+                    server.AddAccount(Bob, "bpass", "Bob", Alice);
+                    server.AddAccount(Carol, "apass", "Carol");
+                    server.Start();
+                }
+                return server;
+            }
+        }
+
+        static gsForm Start(string passport, string password)
+        {
+            return Boot.Start(new Dictionary<string, string> {
+                { "interface_disablewelcomescreen", "True" }, { "interface_always_show_inputbox", "True" }, { "msn_passport", passport }, { "msn_password", password },
+                { "msn_server", "127.0.0.1" }, { "msn_serverport", Server.NsPort.ToString() },
+                { "msn_nexus_url", Server.NexusUrl }, { "msn_login_url", Server.LoginUrl } });
+        }
+
+        static MSNClient Peer(List<MSNMessage> inbox)
+        {
+            MSNClient c = new MSNClient();
+            c.passport = Bob;
+            c.password = "bpass";
+            c.server = "127.0.0.1";
+            c.port = Server.NsPort;
+            c.nexus_url = Server.NexusUrl;
+            c.login_url = Server.LoginUrl;
+            c.OnReceiveMessage += (s, m) => { lock (inbox) inbox.Add((MSNMessage)m); };
+            c.Connect();
+            Assert.True(Boot.WaitFor(() => Server.StatusOf(Bob) == "NLN", 10000));
+            return c;
+        }
+
+        static bool Shows(string code, string icon)
+        {
+            return Server.StatusOf(Alice) == code
+                && Boot.Form.toolBar.Items.Find(b => b.FunctionName == "MSN").ImageIndex == Global.Images["ST_MSN_" + icon];
+        }
+
+        static ContactIFace Face(ContactItem ci)
+        {
+            return ci == null ? null : (ContactIFace)ci["interface"];
+        }
+
+        [Fact]
+        public void N1_LoginShowsContactsPresenceAndFollowsTheStatusMenu()
+        {
+            Start(Alice, "wrong");
+            List<mChatProtocolStatusMessage> notes = new List<mChatProtocolStatusMessage>();
+            Global.NotifyQueue.OnProtocolNotify += o => { lock (notes) notes.Add((mChatProtocolStatusMessage)o); };
+            W.Menu("MSN", 0);
+            Assert.True(Boot.WaitFor(() => { lock (notes) return notes.Exists(m => m.protocol == "MSN" && m.status == mChatProtocolState.ChangeProtocolState && m.data == mChatProtocolStatus.Offline); }, 15000));
+            Assert.False(((mChatProtocolPlugin)Global.InstalledProtocols["MSN"]).Connected());
+            Assert.Equal("FLN", Server.StatusOf(Alice));
+
+            Start(Alice, "apass");
+            W.Menu("MSN", 0);
+            Assert.True(Boot.WaitFor(() => Shows("NLN", "ONLINE") && Face(Global.Contacts.Find(Bob, "MSN")) != null, 10000));
+            ContactItem bob = Global.Contacts.Find(Bob, "MSN");
+            Assert.Equal(mChatProtocolStatus.Offline, bob.status);
+            MSNClient peer = Peer(new List<MSNMessage>());
+            // NLN carries the name in its fourth field
+            Assert.True(Boot.WaitFor(() => bob.status == mChatProtocolStatus.Online && bob.DisplayName == "Bob"));
+            peer.SendStatus("LUN");
+            Assert.True(Boot.WaitFor(() => bob.status == mChatProtocolStatus.Eating));
+
+            W.Menu("MSN", 6);
+            Assert.True(Boot.WaitFor(() => Shows("PHN", "WORKING")));
+            W.Menu("MSN", 7);
+            Assert.True(Boot.WaitFor(() => Shows("FLN", "OFFLINE")));
+            peer.SrvDisconnect();
+            Boot.Stop();
+        }
+
+        [Fact]
+        public void N2_MessagesTravelBothWaysThroughSwitchboards()
+        {
+            gsForm f = Start(Alice, "apass");
+            List<MSNMessage> inbox = new List<MSNMessage>();
+            MSNClient peer = Peer(inbox);
+            W.Menu("MSN", 0);
+            ContactItem bob = null;
+            Assert.True(Boot.WaitFor(() => (bob = Global.Contacts.Find(Bob, "MSN")) != null && bob.status == mChatProtocolStatus.Online, 10000));
+
+            peer.SendMessage(Alice, "hello alice");
+            Assert.True(Boot.WaitFor(() => Face(bob).tb != null && ((mgsView)Face(bob).dialog.messagelog.getControl()).items.Count > 0, 10000));
+            mgsView view = (mgsView)Face(bob).dialog.messagelog.getControl();
+            Assert.Equal("hello alice", Boot.Ui(() => ((mChatMessage)view.items[view.items.Count - 1].Value).msgtext));
+            Assert.Equal(2, Boot.Ui(() => f.tabControl.Count));
+
+            Boot.Ui(() => f.OpenMsgTab(bob, true));
+            Boot.Ui(() => Face(bob).stb.Text = "hi bob");
+            Boot.Ui(() => Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick());
+            Assert.True(Boot.WaitFor(() => { lock (inbox) return inbox.Exists(m => m.from == Alice && m.text == "hi bob"); }, 10000));
+            peer.SrvDisconnect();
+            Boot.Stop();
+        }
+
+        static mgsViewTreeNode Row(ConfigView cv, string key)
+        {
+            foreach (mgsViewNodeCollection nc in ((Hashtable)typeof(ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
+                for (int i = 0; i < nc.Values.Count; i++)
+                {
+                    mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
+                    if (d != null && d.value[1] == key)
+                        return nc.Values[i];
+                }
+            return null;
+        }
+
+        /// <summary>Opens the row's group, selects the row and presses Return on it, then types.</summary>
+        static void Edit(ConfigView cv, string key, string text)
+        {
+            MethodInfo keyUp = typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic);
+            Boot.Ui(() =>
+            {
+                foreach (mgsViewTreeNode n in new[] { Row(cv, key).parent, Row(cv, key) })
+                {
+                    cv.treeSettings.SelectedNode = n;
+                    if (!n.IsGroup || n.Collapsed)
+                        keyUp.Invoke(cv.treeSettings, new object[] { new KeyEventArgs(Keys.Return) });
+                }
+                cv.treeSettings.Controls.OfType<TextBox>().First().Text = text;
+            });
+        }
+
+        [Fact]
+        public void N3_SettingsRowsShowAndSaveTheAccount()
+        {
+            Start(Alice, "apass");
+            W.Menu("INTF_SETTINGS", 0);
+            ConfigView cv = (ConfigView)W.F("cfview");
+            Boot.Ui(() => cv.cbSettings.Text = "MSN");
+            mgsViewTreeSettingsData pass = (mgsViewTreeSettingsData)Row(cv, "msn_password").Tag;
+            mgsViewTreeSettingsData passport = (mgsViewTreeSettingsData)Row(cv, "msn_passport").Tag;
+            Assert.Equal(mgsViewControlTypes.PasswordText, pass.ControlStyle);
+            Assert.Equal(mgsViewControlTypes.Textbox, passport.ControlStyle);
+            Assert.Equal(new[] { "apass", Alice }, new[] { pass.selected_value, passport.selected_value });
+
+            Edit(cv, "msn_passport", Carol);
+            W.Press("INTF_OK");
+            Assert.Contains("msn_passport=" + Carol, File.ReadAllText(Boot.ConfigFile));
+            W.Menu("MSN", 0);
+            Assert.True(Boot.WaitFor(() => Server.StatusOf(Carol) == "NLN", 10000));
+            Boot.Stop();
+        }
+    }
+}
