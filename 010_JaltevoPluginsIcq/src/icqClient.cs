@@ -1045,6 +1045,8 @@ namespace Jaltevo.Plugins.Icq {
 			lock (this.sendLock)
 				id = this.snac_id++;
 			ad.request_id = (int)id;
+			// An added item is listed at once, so a second edit made before the answer finds it.
+			if (subtype == 0x08 && !this.ssi_items.Items.Contains(it)) this.ssi_items.Items.Add(it);
 			lock (this.ssi_pending)
 				this.ssi_pending[ad.request_id] = ad;
 			Flap(2, Snac(0x13, subtype, ms.ToArray(), id));
@@ -1068,6 +1070,7 @@ namespace Jaltevo.Plugins.Icq {
 			}
 			if (result != 0) {
 				ConfigParser.Instance.ALog("icq ssi " + ad.action.ToString() + " result " + result.ToString());
+				if (!removing && !ad.isUpdate) this.ssi_items.Items.Remove(ad.item);
 				return;
 			}
 			if (removing) this.ssi_items.Items.Remove(ad.item);
@@ -1131,7 +1134,7 @@ namespace Jaltevo.Plugins.Icq {
 		public void SendMessage(string uin, string text, bool unicode) {
 			byte[] t = unicode ? Encoding.BigEndianUnicode.GetBytes(text) : this.Codepage.GetBytes(text);
 			MemoryStream frag = new MemoryStream();
-			frag.Write(new byte[] { 5, 1, 0, 1, 1, 1 }, 0, 6);
+			frag.Write(new byte[] { 5, 1, 0, 1, 1, 1, 1 }, 0, 7);
 			bindata.WriteWord(frag, t.Length + 4);
 			bindata.WriteWord(frag, unicode ? 2 : 0);
 			bindata.WriteWord(frag, 0);

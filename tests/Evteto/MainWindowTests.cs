@@ -15,8 +15,13 @@ using Xunit;
 
 namespace Tests.Evteto
 {
-    public class MainWindowTests
+    public class MainWindowTests : IDisposable
     {
+        public void Dispose()
+        {
+            Boot.Stop();
+        }
+
         static readonly string[] People = { "111 Alice Friends", "222 Bob Friends", "333 Carol Work" };
 
         static ContactIFace Face(ContactItem ci)
@@ -198,7 +203,8 @@ namespace Tests.Evteto
             Global.NotifyQueue.OnAddContact += o => added = (ContactItem)o;
             W.Popup("AddContactMI");
             Assert.Equal("AddContact", W.Status);
-            Assert.Equal("TEST", Boot.Ui(() => f.GetSelectComboBox().Text));
+            Assert.Contains("TEST", Boot.Ui(() => f.GetSelectComboBox().Items.Cast<string>().ToArray()));
+            Boot.Ui(() => f.GetSelectComboBox().Text = "TEST");
             W.Enter("999");
             ContactItem ci = W.Contact("999");
             Assert.Same(ci, added);
@@ -206,8 +212,16 @@ namespace Tests.Evteto
             Assert.Contains("999\t999\t", File.ReadAllText(Boot.AppPath + "contacts.cdb"));
 
             W.Popup("AddContactMI");
+            Boot.Ui(() => f.GetSelectComboBox().Text = "TEST");
             W.Enter("111");
             Assert.Contains("exist", Boot.Boxes());
+            if (Global.InstalledProtocols.ContainsKey("ICQ"))
+            {
+                Boot.Ui(() => f.GetSelectComboBox().Text = "ICQ");
+                W.Enter("abc");
+                Assert.Contains("An ICQ number has digits only", Boot.Boxes());
+                W.Press("INTF_CLOSEWIN");
+            }
             Assert.Equal(2, Global.Contacts.Items.Count);
 
             W.Select(ci);
@@ -344,13 +358,14 @@ namespace Tests.Evteto
         public void M12_UpdateCheckKeepsInstallIdAndIsQuietWhenCurrent()
         {
             W.Web.LatestVersion = "1.06w";
-            string id = W.Web.Installs.FirstOrDefault() ?? "1";
-            W.Start(People, "update_id", id);
+            string id = new System.Net.WebClient().DownloadString(W.Web.BaseUrl + "checkinstall.php?os=wm&version=x").Split('|')[0];
             int installs = W.Web.Installs.Length;
+            W.Start(People, "update_id", id);
             W.GoOnline();
             Assert.True(Boot.WaitFor(() => ConfigParser.Instance["update_vers"] == "1.06w"));
             Assert.Equal(id, ConfigParser.Instance["update_id"]);
-            Assert.True(W.Web.Installs.Length <= Math.Max(installs, 1));
+            Assert.Equal(installs, W.Web.Installs.Length);
+            System.Threading.Thread.Sleep(500);
             Assert.DoesNotContain(Boot.Boxes(), b => b.StartsWith("Есть"));
         }
 

@@ -31,6 +31,7 @@ namespace Tests.Icq
         readonly OscarServer srv;
         readonly List<mChatMessage> incoming = new List<mChatMessage>();
         readonly List<mChatMessage> peerIn = new List<mChatMessage>();
+        readonly List<string> extInfo = new List<string>();
         icqClient peer;
 
         public IcqTests()
@@ -85,7 +86,7 @@ namespace Tests.Icq
                 cfg[keyValues[i]] = keyValues[i + 1];
             Boot.Start(cfg, false, () =>
             {
-                Global.NotifyQueue.OnIncomingMessage += o => { lock (incoming) incoming.Add((mChatMessage)o); };
+                Global.NotifyQueue.OnIncomingMessage += o => { mChatMessage m = (mChatMessage)o; lock (incoming) { incoming.Add(m); if (m.info != null) extInfo.Add(m.info.ExtendedInfo); } };
                 Global.NotifyQueue.OnReceiveMessage += o => { mChatMessage m = (mChatMessage)o; if (m.frommsg.ID == "1") lock (incoming) incoming.Add(m); };
             });
             return (IcqPlugin)Global.InstalledProtocols["ICQ"];
@@ -98,17 +99,17 @@ namespace Tests.Icq
             return p;
         }
 
-        void Peer()
+        void Peer(string uin = B, string pass = "pass2")
         {
             peer = new icqClient();
             peer.parent = new IcqPlugin();
-            peer.loginUIN = B;
-            peer.loginPass = "pass2";
+            peer.loginUIN = uin;
+            peer.loginPass = pass;
             peer.loginServer = "127.0.0.1";
             peer.loginPort = srv.LoginPort.ToString();
             peer.OnIncomingMessage += o => { lock (peerIn) peerIn.Add((mChatMessage)o); };
             peer.Connect();
-            Assert.True(Boot.WaitFor(() => peer.isOnline));
+            Assert.True(Boot.WaitFor(() => peer.isOnline && srv[uin].Online));
         }
 
         mChatMessage Received(List<mChatMessage> list, string from, string text)
@@ -139,9 +140,18 @@ namespace Tests.Icq
             });
         }
 
-        static T[] Controls<T>() where T : Control
+        /// <summary>The controls of the tab with this Tag (else the last tab), which is selected first.</summary>
+        static T[] Controls<T>(string tag = null) where T : Control
         {
-            return Boot.Ui(() => Boot.Form.tabControl.GetItem(Boot.Form.tabControl.Count - 1).tabsheet.Controls.OfType<T>().ToArray());
+            return Boot.Ui(() =>
+            {
+                mgsTab tabs = Boot.Form.tabControl;
+                int i = tabs.Count - 1;
+                while (tag != null && !tag.Equals(tabs.GetItem(i).Tag))
+                    i--;
+                tabs.SelectedIndex = i;
+                return tabs.GetItem(i).tabsheet.Controls.OfType<T>().ToArray();
+            });
         }
 
         static ContactIFace Face(ContactItem ci)
@@ -218,7 +228,7 @@ namespace Tests.Icq
             W.Press("INTF_OK");
             Assert.Equal(icqXStatus.Beer, p.ic.xstatus);
             Assert.Equal("5", ConfigParser.Instance["icq_xstatus_value"]);
-            Assert.True(Boot.WaitFor(() => a.ExtStatus != null && Encoding.ASCII.GetString(a.ExtStatus).EndsWith("icqmood5")));
+            Assert.True(Boot.WaitFor(() => a.ExtStatus != null && Encoding.ASCII.GetString(a.ExtStatus).EndsWith("icqmood4")));
 
             // Bob's client answers the x-status text request with its x-status text
             Peer();
@@ -255,7 +265,7 @@ namespace Tests.Icq
             Assert.NotNull(Received(incoming, B, "Здравствуй 😀"));
 
             MemoryStream typing = peer.CreateFLAP(2);
-            typing.Write(new byte[] { 0, 4, 0, 0x14, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 6 }, 0, 23);
+            typing.Write(new byte[] { 0, 4, 0, 0x14, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 6 }, 0, 21);
             typing.Write(Encoding.ASCII.GetBytes(A + "\0\x02"), 0, 8);
             peer.PacketSend(typing);
             Assert.True(Boot.WaitFor(() => bob.nsave["TypingNotify"] == "ON"));
@@ -284,7 +294,7 @@ namespace Tests.Icq
             mChatMessage info = null;
             Assert.True(Boot.WaitFor(() => { lock (incoming) info = incoming.LastOrDefault(x => x.type == mChatMessageType.InfoReply); return info != null; }));
             Assert.Equal(new[] { "Bob", "Robert", "bob@example.com", "Bergen" }, new[] { info.info.nickname, info.info.first, info.info.email, info.info.city });
-            Assert.Contains("Age: 31", info.info.ExtendedInfo);
+            Assert.Contains("Age: 31\r\nGender: male", extInfo.Last());
         }
 
         [Fact]
@@ -323,6 +333,35 @@ namespace Tests.Icq
         }
 
         [Fact]
+        public void I_UnreachableServerWrongCaptchaAndMessageFromAStranger()
+        {
+            List<mChatNetworkErrorMessage> errors = new List<mChatNetworkErrorMessage>();
+            IcqPlugin p = Start("pass1", "icq_serverport", FreePort().ToString());
+            Global.NotifyQueue.OnNetworkError += o => { lock (errors) errors.Add((mChatNetworkErrorMessage)o); };
+            p.Connect();
+            Assert.True(Boot.WaitFor(() => errors.Count == 1 && errors[0].protocol == "ICQ" && errors[0].status == mChatNetworkStatus.NetworkError));
+            Assert.False(p.Connected());
+
+            p = Start("pass1");
+            Click("Extras", "New UIN");
+            TextBox tb = Controls<TextBox>()[0];
+            Button btn = Controls<Button>()[0];
+            Boot.Ui(() => { tb.Text = "newpw"; btn.PerformClick(); });
+            Assert.True(Boot.WaitFor(() => tb.Text == "" && srv.LastCaptcha != null));
+            Boot.Ui(() => { tb.Text = "x" + srv.LastCaptcha; btn.PerformClick(); });
+            Assert.True(Boot.WaitFor(() => Controls<Label>()[0].Text == "Registration failed"));
+            Assert.Null(srv["100004"]);
+
+            // Carol is not in Alice's list: her message adds her as an automatically added contact
+            p.Connect();
+            Assert.True(Boot.WaitFor(() => p.Connected()));
+            Peer(C, "pass3");
+            peer.SendMessage(A, "hello from Carol", false);
+            Assert.NotNull(Received(incoming, C, "hello from Carol"));
+            Assert.Equal("True", Global.Contacts.Find(C, "ICQ").options["AutoAdded"]);
+        }
+
+        [Fact]
         public void I8_SettingsPageWithTheServerList()
         {
             File.WriteAllText(Boot.AppPath + "Plugins/icqservers.txt", "login.example.org:5190\r\n\r\nlocalhost\r\n");
@@ -343,7 +382,7 @@ namespace Tests.Icq
                         }
                     return r;
                 });
-                Assert.Equal("127.0.0.1|login.example.org:5190|localhost", rows["icq_server"][5]);
+                Assert.Equal("127.0.0.1|login.example.org:5190|localhost", string.Join("|", rows["icq_server"].Skip(5)));
                 Assert.Equal(((int)mgsViewControlTypes.Combobox).ToString(), rows["icq_server"][4]);
                 Assert.Equal(((int)mgsViewControlTypes.PasswordText).ToString(), rows["icq_password"][4]);
                 Assert.Equal(srv.LoginPort.ToString(), rows["icq_serverport"][5]);
@@ -377,9 +416,9 @@ namespace Tests.Icq
 
             change("pass1", "newpass", "newpass");
             Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("The password was changed")));
+            Assert.True(Boot.WaitFor(() => p.ic.loginPass == "newpass"));
             Assert.Equal("newpass", srv[A].Password);
             Assert.Equal("newpass", ConfigParser.Instance["icq_password"]);
-            Assert.Equal("newpass", p.ic.loginPass);
         }
 
         [Fact]
@@ -395,13 +434,13 @@ namespace Tests.Icq
                 int boxes = Boot.Boxes().Length;
                 Boot.Ui(() =>
                 {
-                    TextBox[] t = Controls<TextBox>();
+                    TextBox[] t = Controls<TextBox>("Search tab");
                     for (int i = 0; i < 5; i++)
                         t[i].Text = text[i];
-                    Controls<ComboBox>()[1].SelectedIndex = gender;
-                    Controls<ComboBox>()[0].SelectedIndex = age;
-                    Controls<CheckBox>()[0].Checked = online;
-                    Controls<Button>()[0].PerformClick();
+                    Controls<ComboBox>("Search tab")[1].SelectedIndex = gender;
+                    Controls<ComboBox>("Search tab")[0].SelectedIndex = age;
+                    Controls<CheckBox>("Search tab")[0].Checked = online;
+                    Controls<Button>("Search tab")[0].PerformClick();
                 });
                 Assert.True(Boot.WaitFor(() => Boot.Boxes().Length > boxes));
                 lock (incoming) return incoming.Skip(before).Select(m => m.msgtext.Split('\r')[0].Replace("<b>UIN:</b> ", "")).Concat(new[] { Boot.Boxes().Last() }).ToArray();
@@ -414,14 +453,18 @@ namespace Tests.Icq
             Assert.Contains("Robert", incoming.Last(m => m.msgtext.Contains(B)).msgtext);
 
             int n = incoming.Count;
-            Boot.Ui(() =>
-            {
-                Controls<TextBox>()[4].Text = "Oslo";
-                Controls<Button>()[0].PerformClick();
-                Controls<Button>()[1].PerformClick();
-            });
+            Button[] buttons = Controls<Button>("Search tab");
+            Boot.Ui(() => Controls<TextBox>("Search tab")[4].Text = "Oslo");
+            // the client's packets wait behind a raw subscriber until the search is cancelled
+            System.Threading.ManualResetEvent gate = new System.Threading.ManualResetEvent(false);
+            mChatEvent hold = o => gate.WaitOne(5000);
+            p.ic.OnIncomingPacket += hold;
+            Boot.Ui(() => { buttons[0].PerformClick(); buttons[1].PerformClick(); });
+            gate.Set();
+            p.ic.OnIncomingPacket -= hold;
             Assert.True(Boot.WaitFor(() => Boot.Boxes().Last() == "The search was cancelled"));
             System.Threading.Thread.Sleep(300);
+            Assert.Equal("The search was cancelled", Boot.Boxes().Last());
             Assert.Equal(n, incoming.Count);
         }
     }

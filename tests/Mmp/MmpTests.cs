@@ -79,9 +79,9 @@ namespace Tests.Mmp
             return (MMPPlugin)Global.InstalledProtocols["MMP"];
         }
 
-        MMPPlugin Connected(params string[] keyValues)
+        MMPPlugin Connected()
         {
-            MMPPlugin p = Start("pa", keyValues);
+            MMPPlugin p = Start("pa");
             p.Connect();
             Assert.True(Boot.WaitFor(() => p.Connected() && srv["a@mail.ru"].Online));
             return p;
@@ -95,6 +95,7 @@ namespace Tests.Mmp
             peer._userpass = password;
             peer.ConnectServer = "127.0.0.1";
             peer.ConnectPort = srv.RedirectPort;
+            peer.DisableMailNotify = true;
             peer.Connect();
             Assert.True(Boot.WaitFor(() => peer.Authentificated));
         }
@@ -151,7 +152,7 @@ namespace Tests.Mmp
             Assert.Equal("MMP", errors[0].protocol);
             Assert.Equal(mChatNetworkStatus.NetworkError, errors[0].status);
             object dialer = Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
-            Assert.Equal("MMP", dialer.GetType().GetField("prot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer));
+            Assert.True(Boot.WaitFor(() => "MMP".Equals(dialer.GetType().GetField("prot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer))));
 
             p = Start("wrong");
             errors.Clear();
@@ -247,7 +248,7 @@ namespace Tests.Mmp
         }
 
         [Fact]
-        public void R4_SettingsRowsReadBack()
+        public void R4_SettingsRowsReadBackAndApplied()
         {
             MMPPlugin p = Start("pa", "mmp_ka_offset", "3");
             W.Menu("INTF_SETTINGS", 0);
@@ -271,6 +272,16 @@ namespace Tests.Mmp
             W.Press("INTF_OK");
             Assert.Contains("mmp_disable_mail_notify=True", File.ReadAllText(Boot.ConfigFile));
             Assert.True(p.mc.DisableMailNotify);
+
+            // applied: the login brings Bob's offline message, and no mail notice before it
+            srv.DeliverMail("a@mail.ru", "boss@corp.ru", "Plan");
+            Peer(p, "b@mail.ru", "pb");
+            peer.SendMessage("a@mail.ru", "while away");
+            Assert.True(Boot.WaitFor(() => srv["a@mail.ru"].Offline.Count == 1));
+            p.Connect();
+            Assert.NotNull(Received("b@mail.ru", "while away"));
+            lock (incoming)
+                Assert.DoesNotContain(incoming, m => m.frommsg.ID == "mail.ru");
         }
     }
 }

@@ -7,7 +7,7 @@
 //   int n = Boot.Ui(() => form.tabControl.Count);        // same, with a result
 //   Assert.True(Boot.WaitFor(() => form.tabControl.Count == 2));   // poll (on the UI thread)
 //   Boot.Answer(DialogResult.Yes);                       // answer the next MessageBox (else: No)
-//   Assert.Contains("exist", Boot.MessageBoxes);         // texts of the MessageBoxes shown so far
+//   Assert.Contains("exist", Boot.Boxes());              // texts of the MessageBoxes shown so far
 //   Boot.Start(otherKeys, keepContacts: true);           // restart with another config
 //   Boot.Start(keys, beforeStart: () => Global.NotifyQueue.OnAddContact += h);   // hook in first
 //   Boot.Start(null);                                    // no Jaltevo.config: the first run
@@ -16,8 +16,10 @@
 // Start always begins afresh: it stops a running program, resets the program's statics (Global,
 // ConfigParser.Instance), writes <app>Jaltevo.config from the given keys only (the program fills in
 // its defaults; null: no file), removes <app>contacts.cdb unless keepContacts, runs beforeStart
-// (after the reset, before InitCore) and returns once gsForm's Load has finished. Exceptions the UI thread does not handle are kept in Boot.Errors. The program's folder
-// is the test output folder (a copy of app/); run the tests with MONO_IOMAP=all, like the program.
+// (after the reset, before InitCore) and returns once gsForm's Load has finished (a start that
+// fails throws, with the program's message). Exceptions the UI thread does not handle are kept in
+// Boot.Errors. The program's folder is the test output folder (a copy of app/); run the tests with
+// MONO_IOMAP=all, like the program.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -168,7 +170,16 @@ namespace Tests.Support
             DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
             while (true)
             {
-                if (Running ? Ui(condition) : condition())
+                bool holds;
+                try
+                {
+                    holds = Running ? Ui(condition) : condition();
+                }
+                catch (InvalidOperationException)   // the window is gone (the program is exiting)
+                {
+                    holds = condition();
+                }
+                if (holds)
                     return true;
                 if (DateTime.Now > end)
                     return false;
@@ -189,11 +200,13 @@ namespace Tests.Support
 
         /// <summary>
         /// The test runner may run the assemblies from shadow copies: the native stand-in
-        /// (libcoredll.so) goes next to each copy, where Mono looks for it.
+        /// (libcoredll.so) is linked next to each copy, where Mono looks for it. A program still
+        /// running when the tests end is stopped.
         /// </summary>
         static Boot()
         {
             AppDomain.CurrentDomain.AssemblyLoad += (s, e) => CopyNative(e.LoadedAssembly);
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();   // the runner unloads the tests: end the program first
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
                 CopyNative(a);
         }
@@ -205,12 +218,15 @@ namespace Tests.Support
                 string dir = Path.GetDirectoryName(a.Location);
                 string lib = AppPath + "libcoredll.so";
                 if (File.Exists(lib) && !File.Exists(Path.Combine(dir, "libcoredll.so")) && a.Location.Contains("/shadow/"))
-                    File.Copy(lib, Path.Combine(dir, "libcoredll.so"));
+                    symlink(lib, Path.Combine(dir, "libcoredll.so"));   // one library (one state) for all
             }
             catch (Exception)
             {
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int symlink(string target, string linkPath);
 
         static void ResetStatics()
         {

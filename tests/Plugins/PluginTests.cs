@@ -1,0 +1,356 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Evteto.Interface;
+using mChat.CfgView;
+using mChat.Controls;
+using mChat.Core;
+using Tests.Support;
+using Xunit;
+
+namespace Tests.Plugins
+{
+    /// <summary>A connected protocol for the plugin jobs: records what the plugins ask of it.</summary>
+    public class PluginsProtocol : mChatProtocolPlugin
+    {
+        readonly List<string> calls = new List<string>();
+        public bool IsConnected;
+
+        public string[] Seen { get { lock (calls) return calls.ToArray(); } }
+        void Log(string s) { lock (calls) calls.Add(s); }
+
+        public void Start() { Log("Start"); }
+        public void Stop() { Log("Stop"); }
+        public string Name() { return "PluginsProtocol"; }
+        public object ProcessCommand(object command) { return null; }
+        public bool Connected() { return IsConnected; }
+        public void Connect() { Log("Connect"); }
+        public void SrvDisconnect(bool normal, string reason) { IsConnected = false; Log("Disconnect:" + reason); }
+        public void RequestInfo(ContactItem ci) { }
+        public void RequestAuth(ContactItem ci, string reason) { }
+        public void SendAuthReply(ContactItem ci, string reason, bool val) { }
+        public string GetProtocolID() { return "TEST"; }
+        public void SaveContact(ContactItem ci) { }
+        public void RemoveContact(ContactItem ci) { }
+    }
+
+    public class PluginTests
+    {
+        static readonly string App = Boot.AppPath;
+        static PluginsProtocol proto;
+
+        static string C(string id, string name, string opts = "")
+        {
+            return id + "\t" + name + "\tProto=TEST|GroupName=G" + opts + "\r\n";
+        }
+
+        static gsForm Start(string db, params string[] kv)
+        {
+            Dictionary<string, string> cfg = new Dictionary<string, string>();
+            for (int i = 0; i + 1 < kv.Length; i += 2)
+                cfg[kv[i]] = kv[i + 1];
+            return Start(db, cfg);
+        }
+
+        static gsForm Start(string db, Dictionary<string, string> cfg)
+        {
+            cfg["interface_disablewelcomescreen"] = "True";
+            cfg["interface_update_url"] = "http://127.0.0.1:9/";
+            Boot.Stop();
+            File.WriteAllText(App + "contacts.cdb", db);
+            proto = new PluginsProtocol();
+            return Boot.Start(cfg, true, () =>
+            {
+                Global.InstalledProtocols["TEST"] = proto;
+                Global.Plugins._plugins["Tests.Plugins.PluginsProtocol"] = proto;
+            });
+        }
+
+        static object Plugin(string x)
+        {
+            return Global.Plugins._plugins["Jaltevo.Plugins." + x + "." + x + "Plugin"];
+        }
+
+        static ContactItem Find(string id)
+        {
+            return Global.Contacts.Find("TEST\\" + id);
+        }
+
+        static Menu.MenuItemCollection SettingsMenu()
+        {
+            return Boot.Form.toolBar.Items.Find(b => b.FunctionName == "INTF_SETTINGS").DropDownMenu.MenuItems;
+        }
+
+        static MenuItem[] Submenu(string text)
+        {
+            return Boot.Ui(() => SettingsMenu().Cast<MenuItem>().First(m => m.Text == text).MenuItems.Cast<MenuItem>().ToArray());
+        }
+
+        static void Click(MenuItem m)
+        {
+            Boot.Ui(() => m.PerformClick());
+        }
+
+        /// <summary>Opens the Settings screen and returns the controls of the tab a plugin added.</summary>
+        static Control.ControlCollection SettingsTab(string plugin)
+        {
+            Boot.Ui(() => SettingsMenu()[0].PerformClick());
+            ConfigView cv = (ConfigView)typeof(gsForm).GetField("cfview", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Form);
+            return Boot.Ui(() => Enumerable.Range(0, cv.tabControl.Count).Select(i => cv.tabControl.GetItem(i))
+                .First(t => t.Tag is mChatPlugin && ((mChatPlugin)t.Tag).Name() == plugin).tabsheet.Controls);
+        }
+
+        /// <summary>A click on the toolbar's OK button, through the toolbar's own click handler.</summary>
+        static void PressOk()
+        {
+            Boot.Ui(() =>
+            {
+                mgsToolbarButton b = Boot.Form.toolBar.Items.Find(x => x.FunctionName == "INTF_OK");
+                ToolBar tb = (ToolBar)typeof(mgsToolbar).GetField("toolbar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Form.toolBar);
+                typeof(mgsToolbar).GetMethod("mgsToolbar_ButtonClickStandart", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(Boot.Form.toolBar, new object[] { tb, new ToolBarButtonClickEventArgs((ToolBarButton)b.owner) });
+            });
+        }
+
+        static void Incoming(ContactItem from, string text)
+        {
+            mChatMessage m = new mChatMessage();
+            m.frommsg = from;
+            m.tomsg = new ContactItem();
+            m.msgtext = text;
+            m.msgtime = "12:00";
+            Boot.Ui(() => Global.NotifyQueue.onIncomingMessage(m));
+        }
+
+        [DllImport("libdl.so.2")]
+        static extern IntPtr dlopen(string file, int mode);
+        [DllImport("libdl.so.2")]
+        static extern IntPtr dlsym(IntPtr handle, string name);
+        delegate int Counter();
+
+        /// <summary>The stand-in's count of idle-timer resets; the plugin's import finds it on the library path, as this does.</summary>
+        static Counter IdleResets()
+        {
+            return (Counter)Marshal.GetDelegateForFunctionPointer(dlsym(dlopen("libcoredll.so", 2), "coredll_idle_resets"), typeof(Counter));
+        }
+
+        [Fact]
+        public void K1_KeepAliveResetsIdleTimerAtOnceAndEvery20sUntilTurnedOff()
+        {
+            Counter resets = IdleResets();
+            int n = resets();
+            Start("", "plug_keepalive_enable", "True");
+            mChatConfigControlPlugin ka = (mChatConfigControlPlugin)Plugin("KeepAlive");
+            Assert.True(Boot.WaitFor(() => resets() == n + 1, 2000));
+            Assert.True(Boot.WaitFor(() => resets() == n + 2, 22000));
+
+            Boot.Ui(() => { ConfigParser.Instance["plug_keepalive_enable"] = "False"; ka.ReadConfig(); });
+            n = resets();
+            Thread.Sleep(21000);
+            Assert.Equal(n, resets());
+        }
+
+        [Fact]
+        public void NC1_ThreeTogglesSetTheirKeysAndNotificationsStopAndStart()
+        {
+            gsForm f = Start(C("111", "Alice"));
+            MenuItem[] t = Submenu("Notifications");
+            Assert.Equal(new[] { "Show notifications", "Disable all sounds", "Vibration" }, t.Select(m => m.Text));
+            Assert.Equal(new[] { true, false, true }, Boot.Ui(() => t.Select(m => m.Checked).ToArray()));
+            Boot.Ui(() => Global.NotifyQueue.onProtocolNotify(new mChatProtocolStatusMessage { protocol = "TEST", status = mChatProtocolState.ChangeProtocolState, data = mChatProtocolStatus.Online }));
+            Boot.Ui(() => typeof(Form).GetMethod("OnDeactivate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { EventArgs.Empty }));
+            Hashtable balloons = (Hashtable)typeof(gsForm).GetField("baloons", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+
+            Click(t[0]);
+            Assert.Equal("True", ConfigParser.Instance["interface_disableallnotify"]);
+            Incoming(Find("111"), "one");
+            Assert.Equal(0, Boot.Ui(() => balloons.Count));
+            Click(t[0]);
+            Assert.Equal("False", ConfigParser.Instance["interface_disableallnotify"]);
+            Incoming(Find("111"), "two");
+            Assert.Equal(1, Boot.Ui(() => balloons.Count));
+
+            Click(t[1]);
+            Click(t[2]);
+            Assert.Equal("True", ConfigParser.Instance["interface_disable_all_sound"]);
+            Assert.Equal("False", ConfigParser.Instance["vibration_enabled"]);
+            // Settings closing re-syncs the marks with the keys
+            ConfigParser.Instance["interface_disableallnotify"] = "True";
+            Boot.Ui(() => Global.NotifyQueue.onReloadConfig(null));
+            Assert.False(Boot.Ui(() => t[0].Checked));
+        }
+
+        [Fact]
+        public void PR1_SwitchProfileAndSaveCurrentSettingsAsNewProfile()
+        {
+            string[] files = { "profiles.txt", "home.config", "home.cdb", "work.config", "work.cdb", "trip_one.config", "trip_one.cdb" };
+            try
+            {
+                Boot.Stop();   // the running program writes its own profiles.txt when it stops
+                File.WriteAllText(App + "profiles.txt", "home\r\nwork\r\n", Encoding.Unicode);
+                File.WriteAllText(App + "work.config", "interface_disablewelcomescreen=True\nsettings_historypath=History_work\nplug_keepalive_enable=True\n");
+                File.WriteAllText(App + "work.cdb", C("444", "Dave"));
+                Counter resets = IdleResets();
+                int n = resets();
+                Start(C("111", "Alice"), "profiles_current", "home", "plug_keepalive_enable", "True");
+                Assert.True(Boot.WaitFor(() => resets() == n + 1));
+                Click(Submenu("Profiles").First(m => m.Text == "work"));
+                Assert.True(Boot.WaitFor(() => resets() == n + 2, 2000));   // KeepAlive restarted, not left dead
+
+                Assert.Contains("Disconnect:", proto.Seen);
+                Assert.Equal(new[] { "Stop", "Start" }, proto.Seen.Where(s => s == "Stop" || s == "Start").ToArray());
+                Assert.Equal("work", ConfigParser.Instance["profiles_current"]);
+                Assert.Equal("History_work", ConfigParser.Instance.settings_HistoryPath);
+                Assert.Null(Find("111"));
+                Assert.True(Boot.WaitFor(() => Find("444") != null && Find("444")["interface"] != null));
+                Assert.Contains("profiles_current=home", File.ReadAllText(App + "home.config"));
+                Assert.StartsWith("111\tAlice", File.ReadAllText(App + "home.cdb"));
+                Assert.True(Boot.Ui(() => Submenu("Profiles").Single(m => m.Checked).Text == "work"));
+
+                Control.ControlCollection tab = SettingsTab("Profiles manager v.0.2");
+                Boot.Ui(() =>
+                {
+                    tab.OfType<TextBox>().Single().Text = "trip one";
+                    typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tab.OfType<Button>().Last(), new object[] { EventArgs.Empty });
+                });
+                Assert.Equal("trip_one", ConfigParser.Instance["profiles_current"]);
+                Assert.Equal("History_trip_one", ConfigParser.Instance.settings_HistoryPath);
+                Assert.True(Directory.Exists(App + "History_trip_one"));
+                Assert.Contains("profiles_current=trip_one", File.ReadAllText(App + "trip_one.config"));
+                Assert.Contains("settings_historypath=History_work", File.ReadAllText(App + "work.config"));
+                Assert.Contains("trip_one", File.ReadAllText(App + "profiles.txt", Encoding.Unicode));
+                Assert.Empty(Global.Contacts.Items);
+            }
+            finally
+            {
+                Boot.Stop();
+                foreach (string f in files)
+                    File.Delete(App + f);
+                if (Directory.Exists(App + "History_trip_one"))
+                    Directory.Delete(App + "History_trip_one", true);
+            }
+        }
+
+        [Fact]
+        public void A1_StrangerIsChallengedRightKeywordDeliversWrongOneRemoves()
+        {
+            Start(C("111", "Alice") + C("555", "Spammer", "|AutoAdded=True") + C("666", "Bot", "|AutoAdded=True") + C("777", "Mute", "|AutoAdded=True"),
+                "plug_antispam_enable", "True");
+            List<string> sent = new List<string>(), shown = new List<string>();
+            Global.NotifyQueue.OnOutgoingMessage += m => sent.Add(((mChatMessage)m).tomsg.ID + ":" + ((mChatMessage)m).msgtext);
+            Global.NotifyQueue.OnReceiveMessage += m => { if (!((mChatMessage)m).DenyWriteToHistory) shown.Add(((mChatMessage)m).msgtext); };   // not the history a new tab preloads
+
+            Incoming(Find("555"), "buy pills");
+            Assert.Equal(new[] { "555:Please, type 'antispam' to pass through my anti-spam filter" }, sent);
+            Assert.Empty(shown);
+            Incoming(Find("555"), "ok, antispam");
+            Assert.Equal("555:Thanks, your messages will be delivered.", sent.Last());
+            Assert.Equal(new[] { "buy pills" }, shown);
+            Incoming(Find("555"), "hi again");
+            Incoming(Find("111"), "hello");
+            Assert.Equal(new[] { "buy pills", "hi again", "hello" }, shown);
+
+            Incoming(Find("666"), "spam");
+            Incoming(Find("666"), "no idea");
+            Assert.Equal("666:Spamers - must die! :)", sent.Last());
+            Assert.Null(Find("666"));
+            Assert.Equal(3, shown.Count);
+
+            // a stranger that never answered is removed when the plugin stops
+            Incoming(Find("777"), "psst");
+            Boot.Stop();
+            Assert.Null(Find("777"));
+            Assert.NotNull(Find("555"));
+        }
+
+        static string[] Dials()
+        {
+            string log = App + "debug/mChat.log";
+            return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.Contains("[dialer] connect ")).ToArray() : new string[0];
+        }
+
+        [Fact]
+        public void D1_NetworkErrorDialsDestinationAndReconnectsConnectCommandDials()
+        {
+            Start("", "dialer_connection", "Work", "dialer_stub_destinations", "Internet|Work|MTS GPRS");
+            mChatPlugin d = (mChatPlugin)Plugin("Dialer");
+            string[] row = ((mChatConfigControlPlugin)d).StartConfig(null).value[0].Split('|');
+            Assert.Equal(((int)mChat.Controls.mgsView.mgsViewControlTypes.Combobox).ToString(), row[4]);
+            Assert.Equal(new[] { "Work", "Internet", "Work", "MTS GPRS" }, row.Skip(5));
+
+            int n = Dials().Length;
+            Boot.Ui(() => Global.NotifyQueue.onNetworkError(new mChatNetworkErrorMessage { status = mChatNetworkStatus.NetworkError, protocol = "TEST" }));
+            Guid work = new OpenNETCF.Net.ConnectionManager().EnumDestinations().Cast<OpenNETCF.Net.DestinationInfo>().Single(x => x.description == "Work").guid;
+            Assert.Equal(new[] { "[dialer] connect " + work }, Dials().Skip(n).Select(l => l.Substring(l.IndexOf('[')).Trim()));
+            Assert.Equal(new[] { "Connect" }, proto.Seen.Where(s => s == "Connect"));
+
+            Start("");
+            d = (mChatPlugin)Plugin("Dialer");
+            n = Dials().Length;
+            Assert.Equal("OK", Boot.Ui(() => d.ProcessCommand("CONNECT")));
+            Assert.Equal("OK", Boot.Ui(() => d.ProcessCommand("CONNECT")));   // connected already: no second dial
+            Assert.Equal(new[] { "[dialer] connect default" }, Dials().Skip(n).Select(l => l.Substring(l.IndexOf('[')).Trim()));
+            Assert.Equal("доктор, что это?", Boot.Ui(() => d.ProcessCommand("DIAL")));
+        }
+
+        [Fact]
+        public void PS1_UncheckedPluginIsSkippedAtNextStartAndCheckingBringsItBack()
+        {
+            try
+            {
+                Start("");
+                foreach (bool enable in new[] { false, true })
+                {
+                    ListView list = SettingsTab("Plugin selection").OfType<ListView>().Single();
+                    ListViewItem dialer = Boot.Ui(() => list.Items.Cast<ListViewItem>().Single(i => i.Text == "Dialer"));
+                    Assert.Equal(!enable, Boot.Ui(() => dialer.Checked));
+                    Boot.Ui(() => dialer.Checked = enable);
+                    PressOk();
+                    Assert.Contains("The plugin list takes effect at the next start.", Boot.Boxes());
+                    Assert.Equal(enable ? "" : "Jaltevo.Plugins.Dialer.dll ", ConfigParser.Instance.settings_disabledplugins);
+
+                    Dictionary<string, string> saved = File.ReadAllLines(Boot.ConfigFile).Select(l => l.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
+                    Start("", saved);
+                    Assert.Equal(enable, Global.Plugins._plugins.ContainsKey("Jaltevo.Plugins.Dialer.DialerPlugin"));
+                    Assert.True(Global.Plugins._plugins.ContainsKey("Jaltevo.Plugins.AntiSpam.AntiSpamPlugin"));
+                }
+            }
+            finally
+            {
+                File.Delete(App + "disabledplugins.txt");
+            }
+        }
+
+        [Fact]
+        public void SD1_OnBatteryAtOrBelowThresholdConnectedProtocolsAreDisconnected()
+        {
+            try
+            {
+                Environment.SetEnvironmentVariable("COREDLL_BATTERY", "31");
+                Start("", "sdisconnect_smartdiscon", "True", "sdisconnect_disconchecktimer", "5", "sdisconnect_disconvalue", "40");
+                Assert.Equal("10", ConfigParser.Instance["sdisconnect_disconchecktimer"]);
+                Assert.Equal("30", ConfigParser.Instance["sdisconnect_disconvalue"]);
+                proto.IsConnected = true;
+                object sd = Plugin("SmartDisconnector");
+                Boot.Ui(() => sd.GetType().GetMethod("tmr_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(sd, new object[] { null, EventArgs.Empty }));
+                Thread.Sleep(1500);
+                Assert.DoesNotContain(proto.Seen, s => s.StartsWith("Disconnect"));
+
+                Environment.SetEnvironmentVariable("COREDLL_BATTERY", "30");
+                Assert.True(Boot.WaitFor(() => proto.Seen.Contains("Disconnect:SmartDisconnector: Disconnected due to low battery level (30%)"), 12000));
+                Assert.True(Boot.WaitFor(() => Boot.Boxes().Any(b => b.Contains("Low Battery Level (30%)"))));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("COREDLL_BATTERY", null);
+            }
+        }
+    }
+}
