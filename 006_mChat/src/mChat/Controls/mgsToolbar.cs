@@ -192,6 +192,7 @@ namespace mChat.Controls
                         toolbarbut.DropDownMenu = button.DropDownMenu;
                     button.owner = toolbarbut;
                     (toolbar as ToolBar).Buttons.Insert(position, toolbarbut);
+                    (toolbar as ToolBar).Buttons[position] = toolbarbut; // Mono's Insert leaves the button unattached (no size)
                     break;
                 case mgsToolbarType.Custom:
                     mgsViewToolbarButton custombutt = new mgsViewToolbarButton();
