@@ -444,7 +444,7 @@ namespace Jaltevo.Plugins.MSN
                 {
                     OnNetworkError(this, null);
                 }
-                ServerSocket.Shutdown(SocketShutdown.Both);
+                ServerSocket.Close(); // Shutdown throws here on a socket already shut down, ending the process
                 return null;
             }
         }

@@ -187,7 +187,8 @@ namespace Tests.Chat
 
             int[] top = Boot.Ui(() => (int[])Field(c, "coords1"));
             Mouse(c, "Down", 3, top[29] + 4 - c.ScrollPos);
-            Mouse(c, "Move", 3, -20);
+            int k = Array.FindLastIndex(top, t => t + 4 < c.ScrollPos); // a header above the view, whatever the page height
+            Mouse(c, "Move", 3, top[k] + 4 - c.ScrollPos);
             Assert.True(Boot.WaitFor(() => c.ScrollPos == 0, 20000));
             System.Threading.Thread.Sleep(500);
             Mouse(c, "Up", 3, -20);

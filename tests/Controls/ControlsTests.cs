@@ -194,5 +194,23 @@ namespace Tests.Controls
                 Assert.Equal(200, tab[1].Width);
             }
         }
+
+        [Fact]
+        public void ToolbarInsertedButtonIsLaidOutAndTheBarSitsBelowThePages()
+        {
+            using (Form f = new Form())
+            {
+                f.ClientSize = new Size(240, 300);
+                mgsToolbar tb = new mgsToolbar(mgsToolbarType.Standart, f, new ImageList(), null);
+                tb.Add(new mgsToolbarButton());
+                mgsToolbarButton p = new mgsToolbarButton();
+                tb.Insert(0, p);
+                f.Show();
+                // a protocol button goes in front; under Mono a bare Buttons.Insert left it unsized
+                Assert.Same(p, tb.Items[0]);
+                Assert.True(((ToolBarButton)p.owner).Rectangle.Width > 0);
+                Assert.Equal(300, tb.Bounds.Bottom);
+            }
+        }
     }
 }

@@ -42,6 +42,7 @@ namespace Tests.Evteto
             gsForm f = W.Start(People, "settings_disabledplugins", "keepalive");
             Assert.Null(typeof(Global).GetField("splash", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
             Assert.True(Boot.Ui(() => f.Visible && f.tabControl.Visible));
+            Assert.True(Boot.Ui(() => f.tabControl.Bottom <= f.toolBar.Bounds.Top)); // the toolbar hides no page
             Assert.Equal(1, Boot.Ui(() => f.tabControl.Count));
             Assert.Equal("Contacts", Boot.Ui(() => f.tabControl.GetItem(0).Text));
             string[] intf = Boot.Ui(() => f.toolBar.Items.Select(b => b.FunctionName).Where(n => n.StartsWith("INTF_")).ToArray());

@@ -173,6 +173,10 @@ namespace Tests.Icq
             Assert.False(p.Connected());
             Click("Away");
             Assert.True(Boot.WaitFor(() => a.Online && (a.Status & 0xFFFF) == 0x0001 && Icon() == Global.Images["ST_ICQ_AWAY"]));
+            // exit while online: the client's thread ends, its Offline notice does not wait for the closed window
+            System.Threading.Thread w = (System.Threading.Thread)typeof(icqClient).GetField("worker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p.ic);
+            Boot.Stop();
+            Assert.True(w.Join(5000));
 
             p = Start("wrong", "icq_autoconnect", "True");
             Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("ICQ: wrong UIN or password")));

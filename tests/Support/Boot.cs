@@ -298,8 +298,8 @@ namespace Tests.Support
             }
             foreach (Form f in forms)
             {
-                if (f == null || !f.GetType().Name.Contains("MessageBox") || answered.Contains(f))
-                    continue;
+                if (f == null || !f.GetType().Name.Contains("MessageBox") || answered.Contains(f) || !f.IsHandleCreated || !f.Visible)
+                    continue;   // a box not shown yet (on another thread) is answered at a later tick
                 answered.Add(f);
                 DialogResult r = DialogResult.No;
                 lock (MessageBoxes)

@@ -95,6 +95,7 @@ namespace mChat.Controls
                 // only in this branch, and bmp only in the custom one.
                 case mgsToolbarType.Standart:
                     toolbar = new ToolBar();
+                    toolbar.Dock = DockStyle.Bottom; // where the device's menu bar holds it, below the pages
                     (toolbar as ToolBar).ImageList = il;
                     (toolbar as ToolBar).ButtonClick += new ToolBarButtonClickEventHandler(mgsToolbar_ButtonClickStandart);
                     owner.Controls.Add(toolbar);

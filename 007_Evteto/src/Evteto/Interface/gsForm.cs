@@ -2085,8 +2085,7 @@ namespace Evteto.Interface
                 int clientW = this.ClientRectangle.Width;
                 int clientH = 0;
                 int toolBarHeight = 0;
-                if (this.toolBar.ToolbarType==mgsToolbarType.Custom)
-                    toolBarHeight = this.toolBar.Height;
+                toolBarHeight = this.toolBar.Height; // both toolbar types sit below the pages
 
                 if (this.settings_ipanel_status)
                 {
