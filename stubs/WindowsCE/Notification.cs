@@ -42,7 +42,9 @@ namespace Microsoft.WindowsCE.Forms
                 else if (form != null)
                 {
                     timer.Stop();
-                    form.Hide();
+                    // closed rather than hidden: Mono's X11 Hide can wait forever for a balloon just shown
+                    form.Dispose();
+                    form = null;
                 }
                 if (BalloonChanged != null)
                     BalloonChanged(this, new BalloonChangedEventArgs(visible));
@@ -50,7 +52,7 @@ namespace Microsoft.WindowsCE.Forms
         }
 
         /// <summary>
-        /// The balloon window while it exists (null before the first show and after Dispose).
+        /// The balloon window while it is shown (null before the first show, once hidden and after Dispose).
         /// </summary>
         public Form Window
         {

@@ -380,7 +380,7 @@ namespace Tests.Evteto
             Assert.Empty(W.Proto.Calls);
             Boot.Answer(DialogResult.Yes);
             W.Press("INTF_CLOSEWIN");
-            Assert.True(Boot.WaitFor(() => !Boot.Running));
+            Assert.True(Boot.WaitFor(() => !Boot.Running, 20000));
             Assert.Equal(new[] { "Stop" }, W.Proto.Calls);
             Assert.Contains("111\tAlicia\t", File.ReadAllText(Boot.AppPath + "contacts.cdb"));
         }
