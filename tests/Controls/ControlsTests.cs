@@ -33,6 +33,11 @@ namespace Tests.Controls
 
     public class ControlsTests
     {
+        public ControlsTests()
+        {
+            Tests.Support.Boot.Stop();   // these forms run on the test thread: no program window beside them
+        }
+
         static Form NewForm(Control c)
         {
             Form f = new Form();

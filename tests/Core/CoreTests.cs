@@ -20,6 +20,11 @@ namespace Tests.Core
 
     public class CoreTests
     {
+        public CoreTests()
+        {
+            Tests.Support.Boot.Stop();   // these forms run on the test thread: no program window beside them
+        }
+
         static string Temp(string name)
         {
             return Path.Combine(Path.GetTempPath(), "tests_core_" + name);
