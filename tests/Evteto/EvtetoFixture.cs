@@ -43,6 +43,19 @@ namespace Tests.Evteto
     /// </summary>
     public static class W
     {
+        /// <summary>The Settings row of a config key, in any section of the Settings screen.</summary>
+        public static mChat.Controls.mgsView.mgsViewTreeNode Row(mChat.CfgView.ConfigView cv, string key)
+        {
+            foreach (mChat.Controls.mgsView.mgsViewNodeCollection nc in ((Hashtable)typeof(mChat.CfgView.ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
+                for (int i = 0; i < nc.Values.Count; i++)
+                {
+                    mChat.Controls.mgsView.mgsViewTreeSettingsData d = nc.Values[i].Tag as mChat.Controls.mgsView.mgsViewTreeSettingsData;
+                    if (d != null && d.value[1] == key)
+                        return nc.Values[i];
+                }
+            return null;
+        }
+
         public static TestProtocol Proto;
         static EvtetoWebServer web;
 

@@ -91,22 +91,10 @@ namespace Tests.Evteto
             Assert.Equal(new[] { "Connect" }, W.Proto.Calls);
         }
 
-        static mgsViewTreeNode Row(ConfigView cv, string key)
-        {
-            foreach (mgsViewNodeCollection nc in ((Hashtable)typeof(ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
-                for (int i = 0; i < nc.Values.Count; i++)
-                {
-                    mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
-                    if (d != null && d.value[1] == key)
-                        return nc.Values[i];
-                }
-            return null;
-        }
-
         /// <summary>Selects a settings row and presses Return on it, as the user does.</summary>
         static void EditRow(ConfigView cv, string key, string text = null)
         {
-            mgsViewTreeNode row = Row(cv, key);
+            mgsViewTreeNode row = W.Row(cv, key);
             Boot.Ui(() =>
             {
                 row.parent.Collapsed = false;
@@ -133,8 +121,8 @@ namespace Tests.Evteto
             if (Global.Plugins._plugins.Values.OfType<mChatConfigControlPlugin>().Any())
                 Assert.True(Boot.Ui(() => cv.cbSettings.Items.Count) > 1);
             foreach (string key in new[] { "interface_hideoffline", "interface_logname", "interface_evteto_pass", "interface_langfile" })
-                Assert.NotNull(Row(cv, key));
-            Assert.Equal(mgsViewControlTypes.PasswordText, ((mgsViewTreeSettingsData)Row(cv, "interface_evteto_pass").Tag).ControlStyle);
+                Assert.NotNull(W.Row(cv, key));
+            Assert.Equal(mgsViewControlTypes.PasswordText, ((mgsViewTreeSettingsData)W.Row(cv, "interface_evteto_pass").Tag).ControlStyle);
 
             EditRow(cv, "interface_hideoffline");
             EditRow(cv, "interface_logname", "Tester");

@@ -235,18 +235,6 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("Сервер получил Ваше SMS-сообщение.")));
         }
 
-        static mgsViewTreeNode Row(ConfigView cv, string key)
-        {
-            foreach (mgsViewNodeCollection nc in ((Hashtable)typeof(ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
-                for (int i = 0; i < nc.Values.Count; i++)
-                {
-                    mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
-                    if (d != null && d.value[1] == key)
-                        return nc.Values[i];
-                }
-            return null;
-        }
-
         [Fact]
         public void R4_SettingsRowsReadBackAndApplied()
         {
@@ -254,7 +242,7 @@ namespace Tests.Mmp
             W.Menu("INTF_SETTINGS", 0);
             ConfigView cv = (ConfigView)W.F("cfview");
             string[][] rows = Boot.Ui(() => new[] { "mmp_ka_offset", "mmp_serverport", "mmp_server", "mmp_disable_mail_notify", "mmp_autoconnect", "mmp_password", "mmp_uin" }
-                .Select(k => ((mgsViewTreeSettingsData)Row(cv, k).Tag).value).ToArray());
+                .Select(k => ((mgsViewTreeSettingsData)W.Row(cv, k).Tag).value).ToArray());
             Assert.Equal(new[] { "3", srv.RedirectPort.ToString(), "127.0.0.1", "False", "False", "pa", "a@mail.ru" }, rows.Select(r => r[5]).ToArray());
             Assert.Equal(((int)mgsViewControlTypes.PasswordText).ToString(), rows[5][4]);
             Assert.Equal(((int)mgsViewControlTypes.Checkbox).ToString(), rows[3][4]);
@@ -263,7 +251,7 @@ namespace Tests.Mmp
             {
                 // the MMP section, its group opened, then the check box: each with Return
                 cv.cbSettings.Text = "MMP";
-                foreach (mgsViewTreeNode n in new[] { Row(cv, "mmp_disable_mail_notify").parent, Row(cv, "mmp_disable_mail_notify") })
+                foreach (mgsViewTreeNode n in new[] { W.Row(cv, "mmp_disable_mail_notify").parent, W.Row(cv, "mmp_disable_mail_notify") })
                 {
                     cv.treeSettings.SelectedNode = n;
                     typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cv.treeSettings, new object[] { new KeyEventArgs(Keys.Return) });

@@ -131,25 +131,13 @@ namespace Tests.Msn
             Boot.Stop();
         }
 
-        static mgsViewTreeNode Row(ConfigView cv, string key)
-        {
-            foreach (mgsViewNodeCollection nc in ((Hashtable)typeof(ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
-                for (int i = 0; i < nc.Values.Count; i++)
-                {
-                    mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
-                    if (d != null && d.value[1] == key)
-                        return nc.Values[i];
-                }
-            return null;
-        }
-
         /// <summary>Opens the row's group, selects the row and presses Return on it, then types.</summary>
         static void Edit(ConfigView cv, string key, string text)
         {
             MethodInfo keyUp = typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic);
             Boot.Ui(() =>
             {
-                foreach (mgsViewTreeNode n in new[] { Row(cv, key).parent, Row(cv, key) })
+                foreach (mgsViewTreeNode n in new[] { W.Row(cv, key).parent, W.Row(cv, key) })
                 {
                     cv.treeSettings.SelectedNode = n;
                     if (!n.IsGroup || n.Collapsed)
@@ -166,8 +154,8 @@ namespace Tests.Msn
             W.Menu("INTF_SETTINGS", 0);
             ConfigView cv = (ConfigView)W.F("cfview");
             Boot.Ui(() => cv.cbSettings.Text = "MSN");
-            mgsViewTreeSettingsData pass = (mgsViewTreeSettingsData)Row(cv, "msn_password").Tag;
-            mgsViewTreeSettingsData passport = (mgsViewTreeSettingsData)Row(cv, "msn_passport").Tag;
+            mgsViewTreeSettingsData pass = (mgsViewTreeSettingsData)W.Row(cv, "msn_password").Tag;
+            mgsViewTreeSettingsData passport = (mgsViewTreeSettingsData)W.Row(cv, "msn_passport").Tag;
             Assert.Equal(mgsViewControlTypes.PasswordText, pass.ControlStyle);
             Assert.Equal(mgsViewControlTypes.Textbox, passport.ControlStyle);
             Assert.Equal(new[] { "apass", Alice }, new[] { pass.selected_value, passport.selected_value });
