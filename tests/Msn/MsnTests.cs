@@ -89,6 +89,7 @@ namespace Tests.Msn
             Assert.Equal("FLN", Server.StatusOf(Alice));
 
             Start(Alice, "apass");
+            Global.NotifyQueue.OnProtocolNotify += o => { lock (notes) notes.Add((mChatProtocolStatusMessage)o); };
             W.Menu("MSN", 0);
             Assert.True(Boot.WaitFor(() => Shows("NLN", "ONLINE") && Face(Global.Contacts.Find(Bob, "MSN")) != null, 10000));
             ContactItem bob = Global.Contacts.Find(Bob, "MSN");
@@ -100,7 +101,8 @@ namespace Tests.Msn
             Assert.True(Boot.WaitFor(() => bob.status == mChatProtocolStatus.Eating));
 
             W.Menu("MSN", 6);
-            Assert.True(Boot.WaitFor(() => Shows("PHN", "WORKING")));
+            // the menu and the server's CHG reply each report Working: the reply is in before going offline
+            Assert.True(Boot.WaitFor(() => { lock (notes) return Shows("PHN", "WORKING") && notes.Count(m => m.data == mChatProtocolStatus.Working) == 2; }));
             W.Menu("MSN", 7);
             Assert.True(Boot.WaitFor(() => Shows("FLN", "OFFLINE")));
             peer.SrvDisconnect();
