@@ -37,11 +37,6 @@ namespace Tests.Chat
             return W.Start(People, new[] { "interface_evteto_login", "bob", "interface_evteto_pass", "secret" }.Concat(keyValues).ToArray());
         }
 
-        static ContactIFace Face(ContactItem ci)
-        {
-            return (ContactIFace)ci["interface"];
-        }
-
         static void Open(ContactItem ci)
         {
             Boot.Ui(() => Boot.Form.OpenMsgTab(ci, true));
@@ -49,13 +44,13 @@ namespace Tests.Chat
 
         static void Send(ContactItem ci, string text)
         {
-            Boot.Ui(() => Face(ci).stb.Text = text);
+            Boot.Ui(() => W.Face(ci).stb.Text = text);
             W.Call("SendMessage", ci);
         }
 
         static ChatControl Chat(ContactItem ci)
         {
-            return Boot.Ui(() => (ChatControl)Face(ci).dialog.messagelog.getControl());
+            return Boot.Ui(() => (ChatControl)W.Face(ci).dialog.messagelog.getControl());
         }
 
         static object Field(object o, string name)
@@ -134,7 +129,7 @@ namespace Tests.Chat
             Assert.Equal(2, Boot.Ui(() => f.tabControl.Count));
 
             ChatControl c = Chat(alice);
-            Assert.IsType<NewChatDialog>(Boot.Ui(() => Face(alice).dialog.messagelog));
+            Assert.IsType<NewChatDialog>(Boot.Ui(() => W.Face(alice).dialog.messagelog));
             Assert.Equal(new[] { ChatMessageType.HistIncoming, ChatMessageType.HistOutgoing, ChatMessageType.Incoming }, Types(c));
             string[] texts = Texts(c);
             Assert.Matches(@"^>\[.+\] hello :\) see http://example.org/x$", texts[0]);
@@ -306,7 +301,7 @@ namespace Tests.Chat
             Send(alice, "banana");
             W.Incoming(alice, "Apple two");
             Open(alice);
-            Boot.Ui(() => Face(alice).stb.Text = "APPLE");
+            Boot.Ui(() => W.Face(alice).stb.Text = "APPLE");
             HistMenu(0);
             ChatControl c = Chat(alice);
             Assert.Equal(new[] { ChatMessageType.HistIncoming }, Types(c));

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -54,6 +55,30 @@ namespace Tests.Evteto
                         return nc.Values[i];
                 }
             return null;
+        }
+
+        /// <summary>The contact's chat face; null for no contact.</summary>
+        public static ContactIFace Face(ContactItem ci)
+        {
+            return ci == null ? null : (ContactIFace)ci["interface"];
+        }
+
+        /// <summary>The last message in list from the contact that holds text, waited for; null when none came.</summary>
+        public static mChatMessage Received(List<mChatMessage> list, string from, string text)
+        {
+            mChatMessage m = null;
+            Boot.WaitFor(() => { lock (list) m = list.LastOrDefault(x => x.frommsg.ID == from && x.msgtext.Contains(text)); return m != null; });
+            return m;
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public static TestProtocol Proto;

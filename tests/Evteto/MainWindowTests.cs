@@ -24,11 +24,6 @@ namespace Tests.Evteto
 
         static readonly string[] People = { "111 Alice Friends", "222 Bob Friends", "333 Carol Work" };
 
-        static ContactIFace Face(ContactItem ci)
-        {
-            return (ContactIFace)ci["interface"];
-        }
-
         static ContactItem OpenChat(string id)
         {
             ContactItem ci = W.Contact(id);
@@ -162,21 +157,21 @@ namespace Tests.Evteto
             gsForm f = W.Start(People, "interface_sort_by_status", "True");
             Assert.Equal(new[] { "Friends", "Work" }, Global.Contacts.Groups.Keys.Cast<string>().OrderBy(x => x).ToArray());
             ContactItem alice = W.Contact("111");
-            Assert.Equal(16, Face(alice).node.ImageIndex);
-            Assert.Equal("<b>Friends</b> (0/2)", Face(alice).group.Text);
+            Assert.Equal(16, W.Face(alice).node.ImageIndex);
+            Assert.Equal("<b>Friends</b> (0/2)", W.Face(alice).group.Text);
 
             alice.status = mChatProtocolStatus.Online;
             Global.NotifyQueue.onContactChangeStatus(alice);
-            Assert.Equal("<b>Friends</b> (1/2)", Face(alice).group.Text);
-            Assert.Equal(2, Face(alice).node.SortLevel);
-            Assert.Equal(3, Face(W.Contact("222")).node.SortLevel);
+            Assert.Equal("<b>Friends</b> (1/2)", W.Face(alice).group.Text);
+            Assert.Equal(2, W.Face(alice).node.SortLevel);
+            Assert.Equal(3, W.Face(W.Contact("222")).node.SortLevel);
 
             W.Menu("INTF_SETTINGS", 1);
             Assert.Equal("True", ConfigParser.Instance["interface_hideoffline"]);
-            Assert.True(Face(alice).node.RVisible);
-            Assert.False(Face(W.Contact("222")).node.RVisible);
+            Assert.True(W.Face(alice).node.RVisible);
+            Assert.False(W.Face(W.Contact("222")).node.RVisible);
             W.Menu("INTF_SETTINGS", 1);
-            Assert.True(Face(W.Contact("222")).Visible);
+            Assert.True(W.Face(W.Contact("222")).Visible);
 
             TextBox filter = (TextBox)W.F("FilterTextBox");
             Boot.Ui(() => filter.Text = "car");
@@ -217,7 +212,7 @@ namespace Tests.Evteto
             W.Popup("RenameMI");
             W.Enter("Zed");
             Assert.Equal("Zed", ci.DisplayName);
-            Assert.Equal("Zed", Face(ci).node.Text);
+            Assert.Equal("Zed", W.Face(ci).node.Text);
 
             W.Popup("SaveToSrvMI");
             W.Popup("DelFromServerMI");
@@ -226,7 +221,7 @@ namespace Tests.Evteto
             Boot.Answer(DialogResult.Yes);
             W.Popup("DeleteMI");
             Assert.Null(W.Contact("999"));
-            Assert.Equal(-1, Boot.Ui(() => f.treeView.Nodes.GetIndex(Face(ci).node)));
+            Assert.Equal(-1, Boot.Ui(() => f.treeView.Nodes.GetIndex(W.Face(ci).node)));
         }
 
         [Fact]
@@ -244,7 +239,7 @@ namespace Tests.Evteto
             Boot.Ui(() => target.PerformClick());
             Assert.Equal("Work", alice.options["GroupName"]);
             Assert.Equal(g.gtag.ToString(), alice.options["ServerGrpID"]);
-            Assert.Same(g.tn, Face(alice).group);
+            Assert.Same(g.tn, W.Face(alice).group);
 
             W.Popup("CreateGroupMI");
             W.Enter("Work");
@@ -260,25 +255,25 @@ namespace Tests.Evteto
             ContactItem alice = OpenChat("111");
             Assert.Equal(2, Boot.Ui(() => f.tabControl.Count));
             Assert.Equal(1, Boot.Ui(() => f.tabControl.SelectedIndex));
-            Assert.IsType<mgsDefaultDialog>(Face(alice).dialog.messagelog);
-            mgsView view = (mgsView)Face(alice).dialog.messagelog.getControl();
+            Assert.IsType<mgsDefaultDialog>(W.Face(alice).dialog.messagelog);
+            mgsView view = (mgsView)W.Face(alice).dialog.messagelog.getControl();
             int before = Boot.Ui(() => view.items.Count);
 
-            Boot.Ui(() => Face(alice).stb.Text = "hello");
-            Boot.Ui(() => Face(alice).tb.tabsheet.Controls.OfType<Button>().First().PerformClick());
+            Boot.Ui(() => W.Face(alice).stb.Text = "hello");
+            Boot.Ui(() => W.Face(alice).tb.tabsheet.Controls.OfType<Button>().First().PerformClick());
             Assert.Equal("hello", sent.msgtext);
             Assert.Same(alice, sent.tomsg);
-            Assert.Equal("", Boot.Ui(() => Face(alice).stb.Text));
+            Assert.Equal("", Boot.Ui(() => W.Face(alice).stb.Text));
             W.Incoming(alice, "hi there");
             Assert.Equal(before + 2, Boot.Ui(() => view.items.Count));
 
-            Boot.Ui(() => Face(alice).stb.Text = "draft");
+            Boot.Ui(() => W.Face(alice).stb.Text = "draft");
             W.Press("INTF_CLOSEWIN");
             Assert.Equal(2, Boot.Ui(() => f.tabControl.Count));
-            Boot.Ui(() => Face(alice).stb.Text = "");
+            Boot.Ui(() => W.Face(alice).stb.Text = "");
             W.Press("INTF_CLOSEWIN");
             Assert.Equal(1, Boot.Ui(() => f.tabControl.Count));
-            Assert.Null(Face(alice).tb);
+            Assert.Null(W.Face(alice).tb);
         }
 
         [Fact]
@@ -286,7 +281,7 @@ namespace Tests.Evteto
         {
             W.Start(People);
             ContactItem alice = OpenChat("111");
-            Boot.Ui(() => Face(alice).stb.Text = "please");
+            Boot.Ui(() => W.Face(alice).stb.Text = "please");
             for (int i = 0; i < 4; i++)
                 W.Menu("INTF_INFO", i);
             Assert.Equal(new[] { "RequestInfo:111", "RequestAuth:111:please", "SendAuthReply:111:True", "SendAuthReply:111:False" }, W.Proto.Calls);
@@ -309,7 +304,7 @@ namespace Tests.Evteto
             Microsoft.WindowsCE.Forms.Notification n = Boot.Ui(() => ((Hashtable)W.F("baloons")).Values.Cast<Microsoft.WindowsCE.Forms.Notification>().Single());
             LinkLabel reply = Boot.Ui(() => n.Window.Controls.OfType<LinkLabel>().First(l => l.Text == "Reply"));
             Boot.Ui(() => reply.GetType().GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(reply, new object[] { new LinkLabelLinkClickedEventArgs(reply.Links[0]) }));
-            Assert.Same(Face(alice).tb, Boot.Ui(() => f.tabControl.Selected));
+            Assert.Same(W.Face(alice).tb, Boot.Ui(() => f.tabControl.Selected));
             Assert.Empty((Hashtable)W.F("baloons"));
 
             Boot.Ui(() => f.Hide());
@@ -323,12 +318,12 @@ namespace Tests.Evteto
         {
             W.Start(People);
             ContactItem alice = OpenChat("111");
-            Boot.Ui(() => { Face(alice).stb.Text = "abc"; Face(alice).stb.SelectAll(); });
+            Boot.Ui(() => { W.Face(alice).stb.Text = "abc"; W.Face(alice).stb.SelectAll(); });
             W.Press("INTF_COPY");
             Assert.Equal("abc", Boot.Ui(() => mgsClipboard.Text));
-            Boot.Ui(() => Face(alice).stb.Text = "x");
+            Boot.Ui(() => W.Face(alice).stb.Text = "x");
             W.Press("INTF_PASTE");
-            Assert.Contains("abc", Boot.Ui(() => Face(alice).stb.Text));
+            Assert.Contains("abc", Boot.Ui(() => W.Face(alice).stb.Text));
         }
 
         [Fact]
@@ -399,7 +394,7 @@ namespace Tests.Evteto
         {
             W.Start(People, "interface_evteto_login", "bob", "interface_evteto_pass", "secret");
             ContactItem alice = OpenChat("111");
-            Boot.Ui(() => Face(alice).stb.Text = "http://example.org/a?b=1");
+            Boot.Ui(() => W.Face(alice).stb.Text = "http://example.org/a?b=1");
             W.Menu("INTF_INFO", 5);
             Assert.True(Boot.WaitFor(() => W.Web.Urls("bob").Contains("http://example.org/a?b=1")));
             Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("The link was saved")));
@@ -416,13 +411,13 @@ namespace Tests.Evteto
         {
             W.Start(People);
             ContactItem alice = OpenChat("111");
-            Boot.Ui(() => Face(alice).stb.Text = "http://example.org/none");
+            Boot.Ui(() => W.Face(alice).stb.Text = "http://example.org/none");
             W.Menu("INTF_INFO", 5);
             Assert.Contains("Fill in the bookmark login and password in Settings first", Boot.Boxes());
 
             W.Start(People, "interface_evteto_login", "bob", "interface_evteto_pass", "wrong");
             alice = OpenChat("111");
-            Boot.Ui(() => Face(alice).stb.Text = "http://example.org/wrong");
+            Boot.Ui(() => W.Face(alice).stb.Text = "http://example.org/wrong");
             W.Menu("INTF_INFO", 5);
             System.Threading.Thread.Sleep(1000);
             Assert.DoesNotContain("http://example.org/wrong", W.Web.Urls("bob"));

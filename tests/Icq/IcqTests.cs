@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -36,7 +34,7 @@ namespace Tests.Icq
 
         public IcqTests()
         {
-            srv = new OscarServer(FreePort(), FreePort());
+            srv = new OscarServer(0, 0);
             Account(A, "pass1", "Alice", "Alice", "alice@example.com", "Oslo", 1, 25);
             Account(B, "pass2", "Bob", "Robert", "bob@example.com", "Bergen", 2, 31);
             Account(C, "pass3", "Carol", "Carol", "carol@example.com", "Oslo", 1, 45).AuthRequired = true;
@@ -61,15 +59,6 @@ namespace Tests.Icq
                 peer.SrvDisconnect(true);
             Boot.Stop();
             srv.Stop();
-        }
-
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         IcqPlugin Start(string password, params string[] keyValues)
@@ -112,13 +101,6 @@ namespace Tests.Icq
             Assert.True(Boot.WaitFor(() => peer.isOnline && srv[uin].Online));
         }
 
-        mChatMessage Received(List<mChatMessage> list, string from, string text)
-        {
-            mChatMessage m = null;
-            Boot.WaitFor(() => { lock (list) m = list.LastOrDefault(x => x.frommsg.ID == from && x.msgtext.Contains(text)); return m != null; });
-            return m;
-        }
-
         static int Icon()
         {
             return Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "ICQ").ImageIndex);
@@ -152,11 +134,6 @@ namespace Tests.Icq
                 tabs.SelectedIndex = i;
                 return tabs.GetItem(i).tabsheet.Controls.OfType<T>().ToArray();
             });
-        }
-
-        static ContactIFace Face(ContactItem ci)
-        {
-            return (ContactIFace)ci["interface"];
         }
 
         [Fact]
@@ -241,7 +218,7 @@ namespace Tests.Icq
             Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
             Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "INTF_INFO").DropDownMenu.MenuItems.Cast<MenuItem>()
                 .Last(x => x.Text == "ICQ").MenuItems[0].PerformClick());
-            mChatMessage m = Received(incoming, B, "Cold one");
+            mChatMessage m = W.Received(incoming, B, "Cold one");
             Assert.Equal(mChatMessageType.StatusText, m.type);
             Assert.Equal("Cold one", m.info.StatusText);
         }
@@ -253,7 +230,7 @@ namespace Tests.Icq
             peer.SendMessage(A, "while you were away", false);
             Assert.True(Boot.WaitFor(() => srv[A].Offline.Count == 1));
             IcqPlugin p = Connected();
-            Assert.Equal(mChatMessageDirection.Incoming, Received(incoming, B, "while you were away").direction);
+            Assert.Equal(mChatMessageDirection.Incoming, W.Received(incoming, B, "while you were away").direction);
             Assert.True(Boot.WaitFor(() => srv[A].Offline.Count == 0));
 
             ContactItem bob = Global.Contacts.Find(B, "ICQ");
@@ -261,12 +238,12 @@ namespace Tests.Icq
             Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
             Boot.Ui(() =>
             {
-                Face(bob).stb.Text = "Привет, Bob ü";
-                Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick();
+                W.Face(bob).stb.Text = "Привет, Bob ü";
+                W.Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick();
             });
-            Assert.NotNull(Received(peerIn, A, "Привет, Bob ü"));
+            Assert.NotNull(W.Received(peerIn, A, "Привет, Bob ü"));
             peer.SendMessage(A, "Здравствуй 😀", true);
-            Assert.NotNull(Received(incoming, B, "Здравствуй 😀"));
+            Assert.NotNull(W.Received(incoming, B, "Здравствуй 😀"));
 
             MemoryStream typing = peer.CreateFLAP(2);
             typing.Write(new byte[] { 0, 4, 0, 0x14, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 6 }, 0, 21);
@@ -283,15 +260,15 @@ namespace Tests.Icq
             ContactItem alice = new ContactItem();
             alice.ID = A;
             peer.SendAuthRequest(alice, "let me in");
-            Assert.Equal(mChatMessageType.AuthRequest, Received(incoming, B, "let me in").type);
+            Assert.Equal(mChatMessageType.AuthRequest, W.Received(incoming, B, "let me in").type);
 
             ContactItem bob = Global.Contacts.Find(B, "ICQ");
             Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
             W.Menu("INTF_INFO", 3);
-            Assert.NotNull(Received(peerIn, A, "Authorization denied"));
+            Assert.NotNull(W.Received(peerIn, A, "Authorization denied"));
             Assert.DoesNotContain(B, srv[A].Authorized);
             W.Menu("INTF_INFO", 2);
-            Assert.NotNull(Received(peerIn, A, "Authorization granted"));
+            Assert.NotNull(W.Received(peerIn, A, "Authorization granted"));
             Assert.Contains(B, srv[A].Authorized);
 
             W.Menu("INTF_INFO", 0);
@@ -340,7 +317,7 @@ namespace Tests.Icq
         public void I_UnreachableServerWrongCaptchaAndMessageFromAStranger()
         {
             List<mChatNetworkErrorMessage> errors = new List<mChatNetworkErrorMessage>();
-            IcqPlugin p = Start("pass1", "icq_serverport", FreePort().ToString());
+            IcqPlugin p = Start("pass1", "icq_serverport", W.FreePort().ToString());
             Global.NotifyQueue.OnNetworkError += o => { lock (errors) errors.Add((mChatNetworkErrorMessage)o); };
             p.Connect();
             Assert.True(Boot.WaitFor(() => errors.Count == 1 && errors[0].protocol == "ICQ" && errors[0].status == mChatNetworkStatus.NetworkError));
@@ -361,7 +338,7 @@ namespace Tests.Icq
             Assert.True(Boot.WaitFor(() => p.Connected()));
             Peer(C, "pass3");
             peer.SendMessage(A, "hello from Carol", false);
-            Assert.NotNull(Received(incoming, C, "hello from Carol"));
+            Assert.NotNull(W.Received(incoming, C, "hello from Carol"));
             Assert.Equal("True", Global.Contacts.Find(C, "ICQ").options["AutoAdded"]);
         }
 

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,7 +32,7 @@ namespace Tests.Mmp
 
         public MmpTests()
         {
-            srv = new MmpServer(FreePort(), FreePort());
+            srv = new MmpServer(0, 0);
             srv.PingPeriod = 1;
             srv.AddAccount("a@mail.ru", "pa", "Alice");
             srv.AddAccount("b@mail.ru", "pb", "Bob");
@@ -49,15 +47,6 @@ namespace Tests.Mmp
                 peer.SrvDisconnect(true);
             Boot.Stop();
             srv.Stop();
-        }
-
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         MMPPlugin Start(string password, params string[] keyValues)
@@ -100,21 +89,9 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => peer.Authentificated));
         }
 
-        mChatMessage Received(string from, string text)
-        {
-            mChatMessage m = null;
-            Boot.WaitFor(() => { lock (incoming) m = incoming.LastOrDefault(x => x.frommsg.ID == from && x.msgtext.Contains(text)); return m != null; });
-            return m;
-        }
-
         static int Icon()
         {
             return Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "MMP").ImageIndex);
-        }
-
-        static ContactIFace Face(ContactItem ci)
-        {
-            return (ContactIFace)ci["interface"];
         }
 
         [Fact]
@@ -146,7 +123,7 @@ namespace Tests.Mmp
         [Fact]
         public void R1_FailedConnectAndRefusedLoginReachTheNotifyQueue()
         {
-            MMPPlugin p = Start("pa", "mmp_serverport", FreePort().ToString());
+            MMPPlugin p = Start("pa", "mmp_serverport", W.FreePort().ToString());
             p.Connect();
             Assert.True(Boot.WaitFor(() => errors.Count >= 1));
             Assert.Equal("MMP", errors[0].protocol);
@@ -188,7 +165,7 @@ namespace Tests.Mmp
             alice.ID = "a@mail.ru";
             alice.DisplayName = "Alice";
             peer.AddContactToList(alice);
-            Assert.NotNull(Received("b@mail.ru", "Bob (b@mail.ru) asks for authorization"));
+            Assert.NotNull(W.Received(incoming, "b@mail.ru", "Bob (b@mail.ru) asks for authorization"));
             Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
             W.Menu("INTF_INFO", 3);
             Thread.Sleep(500);
@@ -208,26 +185,26 @@ namespace Tests.Mmp
             peer.SendMessage("a@mail.ru", "sent while you were away");
             Assert.True(Boot.WaitFor(() => srv["a@mail.ru"].Offline.Count == 1));
             p.Connect();
-            mChatMessage off = Received("b@mail.ru", "sent while you were away");
+            mChatMessage off = W.Received(incoming, "b@mail.ru", "sent while you were away");
             Assert.NotNull(off);
             Assert.Equal(mChatMessageDirection.Incoming, off.direction);
             Assert.True(Boot.WaitFor(() => srv["a@mail.ru"].Offline.Count == 0));
-            Assert.NotNull(Received("mail.ru", "Hello Alice, you have 1 unread message. Messages in the mailbox: 1."));
+            Assert.NotNull(W.Received(incoming, "mail.ru", "Hello Alice, you have 1 unread message. Messages in the mailbox: 1."));
             Assert.True(Boot.WaitFor(() => { lock (incoming) return incoming.Any(x => x.frommsg.ID == "mail.ru" && x.msgtext == "1 unread message."); }));
             srv.DeliverMail("a@mail.ru", "boss@corp.ru", "Budget");
-            Assert.NotNull(Received("mail.ru", "From: boss@corp.ru\r\nSubject: Budget\r\n2 unread messages."));
+            Assert.NotNull(W.Received(incoming, "mail.ru", "From: boss@corp.ru\r\nSubject: Budget\r\n2 unread messages."));
 
             ContactItem bob = Global.Contacts.Find("b@mail.ru", "MMP");
             Boot.Ui(() => Boot.Form.OpenMsgTab(bob, true));
             Action<string> send = text => Boot.Ui(() =>
             {
-                Face(bob).stb.Text = text;
-                Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick();
+                W.Face(bob).stb.Text = text;
+                W.Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick();
             });
             send("hi Bob");
-            Assert.NotNull(Received("a@mail.ru", "hi Bob"));
+            Assert.NotNull(W.Received(incoming, "a@mail.ru", "hi Bob"));
             peer.SendMessage("a@mail.ru", "hi Alice");
-            Assert.Equal(mChatMessageDirection.Incoming, Received("b@mail.ru", "hi Alice").direction);
+            Assert.Equal(mChatMessageDirection.Incoming, W.Received(incoming, "b@mail.ru", "hi Alice").direction);
 
             send("sms:+79001234567 call me");
             Assert.True(Boot.WaitFor(() => srv["a@mail.ru"].Sms.Count == 1));
@@ -267,7 +244,7 @@ namespace Tests.Mmp
             peer.SendMessage("a@mail.ru", "while away");
             Assert.True(Boot.WaitFor(() => srv["a@mail.ru"].Offline.Count == 1));
             p.Connect();
-            Assert.NotNull(Received("b@mail.ru", "while away"));
+            Assert.NotNull(W.Received(incoming, "b@mail.ru", "while away"));
             lock (incoming)
                 Assert.DoesNotContain(incoming, m => m.frommsg.ID == "mail.ru");
         }

@@ -72,11 +72,6 @@ namespace Tests.Msn
                 && Boot.Form.toolBar.Items.Find(b => b.FunctionName == "MSN").ImageIndex == Global.Images["ST_MSN_" + icon];
         }
 
-        static ContactIFace Face(ContactItem ci)
-        {
-            return ci == null ? null : (ContactIFace)ci["interface"];
-        }
-
         [Fact]
         public void N1_LoginShowsContactsPresenceAndFollowsTheStatusMenu()
         {
@@ -91,7 +86,7 @@ namespace Tests.Msn
             Start(Alice, "apass");
             Global.NotifyQueue.OnProtocolNotify += o => { lock (notes) notes.Add((mChatProtocolStatusMessage)o); };
             W.Menu("MSN", 0);
-            Assert.True(Boot.WaitFor(() => Shows("NLN", "ONLINE") && Face(Global.Contacts.Find(Bob, "MSN")) != null, 10000));
+            Assert.True(Boot.WaitFor(() => Shows("NLN", "ONLINE") && W.Face(Global.Contacts.Find(Bob, "MSN")) != null, 10000));
             ContactItem bob = Global.Contacts.Find(Bob, "MSN");
             Assert.Equal(mChatProtocolStatus.Offline, bob.status);
             MSNClient peer = Peer(new List<MSNMessage>());
@@ -120,14 +115,14 @@ namespace Tests.Msn
             Assert.True(Boot.WaitFor(() => (bob = Global.Contacts.Find(Bob, "MSN")) != null && bob.status == mChatProtocolStatus.Online, 10000));
 
             peer.SendMessage(Alice, "hello alice");
-            Assert.True(Boot.WaitFor(() => Face(bob).tb != null && ((mgsView)Face(bob).dialog.messagelog.getControl()).items.Count > 0, 10000));
-            mgsView view = (mgsView)Face(bob).dialog.messagelog.getControl();
+            Assert.True(Boot.WaitFor(() => W.Face(bob).tb != null && ((mgsView)W.Face(bob).dialog.messagelog.getControl()).items.Count > 0, 10000));
+            mgsView view = (mgsView)W.Face(bob).dialog.messagelog.getControl();
             Assert.Equal("hello alice", Boot.Ui(() => ((mChatMessage)view.items[view.items.Count - 1].Value).msgtext));
             Assert.Equal(2, Boot.Ui(() => f.tabControl.Count));
 
             Boot.Ui(() => f.OpenMsgTab(bob, true));
-            Boot.Ui(() => Face(bob).stb.Text = "hi bob");
-            Boot.Ui(() => Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick());
+            Boot.Ui(() => W.Face(bob).stb.Text = "hi bob");
+            Boot.Ui(() => W.Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick());
             Assert.True(Boot.WaitFor(() => { lock (inbox) return inbox.Exists(m => m.from == Alice && m.text == "hi bob"); }, 10000));
             peer.SrvDisconnect();
             Boot.Stop();
