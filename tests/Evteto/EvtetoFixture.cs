@@ -16,26 +16,29 @@ using Tests.Support;
 namespace Tests.Evteto
 {
     /// <summary>
-    /// A protocol plugin for the tests: records what the main window asks of it.
+    /// A protocol plugin for the tests: records what the main window and the plugins ask of it.
     /// </summary>
     public class TestProtocol : mChatProtocolPlugin
     {
-        public readonly List<string> Calls = new List<string>();
+        readonly List<string> calls = new List<string>();
         public bool IsConnected;
 
-        public void Start() { }
-        public void Stop() { Calls.Add("Stop"); }
+        public string[] Seen { get { lock (calls) return calls.ToArray(); } }
+        void Log(string s) { lock (calls) calls.Add(s); }
+
+        public void Start() { Log("Start"); }
+        public void Stop() { Log("Stop"); }
         public string Name() { return "TestProtocol"; }
         public object ProcessCommand(object command) { return null; }
         public bool Connected() { return IsConnected; }
-        public void Connect() { Calls.Add("Connect"); }
-        public void SrvDisconnect(bool normal, string reason) { }
-        public void RequestInfo(ContactItem ci) { Calls.Add("RequestInfo:" + ci.ID); }
-        public void RequestAuth(ContactItem ci, string reason) { Calls.Add("RequestAuth:" + ci.ID + ":" + reason); }
-        public void SendAuthReply(ContactItem ci, string reason, bool val) { Calls.Add("SendAuthReply:" + ci.ID + ":" + val); }
+        public void Connect() { Log("Connect"); }
+        public void SrvDisconnect(bool normal, string reason) { IsConnected = false; Log("Disconnect:" + reason); }
+        public void RequestInfo(ContactItem ci) { Log("RequestInfo:" + ci.ID); }
+        public void RequestAuth(ContactItem ci, string reason) { Log("RequestAuth:" + ci.ID + ":" + reason); }
+        public void SendAuthReply(ContactItem ci, string reason, bool val) { Log("SendAuthReply:" + ci.ID + ":" + val); }
         public string GetProtocolID() { return "TEST"; }
-        public void SaveContact(ContactItem ci) { Calls.Add("SaveContact:" + ci.ID); }
-        public void RemoveContact(ContactItem ci) { Calls.Add("RemoveContact:" + ci.ID); }
+        public void SaveContact(ContactItem ci) { Log("SaveContact:" + ci.ID); }
+        public void RemoveContact(ContactItem ci) { Log("RemoveContact:" + ci.ID); }
     }
 
     /// <summary>

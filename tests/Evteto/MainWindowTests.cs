@@ -81,9 +81,9 @@ namespace Tests.Evteto
             W.Press("INTF_CLOSEWIN");
             Assert.Equal("SplashScreen", W.Status);
             Assert.False(ConfigParser.Instance.isFirstRun);
-            Assert.Empty(W.Proto.Calls);
+            Assert.Empty(W.Proto.Seen);
             Tap();
-            Assert.Equal(new[] { "Connect" }, W.Proto.Calls);
+            Assert.Equal(new[] { "Connect" }, W.Proto.Seen);
         }
 
         /// <summary>Selects a settings row and presses Return on it, as the user does.</summary>
@@ -216,7 +216,7 @@ namespace Tests.Evteto
 
             W.Popup("SaveToSrvMI");
             W.Popup("DelFromServerMI");
-            Assert.Equal(new[] { "SaveContact:999", "RemoveContact:999" }, W.Proto.Calls);
+            Assert.Equal(new[] { "SaveContact:999", "RemoveContact:999" }, W.Proto.Seen);
 
             Boot.Answer(DialogResult.Yes);
             W.Popup("DeleteMI");
@@ -284,7 +284,7 @@ namespace Tests.Evteto
             Boot.Ui(() => W.Face(alice).stb.Text = "please");
             for (int i = 0; i < 4; i++)
                 W.Menu("INTF_INFO", i);
-            Assert.Equal(new[] { "RequestInfo:111", "RequestAuth:111:please", "SendAuthReply:111:True", "SendAuthReply:111:False" }, W.Proto.Calls);
+            Assert.Equal(new[] { "RequestInfo:111", "RequestAuth:111:please", "SendAuthReply:111:True", "SendAuthReply:111:False" }, W.Proto.Seen);
             alice.options["AutoAdded"] = "True";
             W.Menu("INTF_INFO", 4);
             Assert.NotEqual("True", alice.options["AutoAdded"]);
@@ -360,11 +360,11 @@ namespace Tests.Evteto
             W.Contact("111").DisplayName = "Alicia";
             W.Press("INTF_CLOSEWIN");
             Assert.True(Boot.Running);
-            Assert.Empty(W.Proto.Calls);
+            Assert.Empty(W.Proto.Seen);
             Boot.Answer(DialogResult.Yes);
             W.Press("INTF_CLOSEWIN");
             Assert.True(Boot.WaitFor(() => !Boot.Running, 20000));
-            Assert.Equal(new[] { "Stop" }, W.Proto.Calls);
+            Assert.Equal(new[] { "Stop" }, W.Proto.Seen);
             Assert.Contains("111\tAlicia\t", File.ReadAllText(Boot.AppPath + "contacts.cdb"));
         }
 

@@ -12,39 +12,16 @@ using Evteto.Interface;
 using mChat.CfgView;
 using mChat.Controls;
 using mChat.Core;
+using Tests.Evteto;
 using Tests.Support;
 using Xunit;
 
 namespace Tests.Plugins
 {
-    /// <summary>A connected protocol for the plugin jobs: records what the plugins ask of it.</summary>
-    public class PluginsProtocol : mChatProtocolPlugin
-    {
-        readonly List<string> calls = new List<string>();
-        public bool IsConnected;
-
-        public string[] Seen { get { lock (calls) return calls.ToArray(); } }
-        void Log(string s) { lock (calls) calls.Add(s); }
-
-        public void Start() { Log("Start"); }
-        public void Stop() { Log("Stop"); }
-        public string Name() { return "PluginsProtocol"; }
-        public object ProcessCommand(object command) { return null; }
-        public bool Connected() { return IsConnected; }
-        public void Connect() { Log("Connect"); }
-        public void SrvDisconnect(bool normal, string reason) { IsConnected = false; Log("Disconnect:" + reason); }
-        public void RequestInfo(ContactItem ci) { }
-        public void RequestAuth(ContactItem ci, string reason) { }
-        public void SendAuthReply(ContactItem ci, string reason, bool val) { }
-        public string GetProtocolID() { return "TEST"; }
-        public void SaveContact(ContactItem ci) { }
-        public void RemoveContact(ContactItem ci) { }
-    }
-
     public class PluginTests
     {
         static readonly string App = Boot.AppPath;
-        static PluginsProtocol proto;
+        static TestProtocol proto;
 
         static string C(string id, string name, string opts = "")
         {
@@ -65,11 +42,11 @@ namespace Tests.Plugins
             cfg["interface_update_url"] = "http://127.0.0.1:9/";
             Boot.Stop();
             File.WriteAllText(App + "contacts.cdb", db);
-            proto = new PluginsProtocol();
+            proto = new TestProtocol();
             return Boot.Start(cfg, true, () =>
             {
                 Global.InstalledProtocols["TEST"] = proto;
-                Global.Plugins._plugins["Tests.Plugins.PluginsProtocol"] = proto;
+                Global.Plugins._plugins["Tests.Evteto.TestProtocol"] = proto;
             });
         }
 
