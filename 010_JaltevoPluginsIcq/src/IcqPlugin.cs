@@ -183,7 +183,8 @@ namespace Jaltevo.Plugins.Icq {
 			// Status is kept in a field because the EventHandler passed to Invoke cannot carry it;
 			// MenuInvoke reads it on the UI thread.
 			this.event_status = status;
-			this.BeginInvoke(new EventHandler(MenuInvoke)); // not waiting: at exit the window's loop has already ended
+			// not waiting: at exit the window's loop has already ended
+			this.BeginInvoke(new EventHandler(MenuInvoke));
 		}
 		private void MenuInvoke(object sender, EventArgs args) {
 			// On "MSP" the main statuses sit under menuStatus; elsewhere they are direct items of

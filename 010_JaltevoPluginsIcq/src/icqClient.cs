@@ -26,9 +26,7 @@ namespace Jaltevo.Plugins.Icq {
 		VisibleListPermit = 0x0002,
 		InvisibleListDeny = 0x0003,
 		PrivacySettings = 0x0004,
-		Presence = 0x0005,
 		IgnoreListRecord = 0x000E,
-		LastUpdate = 0x000F,
 		None = 0xFFFF,
 	}
 
@@ -64,11 +62,9 @@ namespace Jaltevo.Plugins.Icq {
 
 	public enum ServerSideInformationTLVType {
 		AwaitingAuth = 0x0066,
-		GroupMembers = 0x00C8,
 		PrivacyMode = 0x00CA,
 		VisibilityMask = 0x00CB,
 		Client_Data = 0x0131,
-		Comment = 0x013C,
 	}
 
 	public class icqClient {
@@ -150,9 +146,6 @@ namespace Jaltevo.Plugins.Icq {
 		private int packets_out;
 		private Random rnd = new Random();
 
-		public icqClient() {
-		}
-
 		public bool isOnline {
 			get { return this.online; }
 		}
@@ -196,37 +189,37 @@ namespace Jaltevo.Plugins.Icq {
 				Connecting("[plug.icq]cs_login");
 				TcpClient login = Open(this.loginServer, Convert.ToInt32(this.loginPort));
 				NetworkStream lns = login.GetStream();
-				Hashtable tlv;
+				TLVList tlv;
 				try {
 					ReadFlap(lns);
 					if (this.use_md5_login) {
 						RawFlap(lns, 1, new byte[] { 0, 0, 0, 1 });
-						RawFlap(lns, 2, Snac(0x17, 0x06, W(new MemoryStream(), Tlv(1, Ascii(this.loginUIN)))));
+						RawFlap(lns, 2, Snac(0x17, 0x06, Concat(Tlv(1, Ascii(this.loginUIN)))));
 						byte[] key = SnacBody(ReadFlap(lns));
 						MemoryStream k = new MemoryStream(key);
 						byte[] keyb = new byte[bindata.ReadWord(k)];
 						k.Read(keyb, 0, keyb.Length);
 						MD5 md5 = MD5.Create();
 						byte[] hash = md5.ComputeHash(Concat(keyb, md5.ComputeHash(Ascii(this.loginPass)), Ascii(MD5_SALT)));
-						RawFlap(lns, 2, Snac(0x17, 0x02, W(new MemoryStream(), Tlv(1, Ascii(this.loginUIN)), Tlv(0x25, hash), Tlv(0x4C, new byte[0]), Tlv(3, Ascii("ICQ Client")))));
-						tlv = ParseTlvs(SnacBody(ReadFlap(lns)), 0);
+						RawFlap(lns, 2, Snac(0x17, 0x02, Concat(Tlv(1, Ascii(this.loginUIN)), Tlv(0x25, hash), Tlv(0x4C, new byte[0]), Tlv(3, Ascii("ICQ Client")))));
+						tlv = new TLVList(SnacBody(ReadFlap(lns)));
 					} else {
 						byte[] pass = Ascii(this.loginPass);
 						for (int i = 0; i < pass.Length; i++) pass[i] ^= ROAST[i % ROAST.Length];
-						RawFlap(lns, 1, W(new MemoryStream(), new byte[] { 0, 0, 0, 1 }, Tlv(1, Ascii(this.loginUIN)), Tlv(2, pass), Tlv(3, Ascii("ICQ Client"))));
-						tlv = ParseTlvs(ReadFlap(lns), 0);
+						RawFlap(lns, 1, Concat(new byte[] { 0, 0, 0, 1 }, Tlv(1, Ascii(this.loginUIN)), Tlv(2, pass), Tlv(3, Ascii("ICQ Client"))));
+						tlv = new TLVList(ReadFlap(lns));
 					}
 				} finally {
 					login.Close();
 				}
 				if (tlv[8] != null || tlv[5] == null) {
 					kind = mChatNetworkStatus.ProtocolError;
-					int code = tlv[8] != null ? bindata.ReadWord((byte[])tlv[8], 0) : 0;
+					int code = tlv[8] != null ? bindata.ReadWord(tlv[8].value, 0) : 0;
 					error = (code == 1 || code == 4 || code == 5) ? "icq_badpass" : "icq_login_" + code.ToString();
 					return;
 				}
 				this.ssi_items = new SSIItemsCollection(null, Encoding.UTF8);
-				string[] bos = Encoding.ASCII.GetString((byte[])tlv[5]).Split(':');
+				string[] bos = Encoding.ASCII.GetString(tlv[5].value).Split(':');
 				Connecting("[plug.icq]cs_bos");
 				TcpClient c = Open(bos[0], bos.Length > 1 ? Convert.ToInt32(bos[1]) : Convert.ToInt32(this.loginPort));
 				lock (this.sendLock) {
@@ -239,7 +232,7 @@ namespace Jaltevo.Plugins.Icq {
 					if (this.settings_KA_Timeout > 0) this.ns.WriteTimeout = this.settings_KA_Timeout * 1000;
 				}
 				ReadFlap(this.ns);
-				Flap(1, W(new MemoryStream(), new byte[] { 0, 0, 0, 1 }, Tlv(6, (byte[])tlv[6])));
+				Flap(1, Concat(new byte[] { 0, 0, 0, 1 }, Tlv(6, tlv[6].value)));
 				if (this.settings_SendKA && this.settings_KA_interval > 0)
 					this.ka_timer = new Timer(new TimerCallback(KeepAlive), null, this.settings_KA_interval * 1000, this.settings_KA_interval * 1000);
 				while (true) {
@@ -281,7 +274,11 @@ namespace Jaltevo.Plugins.Icq {
 		}
 
 		private void Reconnect(object state) {
-			if (!this.user_stop) Connect();
+			if (this.user_stop) return;
+			// the status held before the drop is set again after login
+			this.settings_autostatus_set = this.status;
+			this.settings_changestatus = true;
+			Connect();
 		}
 
 		private void KeepAlive(object state) {
@@ -427,16 +424,9 @@ namespace Jaltevo.Plugins.Icq {
 			Flap(2, Snac(family, subtype, data));
 		}
 
-		private uint SendSnacId(ushort family, ushort subtype, byte[] data) {
-			uint id;
-			lock (this.sendLock)
-				id = this.snac_id++;
-			Flap(2, Snac(family, subtype, data, id));
-			return id;
-		}
-
 		private byte[] Snac(ushort family, ushort subtype, byte[] data) {
-			return Snac(family, subtype, data, this.snac_id++);
+			lock (this.sendLock)
+				return Snac(family, subtype, data, this.snac_id++);
 		}
 
 		private static byte[] Snac(ushort family, ushort subtype, byte[] data, uint id) {
@@ -489,29 +479,6 @@ namespace Jaltevo.Plugins.Icq {
 			return b;
 		}
 
-		/// <summary>
-		/// TLVs by type from offset on; count limits how many are read (0: all).
-		/// </summary>
-		private static Hashtable ParseTlvs(byte[] b, int off, int count, out int end) {
-			Hashtable t = new Hashtable();
-			int n = 0;
-			while (off + 4 <= b.Length && (count == 0 || n < count)) {
-				int type = bindata.ReadWord(b, off), len = bindata.ReadWord(b, off + 2);
-				byte[] v = new byte[Math.Min(len, b.Length - off - 4)];
-				Array.Copy(b, off + 4, v, 0, v.Length);
-				if (t[type] == null) t[type] = v;
-				off += 4 + len;
-				n++;
-			}
-			end = off;
-			return t;
-		}
-
-		private static Hashtable ParseTlvs(byte[] b, int off) {
-			int end;
-			return ParseTlvs(b, off, 0, out end);
-		}
-
 		private static byte[] Tlv(int type, byte[] v) {
 			MemoryStream ms = new MemoryStream();
 			bindata.WriteWord(ms, type);
@@ -520,13 +487,10 @@ namespace Jaltevo.Plugins.Icq {
 			return ms.ToArray();
 		}
 
-		private static byte[] W(MemoryStream ms, params byte[][] parts) {
+		private static byte[] Concat(params byte[][] parts) {
+			MemoryStream ms = new MemoryStream();
 			foreach (byte[] p in parts) ms.Write(p, 0, p.Length);
 			return ms.ToArray();
-		}
-
-		private static byte[] Concat(params byte[][] parts) {
-			return W(new MemoryStream(), parts);
 		}
 
 		private static byte[] Ascii(string s) {
@@ -535,12 +499,6 @@ namespace Jaltevo.Plugins.Icq {
 
 		private static byte[] Buid(string uin) {
 			return Concat(new byte[] { (byte)uin.Length }, Ascii(uin));
-		}
-
-		private static string ReadBuid(MemoryStream ms) {
-			byte[] b = new byte[ms.ReadByte()];
-			ms.Read(b, 0, b.Length);
-			return Encoding.ASCII.GetString(b);
 		}
 
 		/// <summary>
@@ -595,7 +553,7 @@ namespace Jaltevo.Plugins.Icq {
 				case 0x00130019:
 				case 0x0013001B: {
 					MemoryStream ms = new MemoryStream(b);
-					string uin = ReadBuid(ms);
+					string uin = bindata.ReadString(ms);
 					int flag = subtype == 0x1B ? ms.ReadByte() : -1;
 					byte[] reason = new byte[bindata.ReadWord(ms)];
 					ms.Read(reason, 0, reason.Length);
@@ -615,7 +573,7 @@ namespace Jaltevo.Plugins.Icq {
 				case 0x00040014: {
 					MemoryStream ms = new MemoryStream(b);
 					ms.Position = 10;
-					ContactItem ci = Global.Contacts.Find(ReadBuid(ms), this.parent);
+					ContactItem ci = Global.Contacts.Find(bindata.ReadString(ms), this.parent);
 					if (ci == null) break;
 					ci.nsave["TypingNotify"] = bindata.ReadWord(ms) == 2 ? "ON" : "OFF";
 					if (this.OnContactChangeStatus != null) this.OnContactChangeStatus(ci);
@@ -680,21 +638,19 @@ namespace Jaltevo.Plugins.Icq {
 
 		private void Presence(byte[] b, bool on) {
 			MemoryStream ms = new MemoryStream(b);
-			string uin = ReadBuid(ms);
+			string uin = bindata.ReadString(ms);
 			ContactItem ci = Global.Contacts.Find(uin, this.parent);
 			if (ci == null) return;
 			if (!on) {
 				ci.status = mChatProtocolStatus.Offline;
 			} else {
 				bindata.ReadWord(ms);
-				int end;
-				Hashtable t = ParseTlvs(b, (int)ms.Position + 2, bindata.ReadWord(ms), out end);
-				byte[] st = (byte[])t[6];
-				uint sv = st != null ? bindata.ReadUint(st, 0) : 0;
+				TLVList t = new TLVList(ms, bindata.ReadWord(ms));
+				uint sv = t[6] != null ? bindata.ReadUint(t[6].value, 0) : 0;
 				ci.status = StatusFromDword(sv);
 				ci.nsave["STATUS_BIRTHDAY"] = (sv & 0x00080000) != 0 ? "True" : null;
-				byte[] caps = (byte[])t[0x0D];
-				if (caps != null) {
+				if (t[0x0D] != null) {
+					byte[] caps = t[0x0D].value;
 					StringBuilder sb = new StringBuilder();
 					for (int i = 0; i + 16 <= caps.Length; i += 16) {
 						if (sb.Length > 0) sb.Append(' ');
@@ -702,7 +658,7 @@ namespace Jaltevo.Plugins.Icq {
 					}
 					ci.nsave["CapsList"] = sb.ToString();
 				}
-				ci.nsave["XStatus"] = ((int)XStatusFromMood((byte[])t[0x1D])).ToString();
+				ci.nsave["XStatus"] = ((int)XStatusFromMood(t[0x1D] != null ? t[0x1D].value : null)).ToString();
 			}
 			if (this.OnContactChangeStatus != null) this.OnContactChangeStatus(ci);
 		}
@@ -712,13 +668,12 @@ namespace Jaltevo.Plugins.Icq {
 			byte[] cookie = new byte[8];
 			ms.Read(cookie, 0, 8);
 			ushort channel = bindata.ReadWord(ms);
-			string uin = ReadBuid(ms);
+			string uin = bindata.ReadString(ms);
 			bindata.ReadWord(ms);
-			int end;
-			ParseTlvs(b, (int)ms.Position + 2, bindata.ReadWord(ms), out end);
-			Hashtable t = ParseTlvs(b, end);
+			new TLVList(ms, bindata.ReadWord(ms));
+			TLVList t = new TLVList(ms);
 			if (channel == 1 && t[2] != null) {
-				byte[] frag = (byte[])t[2];
+				byte[] frag = t[2].value;
 				int off = 0;
 				while (off + 4 <= frag.Length) {
 					int len = bindata.ReadWord(frag, off + 2);
@@ -731,13 +686,13 @@ namespace Jaltevo.Plugins.Icq {
 					off += 4 + len;
 				}
 			} else if (channel == 2 && t[5] != null) {
-				byte[] rv = (byte[])t[5];
-				Hashtable rt = ParseTlvs(rv, 26);
-				byte[] x = (byte[])rt[0x2711];
+				byte[] rv = t[5].value;
+				TLVData xt = new TLVList(rv, 26)[0x2711];
+				byte[] x = xt != null ? xt.value : null;
 				if (bindata.ReadWord(rv, 0) == 0 && x != null && x.Length > 4 && Encoding.UTF8.GetString(x, 4, x.Length - 4).IndexOf("<id>AwayStat</id>") >= 0)
 					SendXStatusReply(uin, cookie);
 			} else if (channel == 4 && t[5] != null) {
-				byte[] m = (byte[])t[5];
+				byte[] m = t[5].value;
 				int len = m[6] | m[7] << 8;
 				string text = len > 1 ? DecodeText(m, 8, Math.Min(len - 1, m.Length - 8)) : string.Empty;
 				if (m[4] == 0x06 || m[4] == 0x07 || m[4] == 0x08 || m[4] == 0x0C) AuthEvent(uin, m[4], text);
@@ -785,8 +740,9 @@ namespace Jaltevo.Plugins.Icq {
 		}
 
 		private void Meta(byte[] b) {
-			byte[] d = (byte[])ParseTlvs(b, 0)[1];
-			if (d == null || d.Length < 10) return;
+			TLVData dt = new TLVList(b)[1];
+			if (dt == null || dt.value.Length < 10) return;
+			byte[] d = dt.value;
 			MemoryStream ms = new MemoryStream(d);
 			ms.Position = 6;
 			ushort type = bindata.ReadRWord(ms), seq = bindata.ReadRWord(ms);
@@ -981,7 +937,7 @@ namespace Jaltevo.Plugins.Icq {
 		private void XStatusReply(byte[] b) {
 			MemoryStream ms = new MemoryStream(b);
 			ms.Position = 10;
-			string uin = ReadBuid(ms);
+			string uin = bindata.ReadString(ms);
 			bindata.ReadWord(ms);
 			if (ms.Length - ms.Position < 4) return;
 			ms.Position += 4;
@@ -1199,9 +1155,9 @@ namespace Jaltevo.Plugins.Icq {
 					ReadFlap(s);
 					RawFlap(s, 1, new byte[] { 0, 0, 0, 1 });
 					RawFlap(s, 2, Snac(0x17, 0x0C, new byte[0]));
-					byte[] image = (byte[])ParseTlvs(SnacBody(ReadFlap(s)), 0)[2];
+					TLVData image = new TLVList(SnacBody(ReadFlap(s)))[2];
 					if (image == null) throw new IOException("no image");
-					if (this.OnGetUINImage != null) this.OnGetUINImage(new MemoryStream(image));
+					if (this.OnGetUINImage != null) this.OnGetUINImage(new MemoryStream(image.value));
 				} catch (Exception e) {
 					ConfigParser.Instance.ALog("icq captcha: " + e.Message);
 					if (this.OnErrorGetUINImage != null) this.OnErrorGetUINImage(e.Message);
@@ -1226,8 +1182,9 @@ namespace Jaltevo.Plugins.Icq {
 					RawFlap(s, 2, Snac(0x17, 0x04, Concat(Tlv(1, p.ToArray()), Tlv(9, Ascii(captcha)))));
 					byte[] r = ReadFlap(s);
 					this.regsock.Close();
-					byte[] uin = bindata.ReadWord(r, 2) == 0x05 ? (byte[])ParseTlvs(SnacBody(r), 0)[1] : null;
-					if (uin == null || uin.Length < 4) throw new IOException("registration refused");
+					TLVData ut = bindata.ReadWord(r, 2) == 0x05 ? new TLVList(SnacBody(r))[1] : null;
+					if (ut == null || ut.value.Length < 4) throw new IOException("registration refused");
+					byte[] uin = ut.value;
 					uint n = (uint)(uin[0] | uin[1] << 8 | uin[2] << 16 | uin[3] << 24);
 					if (this.OnGetUINImage != null) this.OnGetUINImage(n.ToString());
 				} catch (Exception e) {

@@ -43,7 +43,6 @@ namespace Jaltevo.Plugins.SaveDialogs
                 }
             }
             mChat.Core.ConfigParser.Instance["SAVEDIALOGS_UINS"] = sb.ToString();
-            mChat.Core.ConfigParser.Instance.Save(); // the exit saves no config otherwise
         }
 
 

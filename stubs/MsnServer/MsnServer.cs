@@ -270,9 +270,6 @@ namespace Stubs.Msn
 							sbCookies[cookie] = c.account.email;
 						c.Send("XFR " + tr + " SB 127.0.0.1:" + sbPort + " CKI " + cookie + " ");
 						break;
-					case "PNG":
-						c.Send("QNG 50");
-						break;
 					case "OUT":
 						SignOut(c);
 						return;
@@ -424,8 +421,6 @@ namespace Stubs.Msn
 							got += n;
 						}
 						Relay(c, body);
-						if (p[2] == "A")
-							c.Send("ACK " + tr);
 						break;
 					case "OUT":
 						Leave(c);

@@ -56,7 +56,6 @@ namespace OscarStub
 		public string Last = string.Empty;
 		public string Email = string.Empty;
 		public string City = string.Empty;
-		public string About = string.Empty;
 		public byte Gender;
 		public ushort Age;
 		/// <summary>Others need this account's authorization to put it in their lists.</summary>
@@ -504,7 +503,6 @@ namespace OscarStub
 				case 0x00130002:
 					s.Snac(0x13, 0x03, 0, reqid, new OscarWriter().Tlv(4, new OscarWriter().W(1000).W(100).W(200).W(200).W(1).W(1).ToArray()).ToArray());
 					break;
-				case 0x00130004:
 				case 0x00130005:
 				{
 					OscarWriter w = new OscarWriter().B(0).W(a.Ssi.Count);
@@ -788,7 +786,6 @@ namespace OscarStub
 			ushort subtype = m.RW();
 			switch (subtype)
 			{
-				case 0x04B2:
 				case 0x04D0:
 				{
 					OscarAccount u = this[m.RD().ToString()];
@@ -807,7 +804,7 @@ namespace OscarStub
 					w.RW(0).B(0).B(0).B(0).B(0).B(0);
 					MetaReply(s, reqid, 0x07DA, seq, w.ToArray(), true);
 					w = new OscarWriter().RW(0x00E6).B(0x0A);
-					Lnts(w, u.About);
+					Lnts(w, "");
 					MetaReply(s, reqid, 0x07DA, seq, w.ToArray(), false);
 					break;
 				}

@@ -123,6 +123,7 @@ namespace Tests.Support
                     try
                     {
                         Global.Plugins.StopPlugins();
+                        ConfigParser.Instance.Save();
                         typeof(gsForm).GetField("_cancel_form_close", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, false);
                         Form.Close();
                     }

@@ -237,12 +237,10 @@ namespace mChat.Core
 		}
 
 		/// <summary>
-		/// Merges a language file into the table; a missing file is skipped. The loader passes
-		/// paths with backslashes ("Plugins\..."), read here with the platform separator.
+		/// Merges a language file into the table; a missing file is skipped.
 		/// </summary>
 		public void LoadLangDataFile(string path)
 		{
-			path = path.Replace('\\', Path.DirectorySeparatorChar);
 			if (!File.Exists(path))
 				return;
 			string section = string.Empty;
@@ -273,19 +271,15 @@ namespace mChat.Core
 		private mgsAnimationCollection _animated_smileys = null;
 
 		/// <summary>
-		/// "code index code index ...", '_' standing for a space inside a code. The skin may give
-		/// its own list ("smileys_list") for its strip.
+		/// The skin's "smileys_list" for its strip: "code index code index ...", '_' standing for
+		/// a space inside a code.
 		/// </summary>
 		public string settings_smileys
 		{
 			get
 			{
 				if (_smileys_list == null)
-				{
 					_smileys_list = SkinData["smileys_list"];
-					if (_smileys_list == string.Empty)
-						_smileys_list = ":) 0 :-) 0 :( 1 :-( 1 ;) 2 ;-) 2 :D 3 :-D 3 :P 4 :-P 4 :O 5 :-O 5 8) 6 8-) 6 :'( 7";
-				}
 				return _smileys_list;
 			}
 		}
@@ -379,7 +373,7 @@ namespace mChat.Core
 			{
 				try
 				{
-					string dir = settings_LogPath.Replace('\\', Path.DirectorySeparatorChar);
+					string dir = settings_LogPath;
 					Directory.CreateDirectory(dir);
 					File.AppendAllText(Path.Combine(dir, "mChat.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + "\r\n", new UTF8Encoding(false));
 				}

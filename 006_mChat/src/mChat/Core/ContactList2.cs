@@ -21,10 +21,6 @@ namespace mChat.Core
 		public Hashtable Items = new Hashtable();
 		public Hashtable Groups = new Hashtable();
 
-		public ContactList2()
-		{
-		}
-
 		/// <summary>
 		/// Throws ArgumentException when a contact with the same FullID is already listed.
 		/// </summary>
@@ -71,6 +67,7 @@ namespace mChat.Core
 		{
 			lock (Items.SyncRoot)
 				Items.Clear();
+			Groups.Clear();
 		}
 
 		public void SetStatus(string proto, mChatProtocolStatus status)
@@ -86,7 +83,7 @@ namespace mChat.Core
 		}
 
 		/// <summary>
-		/// Replaces the list with the contents of the db; a missing file leaves it empty. The owner
+		/// Replaces the list and its groups with the contents of the db; a missing file leaves it empty. The owner
 		/// is the installed protocol named by the Proto option.
 		/// </summary>
 		public void Load(string path)
@@ -113,6 +110,7 @@ namespace mChat.Core
 				foreach (DictionaryEntry de in items)
 					Items.Add(de.Key, de.Value);
 			}
+			Groups.Clear();
 		}
 
 		/// <summary>
@@ -265,19 +263,16 @@ namespace mChat.Core
 		}
 
 		/// <summary>
-		/// Puts the x-status and client icons the protocol stored in nsave ("XStatus": x-status
-		/// number 1..37, drawn from row 4 of the icon strip on; "ClientIcon": strip index) on the
-		/// node: flags are {xstatus and client together, client icon, x-status icon, x-status
-		/// instead of the status icon}.
+		/// Puts the x-status icon the protocol stored in nsave ("XStatus": x-status number 1..37,
+		/// drawn from row 4 of the icon strip on) on the node: flags are {xstatus and client
+		/// together, client icon, x-status icon, x-status instead of the status icon}; no protocol
+		/// stores a client icon, so the first two have nothing to show.
 		/// </summary>
 		public void SetAdditionalIcons(mgsViewTreeNode node, ContactItem ci, bool[] flags)
 		{
 			int xst = ci.nsave.GetInt("XStatus", 0);
-			int client = ci.nsave.GetInt("ClientIcon", -1);
 			int xicon = (xst > 0 && ci.status != mChatProtocolStatus.Offline) ? 63 + xst : -1;
-			if (ci.status == mChatProtocolStatus.Offline)
-				client = -1;
-			int second = -1, third = -1;
+			int second = -1;
 			if (xicon != -1 && flags[3])
 			{
 				node.ImageIndex = xicon;
@@ -285,12 +280,8 @@ namespace mChat.Core
 			}
 			if (xicon != -1 && flags[2])
 				second = xicon;
-			if (client != -1 && flags[1] && (second == -1 || flags[0]))
-				third = client;
 			if (node.SecondImageIndex != second)
 				node.SecondImageIndex = second;
-			if (node.ThirdImageIndex != third)
-				node.ThirdImageIndex = third;
 		}
 	}
 }

@@ -34,6 +34,7 @@ namespace Evteto.Interface
             g.gtag = id;
             g.tn = new mgsViewTreeNode();
             g.tn.IsGroup = true;
+            g.tn.ImageIndex = 0;
             g.tn.Text = "<b>" + name + "</b>";
             g.tn.Tag = g;
             return g;

@@ -3265,6 +3265,7 @@ namespace Evteto.Interface
                 this._mchat_stopping = true;
                 // stop plugins
                 Global.Plugins.StopPlugins();
+                ConfigParser.Instance.Save();
                 this._cancel_form_close = false;
                 this.Close();
             }

@@ -10,14 +10,11 @@ namespace Microsoft.WindowsCE.Forms
 {
 	public struct Message
 	{
-		public IntPtr HWnd;
 		public int Msg;
-		public IntPtr WParam;
 		public IntPtr LParam;
-		public IntPtr Result;
 	}
 
-	public class MessageWindow : IDisposable
+	public class MessageWindow
 	{
 		public IntPtr Hwnd
 		{
@@ -25,10 +22,6 @@ namespace Microsoft.WindowsCE.Forms
 		}
 
 		protected virtual void WndProc(ref Message m)
-		{
-		}
-
-		public void Dispose()
 		{
 		}
 	}

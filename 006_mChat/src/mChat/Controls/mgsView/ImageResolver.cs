@@ -5,7 +5,6 @@
  * spaces, ReplaceSmileys first turns each code that contains a space into its '_' form, set apart
  * by spaces, so it stays one word.
  */
-using System;
 using System.Collections;
 using mChat.Core;
 
