@@ -811,7 +811,8 @@ namespace Jaltevo.Plugins.Icq {
 			MemoryStream c = new MemoryStream();
 			bindata.WriteRDWord(c, Convert.ToUInt32(this.loginUIN));
 			bindata.WriteRWord(c, type);
-			bindata.WriteRWord(c, this.meta_seq++);
+			lock (this.sendLock)
+				bindata.WriteRWord(c, this.meta_seq++);
 			if (subtype != null) bindata.WriteRWord(c, (ushort)subtype);
 			c.Write(data, 0, data.Length);
 			byte[] chunk = c.ToArray();
@@ -1135,10 +1136,13 @@ namespace Jaltevo.Plugins.Icq {
 			if (!this.online) return;
 			mChatContactInfo info = new mChatContactInfo();
 			info.ci = ci;
-			this.info_pending[this.meta_seq] = info;
 			MemoryStream u = new MemoryStream();
 			bindata.WriteRDWord(u, Convert.ToUInt32(ci.ID));
-			SendSnac(0x15, 0x02, Meta(0x07D0, (ushort)0x04D0, u.ToArray()));
+			// the key is the sequence number the request takes
+			lock (this.sendLock) {
+				this.info_pending[this.meta_seq] = info;
+				SendSnac(0x15, 0x02, Meta(0x07D0, (ushort)0x04D0, u.ToArray()));
+			}
 		}
 		#endregion
 

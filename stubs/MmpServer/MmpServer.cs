@@ -38,7 +38,6 @@ namespace MmpStub
 		public string From;
 		public string Subject;
 		public DateTime Date;
-		public bool Unread = true;
 	}
 
 	public class MmpAccount
@@ -67,18 +66,6 @@ namespace MmpStub
 				if (string.Compare(c.Email, email, true) == 0)
 					return c;
 			return null;
-		}
-
-		internal int UnreadMail
-		{
-			get
-			{
-				int n = 0;
-				foreach (MmpMail m in this.Mail)
-					if (m.Unread)
-						n++;
-				return n;
-			}
 		}
 	}
 
@@ -203,7 +190,7 @@ namespace MmpStub
 				m.Date = DateTime.UtcNow;
 				a.Mail.Add(m);
 				if (a.Online)
-					a.Session.Send(MRIM_CS_UNREAD_MAIL, 0, Pack((uint)a.UnreadMail, from, subject, UnixTime(m.Date)));
+					a.Session.Send(MRIM_CS_UNREAD_MAIL, 0, Pack((uint)a.Mail.Count, from, subject, UnixTime(m.Date)));
 			}
 		}
 
@@ -349,8 +336,8 @@ namespace MmpStub
 			a.ClientIdent = ident;
 			s.Send(MRIM_CS_LOGIN_ACK, seq, new byte[0]);
 			s.Send(MRIM_CS_CONTACT_LIST2, 0, this.ContactList(a));
-			s.Send(MRIM_CS_USER_INFO, 0, Pack("MESSAGES.TOTAL", a.Mail.Count.ToString(), "MESSAGES.UNREAD", a.UnreadMail.ToString(), "MRIM.NICKNAME", a.Nick));
-			s.Send(MRIM_CS_MAILBOX_STATUS, 0, Pack((uint)a.UnreadMail));
+			s.Send(MRIM_CS_USER_INFO, 0, Pack("MESSAGES.TOTAL", a.Mail.Count.ToString(), "MESSAGES.UNREAD", a.Mail.Count.ToString(), "MRIM.NICKNAME", a.Nick));
+			s.Send(MRIM_CS_MAILBOX_STATUS, 0, Pack((uint)a.Mail.Count));
 			foreach (MmpOfflineMessage m in a.Offline)
 				s.Send(MRIM_CS_OFFLINE_MESSAGE_ACK, 0, Pack(m.Uid, (uint)0, OfflineText(m)));
 			foreach (string from in a.AuthRequests)

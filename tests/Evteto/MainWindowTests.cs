@@ -358,6 +358,7 @@ namespace Tests.Evteto
         {
             W.Start(People);
             W.Contact("111").DisplayName = "Alicia";
+            ConfigParser.Instance["update_id"] = "77";
             W.Press("INTF_CLOSEWIN");
             Assert.True(Boot.Running);
             Assert.Empty(W.Proto.Seen);
@@ -366,6 +367,7 @@ namespace Tests.Evteto
             Assert.True(Boot.WaitFor(() => !Boot.Running, 20000));
             Assert.Equal(new[] { "Stop" }, W.Proto.Seen);
             Assert.Contains("111\tAlicia\t", File.ReadAllText(Boot.AppPath + "contacts.cdb"));
+            Assert.Contains("update_id=77", File.ReadAllText(Boot.AppPath + "Jaltevo.config"));
         }
 
         [Fact]

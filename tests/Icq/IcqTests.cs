@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -196,6 +197,10 @@ namespace Tests.Icq
             OscarAccount a = srv[A];
             Click("More statuses", "Working");
             Assert.True(Boot.WaitFor(() => (a.Status & 0xFFFF) == 0x6000 && Icon() == Global.Images["ST_ICQ_WORKING"]));
+            // a dropped connection comes back with the status it had
+            ((TcpClient)typeof(icqClient).GetField("sock", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p.ic)).Close();
+            Assert.True(Boot.WaitFor(() => !a.Online));
+            Assert.True(Boot.WaitFor(() => a.Online && (a.Status & 0xFFFF) == 0x6000, 10000));
             Click("Privacy", "Invisible to all");
             Assert.True(Boot.WaitFor(() => a.PrivacyMode == 2));
             Assert.Equal("2", ConfigParser.Instance["icq_privacy_status"]);

@@ -204,6 +204,7 @@ namespace Tests.Plugins
                 Assert.Contains("settings_historypath=History_work", File.ReadAllText(App + "work.config"));
                 Assert.Contains("trip_one", File.ReadAllText(App + "profiles.txt", Encoding.Unicode));
                 Assert.Empty(Global.Contacts.Items);
+                Assert.Empty(Global.Contacts.Groups);   // the old profile's groups go with its contacts
             }
             finally
             {
