@@ -82,17 +82,7 @@ namespace Tests.Chat
         /// <summary>The data of a settings row, as the Settings screen holds it.</summary>
         static mgsViewTreeSettingsData Row(ConfigView cv, string key)
         {
-            return Boot.Ui(() =>
-            {
-                foreach (mgsViewNodeCollection nc in ((Hashtable)Field(cv, "sections")).Values)
-                    for (int i = 0; i < nc.Values.Count; i++)
-                    {
-                        mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
-                        if (d != null && d.value[1] == key)
-                            return d;
-                    }
-                return null;
-            });
+            return (mgsViewTreeSettingsData)W.Row(cv, key).Tag;
         }
 
         /// <summary>Picks an item of the History menu under the INTF_INFO button, by index path.</summary>

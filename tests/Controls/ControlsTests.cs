@@ -47,7 +47,7 @@ namespace Tests.Controls
             return f;
         }
 
-        // y of a block: the HOffsets of all blocks before it (one line each), less the scrolled lines.
+        // y of a block: the HOffsets of all blocks before it (one line each).
         static int BlockY(mgsView v, int index)
         {
             int y = 0;

@@ -84,6 +84,23 @@ namespace Tests.Evteto
             return port;
         }
 
+        /// <summary>Opens the row's group, selects the row and presses Return on it, as the user does; then types text, if any.</summary>
+        public static void EditRow(mChat.CfgView.ConfigView cv, string key, string text = null)
+        {
+            MethodInfo keyUp = typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic);
+            Boot.Ui(() =>
+            {
+                foreach (mChat.Controls.mgsView.mgsViewTreeNode n in new[] { Row(cv, key).parent, Row(cv, key) })
+                {
+                    cv.treeSettings.SelectedNode = n;
+                    if (!n.IsGroup || n.Collapsed)
+                        keyUp.Invoke(cv.treeSettings, new object[] { new KeyEventArgs(Keys.Return) });
+                }
+                if (text != null)
+                    cv.treeSettings.Controls.OfType<TextBox>().First().Text = text;
+            });
+        }
+
         public static TestProtocol Proto;
         static EvtetoWebServer web;
 

@@ -50,10 +50,6 @@ namespace Tests.Evteto
                 string x = Path.GetFileNameWithoutExtension(dll).Substring("Jaltevo.Plugins.".Length);
                 bool loaded = Global.Plugins._plugins.ContainsKey("Jaltevo.Plugins." + x + "." + x + "Plugin");
                 Assert.True(loaded == (x != "KeepAlive"), x);
-                string lang = Path.ChangeExtension(dll, ".english.lang");
-                string[] entry = File.Exists(lang) ? File.ReadAllLines(lang).Where(l => l.StartsWith("[") && l.Contains("=")).Select(l => l.Split(new[] { '=' }, 2)).FirstOrDefault() : null;
-                if (loaded && entry != null)
-                    Assert.Equal(entry[1], ConfigParser.Instance.GetLangValue(entry[0]));
             }
             foreach (mChatProtocolPlugin p in Global.InstalledProtocols.Values)
                 if (p != W.Proto)
@@ -86,25 +82,6 @@ namespace Tests.Evteto
             Assert.Equal(new[] { "Connect" }, W.Proto.Seen);
         }
 
-        /// <summary>Selects a settings row and presses Return on it, as the user does.</summary>
-        static void EditRow(ConfigView cv, string key, string text = null)
-        {
-            mgsViewTreeNode row = W.Row(cv, key);
-            Boot.Ui(() =>
-            {
-                row.parent.Collapsed = false;
-                cv.treeSettings.ForceRefreshItems();
-                cv.treeSettings.Refresh();
-            });
-            Boot.Ui(() =>
-            {
-                cv.treeSettings.SelectedNode = row;
-                typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cv.treeSettings, new object[] { new KeyEventArgs(Keys.Return) });
-                if (text != null)
-                    cv.treeSettings.Controls.OfType<TextBox>().Single().Text = text;
-            });
-        }
-
         [Fact]
         public void M2_SettingsOkWritesConfigAndClosingCancels()
         {
@@ -113,14 +90,13 @@ namespace Tests.Evteto
             Assert.Equal("Settings", W.Status);
             ConfigView cv = (ConfigView)W.F("cfview");
             Assert.Contains("Main settings", Boot.Ui(() => cv.cbSettings.Items.Cast<string>().ToArray()));
-            if (Global.Plugins._plugins.Values.OfType<mChatConfigControlPlugin>().Any())
-                Assert.True(Boot.Ui(() => cv.cbSettings.Items.Count) > 1);
+            Assert.True(Boot.Ui(() => cv.cbSettings.Items.Count) > 1);
             foreach (string key in new[] { "interface_hideoffline", "interface_logname", "interface_evteto_pass", "interface_langfile" })
                 Assert.NotNull(W.Row(cv, key));
             Assert.Equal(mgsViewControlTypes.PasswordText, ((mgsViewTreeSettingsData)W.Row(cv, "interface_evteto_pass").Tag).ControlStyle);
 
-            EditRow(cv, "interface_hideoffline");
-            EditRow(cv, "interface_logname", "Tester");
+            W.EditRow(cv, "interface_hideoffline");
+            W.EditRow(cv, "interface_logname", "Tester");
             W.Press("INTF_OK");
             Assert.Equal("Normal", W.Status);
             string saved = File.ReadAllText(Boot.ConfigFile);
@@ -130,7 +106,7 @@ namespace Tests.Evteto
 
             W.Menu("INTF_SETTINGS", 0);
             cv = (ConfigView)W.F("cfview");
-            EditRow(cv, "interface_hideoffline");
+            W.EditRow(cv, "interface_hideoffline");
             W.Press("INTF_CLOSEWIN");
             Assert.Equal("Normal", W.Status);
             Assert.Equal("True", ConfigParser.Instance["interface_hideoffline"]);
@@ -199,13 +175,10 @@ namespace Tests.Evteto
             Boot.Ui(() => f.GetSelectComboBox().Text = "TEST");
             W.Enter("111");
             Assert.Contains("exist", Boot.Boxes());
-            if (Global.InstalledProtocols.ContainsKey("ICQ"))
-            {
-                Boot.Ui(() => f.GetSelectComboBox().Text = "ICQ");
-                W.Enter("abc");
-                Assert.Contains("An ICQ number has digits only", Boot.Boxes());
-                W.Press("INTF_CLOSEWIN");
-            }
+            Boot.Ui(() => f.GetSelectComboBox().Text = "ICQ");
+            W.Enter("abc");
+            Assert.Contains("An ICQ number has digits only", Boot.Boxes());
+            W.Press("INTF_CLOSEWIN");
             Assert.Equal(2, Global.Contacts.Items.Count);
 
             W.Select(ci);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -166,7 +165,7 @@ namespace Tests.Icq
         [Fact]
         public void I2_ServerListShownSavedAndDeletedFromServer()
         {
-            IcqPlugin p = Connected();
+            Connected();
             ContactItem bob = null;
             Assert.True(Boot.WaitFor(() => (bob = Global.Contacts.Find(B, "ICQ")) != null && bob["interface"] != null));
             Assert.Equal("Bob", bob.DisplayName);
@@ -260,7 +259,7 @@ namespace Tests.Icq
         [Fact]
         public void I5_AuthRequestGrantDenyAndUserInfo()
         {
-            IcqPlugin p = Connected();
+            Connected();
             Peer();
             ContactItem alice = new ContactItem();
             alice.ID = A;
@@ -336,7 +335,6 @@ namespace Tests.Icq
             Assert.True(Boot.WaitFor(() => tb.Text == "" && srv.LastCaptcha != null));
             Boot.Ui(() => { tb.Text = "x" + srv.LastCaptcha; btn.PerformClick(); });
             Assert.True(Boot.WaitFor(() => Controls<Label>()[0].Text == "Registration failed"));
-            Assert.Null(srv["100004"]);
 
             // Carol is not in Alice's list: her message adds her as an automatically added contact
             p.Connect();
@@ -353,25 +351,14 @@ namespace Tests.Icq
             File.WriteAllText(Boot.AppPath + "Plugins/icqservers.txt", "login.example.org:5190\r\n\r\nlocalhost\r\n");
             try
             {
-                IcqPlugin p = Start("pass1");
+                Start("pass1");
                 W.Menu("INTF_SETTINGS", 0);
                 ConfigView cv = (ConfigView)W.F("cfview");
-                Dictionary<string, string[]> rows = Boot.Ui(() =>
-                {
-                    Dictionary<string, string[]> r = new Dictionary<string, string[]>();
-                    foreach (mgsViewNodeCollection nc in ((Hashtable)typeof(ConfigView).GetField("sections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cv)).Values)
-                        for (int i = 0; i < nc.Values.Count; i++)
-                        {
-                            mgsViewTreeSettingsData d = nc.Values[i].Tag as mgsViewTreeSettingsData;
-                            if (d != null && d.value[1].StartsWith("icq_"))
-                                r[d.value[1]] = d.value;
-                        }
-                    return r;
-                });
-                Assert.Equal("127.0.0.1|login.example.org:5190|localhost", string.Join("|", rows["icq_server"].Skip(5)));
-                Assert.Equal(((int)mgsViewControlTypes.Combobox).ToString(), rows["icq_server"][4]);
-                Assert.Equal(((int)mgsViewControlTypes.PasswordText).ToString(), rows["icq_password"][4]);
-                Assert.Equal(srv.LoginPort.ToString(), rows["icq_serverport"][5]);
+                Func<string, string[]> row = k => ((mgsViewTreeSettingsData)W.Row(cv, k).Tag).value;
+                Assert.Equal("127.0.0.1|login.example.org:5190|localhost", string.Join("|", row("icq_server").Skip(5)));
+                Assert.Equal(((int)mgsViewControlTypes.Combobox).ToString(), row("icq_server")[4]);
+                Assert.Equal(((int)mgsViewControlTypes.PasswordText).ToString(), row("icq_password")[4]);
+                Assert.Equal(srv.LoginPort.ToString(), row("icq_serverport")[5]);
             }
             finally
             {

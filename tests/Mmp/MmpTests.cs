@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -224,16 +223,8 @@ namespace Tests.Mmp
             Assert.Equal(((int)mgsViewControlTypes.PasswordText).ToString(), rows[5][4]);
             Assert.Equal(((int)mgsViewControlTypes.Checkbox).ToString(), rows[3][4]);
 
-            Boot.Ui(() =>
-            {
-                // the MMP section, its group opened, then the check box: each with Return
-                cv.cbSettings.Text = "MMP";
-                foreach (mgsViewTreeNode n in new[] { W.Row(cv, "mmp_disable_mail_notify").parent, W.Row(cv, "mmp_disable_mail_notify") })
-                {
-                    cv.treeSettings.SelectedNode = n;
-                    typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cv.treeSettings, new object[] { new KeyEventArgs(Keys.Return) });
-                }
-            });
+            Boot.Ui(() => cv.cbSettings.Text = "MMP");
+            W.EditRow(cv, "mmp_disable_mail_notify");
             W.Press("INTF_OK");
             Assert.Contains("mmp_disable_mail_notify=True", File.ReadAllText(Boot.ConfigFile));
             Assert.True(p.mc.DisableMailNotify);

@@ -1,9 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Evteto.Interface;
 using Jaltevo.Plugins.MSN;
@@ -128,22 +126,6 @@ namespace Tests.Msn
             Boot.Stop();
         }
 
-        /// <summary>Opens the row's group, selects the row and presses Return on it, then types.</summary>
-        static void Edit(ConfigView cv, string key, string text)
-        {
-            MethodInfo keyUp = typeof(Control).GetMethod("OnKeyUp", BindingFlags.Instance | BindingFlags.NonPublic);
-            Boot.Ui(() =>
-            {
-                foreach (mgsViewTreeNode n in new[] { W.Row(cv, key).parent, W.Row(cv, key) })
-                {
-                    cv.treeSettings.SelectedNode = n;
-                    if (!n.IsGroup || n.Collapsed)
-                        keyUp.Invoke(cv.treeSettings, new object[] { new KeyEventArgs(Keys.Return) });
-                }
-                cv.treeSettings.Controls.OfType<TextBox>().First().Text = text;
-            });
-        }
-
         [Fact]
         public void N3_SettingsRowsShowAndSaveTheAccount()
         {
@@ -157,7 +139,7 @@ namespace Tests.Msn
             Assert.Equal(mgsViewControlTypes.Textbox, passport.ControlStyle);
             Assert.Equal(new[] { "apass", Alice }, new[] { pass.selected_value, passport.selected_value });
 
-            Edit(cv, "msn_passport", Carol);
+            W.EditRow(cv, "msn_passport", Carol);
             W.Press("INTF_OK");
             Assert.Contains("msn_passport=" + Carol, File.ReadAllText(Boot.ConfigFile));
             W.Menu("MSN", 0);

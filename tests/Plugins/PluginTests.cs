@@ -55,11 +55,6 @@ namespace Tests.Plugins
             return Global.Plugins._plugins["Jaltevo.Plugins." + x + "." + x + "Plugin"];
         }
 
-        static ContactItem Find(string id)
-        {
-            return Global.Contacts.Find("TEST\\" + id);
-        }
-
         static Menu.MenuItemCollection SettingsMenu()
         {
             return Boot.Form.toolBar.Items.Find(b => b.FunctionName == "INTF_SETTINGS").DropDownMenu.MenuItems;
@@ -82,28 +77,6 @@ namespace Tests.Plugins
             ConfigView cv = (ConfigView)typeof(gsForm).GetField("cfview", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Form);
             return Boot.Ui(() => Enumerable.Range(0, cv.tabControl.Count).Select(i => cv.tabControl.GetItem(i))
                 .First(t => t.Tag is mChatPlugin && ((mChatPlugin)t.Tag).Name() == plugin).tabsheet.Controls);
-        }
-
-        /// <summary>A click on the toolbar's OK button, through the toolbar's own click handler.</summary>
-        static void PressOk()
-        {
-            Boot.Ui(() =>
-            {
-                mgsToolbarButton b = Boot.Form.toolBar.Items.Find(x => x.FunctionName == "INTF_OK");
-                ToolBar tb = (ToolBar)typeof(mgsToolbar).GetField("toolbar", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Boot.Form.toolBar);
-                typeof(mgsToolbar).GetMethod("mgsToolbar_ButtonClickStandart", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(Boot.Form.toolBar, new object[] { tb, new ToolBarButtonClickEventArgs((ToolBarButton)b.owner) });
-            });
-        }
-
-        static void Incoming(ContactItem from, string text)
-        {
-            mChatMessage m = new mChatMessage();
-            m.frommsg = from;
-            m.tomsg = new ContactItem();
-            m.msgtext = text;
-            m.msgtime = "12:00";
-            Boot.Ui(() => Global.NotifyQueue.onIncomingMessage(m));
         }
 
         [DllImport("libdl.so.2")]
@@ -147,11 +120,11 @@ namespace Tests.Plugins
 
             Click(t[0]);
             Assert.Equal("True", ConfigParser.Instance["interface_disableallnotify"]);
-            Incoming(Find("111"), "one");
+            Boot.Ui(() => W.Incoming(W.Contact("111"), "one"));
             Assert.Equal(0, Boot.Ui(() => balloons.Count));
             Click(t[0]);
             Assert.Equal("False", ConfigParser.Instance["interface_disableallnotify"]);
-            Incoming(Find("111"), "two");
+            Boot.Ui(() => W.Incoming(W.Contact("111"), "two"));
             Assert.Equal(1, Boot.Ui(() => balloons.Count));
 
             Click(t[1]);
@@ -185,8 +158,8 @@ namespace Tests.Plugins
                 Assert.Equal(new[] { "Stop", "Start" }, proto.Seen.Where(s => s == "Stop" || s == "Start").ToArray());
                 Assert.Equal("work", ConfigParser.Instance["profiles_current"]);
                 Assert.Equal("History_work", ConfigParser.Instance.settings_HistoryPath);
-                Assert.Null(Find("111"));
-                Assert.True(Boot.WaitFor(() => Find("444") != null && Find("444")["interface"] != null));
+                Assert.Null(W.Contact("111"));
+                Assert.True(Boot.WaitFor(() => W.Contact("444") != null && W.Contact("444")["interface"] != null));
                 Assert.Contains("profiles_current=home", File.ReadAllText(App + "home.config"));
                 Assert.StartsWith("111\tAlice", File.ReadAllText(App + "home.cdb"));
                 Assert.True(Boot.Ui(() => Submenu("Profiles").Single(m => m.Checked).Text == "work"));
@@ -225,27 +198,27 @@ namespace Tests.Plugins
             Global.NotifyQueue.OnOutgoingMessage += m => sent.Add(((mChatMessage)m).tomsg.ID + ":" + ((mChatMessage)m).msgtext);
             Global.NotifyQueue.OnReceiveMessage += m => { if (!((mChatMessage)m).DenyWriteToHistory) shown.Add(((mChatMessage)m).msgtext); };   // not the history a new tab preloads
 
-            Incoming(Find("555"), "buy pills");
+            Boot.Ui(() => W.Incoming(W.Contact("555"), "buy pills"));
             Assert.Equal(new[] { "555:Please, type 'antispam' to pass through my anti-spam filter" }, sent);
             Assert.Empty(shown);
-            Incoming(Find("555"), "ok, antispam");
+            Boot.Ui(() => W.Incoming(W.Contact("555"), "ok, antispam"));
             Assert.Equal("555:Thanks, your messages will be delivered.", sent.Last());
             Assert.Equal(new[] { "buy pills" }, shown);
-            Incoming(Find("555"), "hi again");
-            Incoming(Find("111"), "hello");
+            Boot.Ui(() => W.Incoming(W.Contact("555"), "hi again"));
+            Boot.Ui(() => W.Incoming(W.Contact("111"), "hello"));
             Assert.Equal(new[] { "buy pills", "hi again", "hello" }, shown);
 
-            Incoming(Find("666"), "spam");
-            Incoming(Find("666"), "no idea");
+            Boot.Ui(() => W.Incoming(W.Contact("666"), "spam"));
+            Boot.Ui(() => W.Incoming(W.Contact("666"), "no idea"));
             Assert.Equal("666:Spamers - must die! :)", sent.Last());
-            Assert.Null(Find("666"));
+            Assert.Null(W.Contact("666"));
             Assert.Equal(3, shown.Count);
 
             // a stranger that never answered is removed when the plugin stops
-            Incoming(Find("777"), "psst");
+            Boot.Ui(() => W.Incoming(W.Contact("777"), "psst"));
             Boot.Stop();
-            Assert.Null(Find("777"));
-            Assert.NotNull(Find("555"));
+            Assert.Null(W.Contact("777"));
+            Assert.NotNull(W.Contact("555"));
         }
 
         static string[] Dials()
@@ -290,7 +263,7 @@ namespace Tests.Plugins
                     ListViewItem dialer = Boot.Ui(() => list.Items.Cast<ListViewItem>().Single(i => i.Text == "Dialer"));
                     Assert.Equal(!enable, Boot.Ui(() => dialer.Checked));
                     Boot.Ui(() => dialer.Checked = enable);
-                    PressOk();
+                    W.Press("INTF_OK");
                     Assert.Contains("The plugin list takes effect at the next start.", Boot.Boxes());
                     Assert.Equal(enable ? "" : "Jaltevo.Plugins.Dialer.dll ", ConfigParser.Instance.settings_disabledplugins);
 

@@ -36,7 +36,7 @@ namespace Tests.Support
     public static class Boot
     {
         public static readonly string AppPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
-        public static readonly List<string> MessageBoxes = new List<string>();
+        static readonly List<string> MessageBoxes = new List<string>();
         public static readonly List<Exception> Errors = new List<Exception>();
 
         static readonly Queue<DialogResult> answers = new Queue<DialogResult>();
