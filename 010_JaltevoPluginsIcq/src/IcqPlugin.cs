@@ -204,7 +204,8 @@ namespace Jaltevo.Plugins.Icq {
 				}
 			}
 
-			foreach (GSMenuItem i in this.menuDopStatus.MenuItems) {
+			// the full menu has no extra-status submenu: all its statuses sit under menuStatus
+			foreach (GSMenuItem i in (this.menuDopStatus ?? this.menuStatus).MenuItems) {
 				if (i.MenuItems.Count <= 0) {
 					i.Checked = i.SCode == this.event_status;
 				}

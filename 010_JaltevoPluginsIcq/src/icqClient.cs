@@ -136,6 +136,7 @@ namespace Jaltevo.Plugins.Icq {
 		private Timer reconnect_timer;
 		private bool online;
 		private bool user_stop;
+		private bool retrying;
 		private ushort flap_seq = (ushort)new Random().Next(0x7FFF);
 		private uint snac_id = 1;
 		private ushort meta_seq = 2;
@@ -268,16 +269,20 @@ namespace Jaltevo.Plugins.Icq {
 					if (this.OnNetworkError != null) this.OnNetworkError(ne);
 				}
 				StatusNotify(mChatProtocolStatus.Offline);
-				if (!this.user_stop && was_online && this.settings_autoreconnect)
+				// after a drop the next login, whoever starts it (the retry, the Dialer), sets the status
+				// held before it again; the retry goes on until a login succeeds or the user stops
+				if (!this.user_stop && was_online) {
+					this.settings_autostatus_set = this.status;
+					this.settings_changestatus = true;
+				}
+				this.retrying = !this.user_stop && (was_online || this.retrying);
+				if (this.retrying && this.settings_autoreconnect)
 					this.reconnect_timer = new Timer(new TimerCallback(Reconnect), null, 3000, Timeout.Infinite);
 			}
 		}
 
 		private void Reconnect(object state) {
 			if (this.user_stop) return;
-			// the status held before the drop is set again after login
-			this.settings_autostatus_set = this.status;
-			this.settings_changestatus = true;
 			Connect();
 		}
 

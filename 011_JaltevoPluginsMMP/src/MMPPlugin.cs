@@ -98,7 +98,8 @@ namespace Jaltevo.Plugins.MMP
 
 		private void NotifyQueue_OnAfterInitPlugins(object eventdata)
 		{
-			if (mChat.Core.ConfigParser.Instance.ReadBoolValue("mmp_autoconnect", false))
+			// raised by the plug-in loader and again by the window ("interface"): connect once, on the window's
+			if ("interface".Equals(eventdata) && mChat.Core.ConfigParser.Instance.ReadBoolValue("mmp_autoconnect", false))
 				this.mc.Connect();
 		}
 

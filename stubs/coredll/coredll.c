@@ -6,6 +6,8 @@
  *   FindWindow, MoveWindow      - the soft-keyboard button (mgsViewToolbar); a desktop has no such
  *                                 window, so FindWindow returns NULL.
  *   SystemIdleTimerReset        - KeepAlive; each call is counted, coredll_idle_resets() reads it.
+ *   NLedSetDevice               - the vibrator (gsForm); each time it is turned on is counted,
+ *                                 coredll_vibrations() reads it.
  *   GetSystemPowerStatusEx2     - SmartDisconnector; the power state comes from the environment
  *                                 variable COREDLL_BATTERY: unset means AC power, a number 0..100
  *                                 means running on battery with that charge left.
@@ -55,6 +57,28 @@ void SystemIdleTimerReset(void)
 int coredll_idle_resets(void)
 {
 	return idle_resets;
+}
+
+typedef struct {
+	DWORD LedNum;
+	int OffOnBlink;
+	int TotalCycleTime, OnTime, OffTime, MetaCycleOn, MetaCycleOff;
+} NLED_SETTINGS_INFO;
+
+static volatile int vibrations = 0;
+
+BOOL NLedSetDevice(DWORD deviceId, NLED_SETTINGS_INFO *info)
+{
+	if (deviceId != 2 || info == NULL)   /* NLED_SETTINGS_INFO_ID */
+		return 0;
+	if (info->OffOnBlink != 0)
+		__sync_fetch_and_add(&vibrations, 1);
+	return 1;
+}
+
+int coredll_vibrations(void)
+{
+	return vibrations;
 }
 
 typedef struct {

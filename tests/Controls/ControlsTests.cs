@@ -85,7 +85,7 @@ namespace Tests.Controls
 
                 // Empty space below the last line still reports, with no block.
                 v.SelectedText = string.Empty;
-                Assert.Equal(string.Empty, v.SelectedText);
+                Assert.Null(v.SelectedText);
                 v.items.Clear();
                 v.ForceRefreshItems();
                 v.Tap(5, 30);

@@ -85,7 +85,7 @@ namespace Tests.Evteto
         [Fact]
         public void M2_SettingsOkWritesConfigAndClosingCancels()
         {
-            W.Start(People);
+            W.Start(People, "interface_evteto_pass", "pw");
             W.Menu("INTF_SETTINGS", 0);
             Assert.Equal("Settings", W.Status);
             ConfigView cv = (ConfigView)W.F("cfview");
@@ -111,6 +111,11 @@ namespace Tests.Evteto
             Assert.Equal("Normal", W.Status);
             Assert.Equal("True", ConfigParser.Instance["interface_hideoffline"]);
             Assert.Equal(saved, File.ReadAllText(Boot.ConfigFile));
+
+            W.Menu("INTF_SETTINGS", 0);
+            W.EditRow((ConfigView)W.F("cfview"), "interface_evteto_pass");   // tapped and left as it is
+            W.Press("INTF_OK");
+            Assert.Equal("pw", ConfigParser.Instance["interface_evteto_pass"]);
         }
 
         [Fact]
@@ -139,6 +144,7 @@ namespace Tests.Evteto
             alice.status = mChatProtocolStatus.Online;
             Global.NotifyQueue.onContactChangeStatus(alice);
             Assert.Equal("<b>Friends</b> (1/2)", W.Face(alice).group.Text);
+            Assert.Equal((int)mChatProtocolStatus.Online + alice.ImageIndex, W.Face(alice).node.ImageIndex);
             Assert.Equal(2, W.Face(alice).node.SortLevel);
             Assert.Equal(3, W.Face(W.Contact("222")).node.SortLevel);
 
@@ -295,6 +301,8 @@ namespace Tests.Evteto
             W.Press("INTF_COPY");
             Assert.Equal("abc", Boot.Ui(() => mgsClipboard.Text));
             Boot.Ui(() => W.Face(alice).stb.Text = "x");
+            W.Press("INTF_COPY");   // nothing selected: the clipboard keeps its text
+            Assert.Equal("abc", Boot.Ui(() => mgsClipboard.Text));
             W.Press("INTF_PASTE");
             Assert.Contains("abc", Boot.Ui(() => W.Face(alice).stb.Text));
         }

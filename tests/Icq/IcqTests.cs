@@ -196,9 +196,14 @@ namespace Tests.Icq
             OscarAccount a = srv[A];
             Click("More statuses", "Working");
             Assert.True(Boot.WaitFor(() => (a.Status & 0xFFFF) == 0x6000 && Icon() == Global.Images["ST_ICQ_WORKING"]));
-            // a dropped connection comes back with the status it had
-            ((TcpClient)typeof(icqClient).GetField("sock", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p.ic)).Close();
-            Assert.True(Boot.WaitFor(() => !a.Online));
+            // a server gone for a while: the client retries until it is back and comes back with the status it had
+            int[] ports = { srv.LoginPort, srv.BosPort };
+            srv.Stop();
+            Assert.True(Boot.WaitFor(() => !a.Online && !p.Connected()));
+            System.Threading.Thread.Sleep(7000);   // the retries of the first 7 s fail
+            typeof(OscarServer).GetField("loginPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[0]);
+            typeof(OscarServer).GetField("bosPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[1]);
+            srv.Start();
             Assert.True(Boot.WaitFor(() => a.Online && (a.Status & 0xFFFF) == 0x6000, 10000));
             Click("Privacy", "Invisible to all");
             Assert.True(Boot.WaitFor(() => a.PrivacyMode == 2));
@@ -225,6 +230,28 @@ namespace Tests.Icq
             mChatMessage m = W.Received(incoming, B, "Cold one");
             Assert.Equal(mChatMessageType.StatusText, m.type);
             Assert.Equal("Cold one", m.info.StatusText);
+        }
+
+        [Fact]
+        public void I3_FullStatusMenuChecksTheChosenStatus()
+        {
+            Connected("icq_short_menu", "False");
+            Click("Status", "Away");
+            Assert.True(Boot.WaitFor(() => (srv[A].Status & 0xFFFF) == 0x0001));
+            MenuItem[] items = Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "ICQ").DropDownMenu.MenuItems.Cast<MenuItem>().First(x => x.Text == "Status").MenuItems.Cast<MenuItem>().ToArray());
+            Assert.True(Boot.WaitFor(() => items.Single(x => x.Checked).Text == "Away"));
+            Assert.Empty(Boot.Errors);
+        }
+
+        [Fact]
+        public void D1_AfterADropTheDialerBringsIcqBackWithItsStatus()
+        {
+            IcqPlugin p = Connected("icq_autoreconnect", "False");
+            Click("Away");
+            Assert.True(Boot.WaitFor(() => (srv[A].Status & 0xFFFF) == 0x0001));
+            ((TcpClient)typeof(icqClient).GetField("sock", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p.ic)).Close();
+            Assert.True(Boot.WaitFor(() => !p.Connected()));
+            Assert.True(Boot.WaitFor(() => p.Connected() && srv[A].Online && (srv[A].Status & 0xFFFF) == 0x0001, 10000));
         }
 
         [Fact]

@@ -120,6 +120,15 @@ namespace Tests.Mmp
         }
 
         [Fact]
+        public void R1_AutoconnectLogsInOnce()
+        {
+            MMPPlugin p = Start("pa", "mmp_autoconnect", "True");
+            Assert.True(Boot.WaitFor(() => p.Connected() && srv["a@mail.ru"].Online));
+            Thread.Sleep(1000);
+            Assert.Single((System.Collections.IList)typeof(MmpServer).GetField("sessions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(srv));
+        }
+
+        [Fact]
         public void R1_FailedConnectAndRefusedLoginReachTheNotifyQueue()
         {
             MMPPlugin p = Start("pa", "mmp_serverport", W.FreePort().ToString());
@@ -127,8 +136,7 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => errors.Count >= 1));
             Assert.Equal("MMP", errors[0].protocol);
             Assert.Equal(mChatNetworkStatus.NetworkError, errors[0].status);
-            object dialer = Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
-            Assert.True(Boot.WaitFor(() => "MMP".Equals(dialer.GetType().GetField("prot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer))));
+            Dialed();
 
             p = Start("wrong");
             errors.Clear();
@@ -136,6 +144,15 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => errors.Count >= 1));
             Assert.False(p.Connected());
             Assert.False(srv["a@mail.ru"].Online);
+            Dialed();
+        }
+
+        /// <summary>Waits until the Dialer has dialed for MMP's network error and handed on its reconnect, which would otherwise reach the next test's program.</summary>
+        static void Dialed()
+        {
+            object dialer = Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
+            Assert.True(Boot.WaitFor(() => "MMP".Equals(dialer.GetType().GetField("prot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer))
+                && (bool)dialer.GetType().GetField("connected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer)));
         }
 
         [Fact]

@@ -85,16 +85,16 @@ namespace Tests.Plugins
         static extern IntPtr dlsym(IntPtr handle, string name);
         delegate int Counter();
 
-        /// <summary>The stand-in's count of idle-timer resets; the plugin's import finds it on the library path, as this does.</summary>
-        static Counter IdleResets()
+        /// <summary>A count the stand-in keeps (idle-timer resets, vibrations); the program's imports find it on the library path, as this does.</summary>
+        static Counter Counted(string function)
         {
-            return (Counter)Marshal.GetDelegateForFunctionPointer(dlsym(dlopen("libcoredll.so", 2), "coredll_idle_resets"), typeof(Counter));
+            return (Counter)Marshal.GetDelegateForFunctionPointer(dlsym(dlopen("libcoredll.so", 2), function), typeof(Counter));
         }
 
         [Fact]
         public void K1_KeepAliveResetsIdleTimerAtOnceAndEvery20sUntilTurnedOff()
         {
-            Counter resets = IdleResets();
+            Counter resets = Counted("coredll_idle_resets");
             int n = resets();
             Start("", "plug_keepalive_enable", "True");
             mChatConfigControlPlugin ka = (mChatConfigControlPlugin)Plugin("KeepAlive");
@@ -108,9 +108,13 @@ namespace Tests.Plugins
         }
 
         [Fact]
-        public void NC1_ThreeTogglesSetTheirKeysAndNotificationsStopAndStart()
+        public void NC1_ThreeTogglesSetTheirKeysAndStopNotificationsSoundsAndVibration()
         {
-            gsForm f = Start(C("111", "Alice"));
+            File.WriteAllBytes(App + "in.wav", new byte[44]);
+            gsForm f = Start(C("111", "Alice"), "interface_sounds_incoming", "in.wav", "interface_playsound_gotonline", "True", "interface_sounds_gotonline", "in.wav");
+            ContactItem alice = W.Contact("111");
+            Counter vibrations = Counted("coredll_vibrations");
+            int v = vibrations();
             MenuItem[] t = Submenu("Notifications");
             Assert.Equal(new[] { "Show notifications", "Disable all sounds", "Vibration" }, t.Select(m => m.Text));
             Assert.Equal(new[] { true, false, true }, Boot.Ui(() => t.Select(m => m.Checked).ToArray()));
@@ -126,11 +130,27 @@ namespace Tests.Plugins
             Assert.Equal("False", ConfigParser.Instance["interface_disableallnotify"]);
             Boot.Ui(() => W.Incoming(W.Contact("111"), "two"));
             Assert.Equal(1, Boot.Ui(() => balloons.Count));
+            Assert.True(Boot.WaitFor(() => vibrations() == v + 2));   // "one" came silently but vibrated too
+            OpenNETCF.Win32.Sound.LastPlayed = null;
+            Boot.Ui(() => { alice.status = mChatProtocolStatus.Online; Global.NotifyQueue.onContactChangeStatus(alice); });
+            Assert.EndsWith("in.wav", OpenNETCF.Win32.Sound.LastPlayed);
 
             Click(t[1]);
             Click(t[2]);
             Assert.Equal("True", ConfigParser.Instance["interface_disable_all_sound"]);
             Assert.Equal("False", ConfigParser.Instance["vibration_enabled"]);
+            OpenNETCF.Win32.Sound.LastPlayed = null;
+            Boot.Ui(() =>
+            {
+                alice.status = mChatProtocolStatus.Offline;
+                Global.NotifyQueue.onContactChangeStatus(alice);
+                alice.status = mChatProtocolStatus.Online;
+                Global.NotifyQueue.onContactChangeStatus(alice);
+                W.Incoming(alice, "three");
+            });
+            Thread.Sleep(500);
+            Assert.Null(OpenNETCF.Win32.Sound.LastPlayed);
+            Assert.Equal(v + 2, vibrations());
             // Settings closing re-syncs the marks with the keys
             ConfigParser.Instance["interface_disableallnotify"] = "True";
             Boot.Ui(() => Global.NotifyQueue.onReloadConfig(null));
@@ -145,11 +165,11 @@ namespace Tests.Plugins
             {
                 Boot.Stop();   // the running program writes its own profiles.txt when it stops
                 File.WriteAllText(App + "profiles.txt", "home\r\nwork\r\n", Encoding.Unicode);
-                File.WriteAllText(App + "work.config", "interface_disablewelcomescreen=True\nsettings_historypath=History_work\nplug_keepalive_enable=True\n");
+                File.WriteAllText(App + "work.config", "interface_disablewelcomescreen=True\nsettings_historypath=History_work\nplug_keepalive_enable=True\nicq_uin=100002\n");
                 File.WriteAllText(App + "work.cdb", C("444", "Dave"));
-                Counter resets = IdleResets();
+                Counter resets = Counted("coredll_idle_resets");
                 int n = resets();
-                Start(C("111", "Alice"), "profiles_current", "home", "plug_keepalive_enable", "True");
+                Start(C("111", "Alice"), "profiles_current", "home", "plug_keepalive_enable", "True", "icq_uin", "100001");
                 Assert.True(Boot.WaitFor(() => resets() == n + 1));
                 Click(Submenu("Profiles").First(m => m.Text == "work"));
                 Assert.True(Boot.WaitFor(() => resets() == n + 2, 2000));   // KeepAlive restarted, not left dead
@@ -164,7 +184,18 @@ namespace Tests.Plugins
                 Assert.StartsWith("111\tAlice", File.ReadAllText(App + "home.cdb"));
                 Assert.True(Boot.Ui(() => Submenu("Profiles").Single(m => m.Checked).Text == "work"));
 
+                // "Change profile" in Settings, then OK: the switched-to profile stays in force
                 Control.ControlCollection tab = SettingsTab("Profiles manager v.0.2");
+                Boot.Ui(() =>
+                {
+                    tab.OfType<ComboBox>().Single().Text = "home";
+                    typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tab.OfType<Button>().First(), new object[] { EventArgs.Empty });
+                });
+                W.Press("INTF_OK");
+                Assert.Equal("100001", ConfigParser.Instance["icq_uin"]);
+                Assert.Contains("icq_uin=100001", File.ReadAllText(Boot.ConfigFile));
+
+                tab = SettingsTab("Profiles manager v.0.2");
                 Boot.Ui(() =>
                 {
                     tab.OfType<TextBox>().Single().Text = "trip one";
@@ -240,12 +271,13 @@ namespace Tests.Plugins
             Boot.Ui(() => Global.NotifyQueue.onNetworkError(new mChatNetworkErrorMessage { status = mChatNetworkStatus.NetworkError, protocol = "TEST" }));
             Guid work = new OpenNETCF.Net.ConnectionManager().EnumDestinations().Cast<OpenNETCF.Net.DestinationInfo>().Single(x => x.description == "Work").guid;
             Assert.Equal(new[] { "[dialer] connect " + work }, Dials().Skip(n).Select(l => l.Substring(l.IndexOf('[')).Trim()));
-            Assert.Equal(new[] { "Connect" }, proto.Seen.Where(s => s == "Connect"));
+            Assert.True(Boot.WaitFor(() => proto.Seen.Contains("Connect")));   // once the manager reports the link
 
             Start("");
             d = (mChatPlugin)Plugin("Dialer");
             n = Dials().Length;
             Assert.Equal("OK", Boot.Ui(() => d.ProcessCommand("CONNECT")));
+            Assert.True(Boot.WaitFor(() => (bool)d.GetType().GetField("connected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(d)));
             Assert.Equal("OK", Boot.Ui(() => d.ProcessCommand("CONNECT")));   // connected already: no second dial
             Assert.Equal(new[] { "[dialer] connect default" }, Dials().Skip(n).Select(l => l.Substring(l.IndexOf('[')).Trim()));
             Assert.Equal("доктор, что это?", Boot.Ui(() => d.ProcessCommand("DIAL")));

@@ -2,13 +2,15 @@
  * Stand-in for OpenNETCF.Net.ConnectionManager (the Windows CE Connection Manager that dials a
  * GPRS or other data connection). The destinations are the '|'-separated descriptions of the
  * setting "dialer_stub_destinations" (default "Internet|Work"); each gets a guid made from its
- * description, so it stays the same between runs. Connect dials at once: it sets Status to
- * Connected and raises OnConnect on the calling thread, or, while "dialer_stub_fail" is True,
- * sets ConnectionFailed and raises OnConnectionFailed. Every dial is logged with its target.
+ * description, so it stays the same between runs. Connect starts the dial and returns; like the
+ * device's, the manager reports the result later (half a second on) from a thread of its own: it
+ * sets Status to Connected and raises OnConnect, or, while "dialer_stub_fail" is True, sets
+ * ConnectionFailed and raises OnConnectionFailed. Every dial is logged with its target.
  */
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using mChat.Core;
 
 namespace OpenNETCF.Net
@@ -57,14 +59,20 @@ namespace OpenNETCF.Net
 		private void Dial(string target)
 		{
 			ConfigParser.Instance.ALog("[dialer] connect " + target);
-			if (ConfigParser.Instance["dialer_stub_fail"] == bool.TrueString)
+			bool fail = ConfigParser.Instance["dialer_stub_fail"] == bool.TrueString;
+			_status = ConnectionStatus.WaitingConnection;
+			new Thread(delegate()
 			{
-				_status = ConnectionStatus.ConnectionFailed;
-				if (OnConnectionFailed != null) OnConnectionFailed(this, EventArgs.Empty);
-				return;
-			}
-			_status = ConnectionStatus.Connected;
-			if (OnConnect != null) OnConnect(this, EventArgs.Empty);
+				Thread.Sleep(500);
+				if (fail)
+				{
+					_status = ConnectionStatus.ConnectionFailed;
+					if (OnConnectionFailed != null) OnConnectionFailed(this, EventArgs.Empty);
+					return;
+				}
+				_status = ConnectionStatus.Connected;
+				if (OnConnect != null) OnConnect(this, EventArgs.Empty);
+			}).Start();
 		}
 
 		private static Guid GuidOf(string description)

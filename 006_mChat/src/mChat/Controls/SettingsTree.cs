@@ -290,7 +290,8 @@ namespace mChat.Controls {
 
     /// <summary>
     /// Creates the control for the option type and places it over block. Its height comes from the
-    /// option's control_block, and its initial text comes from block.Text. Combo entries come from
+    /// option's control_block, and its initial text comes from block.Text (for a password, from the
+    /// stored selected_value, as block.Text holds the asterisks). Combo entries come from
     /// descriptor fields 6 onward and cannot be edited freely.
     /// </summary>
     public void StartEdit(mgsViewControlTypes type) {
@@ -325,7 +326,7 @@ namespace mChat.Controls {
       tb.Left = this.parent.Left + this.block.ClientRectangle.X;
       tb.Width = this.block.ClientRectangle.Width;
       tb.Height = this.dt.control_block.ClientRectangle.Height;
-      tb.Text = this.block.Text;
+      tb.Text = (type == mgsViewControlTypes.PasswordText) ? this.dt.selected_value : this.block.Text;
       this.parent.Controls.Add(tb);
       if (type == mgsViewControlTypes.Combobox) {
         tb.Width += this.dt.control_block.ClientRectangle.Width;

@@ -263,13 +263,15 @@ namespace mChat.Core
 		}
 
 		/// <summary>
-		/// Puts the x-status icon the protocol stored in nsave ("XStatus": x-status number 1..37,
-		/// drawn from row 4 of the icon strip on) on the node: flags are {xstatus and client
-		/// together, client icon, x-status icon, x-status instead of the status icon}; no protocol
-		/// stores a client icon, so the first two have nothing to show.
+		/// Puts the status icon ((int)status + ci.ImageIndex, as Load does) and the x-status icon
+		/// the protocol stored in nsave ("XStatus": x-status number 1..37, drawn from row 4 of the
+		/// icon strip on) on the node: flags are {xstatus and client together, client icon,
+		/// x-status icon, x-status instead of the status icon}; no protocol stores a client icon,
+		/// so the first two have nothing to show.
 		/// </summary>
 		public void SetAdditionalIcons(mgsViewTreeNode node, ContactItem ci, bool[] flags)
 		{
+			node.ImageIndex = (int)ci.status + ci.ImageIndex;
 			int xst = ci.nsave.GetInt("XStatus", 0);
 			int xicon = (xst > 0 && ci.status != mChatProtocolStatus.Offline) ? 63 + xst : -1;
 			int second = -1;

@@ -33,6 +33,15 @@ namespace Evteto.Interface
 
         [System.Runtime.InteropServices.DllImport("coredll.dll")]
         public static extern IntPtr SetParent(IntPtr hWndChild, IntPtr hWndNewParent);
+
+        // The vibrator is notification LED 1: NLedSetDevice(NLED_SETTINGS_INFO_ID, ...) turns it on and off
+        private struct NLED_SETTINGS_INFO
+        {
+            public int LedNum, OffOnBlink, TotalCycleTime, OnTime, OffTime, MetaCycleOn, MetaCycleOff;
+        }
+        [System.Runtime.InteropServices.DllImport("coredll.dll")]
+        static extern bool NLedSetDevice(int nDeviceId, ref NLED_SETTINGS_INFO pInput);
+        const int NLED_SETTINGS_INFO_ID=2;
         
 
         const int WS_CHILD=0x40000000;
@@ -153,6 +162,7 @@ namespace Evteto.Interface
         private bool _last_show_groups=false;
         private bool _last_hideemptygroups = false;
         private bool _enable_config_cache=false;
+        private bool _config_reloaded=false;
 
         private bool _last_show_tray_icon = false;
         
@@ -798,7 +808,7 @@ namespace Evteto.Interface
             }
             if (ci.status==mChatProtocolStatus.Online & ci.status!=LastNotifyStatus)
             {
-                bool playsound = ConfigParser.Instance.ReadBoolValue("interface_playsound_gotonline", false);
+                bool playsound = ConfigParser.Instance.ReadBoolValue("interface_playsound_gotonline", false)&!ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false);
                 if (playsound)
                 {
                     Sound.Play(ConfigParser.Instance.settings_apppath + this.interface_sounds_gotonline);
@@ -835,6 +845,17 @@ namespace Evteto.Interface
             this.treeView.ForceRefreshItems();
         }
 
+        private void Vibrate(object state)
+        {
+            NLED_SETTINGS_INFO led = new NLED_SETTINGS_INFO();
+            led.LedNum = 1;
+            led.OffOnBlink = 1;
+            NLedSetDevice(NLED_SETTINGS_INFO_ID, ref led);
+            System.Threading.Thread.Sleep(300);
+            led.OffOnBlink = 0;
+            NLedSetDevice(NLED_SETTINGS_INFO_ID, ref led);
+        }
+
         private void receiveMessage(object param)
         {
             mChatMessage msg = (mChatMessage)param;
@@ -862,9 +883,12 @@ namespace Evteto.Interface
                 this.CreateNotification(msg);
             }
 
-            if ((msg.InterfaceNotification!=mChatMessageNotificationType.Silent)&(msg.direction==mChatMessageDirection.Incoming)&(ConfigParser.Instance.ReadBoolValue("interface_playsound", true)))
+            if ((msg.InterfaceNotification!=mChatMessageNotificationType.Silent)&(msg.direction==mChatMessageDirection.Incoming))
             {
-                Sound.Play(ConfigParser.Instance.settings_apppath+this.interface_sounds_incoming);
+                if ((ConfigParser.Instance.ReadBoolValue("interface_playsound", true))&(!ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false)))
+                    Sound.Play(ConfigParser.Instance.settings_apppath+this.interface_sounds_incoming);
+                if (ConfigParser.Instance.ReadBoolValue("vibration_enabled", true))
+                    System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Vibrate));
             }
 
             // End notification code
@@ -1109,6 +1133,9 @@ namespace Evteto.Interface
         {
             if (this.FormStatus==mgsInterfaceStatus.Settings)
             {
+                // loaded from the Settings screen (a profile switch): its rows hold the old values,
+                // which leaving Settings must neither write back nor show again
+                this._config_reloaded = true;
                 return;
             }
             if ((this.cfview!=null)&(this._enable_config_cache))
@@ -1920,7 +1947,8 @@ namespace Evteto.Interface
 
         void HideSettings()
         {
-            cfview.ReadConfig();
+            if (!this._config_reloaded)
+                cfview.ReadConfig();
             bool fWasChanged = false;
 
             // 1 column change
@@ -1996,10 +2024,13 @@ namespace Evteto.Interface
 
         private void CloseSettings()
         {
-            if (this._enable_config_cache)
+            if (this._enable_config_cache & !this._config_reloaded)
                 this.cfview.HideConfig();
             else
                 this.cfview.DestroyConfig();
+            if (this._config_reloaded)
+                this.cfview = null;
+            this._config_reloaded = false;
 
             this.tabControl.Visible = this.show_contactlist;
             if (this.show_contactlist)

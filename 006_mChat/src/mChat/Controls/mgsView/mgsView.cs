@@ -324,7 +324,7 @@ namespace mChat.Controls.mgsView
 
         /// <summary>
         /// Text of the selected blocks in view order, a new line where the selection goes on in a
-        /// later line. Assigning clears the selection.
+        /// later line; null when no text is selected. Assigning clears the selection.
         /// </summary>
         public string SelectedText
         {
@@ -344,7 +344,7 @@ namespace mChat.Controls.mgsView
                     sb.Append(b.Text);
                     last_line = line;
                 }
-                return sb.ToString().Trim();
+                return (sb.Length == 0) ? null : sb.ToString().Trim();
             }
             set
             {
