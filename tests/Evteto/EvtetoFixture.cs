@@ -101,6 +101,17 @@ namespace Tests.Evteto
             });
         }
 
+        /// <summary>
+        /// Waits until the Dialer has dialed for the protocol's network error and handed on its reconnect,
+        /// which the Connection Manager reports later and would otherwise reach the next program started.
+        /// </summary>
+        public static bool Dialed(string protocol)
+        {
+            object dialer = Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
+            return Boot.WaitFor(() => protocol.Equals(dialer.GetType().GetField("prot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer))
+                && (bool)dialer.GetType().GetField("connected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer));
+        }
+
         public static TestProtocol Proto;
         static EvtetoWebServer web;
 

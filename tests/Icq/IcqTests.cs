@@ -353,6 +353,7 @@ namespace Tests.Icq
             p.Connect();
             Assert.True(Boot.WaitFor(() => errors.Count == 1 && errors[0].protocol == "ICQ" && errors[0].status == mChatNetworkStatus.NetworkError));
             Assert.False(p.Connected());
+            Assert.True(W.Dialed("ICQ"));
 
             p = Start("pass1");
             Click("Extras", "New UIN");

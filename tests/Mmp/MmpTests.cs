@@ -136,7 +136,7 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => errors.Count >= 1));
             Assert.Equal("MMP", errors[0].protocol);
             Assert.Equal(mChatNetworkStatus.NetworkError, errors[0].status);
-            Dialed();
+            Assert.True(W.Dialed("MMP"));
 
             p = Start("wrong");
             errors.Clear();
@@ -144,15 +144,7 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => errors.Count >= 1));
             Assert.False(p.Connected());
             Assert.False(srv["a@mail.ru"].Online);
-            Dialed();
-        }
-
-        /// <summary>Waits until the Dialer has dialed for MMP's network error and handed on its reconnect, which would otherwise reach the next test's program.</summary>
-        static void Dialed()
-        {
-            object dialer = Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
-            Assert.True(Boot.WaitFor(() => "MMP".Equals(dialer.GetType().GetField("prot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer))
-                && (bool)dialer.GetType().GetField("connected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialer)));
+            Assert.True(W.Dialed("MMP"));
         }
 
         [Fact]
