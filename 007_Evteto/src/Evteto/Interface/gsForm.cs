@@ -42,6 +42,7 @@ namespace Evteto.Interface
         [System.Runtime.InteropServices.DllImport("coredll.dll")]
         static extern bool NLedSetDevice(int nDeviceId, ref NLED_SETTINGS_INFO pInput);
         const int NLED_SETTINGS_INFO_ID=2;
+        private System.Threading.Timer vibrate_off;
         
 
         const int WS_CHILD=0x40000000;
@@ -845,14 +846,11 @@ namespace Evteto.Interface
             this.treeView.ForceRefreshItems();
         }
 
-        private void Vibrate(object state)
+        private void Vibrate(object on)
         {
             NLED_SETTINGS_INFO led = new NLED_SETTINGS_INFO();
             led.LedNum = 1;
-            led.OffOnBlink = 1;
-            NLedSetDevice(NLED_SETTINGS_INFO_ID, ref led);
-            System.Threading.Thread.Sleep(300);
-            led.OffOnBlink = 0;
+            led.OffOnBlink = ((bool)on)?1:0;
             NLedSetDevice(NLED_SETTINGS_INFO_ID, ref led);
         }
 
@@ -888,7 +886,10 @@ namespace Evteto.Interface
                 if ((ConfigParser.Instance.ReadBoolValue("interface_playsound", true))&(!ConfigParser.Instance.ReadBoolValue("interface_disable_all_sound", false)))
                     Sound.Play(ConfigParser.Instance.settings_apppath+this.interface_sounds_incoming);
                 if (ConfigParser.Instance.ReadBoolValue("vibration_enabled", true))
-                    System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Vibrate));
+                {
+                    this.Vibrate(true);
+                    this.vibrate_off = new System.Threading.Timer(new System.Threading.TimerCallback(Vibrate), false, 300, System.Threading.Timeout.Infinite);
+                }
             }
 
             // End notification code
