@@ -270,19 +270,20 @@ namespace Jaltevo.Plugins.Icq {
 				}
 				StatusNotify(mChatProtocolStatus.Offline);
 				// after a drop the next login, whoever starts it (the retry, the Dialer), sets the status
-				// held before it again; the retry goes on until a login succeeds or the user stops
+				// held before it again; the retry goes on until a login succeeds, the server refuses it
+				// or the user stops
 				if (!this.user_stop && was_online) {
 					this.settings_autostatus_set = this.status;
 					this.settings_changestatus = true;
 				}
-				this.retrying = !this.user_stop && (was_online || this.retrying);
+				this.retrying = !this.user_stop && (was_online || this.retrying) && kind != mChatNetworkStatus.ProtocolError;
 				if (this.retrying && this.settings_autoreconnect)
 					this.reconnect_timer = new Timer(new TimerCallback(Reconnect), null, 3000, Timeout.Infinite);
 			}
 		}
 
 		private void Reconnect(object state) {
-			if (this.user_stop) return;
+			if (this.user_stop || !this.retrying) return;
 			Connect();
 		}
 

@@ -233,6 +233,24 @@ namespace Tests.Icq
         }
 
         [Fact]
+        public void I3_ARetryTheServerRefusesShowsOneBoxAndEndsTheRetries()
+        {
+            IcqPlugin p = Connected();
+            int[] ports = { srv.LoginPort, srv.BosPort };
+            srv.Stop();
+            Assert.True(Boot.WaitFor(() => !p.Connected()));
+            System.Threading.Thread.Sleep(4000);   // the Dialer's reconnect and the first retry find no server
+            srv[A].Password = "changed elsewhere";
+            typeof(OscarServer).GetField("loginPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[0]);
+            typeof(OscarServer).GetField("bosPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[1]);
+            srv.Start();
+            Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("ICQ: wrong UIN or password"), 10000));
+            System.Threading.Thread.Sleep(7000);
+            Assert.Single(Boot.Boxes(), "ICQ: wrong UIN or password");
+            Assert.False(p.Connected());
+        }
+
+        [Fact]
         public void I3_FullStatusMenuChecksTheChosenStatus()
         {
             Connected("icq_short_menu", "False");

@@ -209,6 +209,13 @@ namespace Tests.Plugins
                 Assert.Contains("trip_one", File.ReadAllText(App + "profiles.txt", Encoding.Unicode));
                 Assert.Empty(Global.Contacts.Items);
                 Assert.Empty(Global.Contacts.Groups);   // the old profile's groups go with its contacts
+                // then, in the same Settings visit, the ICQ user is edited: OK stores it
+                ConfigView cv = (ConfigView)W.F("cfview");
+                Boot.Ui(() => cv.cbSettings.Text = "ICQ");
+                W.EditRow(cv, "icq_uin", "100003");
+                W.Press("INTF_OK");
+                Assert.Equal("100003", ConfigParser.Instance["icq_uin"]);
+                Assert.Contains("icq_uin=100003", File.ReadAllText(Boot.ConfigFile));
             }
             finally
             {

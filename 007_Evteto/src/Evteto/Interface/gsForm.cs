@@ -163,7 +163,6 @@ namespace Evteto.Interface
         private bool _last_show_groups=false;
         private bool _last_hideemptygroups = false;
         private bool _enable_config_cache=false;
-        private bool _config_reloaded=false;
 
         private bool _last_show_tray_icon = false;
         
@@ -1134,9 +1133,11 @@ namespace Evteto.Interface
         {
             if (this.FormStatus==mgsInterfaceStatus.Settings)
             {
-                // loaded from the Settings screen (a profile switch): its rows hold the old values,
-                // which leaving Settings must neither write back nor show again
-                this._config_reloaded = true;
+                // loaded from the Settings screen (a profile switch): the screen is built again
+                // from the loaded config, so OK writes it with the edits made after
+                this.cfview.DestroyConfig();
+                this.cfview = new ConfigView();
+                this.cfview.CreateConfig(this);
                 return;
             }
             if ((this.cfview!=null)&(this._enable_config_cache))
@@ -1948,8 +1949,7 @@ namespace Evteto.Interface
 
         void HideSettings()
         {
-            if (!this._config_reloaded)
-                cfview.ReadConfig();
+            cfview.ReadConfig();
             bool fWasChanged = false;
 
             // 1 column change
@@ -2025,13 +2025,10 @@ namespace Evteto.Interface
 
         private void CloseSettings()
         {
-            if (this._enable_config_cache & !this._config_reloaded)
+            if (this._enable_config_cache)
                 this.cfview.HideConfig();
             else
                 this.cfview.DestroyConfig();
-            if (this._config_reloaded)
-                this.cfview = null;
-            this._config_reloaded = false;
 
             this.tabControl.Visible = this.show_contactlist;
             if (this.show_contactlist)
