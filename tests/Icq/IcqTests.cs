@@ -106,6 +106,18 @@ namespace Tests.Icq
             return Boot.Ui(() => Boot.Form.toolBar.Items.Find(b => b.FunctionName == "ICQ").ImageIndex);
         }
 
+        /// <summary>Stops the OSCAR stand-in until the client has dropped and ms more have passed, then starts it again on the same ports.</summary>
+        void Outage(IcqPlugin p, int ms)
+        {
+            int[] ports = { srv.LoginPort, srv.BosPort };
+            srv.Stop();
+            Assert.True(Boot.WaitFor(() => !p.Connected()));
+            System.Threading.Thread.Sleep(ms);
+            typeof(OscarServer).GetField("loginPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[0]);
+            typeof(OscarServer).GetField("bosPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[1]);
+            srv.Start();
+        }
+
         /// <summary>Clicks the item with this text in the ICQ toolbar drop-down (searched in depth).</summary>
         static void Click(params string[] path)
         {
@@ -197,13 +209,7 @@ namespace Tests.Icq
             Click("More statuses", "Working");
             Assert.True(Boot.WaitFor(() => (a.Status & 0xFFFF) == 0x6000 && Icon() == Global.Images["ST_ICQ_WORKING"]));
             // a server gone for a while: the client retries until it is back and comes back with the status it had
-            int[] ports = { srv.LoginPort, srv.BosPort };
-            srv.Stop();
-            Assert.True(Boot.WaitFor(() => !a.Online && !p.Connected()));
-            System.Threading.Thread.Sleep(7000);   // the retries of the first 7 s fail
-            typeof(OscarServer).GetField("loginPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[0]);
-            typeof(OscarServer).GetField("bosPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[1]);
-            srv.Start();
+            Outage(p, 7000);   // the retries of the first 7 s fail
             Assert.True(Boot.WaitFor(() => a.Online && (a.Status & 0xFFFF) == 0x6000, 10000));
             Click("Privacy", "Invisible to all");
             Assert.True(Boot.WaitFor(() => a.PrivacyMode == 2));
@@ -236,14 +242,8 @@ namespace Tests.Icq
         public void I3_ARetryTheServerRefusesShowsOneBoxAndEndsTheRetries()
         {
             IcqPlugin p = Connected();
-            int[] ports = { srv.LoginPort, srv.BosPort };
-            srv.Stop();
-            Assert.True(Boot.WaitFor(() => !p.Connected()));
-            System.Threading.Thread.Sleep(4000);   // the Dialer's reconnect and the first retry find no server
-            srv[A].Password = "changed elsewhere";
-            typeof(OscarServer).GetField("loginPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[0]);
-            typeof(OscarServer).GetField("bosPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(srv, ports[1]);
-            srv.Start();
+            srv[A].Password = "changed elsewhere";   // meanwhile: the live session doesn't log in again
+            Outage(p, 4000);   // the Dialer's reconnect and the first retry find no server
             Assert.True(Boot.WaitFor(() => Boot.Boxes().Contains("ICQ: wrong UIN or password"), 10000));
             System.Threading.Thread.Sleep(7000);
             Assert.Single(Boot.Boxes(), "ICQ: wrong UIN or password");
