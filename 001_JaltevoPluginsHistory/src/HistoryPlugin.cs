@@ -40,7 +40,7 @@ namespace Jaltevo.Plugins.History
 
 		string _prefilter = string.Empty;
 
-		GSMenuItem itemopenwith;
+		GSMenuItem itemopenwith = new GSMenuItem();
 		
 		public HistoryPlugin()
 		{
@@ -682,13 +682,14 @@ namespace Jaltevo.Plugins.History
 				_dd = "<";
 			}
 
+			FileStream f = null;
 			try
 			{
 				string filename = ReplaceProhibitedSymbols(ci.ID);
 
 				Directory.CreateDirectory(ConfigParser.Instance.GetAbsolutePath(ConfigParser.Instance.settings_HistoryPath));
 				string fl = ConfigParser.Instance.GetAbsolutePath(ConfigParser.Instance.settings_HistoryPath) + filename + ".txt";
-				FileStream f = new FileStream(fl, FileMode.Append, FileAccess.Write);
+				f = new FileStream(fl, FileMode.Append, FileAccess.Write);
 
 				long fpos = f.Length;
 				int flen = 0;
@@ -738,6 +739,10 @@ namespace Jaltevo.Plugins.History
 			catch (Exception ex)
 			{
 				ConfigParser.Instance.Log("! exception [" + ex.Message + "]");
+			}
+			finally
+			{
+				if (f != null) f.Close();
 			}
 		}
 

@@ -135,6 +135,8 @@ namespace Tests.Chat
             Mouse(c, "Down", 3, top[0] + 4 - c.ScrollPos);
             Mouse(c, "Move", c.Width - 30, top[1] + 4 - c.ScrollPos);
             Mouse(c, "Up", c.Width - 30, top[1] + 4 - c.ScrollPos);
+            Mouse(c, "Down", c.Width - 30, top[1] + 4 - c.ScrollPos);   // a tap on the selection's end keeps it
+            Mouse(c, "Up", c.Width - 30, top[1] + 4 - c.ScrollPos);
             Menu.MenuItemCollection menu = c.ContextMenu.MenuItems;
             Assert.Equal(new[] { "Copy", "Clear all", "-", "Copy Link", "Open Link", "Save Link to bookmarks" }, Boot.Ui(() => menu.Cast<MenuItem>().Select(m => m.Text).ToArray()));
             Boot.Ui(() => menu[0].PerformClick());
@@ -177,6 +179,12 @@ namespace Tests.Chat
             Assert.True(Boot.WaitFor(() => c.ScrollPos == 0, 20000));
             System.Threading.Thread.Sleep(500);
             Mouse(c, "Up", 3, -20);
+
+            Boot.Ui(() => c.DeleteMessage(29));   // the current message, in the selection
+            Assert.EndsWith("line 28", Boot.Ui(() => c.GetSelectedText()));
+            int narrow = Boot.Ui(() => ((Control)Field(c, "scroll_bar")).Width + 2 * (int)Field(c, "horiz_ident") + 3);
+            Boot.Ui(() => { c.Width = narrow; c.AddMessage(ChatMessageType.Incoming, "12:00", "Alice", "wide", false, false); });   // narrower than one letter
+            Assert.Equal(30, c.Count);
             Assert.Empty(Boot.Errors);
         }
 
@@ -211,6 +219,8 @@ namespace Tests.Chat
             Assert.Equal(12, Boot.Ui(() => c.FontSize));
             W.Incoming(alice, "no smiley :)");
             Assert.DoesNotContain(Elements(c, c.Count - 1), e => e is ImageElement);
+            W.Incoming(alice, "mail @ home: a@example.org");
+            Assert.Contains(Elements(c, c.Count - 1), e => e.Type == Element.ElType.Link && e.AlternateText == "a@example.org");
             Assert.Empty(Boot.Errors);
         }
 

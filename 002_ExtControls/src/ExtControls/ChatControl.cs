@@ -467,6 +467,8 @@ namespace ExtControls
 			{
 				visible_smiles.Clear();
 				items.RemoveAt(index);
+				if (curr_item_index >= index) curr_item_index--;
+				selection.used = false;
 			}
 
 			CalculateCoordinates();

@@ -341,7 +341,7 @@ namespace ExtControls
 							{
 								string t1 = text.Substring(begin, i - begin);
 								int w1 = (int)(g.MeasureString(t1, font).Width + 0.5f);
-								if (w1 <= lastw)
+								if (w1 <= lastw || i == begin + 1)
 								{
 									TextElement e2 = new TextElement(t1, alt_text, true, Element.Pos.Concat, elem_type);
 									elements.Add(e2);
@@ -482,6 +482,8 @@ namespace ExtControls
 				begin = iprev;
 				end   = inext;
 			}
+			else
+				FindMailLink(text, index + 1, out begin, out end);
 		}
 
 		public void ParseAndAddText(string text,

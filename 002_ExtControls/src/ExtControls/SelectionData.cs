@@ -54,7 +54,7 @@ namespace ExtControls
 
         static public bool operator >(SelectionData v1, SelectionData v2)
         {
-            return !IsLessIntern(v1, v2);
+            return IsLessIntern(v2, v1);
         }
 
         static public bool operator ==(SelectionData v1, SelectionData v2)

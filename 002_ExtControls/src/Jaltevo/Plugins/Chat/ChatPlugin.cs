@@ -313,7 +313,9 @@ namespace Jaltevo.Plugins.Chat
             last_use_smiles = mChat.Core.ConfigParser.Instance.ReadBoolValue("newchat_use_smiles", false);
             last_anim_smiles = optSmilesAnimated;
 
-            SizeF height_sizeF = tab_control.CreateGraphics().MeasureString("#", tab_control.Font);
+            Graphics tab_gr = tab_control.CreateGraphics();
+            SizeF height_sizeF = tab_gr.MeasureString("#", tab_control.Font);
+            tab_gr.Dispose();
             int left_indent = (int) (height_sizeF.Height + 1)/3;
             mChat.Controls.mgsTabItem tabitem = tab_control.AddItem(mChat.Core.ConfigParser.Instance.GetLangValue("[plug.newchat]config"), Color.LightGray);
             tabitem.Tag = this;
@@ -322,7 +324,9 @@ namespace Jaltevo.Plugins.Chat
             
             Label preset_label = new Label();
             preset_label.Text = mChat.Core.ConfigParser.Instance.GetLangValue("[plug.newchat]preset") + ": ";
-            preset_label.Width = (int)(tabitem.CreateGraphics().MeasureString(preset_label.Text, preset_label.Font).Width + 4);
+            Graphics item_gr = tabitem.CreateGraphics();
+            preset_label.Width = (int)(item_gr.MeasureString(preset_label.Text, preset_label.Font).Width + 4);
+            item_gr.Dispose();
             preset_label.Top = left_indent;
             preset_label.Left = left_indent;
 
