@@ -110,9 +110,9 @@ namespace Jaltevo.Plugins.Icq
     }
 
     /// <summary>
-    /// Groups and items both draw from max_item_id, so successive calls never repeat an id within
-    /// this collection. The new item is not added to Items. The ushort cast wraps, so 65536 becomes
-    /// 0.
+    /// Groups draw from max_group_id and items from max_item_id, so successive calls never repeat
+    /// an id within this collection. The new item is not added to Items. The ushort cast wraps, so
+    /// 65536 becomes 0.
     /// </summary>
     public SSI_Item CreateNewItem(string Name, icqSSIType item_type)
     {
@@ -121,7 +121,7 @@ namespace Jaltevo.Plugins.Icq
       if (item_type==icqSSIType.Group) 
       {
         // Groups are identified by GroupID, so the fresh number goes there and ID stays 0.
-        item.GroupID = (ushort)this.max_item_id;
+        item.GroupID = (ushort)++this.max_group_id;
       }
       else
       {

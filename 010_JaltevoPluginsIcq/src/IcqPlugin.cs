@@ -187,16 +187,16 @@ namespace Jaltevo.Plugins.Icq {
 			this.BeginInvoke(new EventHandler(MenuInvoke));
 		}
 		private void MenuInvoke(object sender, EventArgs args) {
-			// On "MSP" the main statuses sit under menuStatus; elsewhere they are direct items of
-			// the toolbar context menu. Items with submenus are skipped so only leaf statuses get
-			// a check mark.
+			// On "MSP" the main statuses sit under menuStatus; elsewhere the short menu puts them
+			// straight into the toolbar context menu. Items with submenus are skipped so only leaf
+			// statuses get a check mark.
 			if (Global.RunningDevice == "MSP") {
 				foreach (GSMenuItem i in this.menuStatus.MenuItems) {
 					if (i.MenuItems.Count <= 0) {
 						i.Checked = i.SCode == this.event_status;
 					}
 				}
-			} else {
+			} else if (this.menuDopStatus != null) {
 				foreach (GSMenuItem i in this.cm.MenuItems) {
 					if (i.MenuItems.Count <= 0) {
 						i.Checked = i.SCode == this.event_status;

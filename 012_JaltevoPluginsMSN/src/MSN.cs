@@ -191,6 +191,9 @@ namespace Jaltevo.Plugins.MSN
                 catch
                 {
                     repeat--;
+                    // a request is sent only once: the next try needs a new one
+                    webRequest = System.Net.WebRequest.Create(DALoginUrl);
+                    webRequest.Headers["Authorization"] = ss;
                     continue;
                 }
                 break;

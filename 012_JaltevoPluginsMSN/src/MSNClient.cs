@@ -19,8 +19,6 @@ namespace Jaltevo.Plugins.MSN
 		private MSNServerSender server_sender;
 		private MSNServerReceiver receiver;
 		private bool _authentificated = false;
-		private MSNServerReceiver rng_recv;
-		private MSNServerSender rng_send;
 
 		public event MSNEventPacket OnReceivePacket;
 		public event MSNEvent OnNetworkError;
@@ -34,8 +32,7 @@ namespace Jaltevo.Plugins.MSN
 		{
 			get
 			{
-				this._sequence++;
-				return this._sequence;
+				return Interlocked.Increment (ref this._sequence);
 			}
 		}
 
@@ -56,7 +53,7 @@ namespace Jaltevo.Plugins.MSN
 
 		int _sequence = 1;
 
-		Hashtable messages = new Hashtable ();
+		Hashtable messages = Hashtable.Synchronized (new Hashtable ());
 
 		public void Connect ()
 		{
@@ -372,31 +369,40 @@ namespace Jaltevo.Plugins.MSN
 		private void rng_connector_OnServerConnect (object Sender, object args)
 		{
 			Socket rng_socket = (Socket) args;
-			this.rng_recv = new MSNServerReceiver ();
-			this.rng_recv.ServerSocket = rng_socket;
-			this.rng_recv.OnReceivePacket += new MSNEventPacket (this.rng_recv_OnReceivePacket);
+			MSNServerReceiver rng_recv = new MSNServerReceiver ();
+			rng_recv.ServerSocket = rng_socket;
+			rng_recv.OnReceivePacket += new MSNEventPacket (this.rng_recv_OnReceivePacket);
 			string[] words = (string[]) ((MSNClientServerConnector) Sender).ThreadData;
-			this.rng_send = new MSNServerSender ();
-			this.rng_send.ServerSocket = rng_socket;
+			MSNServerSender rng_send = new MSNServerSender ();
+			rng_send.ServerSocket = rng_socket;
+			// each invitation keeps its own session: the receiver carries its sender
+			rng_recv.owner = rng_send;
 			int i1 = 1;
 			string send_string = "ANS {0} {1} {2} {3}\r\n";
 			send_string = String.Format (send_string,
 				i1, this.passport, words[4], words[1]);
-			this.rng_send.Send (send_string);
+			rng_send.Send (send_string);
 			i1++;
-			Thread ss = new Thread (new ThreadStart (this.rng_recv.StartReceiver));
-			this.rng_recv.thread = ss;
+			Thread ss = new Thread (new ThreadStart (rng_recv.StartReceiver));
+			rng_recv.thread = ss;
 			ss.Start ();
 		}
 
 		private void rng_recv_OnReceivePacket (object Sender, MSNPacket packet)
 		{
+			MSNServerReceiver rng_recv = (MSNServerReceiver) Sender;
 			switch (packet.command)
 			{
 				case "MSG":
+					// a typing notice comes before the text: the session stays open for it
+					if (packet.data.IndexOf ("text/x-msmsgscontrol") != -1)
+						break;
 					this.ParseIncomingMessage (packet);
-					this.rng_send.Send ("OUT\r\n");
-					this.rng_recv.Close ();
+					((MSNServerSender) rng_recv.owner).Send ("OUT\r\n");
+					rng_recv.Close ();
+					break;
+				case "BYE":
+					rng_recv.Close ();
 					break;
 			}
 		}

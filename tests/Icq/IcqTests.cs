@@ -177,6 +177,7 @@ namespace Tests.Icq
         [Fact]
         public void I2_ServerListShownSavedAndDeletedFromServer()
         {
+            srv[A].Ssi.Add(new OscarSsiItem { Name = "Family", Type = OscarServer.SSI_GROUP, GroupId = 4 });   // above every item id, the privacy item made at login included
             Connected();
             ContactItem bob = null;
             Assert.True(Boot.WaitFor(() => (bob = Global.Contacts.Find(B, "ICQ")) != null && bob["interface"] != null));
@@ -195,6 +196,7 @@ namespace Tests.Icq
             Assert.NotNull(srv[A].FindItem(C, 0).GetTlv(0x66));
             Assert.Equal("True", carol.options["AuthRequired"]);
             Assert.Contains(srv[C].Offline, m => m.From == A && m.Type == 0x0C);
+            Assert.Equal("General", srv[A].Ssi.Single(i => i.Type == OscarServer.SSI_GROUP && i.GroupId == srv[A].FindItem(C, 0).GroupId).Name);
 
             W.Select(bob);
             W.Popup("DelFromServerMI");

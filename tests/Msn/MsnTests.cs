@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Windows.Forms;
 using Evteto.Interface;
 using Jaltevo.Plugins.MSN;
@@ -64,6 +66,40 @@ namespace Tests.Msn
             return c;
         }
 
+        /// <summary>A switchboard session that Bob's client opens by hand and calls Alice into; replies are read as lines.</summary>
+        static StreamReader Call(MSNClient peer, int tr)
+        {
+            MSNPacket xfr = null;
+            MSNEventPacket grab = (s, p) => { if (p.command == "XFR" && p.TransactionID == tr) xfr = p; };
+            peer.OnReceivePacket += grab;
+            peer.server_socket.Send(Encoding.ASCII.GetBytes("XFR " + tr + " SB\r\n"));
+            Assert.True(Boot.WaitFor(() => xfr != null));
+            peer.OnReceivePacket -= grab;
+            string[] at = xfr.parsed[3].Split(':');
+            TcpClient sb = new TcpClient(at[0], int.Parse(at[1]));
+            sb.ReceiveTimeout = 10000;
+            StreamReader r = new StreamReader(sb.GetStream());
+            Write(r, "USR 1 " + Bob + " " + xfr.parsed[5] + "\r\nCAL 2 " + Alice + "\r\n");
+            return r;
+        }
+
+        static void Write(StreamReader r, string text)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(text);
+            r.BaseStream.Write(b, 0, b.Length);
+        }
+
+        static void Until(StreamReader r, string command)
+        {
+            while (!r.ReadLine().StartsWith(command)) { }
+        }
+
+        static string Msg(string type, string body)
+        {
+            string m = "MIME-Version: 1.0\r\nContent-Type: " + type + "\r\n\r\n" + body;
+            return "MSG 3 U " + Encoding.UTF8.GetByteCount(m) + "\r\n" + m;
+        }
+
         static bool Shows(string code, string icon)
         {
             return Server.StatusOf(Alice) == code
@@ -122,6 +158,19 @@ namespace Tests.Msn
             Boot.Ui(() => W.Face(bob).stb.Text = "hi bob");
             Boot.Ui(() => W.Face(bob).tb.tabsheet.Controls.OfType<Button>().First().PerformClick());
             Assert.True(Boot.WaitFor(() => { lock (inbox) return inbox.Exists(m => m.from == Alice && m.text == "hi bob"); }, 10000));
+
+            // Bob rings Alice twice at once and types before his first text: each text comes in and ends its own session
+            StreamReader one = Call(peer, 90), two = Call(peer, 91);
+            Until(one, "JOI");
+            Until(two, "JOI");
+            Write(one, Msg("text/x-msmsgscontrol\r\nTypingUser: " + Bob, "\r\n") + Msg("text/plain; charset=UTF-8", "first"));
+            Until(one, "BYE");
+            Write(two, Msg("text/plain; charset=UTF-8", "second"));
+            Until(two, "BYE");
+            Func<int, string> last = k => Boot.Ui(() => ((mChatMessage)view.items[view.items.Count - k].Value).msgtext);
+            Assert.True(Boot.WaitFor(() => last(1) == "second" && last(2) == "first"));
+            one.Dispose();
+            two.Dispose();
             peer.SrvDisconnect();
             Boot.Stop();
         }
