@@ -45,11 +45,12 @@ namespace Jaltevo.Plugins.Dialer
 
 		private void tmr_Tick(object sender, EventArgs e)
 		{
-			// Redials only when a destination was picked in Network_Connect and the flag says
-			// connected while the manager reports DISCONNECTED.
+			// Redials the destination picked in Network_Connect, or the default connection, when the
+			// flag says connected while the manager reports DISCONNECTED.
 			if(connected & man.Status == ConnectionStatus.Disconnected)
 			{
-				man.Connect(selected_dest.guid,false, ConnectionMode.DESTINATION);
+				if(selected_dest==null) man.Connect();
+				else man.Connect(selected_dest.guid,false, ConnectionMode.DESTINATION);
 			}
 		}
 		#region mChatPlugin methods

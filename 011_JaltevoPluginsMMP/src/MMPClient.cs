@@ -839,10 +839,10 @@ namespace Jaltevo.Plugins.MMP
 		}
 
 		/// <summary>
-		/// Sends MRIM_AUTHORIZE, for authorize or deauthorize contact
+		/// Sends MRIM_AUTHORIZE when the contact is authorized; the protocol has no packet to deny one
 		/// </summary>
 		/// <param name="email"></param>
-		/// <param name="auth">if true, the request to authorize, or to deauthorize otherwise</param>
+		/// <param name="auth">if true, the contact is authorized; otherwise nothing is sent and it stays unauthorized</param>
 		/// <param name="reason">"Authorized by {name} or {name} is not an authorized contact</param>
 		public void SendAuthMessage(string email,bool auth,string reason)
 		{
@@ -893,7 +893,7 @@ namespace Jaltevo.Plugins.MMP
 			mChatProtocolStatusMessage msg = new mChatProtocolStatusMessage();
 			msg.status = mChatProtocolState.ChangeProtocolState;
 			msg.data = status;
-			msg.idata[0] = (int)sequence;
+			msg.idata[0] = code;
 			msg.protocol = "MMP";
 			Global.NotifyQueue.onProtocolNotify(msg);
 		}

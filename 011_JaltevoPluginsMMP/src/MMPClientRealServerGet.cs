@@ -18,16 +18,18 @@ namespace Jaltevo.Plugins.MMP
 
 		public void GetServer()
 		{
+			Socket s = null;
 			try
 			{
 				string ReceivedInfo = string.Empty;
 				IPHostEntry ipHostInfo = Dns.Resolve(this.ConnectServer);
 				IPEndPoint remoteEP = new IPEndPoint(ipHostInfo.AddressList[0], ConnectPort);
-				Socket s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				s.Connect(remoteEP);
 				Byte[] buf = new Byte[256];
 				int r = s.Receive(buf, 0, buf.Length, SocketFlags.None);
 				s.Shutdown(SocketShutdown.Both);
+				s.Close();
 
 				if (r == 0)
 				{
@@ -44,6 +46,8 @@ namespace Jaltevo.Plugins.MMP
 			}
 			catch(Exception e)
 			{
+				if (s != null)
+					s.Close();
 				if (this.OnNetworkError != null)
 					this.OnNetworkError(this, e);
 			}

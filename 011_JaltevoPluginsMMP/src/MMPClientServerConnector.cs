@@ -14,12 +14,13 @@ namespace Jaltevo.Plugins.MMP
 
 		public void ConnectToServer()
 		{
+			Socket s = null;
 			try
 			{
 				string[] addrParts = this.RealAddr.Split(new char[] { ':' });
 				IPAddress serverAddress = IPAddress.Parse(addrParts[0]);
 				IPEndPoint remoteEP = new IPEndPoint(serverAddress, Convert.ToInt32(addrParts[1]));
-				Socket s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				s.Connect(remoteEP);
 
 				if (this.OnServerConnect != null)
@@ -27,6 +28,8 @@ namespace Jaltevo.Plugins.MMP
 			}
 			catch(Exception e)
 			{
+				if (s != null)
+					s.Close();
 				if (this.OnNetworkError != null)
 					this.OnNetworkError(this, e);
 			}

@@ -117,9 +117,8 @@ namespace Jaltevo.Plugins.MMP
 
 			try
 			{
-				FileStream f = new FileStream(newname, FileMode.OpenOrCreate, FileAccess.Write);
-				f.Write(pck, 0, pck.Length);
-				f.Close();
+				using (FileStream f = new FileStream(newname, FileMode.Create, FileAccess.Write))
+					f.Write(pck, 0, pck.Length);
 			}
 			catch
 			{
@@ -128,12 +127,12 @@ namespace Jaltevo.Plugins.MMP
 
 		public ulong Read_ULONG(byte[] buf,int offset)
 		{
-			return (ulong)(this.Read_USHORT(buf,offset) + this.Read_USHORT(buf,offset + 2) * 65536);
+			return (ulong)(this.Read_USHORT(buf,offset) + this.Read_USHORT(buf,offset + 2) * 65536u);
 		}
 
 		public ulong Read_ULONG(byte[] buf,ref int offset)
 		{
-			ulong rtn = (ulong)(this.Read_USHORT(buf,offset) + this.Read_USHORT(buf,offset + 2) * 65536);
+			ulong rtn = (ulong)(this.Read_USHORT(buf,offset) + this.Read_USHORT(buf,offset + 2) * 65536u);
 			offset = offset + 4;
 			return rtn;
 		}

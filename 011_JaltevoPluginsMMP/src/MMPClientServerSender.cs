@@ -119,9 +119,8 @@ namespace Jaltevo.Plugins.MMP
 
 			try
 			{
-				FileStream f = new FileStream(newname, FileMode.OpenOrCreate, FileAccess.Write);
-				f.Write(pck, 0, pck.Length);
-				f.Close();
+				using (FileStream f = new FileStream(newname, FileMode.Create, FileAccess.Write))
+					f.Write(pck, 0, pck.Length);
 			}
 			catch
 			{

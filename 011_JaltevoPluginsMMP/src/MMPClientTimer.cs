@@ -35,7 +35,7 @@ namespace Jaltevo.Plugins.MMP
 				System.Threading.Thread.Sleep(this._int_interval);
 
 				this._cr_counter=this._cr_counter + 1;
-				if (this._cr_counter == this._rep_counter)
+				if (this._cr_counter > this._rep_counter)
 				{
 					if (OnTick != null)
 						OnTick(this, null);

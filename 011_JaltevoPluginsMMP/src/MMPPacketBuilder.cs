@@ -44,7 +44,7 @@ namespace Jaltevo.Plugins.MMP
 			get
 			{
 				this._packet.dlen = (ulong) this._buf.Length;
-				this._packet.packetdata = this._buf.GetBuffer();
+				this._packet.packetdata = this._buf.ToArray();
 
 				return this._packet;
 			}

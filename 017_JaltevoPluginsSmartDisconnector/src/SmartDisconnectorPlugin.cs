@@ -121,7 +121,11 @@ namespace Jaltevo.Plugins.SmartDisconnector
                     System.Threading.Monitor.Exit(MonitorStr);
                 }
             }
-            catch { }
+            catch
+            {
+                if (System.Threading.Monitor.IsEntered(MonitorStr))
+                    System.Threading.Monitor.Exit(MonitorStr);
+            }
         }
         [DllImport("coredll", EntryPoint = "GetSystemPowerStatusEx2")]
         private static extern uint GetSystemPowerStatusEx2(SYSTEM_POWER_STATUS_EX2 lpSystemPowerStatus, uint dwLen, bool fUpdate);

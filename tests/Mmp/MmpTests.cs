@@ -103,6 +103,8 @@ namespace Tests.Mmp
             Assert.True(Boot.WaitFor(() => p.Connected() && a.Online && Icon() == Global.Images["ST_MMP_ONLINE"]));
             Assert.Equal("mChat MMP v.0.3", a.ClientIdent);
             Assert.True(Boot.WaitFor(() => a.Pings >= 2));
+            object recv = typeof(MMPClient).GetField("srvrecv", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p.mc);
+            Assert.Equal(0xDEADBEEFUL, recv.GetType().GetMethod("Read_ULONG", new[] { typeof(byte[]), typeof(int) }).Invoke(recv, new object[] { BitConverter.GetBytes(0xDEADBEEF), 0 }));   // the header's magic
 
             string[] st = { "AWAY", "INVISIBLE" };
             uint[] code = { 2, 0x80000000 };

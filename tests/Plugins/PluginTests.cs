@@ -287,6 +287,10 @@ namespace Tests.Plugins
             Assert.True(Boot.WaitFor(() => (bool)d.GetType().GetField("connected", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(d)));
             Assert.Equal("OK", Boot.Ui(() => d.ProcessCommand("CONNECT")));   // connected already: no second dial
             Assert.Equal(new[] { "[dialer] connect default" }, Dials().Skip(n).Select(l => l.Substring(l.IndexOf('[')).Trim()));
+            object man = d.GetType().GetField("man", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(d);
+            n = Dials().Length;
+            man.GetType().GetField("_status", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(man, OpenNETCF.Net.ConnectionStatus.Disconnected);   // the link drops with no disconnect event
+            Assert.True(Boot.WaitFor(() => Dials().Skip(n).Any(l => l.Trim().EndsWith("[dialer] connect default"))));   // the timer redials it
             Assert.Equal("доктор, что это?", Boot.Ui(() => d.ProcessCommand("DIAL")));
         }
 
