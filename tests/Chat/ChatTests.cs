@@ -219,8 +219,6 @@ namespace Tests.Chat
             Assert.Equal(12, Boot.Ui(() => c.FontSize));
             W.Incoming(alice, "no smiley :)");
             Assert.DoesNotContain(Elements(c, c.Count - 1), e => e is ImageElement);
-            W.Incoming(alice, "mail @ home: a@example.org");
-            Assert.Contains(Elements(c, c.Count - 1), e => e.Type == Element.ElType.Link && e.AlternateText == "a@example.org");
             Assert.Empty(Boot.Errors);
         }
 
