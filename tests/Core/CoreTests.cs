@@ -84,9 +84,9 @@ namespace Tests.Core
             KeySettingsTree st = new KeySettingsTree();
             st.Images = new Bitmap(256, 16);
             st.AddSettingsNode(new[] {
-                cp.ConstructCItem("Tests section", "tests_core_opt", "[tests]opt", 10, mgsViewControlTypes.Checkbox, "True"),
-                cp.ConstructCItem("Tests section", "tests_core_combo", "[tests]combo", 30, mgsViewControlTypes.Combobox, "a|a|b"),
-                cp.ConstructCItem("Tests section", "", "[tests]label", 30, mgsViewControlTypes.Label, "") });
+                cp.ConstructCItem("[s]mainsect", "tests_core_opt", "[tests]opt", 10, mgsViewControlTypes.Checkbox, "True"),
+                cp.ConstructCItem("[s]mainsect", "tests_core_combo", "[tests]combo", 30, mgsViewControlTypes.Combobox, "a|a|b"),
+                cp.ConstructCItem("[s]mainsect", "", "[tests]label", 30, mgsViewControlTypes.Label, "") });
             cp["tests_core_combo"] = null;
 
             int groups = 0;
@@ -111,6 +111,58 @@ namespace Tests.Core
             st.SelectedNode = label.node;
             st.Key(Keys.Return);                                          // opens no editor
             Assert.Equal(string.Empty, st.Text);
+        }
+
+        [Fact]
+        public void PluginScanStartsAProtocolPluginOnceWithItsStatusIcons()
+        {
+            ConfigParser cp = ConfigParser.Instance;
+            string app = Temp("app" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar, old = cp.settings_apppath;
+            mgsSkinControl skin = cp.SkinData;
+            Directory.CreateDirectory(app + "Plugins");
+            Directory.CreateDirectory(app + "Skins/t/TEST_QVGA");
+            File.Copy(typeof(Tests.Evteto.TestProtocol).Assembly.Location, app + "Plugins/Tests.dll", true);
+            File.Copy(old + "Skins/default/ICQ_QVGA/online.ico", app + "Skins/t/TEST_QVGA/online.ico", true);
+            File.WriteAllText(app + "Skins/t/skin.config", "[t]\r\nfont=Tahoma,8,Bold\r\n", System.Text.Encoding.Unicode);
+            cp.settings_apppath = app;
+            try
+            {
+                cp.SkinData = new mgsSkinControl("t");                     // a line with no '=' is skipped
+                Assert.Equal("Tahoma,8,Bold", cp.SkinData["font"]);
+                Global.NotifyQueue = new mChatNotifyQueue();
+                mChatPluginLoader pl = new mChatPluginLoader();
+                pl.LoadPlugins2();
+                Assert.Equal(1, pl._plugins.Count);
+                Assert.True(Global.Images["ST_TEST_ONLINE"] >= 0);         // the key GetStatusImageIndex builds
+            }
+            finally
+            {
+                cp.settings_apppath = old;
+                cp.SkinData = skin;
+                Directory.Delete(app, true);
+            }
+        }
+
+        [Fact]
+        public void TabsDialogsAndPacketFieldsTakePlainInput()
+        {
+            mgsTabItem tab = new mgsTabItem();
+            tab.Text = "Anna";                                             // a fresh tab, still 0 wide
+            int w = tab.Width;
+            Assert.True(w > 0);
+            tab.Parent = this;
+            tab.Font = new Font("Tahoma", 16F, FontStyle.Regular);
+            Assert.True(tab.Width > w);
+
+            mChatRegisteredDialogCollection dialogs = new mChatRegisteredDialogCollection();
+            int made = 0;
+            dialogs.Add("tests", delegate (ContactItem owner) { made++; return null; });
+            dialogs.CreateDialog("tests", null);
+            Assert.Equal(1, made);
+
+            MemoryStream ms = new MemoryStream(new byte[] { 1, 0, 0, 0, (byte)'A', 2, 0, 0, 0, (byte)'B', (byte)'C' });
+            Assert.Equal("A", mChat.common.bindata.ReadUintRString(ms));
+            Assert.Equal("BC", mChat.common.bindata.ReadUintRString(ms));
         }
 
         static ContactItem Contact(string proto, string id, string name, string group, mChatProtocolStatus st)

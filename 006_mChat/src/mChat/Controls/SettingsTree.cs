@@ -206,9 +206,9 @@ namespace mChat.Controls {
       string value = dt;
       char[] separat = { '|' };
       string[] tr = value.Split(separat);
-      // Descriptors that name the same group caption share one group node. A new group starts
-      // collapsed.
-      mgsViewTreeNode par = this.Nodes.FindByCaption(tr[0], true);
+      // Descriptors that name the same group caption share one group node, found by its translated
+      // caption. A new group starts collapsed.
+      mgsViewTreeNode par = this.Nodes.FindByCaption(ConfigParser.Instance.GetLangValue(tr[0]), true);
       mgsViewTreeNode nd, par_node;
       mgsViewTreeSettingsData data;
       if (par == null) {

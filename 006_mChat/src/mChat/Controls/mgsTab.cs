@@ -197,8 +197,6 @@ namespace mChat.Controls
 			item.TabIcons = _TabIcons;
 			item.Font = Font;
 			item.BackColor = unselectedBack;
-			// CalculateWidth measures on a bitmap of the current size, so the width must not be 0.
-			item.Size = new Size(1, item.Height);
 			item.Text = caption;
 			item.RefreshItem += new mgsTabItem.RefreshItemHandler(item_RefreshItem);
 			item.ItemResized += new mgsTabItem.ItemResizedHandler(item_ItemResized);

@@ -236,7 +236,7 @@ namespace mChat.Controls
 			{
 				int oldwidth = this.width;
 				font = value;
-				if(font == null && this.Parent!=null )
+				if(font != null && this.Parent!=null )
 				{
 					PrepareText();
 					CalculateWidth();
@@ -312,7 +312,7 @@ namespace mChat.Controls
 		}
 
 		/// <summary>
-		/// Measures the padded text on a scratch bitmap of the current size. Height is the text
+		/// Measures the padded text on a 1x1 scratch bitmap. Height is the text
 		/// height plus 11, and width is the text width plus 6, both doubled in VGA mode, with the
 		/// icon size added when an icon is set. The return value is the bare text width, without
 		/// margins or icon.
@@ -321,9 +321,11 @@ namespace mChat.Controls
 		{
 			int VGAMeasureMode=1;
 			if (ConfigParser.Instance.settings_vgamode) VGAMeasureMode=2;
-			Bitmap bitmap = new Bitmap(width, height);
+			Bitmap bitmap = new Bitmap(1, 1);
 			Graphics g = Graphics.FromImage(bitmap);
 			SizeF sizef = g.MeasureString(text, Font);
+			g.Dispose();
+			bitmap.Dispose();
 
 			height = (int)sizef.Height+(11*VGAMeasureMode);
 			width = (int)sizef.Width+(6*VGAMeasureMode);

@@ -191,6 +191,7 @@ namespace mChat.Controls
                     toolbarbut.ImageIndex = button.ImageIndex;
                     if (button.DropDownMenu != null)
                         toolbarbut.DropDownMenu = button.DropDownMenu;
+                    toolbarbut.ToolTipText = button.ToolTipText;
                     button.owner = toolbarbut;
                     (toolbar as ToolBar).Buttons.Insert(position, toolbarbut);
                     (toolbar as ToolBar).Buttons[position] = toolbarbut; // Mono's Insert leaves the button unattached (no size)

@@ -45,7 +45,7 @@ namespace mChat.Core
         {
             // Loads the icon from a file and registers it under the name, like AddIcon(Icon,
             // string).
-            Icon ico = new Icon(File.Open(filename, FileMode.Open));            
+            Icon ico = new Icon(filename);
             return AddIcon(ico, name);
         }
 

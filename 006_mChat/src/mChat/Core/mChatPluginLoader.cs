@@ -79,17 +79,18 @@ namespace mChat.Core
 						foreach(Type mtype in mtypes)
 						{
 							Type[] INTERFACES=mtype.GetInterfaces();
+							// A protocol plug-in also lists the general interface, so it is
+							// created once, as a protocol plug-in.
+							bool generalplugin=typeof(mChatProtocolPlugin).IsAssignableFrom(mtype);
 							foreach(Type x in INTERFACES)
 							{
-								// The flag is reset for every interface, so each implemented
-								// interface is checked on its own.
-								bool generalplugin=false;
 								if(x == typeof(mChatProtocolPlugin))
 								{
 									mChatProtocolPlugin tmpplugin = (mChatProtocolPlugin)ab.CreateInstance(mtype.FullName);
 									_plugins.Add(mtype.FullName,tmpplugin);
 									tmpplugin.Start();
-									ConfigParser.Instance.SkinData.LoadIcons(tmpplugin.GetProtocolID(),"");
+									// The same "ST_"+ID prefix as LoadPlugins, which GetStatusImageIndex uses.
+									ConfigParser.Instance.SkinData.LoadIcons(tmpplugin.GetProtocolID(),"ST_"+tmpplugin.GetProtocolID());
 									generalplugin=true;
 								}
 								if(generalplugin==false)

@@ -36,8 +36,9 @@ namespace mChat.Core
 
         public void Add(string name, mgsDialogCreate dialoginfo)
         {
+            // Stored as a hidden entry, so it is created by name but not offered as a view style.
             _elems.Remove(name);
-            _elems.Add(name, dialoginfo);
+            _elems.Add(name, new mChatDialogInfo { DialogCreator = dialoginfo, Hidden = true });
         }
 
         public ImgsChatDialogControl CreateDialog(string name, ContactItem owner)

@@ -101,6 +101,7 @@ namespace mChat.Core
                     bmp = (Bitmap)iterator.Value;
                     gr.DrawImage(bmp, offset, 0);
                     offset += bmp.Width;
+                    bmp.Dispose();
                 }
                 gr.Dispose();
             }

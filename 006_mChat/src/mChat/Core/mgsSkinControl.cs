@@ -203,7 +203,7 @@ namespace mChat.Core {
         try {
           if (File.Exists(file)) {
             FileInfo fi = new FileInfo(file);
-            System.Drawing.Icon bmp = new Icon(File.Open(file, FileMode.Open));
+            System.Drawing.Icon bmp = new Icon(file);
             char[] sp = { '.' };
             // The key uses the file name up to its first dot, in upper case. "online.ico" in
             // section "Contacts" registers as "Contacts_ONLINE", or as prefix_ONLINE when a prefix
@@ -246,7 +246,8 @@ namespace mChat.Core {
       char[] spl1 = { '=' };
       while (str != null) {
         str = str.Trim();
-        if (str != String.Empty) {
+        // A line with no '=' (an empty one included) holds no value and is skipped.
+        if (str.IndexOf('=') >= 0) {
           spl = str.Split(spl1);
           // Only the first '=' separates the key, so "a=b=c" stores key "a" with value "b=c".
           if (spl.Length > 2) {

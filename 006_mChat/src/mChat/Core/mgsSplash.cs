@@ -76,6 +76,7 @@ namespace mChat.Core
 		{
 			Pen RectPen=new Pen(System.Drawing.Color.Black);
 			e.Graphics.DrawRectangle(RectPen, new Rectangle(0,0,ClientRectangle.Width-1,ClientRectangle.Height-1));
+			RectPen.Dispose();
 			if(image!=null)
 			{
 				int bx=2;

@@ -210,12 +210,12 @@ namespace mChat.common
         public static String ReadUintRString(MemoryStream pck)
         {
             // The length is a 32-bit little-endian value. Only its low word is used; the high word
-            // is read and discarded. The text has no terminator and is read only when len exceeds
-            // 1.
+            // is read and discarded. The text has no terminator and is read whenever len is above
+            // 0.
             System.UInt16 len = mChat.common.bindata.ReadRWord(pck);
             mChat.common.bindata.ReadRWord(pck);
             string s = string.Empty;
-            if (len > 1)
+            if (len > 0)
             {
                 byte[] Value = new byte[(int)len];
                 pck.Read(Value, 0, (int)len);

@@ -107,8 +107,8 @@ namespace OpenNETCF.Windows.Forms
 		private byte[] m_data;
 		private NotifyIconMessageWindow m_msgwnd;
 		/// <summary>
-		/// Starts with no bits set; only the Text setter adds a bit and writes the result to offset
-		/// 12.
+		/// The constructor sets Icon and Message; the Text setter adds ToolTip. Each writes the
+		/// result to offset 12.
 		/// </summary>
 		private NotifyIconFlags m_flags;
 		private bool m_visible;
@@ -139,11 +139,12 @@ namespace OpenNETCF.Windows.Forms
 			id += 1;
 			IntPtr hIcon = IntPtr.Zero;
 			// Takes icon 0 from the file of the assembly that called this constructor; the
-			// returned value is stored as the icon handle.
-			hIcon = ExtractIconEx(Assembly.GetCallingAssembly().GetName().CodeBase, 0, 0, ref hIcon, 1);
+			// handle it writes to hIcon is stored as the icon handle.
+			ExtractIconEx(Assembly.GetCallingAssembly().GetName().CodeBase, 0, 0, ref hIcon, 1);
 			BitConverter.GetBytes((int) hIcon).CopyTo(m_data, 20);
-			// The value 2 equals NotifyIconFlags.Icon.
-			BitConverter.GetBytes((uint) 2).CopyTo(m_data, 12);
+			// Message makes the shell send the callback message at offset 16 to the window.
+			m_flags = NotifyIconFlags.Icon | NotifyIconFlags.Message;
+			BitConverter.GetBytes((uint) m_flags).CopyTo(m_data, 12);
 			BitConverter.GetBytes(0x4e).CopyTo(m_data, 16);
 			BitConverter.GetBytes((int) m_msgwnd.Hwnd).CopyTo(m_data, 4);
 		}
