@@ -161,8 +161,7 @@ namespace Jaltevo.Plugins.Profiles {
 			SaveCurrentProfile();
 
 			try {
-				File.Delete( ConfigParser.Instance.settings_apppath + @"Jaltevo.config");
-				File.Copy( ConfigParser.Instance.settings_apppath+pname+".config", ConfigParser.Instance.settings_apppath + @"Jaltevo.config");
+				File.Copy( ConfigParser.Instance.settings_apppath+pname+".config", ConfigParser.Instance.settings_apppath + @"Jaltevo.config", true);
 			} catch {
 				return;
 			}

@@ -9,6 +9,7 @@
  *                      answers "<install id>|<latest version>", a new install id when none known
  *                      is given.
  * The program reaches it through the config keys interface_evteto_url and interface_update_url.
+ * With Chunked set, replies are sent chunked, with no content length.
  * Start: EvtetoWeb.exe [port] [user:password ...] [--version 1.07w]
  */
 using System;
@@ -35,6 +36,9 @@ namespace EvtetoWeb
 
         /// <summary>The version the update check reports as the latest.</summary>
         public string LatestVersion = "1.06w";
+
+        /// <summary>Send replies chunked, with no content length.</summary>
+        public bool Chunked;
 
         public EvtetoWebServer(int port)
         {
@@ -128,7 +132,10 @@ namespace EvtetoWeb
             byte[] body = Encoding.ASCII.GetBytes(reply);
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "text/plain";
-            ctx.Response.ContentLength64 = body.Length;
+            if (Chunked)
+                ctx.Response.SendChunked = true;
+            else
+                ctx.Response.ContentLength64 = body.Length;
             ctx.Response.OutputStream.Write(body, 0, body.Length);
             ctx.Response.Close();
         }

@@ -20,6 +20,7 @@ namespace Tests.Evteto
         public void Dispose()
         {
             Boot.Stop();
+            W.Web.Chunked = false;
         }
 
         static readonly string[] People = { "111 Alice Friends", "222 Bob Friends", "333 Carol Work" };
@@ -223,6 +224,14 @@ namespace Tests.Evteto
             W.Popup("CreateGroupMI");
             W.Enter("Work");
             Assert.Contains("exist", Boot.Boxes());
+
+            W.Popup("CreateGroupMI");
+            W.Enter("Home");
+            Assert.NotEqual(g.gtag, ((GroupNode)Global.Contacts.Groups["Home"]).gtag);
+            Boot.Ui(() => Boot.Form.treeView.SelectedNode = g.tn);
+            W.Popup("RenameMI");
+            W.Enter("Team");
+            Assert.Equal("<b>Team</b>", g.tn.Text);
         }
 
         [Fact]
@@ -323,6 +332,7 @@ namespace Tests.Evteto
         public void M12_UpdateCheckKeepsInstallIdAndIsQuietWhenCurrent()
         {
             W.Web.LatestVersion = "1.06w";
+            W.Web.Chunked = true;   // replies with no content length
             string id = new System.Net.WebClient().DownloadString(W.Web.BaseUrl + "checkinstall.php?os=wm&version=x").Split('|')[0];
             int installs = W.Web.Installs.Length;
             W.Start(People, "update_id", id);
@@ -387,6 +397,11 @@ namespace Tests.Evteto
             e.ParamString = "http://example.org/chat";
             Global.NotifyQueue.onProtocolNotify(e);
             Assert.True(Boot.WaitFor(() => W.Web.Urls("bob").Contains("http://example.org/chat")));
+
+            W.Web.Chunked = true;   // replies with no content length
+            e.ParamString = "http://example.org/chunked";
+            Global.NotifyQueue.onProtocolNotify(e);
+            Assert.True(Boot.WaitFor(() => W.Web.Urls("bob").Contains("http://example.org/chunked")));
         }
 
         [Fact]

@@ -164,13 +164,15 @@ namespace Tests.Plugins
             try
             {
                 Boot.Stop();   // the running program writes its own profiles.txt when it stops
-                File.WriteAllText(App + "profiles.txt", "home\r\nwork\r\n", Encoding.Unicode);
+                File.WriteAllText(App + "profiles.txt", "home\r\nwork\r\nghost\r\n", Encoding.Unicode);
                 File.WriteAllText(App + "work.config", "interface_disablewelcomescreen=True\nsettings_historypath=History_work\nplug_keepalive_enable=True\nicq_uin=100002\n");
                 File.WriteAllText(App + "work.cdb", C("444", "Dave"));
                 Counter resets = Counted("coredll_idle_resets");
                 int n = resets();
                 Start(C("111", "Alice"), "profiles_current", "home", "plug_keepalive_enable", "True", "icq_uin", "100001");
                 Assert.True(Boot.WaitFor(() => resets() == n + 1));
+                Click(Submenu("Profiles").First(m => m.Text == "ghost"));   // no ghost.config: the config stays
+                Assert.True(File.Exists(Boot.ConfigFile));
                 Click(Submenu("Profiles").First(m => m.Text == "work"));
                 Assert.True(Boot.WaitFor(() => resets() == n + 2, 2000));   // KeepAlive restarted, not left dead
 

@@ -655,10 +655,7 @@ namespace Evteto.Interface
                 {
                     System.IO.Stream data = r.GetResponseStream();
                     
-                    byte[] t = new Byte[r.ContentLength];
-                    data.Read(t,0, t.Length);
-                    
-                    string vers1 = System.Text.Encoding.ASCII.GetString(t,0,t.Length);
+                    string vers1 = new System.IO.StreamReader(data, System.Text.Encoding.ASCII).ReadToEnd();
                     r.Close();
                     string[] sp = (string[])vers1.Split('|');
                     if (sp.Length==2)
@@ -2153,7 +2150,7 @@ namespace Evteto.Interface
                 this.treeView.Height = c.ClientRectangle.Height;
                 int qvga = ConfigParser.Instance.settings_vgamode ? 2 : 1;
 
-                this.FilterTextBox.Height=FilterTextBox.Height*qvga;
+                this.FilterTextBox.Height=FilterTextBox.PreferredHeight*qvga;
                 this.FilterTextBox.Top = this.treeView.Height-2-FilterTextBox.Height;
                 this.FilterTextBox.Width = this.treeView.Width/2-2-this.treeView.ScrollBarWidth;
                 this.FilterTextBox.Left = FilterTextBox.Width+1;
@@ -2359,7 +2356,6 @@ namespace Evteto.Interface
 
             if (e.Visible==true)
             {
-                this.baloons.Remove(n.GetHashCode());
                 return;
             }
 
@@ -2962,8 +2958,6 @@ namespace Evteto.Interface
             mgsViewTreeNode tn = this.treeView.SelectedNode;
             if (tn==null)
                 return;
-            if (tn.IsGroup)
-                return;
             SetAddContactMainStatus();
             
             if (tn.Tag.GetType()!=typeof(ContactItem))
@@ -3425,7 +3419,7 @@ namespace Evteto.Interface
             }
             
             ConfigParser.Instance.settings_max_contact_id++;
-            UInt64 newid = int.MaxValue;
+            UInt64 newid = (UInt64)ConfigParser.Instance.settings_max_contact_id;
             GroupNode gnew = cl.AddNewGroup(cTextBox.Text, newid);
             mChat.Core.Global.Contacts.Groups.Add(nt, gnew);
             this.treeView.Nodes.Add(gnew.tn);

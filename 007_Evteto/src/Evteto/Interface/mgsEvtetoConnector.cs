@@ -61,13 +61,11 @@ namespace Evteto.Interface
 			WebRequest wrq = WebRequest.Create(URL);
 			try
 			{
-				HttpWebResponse wrs = (HttpWebResponse)wrq.GetResponse();
+				using (HttpWebResponse wrs = (HttpWebResponse)wrq.GetResponse())
 				if (wrs.StatusCode == HttpStatusCode.OK)
 				{
 					Stream response_stream = wrs.GetResponseStream();
-					byte[] buffer = new byte[wrs.ContentLength];
-					response_stream.Read( buffer, 0, buffer.Length );
-					string response = System.Text.Encoding.ASCII.GetString( buffer, 0, buffer.Length );
+					string response = new StreamReader( response_stream, System.Text.Encoding.ASCII ).ReadToEnd();
 					wrs.Close();
 					string[] parse = response.Split('|');
 					if (parse.Length == 2)
@@ -110,13 +108,11 @@ namespace Evteto.Interface
 			WebRequest wrq = WebRequest.Create( URL );
 
 			try{
-				HttpWebResponse wrs = (HttpWebResponse)wrq.GetResponse();
+				using (HttpWebResponse wrs = (HttpWebResponse)wrq.GetResponse())
 				if (wrs.StatusCode == HttpStatusCode.OK)
 				{
 					Stream response_stream = wrs.GetResponseStream();
-					byte[] buffer = new byte[wrs.ContentLength];
-					response_stream.Read( buffer, 0, buffer.Length );
-					string response = System.Text.Encoding.ASCII.GetString( buffer, 0, buffer.Length );
+					string response = new StreamReader( response_stream, System.Text.Encoding.ASCII ).ReadToEnd();
 					wrs.Close();
 					string[] parse = response.Split('|');
 					if (parse.Length == 2)

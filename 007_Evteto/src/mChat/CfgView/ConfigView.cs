@@ -358,7 +358,7 @@ namespace mChat.CfgView
                 }
                 // Each control's parent is cleared when it is taken off the sheet, before the tab
                 // control is disposed.
-                foreach (System.Windows.Forms.Control co in this.tabControl.GetItem(j).tabsheet.Controls){
+                foreach (System.Windows.Forms.Control co in new ArrayList(this.tabControl.GetItem(j).tabsheet.Controls)){
                     this.tabControl.GetItem(j).tabsheet.Controls.Remove(co);
                     co.Parent=null;
                 }
