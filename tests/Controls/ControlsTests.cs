@@ -29,6 +29,11 @@ namespace Tests.Controls
             OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
             OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
         }
+        public void Key(Keys k)
+        {
+            OnKeyDown(new KeyEventArgs(k));
+            OnKeyUp(new KeyEventArgs(k));
+        }
     }
 
     public class ControlsTests
@@ -91,6 +96,10 @@ namespace Tests.Controls
                 v.Tap(5, 30);
                 Assert.Equal(-1, clicks[2].BlockID);
                 Assert.Null(clicks[2].block);
+
+                // A font stored under a later tag leaves Add a free tag for the next new font.
+                v.fonts[v.fonts.Count + 1] = new Font("Tahoma", 9);
+                Assert.Equal(11, v.fonts[v.fonts.Add("Tahoma", 11, FontStyle.Bold)].Size);
             }
         }
 
@@ -113,6 +122,13 @@ namespace Tests.Controls
                 v.BlockClick += (s, d) => hit = d;
                 v.Tap(third.ClientRectangle.X + 2, 2);
                 Assert.Same(third, hit.block);
+
+                // Smileys opening the next line leave the line before them whole.
+                v.items.Clear();
+                v.AddItem("hello", (int)eMgsViewTemplates.TEMPLATE_STRING_SMILES, Color.White, Color.White);
+                v.AddItem("*IMG0,0 *IMG1,0", (int)eMgsViewTemplates.TEMPLATE_STRING_SMILES, Color.White, Color.White);
+                v.ForceRefreshItems();
+                Assert.True(v.blocks[0].HOffset > 0);
             }
         }
 
@@ -152,6 +168,51 @@ namespace Tests.Controls
                 Assert.True(t.Nodes.FindByCaption("Anna", false).Visible);
                 Assert.False(t.Nodes.FindByCaption("Petr", false).Visible);
                 Assert.Equal(all - t.Nodes.FindByCaption("Petr", false).blocks.Count, t.blocks.Count);
+
+                // In two columns a contact followed only by filtered ones ends its own line.
+                t.ColumnsCount = 2;
+                t.NodeFilter = "iv";
+                mgsViewTreeNode ivan = t.Nodes.FindByCaption("Ivan", false);
+                Assert.True(ivan.blocks[ivan.blocks.Count - 1].HOffset > 0);
+            }
+        }
+
+        static mgsViewTreeNode Node(string text, bool group)
+        {
+            mgsViewTreeNode n = new mgsViewTreeNode();
+            n.Text = text;
+            n.IsGroup = group;
+            return n;
+        }
+
+        [Fact]
+        public void TreeSortsBySortLevelAndSpaceSelectsTheGroup()
+        {
+            TapTree t = new TapTree(new Rectangle(0, 0, 200, 200));
+            using (Form f = NewForm(t))
+            {
+                t.Images = new Bitmap(256, 64);
+                t.ColumnsCount = 1;
+                mgsViewTreeNode zoe = Node("Zoe", false), g = Node("Friends", true), oleg = Node("Oleg", false), anna = Node("Anna", false);
+                t.Add(null, zoe);
+                Assert.Equal(0, t.Add(null, g));   // the first group goes in front of the top-level contacts
+                oleg.SortLevel = 1;
+                t.Add(g, oleg);
+                t.Add(g, anna);
+                Assert.Equal(new[] { g, oleg, anna, zoe }, new[] { t.Nodes[0], t.Nodes[1], t.Nodes[2], t.Nodes[3] });
+                t.ForceRefreshItems();
+
+                // Space (or 0) on a contact selects its group, collapsed, and the contact loses its highlight.
+                t.SelectedNode = anna;
+                t.Key(Keys.Space);
+                Assert.Same(g, t.SelectedNode);
+                Assert.True(g.Collapsed);
+                for (int i = 0; i < anna.blocks.Count; i++)
+                    Assert.False(anna.blocks[i].Selected);
+
+                // A hidden node given as the selection gives way to the next visible one.
+                t.SelectedNode = anna;
+                Assert.Same(zoe, t.SelectedNode);
             }
         }
 
@@ -215,6 +276,44 @@ namespace Tests.Controls
                 Assert.Same(p, tb.Items[0]);
                 Assert.True(((ToolBarButton)p.owner).Rectangle.Width > 0);
                 Assert.Equal(300, tb.Bounds.Bottom);
+            }
+        }
+
+        [Fact]
+        public void CustomToolbarMenuOpensAboveTheBar()
+        {
+            using (Form f = new Form())
+            {
+                f.ClientSize = new Size(240, 300);
+                mgsToolbar tb = new mgsToolbar(mgsToolbarType.Custom, f, new ImageList(), new Bitmap(256, 64));
+                mgsToolbarButton b = new mgsToolbarButton();
+                b.DropDownMenu = new ContextMenu(new[] { new MenuItem("a"), new MenuItem("b"), new MenuItem("c") });
+                tb.Add(b);
+                f.Show();
+                mgsViewToolbar bar = null;
+                foreach (Control c in f.Controls)
+                    if (c is mgsViewToolbar) bar = (mgsViewToolbar)c;
+                bar.ForceRefreshItems();
+
+                // The menu loop runs on this thread: a helper thread notes where the menu opened and closes it.
+                FieldInfo wnd = typeof(Menu).GetField("Wnd", BindingFlags.Instance | BindingFlags.NonPublic);
+                Rectangle menu = Rectangle.Empty;
+                b.DropDownMenu.Popup += (s, e) => new System.Threading.Thread(() =>
+                {
+                    Control w = null;
+                    for (int i = 0; i < 250 && (w == null || !w.Visible); i++)
+                    {
+                        System.Threading.Thread.Sleep(20);
+                        w = (Control)wnd.GetValue(b.DropDownMenu);
+                    }
+                    menu = w.Bounds;
+                    w.BeginInvoke((MethodInvoker)w.Hide);
+                }).Start();
+                foreach (string m in new[] { "OnMouseDown", "OnMouseUp" })
+                    typeof(Control).GetMethod(m, BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+                Assert.True(menu.Height > 0);
+                Assert.True(menu.Top < bar.PointToScreen(Point.Empty).Y);
             }
         }
     }

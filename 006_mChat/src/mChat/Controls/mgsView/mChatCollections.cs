@@ -213,14 +213,14 @@ namespace mChat.Controls.mgsView {
         if (!nd1.IsGroup) {
           mgsViewTreeNode nd2 = null;
           int j = i + 1;
-          // The scan stops at the first visible node after i. nd2 is the last node examined.
+          // The scan stops at the first visible node after i; j reaches the end when there is none.
           for (; j < nd.Count; j++) {
             nd2 = nd[j];
             if (nd2.Visible) break;
           }
           // A leaf pairs only with a following leaf at the same or a deeper level. For example,
           // leaves at indexes 3 and 5 at level 1, with index 4 hidden, give {16, nd[3], nd[5]}.
-          if (nd2 != null && !nd2.IsGroup && nd2.Level >= nd1.Level) {
+          if (j < nd.Count && !nd2.IsGroup && nd2.Level >= nd1.Level) {
             if (nd1.Level == 0)
               templates[TemplateID].CalcModule(new object[] { 2, nd1, nd2 }, ref blocks, ref templates, ref fonts);
             else

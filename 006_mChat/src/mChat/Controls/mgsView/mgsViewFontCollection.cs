@@ -54,8 +54,10 @@ namespace mChat.Controls.mgsView
 
 			if(tag == -1)
 			{
-				// A new tag equals the current count, so the first font gets tag 0.
+				// A new tag is the current count, or the next free tag above it; the first font gets tag 0.
 				tag = _elems.Count;
+				while(_elems.ContainsKey(tag))
+					tag++;
 				_elems.Add(tag, new Font( fontname, size, style));
 			}
 			return tag;

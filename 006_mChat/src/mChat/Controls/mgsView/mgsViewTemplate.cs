@@ -8,6 +8,7 @@ namespace mChat.Controls.mgsView	{
 		protected object _owner = null;
         protected int DefaultFontID = -1;
 		protected Font _basefont = null;
+		private Font _ownfont = null;
 		protected Color _forecolor = Color.Black;
 		protected Color _backcolor = Color.White;
 		protected Bitmap bmp = null;
@@ -24,7 +25,7 @@ namespace mChat.Controls.mgsView	{
 		}
         
 		public mgsViewTemplate() {
-			_basefont = new Font("Verdana", 8, FontStyle.Regular);
+			_basefont = _ownfont = new Font("Verdana", 8, FontStyle.Regular);
 			bmp = new Bitmap(1, 1);
 			g = Graphics.FromImage(bmp);
 		}
@@ -58,7 +59,7 @@ namespace mChat.Controls.mgsView	{
         
         public void Dispose()
 		{
-			_basefont.Dispose();
+			_ownfont.Dispose();
             bmp.Dispose();
             g.Dispose();
 		}

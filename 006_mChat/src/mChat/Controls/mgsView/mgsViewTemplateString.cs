@@ -240,6 +240,8 @@ namespace mChat.Controls.mgsView	{
 								j++;
 								char_size = g.MeasureString(first_char, _basefont);
 							}
+							if(char_size.Width > cur_avail & j > 1)
+								j--;
 
 							cur_line = cur_line + elem.Substring(0, j);
 							arr[iter] = elem.Substring(j);

@@ -125,7 +125,7 @@ namespace mChat.Controls.mgsView {
 				}
 				if(img_client.Width > 0) {
 					cur_size = g.MeasureString(cur_txt, _basefont);
-					int line = 0;
+					int line = -1;
 					if(cur_line != string.Empty) {
 						
 						if(cur_size.Height > cur_end) {
@@ -151,7 +151,7 @@ namespace mChat.Controls.mgsView {
 
 					}
 					else {
-						if(res.Count > 0)
+						if(line != -1)
 							res[line].HOffset = 0;
 					}
 					

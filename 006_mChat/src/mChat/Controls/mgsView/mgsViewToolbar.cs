@@ -112,7 +112,7 @@ namespace mChat.Controls.mgsView
 						eventdata.block.ClientRectangle.Left,
 						_parent.Height - sss - this.Height
 					);
-					btn.DropDownMenu.Show(this, pt);
+					btn.DropDownMenu.Show(_parent, pt);
 				}
 				else if (ButtonClick != null)
 				{
@@ -154,6 +154,18 @@ namespace mChat.Controls.mgsView
 			_parent.Controls.Remove(this);
 			_parent.Resize -= new EventHandler(_parent_Resize);
 			Dispose();
+		}
+
+		// The parent holds the toolbar through its controls and its Resize handler, so the
+		// finalizer cannot run while the parent lives: Dispose lets the toolbar go.
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				_parent.Controls.Remove(this);
+				_parent.Resize -= new EventHandler(_parent_Resize);
+			}
+			base.Dispose(disposing);
 		}
 
 		void _parent_Resize(object sender, EventArgs e)

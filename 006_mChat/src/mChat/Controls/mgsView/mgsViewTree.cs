@@ -119,7 +119,7 @@ namespace mChat.Controls.mgsView
                 _SelectedIndex = this.Nodes.GetIndex(_SelectedNode);
                 if (!_SelectedNode.Visible)
                 {
-                    int k = this.NextVisible(_SelectedIndex + 1);
+                    int k = this.NextVisible(_SelectedIndex);
                     if (k != -1)
                     {
                         _SelectedIndex = k;
@@ -321,6 +321,13 @@ namespace mChat.Controls.mgsView
                     this.UnSelectBlocks(!(this.vs_value == this.vs.Value));
                     this.vs_value = this.vs.Value;
                     eventdata.block.Selected = true;
+                    refresh = true;
+                }
+                else if (call_event)
+                {
+                    // An icon click moves the highlight to the new node's text.
+                    this.UnSelectBlocks(true);
+                    this.SetBlocksSelectedStatus(true);
                     refresh = true;
                 }
                 // Any click on a group with children toggles it. ImageIndex 0 is the collapsed
@@ -684,7 +691,8 @@ namespace mChat.Controls.mgsView
                 if (_SelectedNode.IsGroup)
                     return;
                 mgsViewTreeNode newSelected = _SelectedNode.parent;
-                _SelectedNode = _SelectedNode.parent;
+                if (newSelected != null)
+                    this.SelectedNode = newSelected;
                 this.SetCollapsedStatus(newSelected);
                 
             }

@@ -196,6 +196,8 @@ namespace mChat.Controls.mgsView
             target.TotalFrames = smile.FramesCount;
             target.FramesTiming = smile.FramesTiming;
             target.CustomSmile = smile.smiley;
+            if (this.anim_block != null)
+                this.anim_block.OnAnimationEnd -= new EventHandler(blk_OnAnimationEnd);
             target.OnAnimationEnd += new EventHandler(blk_OnAnimationEnd);
 
             this.anim_block = target;
@@ -420,9 +422,9 @@ namespace mChat.Controls.mgsView
         /// </summary>
         public int VisibleChildCount
         {
-            // Counts following nodes up to the next node at the same Level, including children
-            // hidden by collapse but not filtered or hidden ones. Example: a group with three
-            // contacts, one filtered, gives 2. The last node in the list gives 0.
+            // Counts following nodes up to the next node at the same Level or shallower, including
+            // children hidden by collapse but not filtered or hidden ones. Example: a group with
+            // three contacts, one filtered, gives 2. The last node in the list gives 0.
             get
             {
                 int i = this.Nodes.GetIndex(this);
@@ -430,7 +432,7 @@ namespace mChat.Controls.mgsView
                 int count = 0;
                 for (i++; i < this.Nodes.Count; i++)
                 {
-                    if (this.Nodes[i].Level == this.Level)
+                    if (this.Nodes[i].Level <= this.Level)
                         return count;
                     if (this.Nodes[i].RVisible)
                         count++;
@@ -469,9 +471,9 @@ namespace mChat.Controls.mgsView
             }
             pos++;
             // Scans siblings after the group, stopping at the next group or parentless node.
-            // Inserts before the first sibling with a higher SortLevel or with text sorting after
-            // the new one. Example: siblings "Anna", "Oleg" and new "Ivan" go before "Oleg". With
-            // sorting off, a new child goes directly after the group.
+            // Inserts before the first sibling with a higher SortLevel, or with the same SortLevel and
+            // text sorting after the new one. Example: siblings "Anna", "Oleg" and new "Ivan" go
+            // before "Oleg". With sorting off, a new child goes directly after the group.
             if (!this.Nodes.DisableSorting)
             {
                 while (pos < this.Nodes.Count)
@@ -481,7 +483,7 @@ namespace mChat.Controls.mgsView
                         break;
                     if (next.SortLevel > node.SortLevel)
                         return this.Nodes.InsertAt(pos, node);
-                    if (!this.CompareStringsMax(node.Text, next.Text))
+                    if (next.SortLevel == node.SortLevel && !this.CompareStringsMax(node.Text, next.Text))
                         return this.Nodes.InsertAt(pos, node);
                     pos++;
                 }

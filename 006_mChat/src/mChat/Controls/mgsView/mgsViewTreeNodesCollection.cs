@@ -154,7 +154,7 @@ namespace mChat.Controls.mgsView
                         if (this._elems.Count == 0)
                             this._elems.Add(node);
                         else
-                            this._elems.Insert(0, node);
+                            return (this.InsertAt(0, node));
                     }
                 }
                 return i;
