@@ -213,6 +213,11 @@ namespace Tests.Controls
                 // A hidden node given as the selection gives way to the next visible one.
                 t.SelectedNode = anna;
                 Assert.Same(zoe, t.SelectedNode);
+                // Down from the group reaches the top-level contact below it.
+                t.Key(Keys.Up);
+                Assert.Same(g, t.SelectedNode);
+                t.Key(Keys.Down);
+                Assert.Same(zoe, t.SelectedNode);
             }
         }
 

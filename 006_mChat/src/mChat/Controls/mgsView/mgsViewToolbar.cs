@@ -156,15 +156,12 @@ namespace mChat.Controls.mgsView
 			Dispose();
 		}
 
-		// The parent holds the toolbar through its controls and its Resize handler, so the
-		// finalizer cannot run while the parent lives: Dispose lets the toolbar go.
+		// The parent's Resize handler holds the toolbar, so the finalizer cannot run while the
+		// parent lives: Dispose unhooks it, and the base takes the toolbar off the parent.
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
-			{
-				_parent.Controls.Remove(this);
 				_parent.Resize -= new EventHandler(_parent_Resize);
-			}
 			base.Dispose(disposing);
 		}
 

@@ -500,9 +500,9 @@ namespace mChat.Controls.mgsView
         /// <summary>
         /// Places a node in column 1 or 2 of a multi-column layout, which Up and Down use to stay
         /// in their column. Column 2 needs a nonzero HOffset on the last block and a first block
-        /// starting neither at 0 nor at NodeFirstSpace. Example: HOffset 60, left 100,
-        /// NodeFirstSpace 10 gives 2, and the same node with left 10 gives 1. A node without blocks
-        /// is column 1.
+        /// starting neither at 0, at 2 (a top-level contact) nor at NodeFirstSpace. Example:
+        /// HOffset 60, left 100, NodeFirstSpace 10 gives 2, and the same node with left 10 gives 1.
+        /// A node without blocks is column 1.
         /// </summary>
         int GetColumn(int index)
         {
@@ -517,7 +517,7 @@ namespace mChat.Controls.mgsView
             }
             int col = ((widthstring > 0) ? 2 : 1);
             
-            if(leftpos==0|(leftpos==(this.items as mgsViewItemNodesCollection).NodeFirstSpace))
+            if(leftpos==0|leftpos==2|(leftpos==(this.items as mgsViewItemNodesCollection).NodeFirstSpace))
                col = 1;
             return col;
         }
