@@ -186,7 +186,7 @@ namespace Tests.Controls
         }
 
         [Fact]
-        public void TreeSortsBySortLevelAndSpaceSelectsTheGroup()
+        public void TreeNodeOrderSelectionAndAnimation()
         {
             TapTree t = new TapTree(new Rectangle(0, 0, 200, 200));
             using (Form f = NewForm(t))
@@ -218,6 +218,24 @@ namespace Tests.Controls
                 Assert.Same(g, t.SelectedNode);
                 t.Key(Keys.Down);
                 Assert.Same(zoe, t.SelectedNode);
+
+                // An animation moved to the second icon outlives the end of the first one's.
+                mChat.Core.mgsAnimatedSmile smile = new mChat.Core.mgsAnimatedSmile();
+                smile.smiley = new Bitmap(32, 16);
+                smile.Width = smile.Height = 16;
+                smile.FramesCount = 2;
+                smile.FramesTiming.Add(3);
+                t.NodesAnimation[0] = smile;
+                zoe.ImageIndex = 16;
+                zoe.SecondImageIndex = 17;
+                t.ForceRefreshItems();
+                mgsViewBlock first = zoe.blocks[0];
+                zoe.AnimationIndex(0, 0);
+                zoe.AnimationIndex(0, 1);
+                first.AnimEnded = true;
+                t.ForceRefreshItems();
+                Assert.Equal(mgsViewBlockType.Image, zoe.blocks[1].Type);
+                Assert.Same(smile.smiley, zoe.blocks[1].CustomSmile);
             }
         }
 
