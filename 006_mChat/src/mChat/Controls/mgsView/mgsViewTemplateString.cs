@@ -222,6 +222,7 @@ namespace mChat.Controls.mgsView	{
 							pos_y += cur_end;
 							line_start = pos_x;
 							cur_avail = _width;
+							cur_offset = pos_x;
 							cur_txt = string.Empty;
 							cur_line = string.Empty;
 							res[res.Count - 1].HOffset = cur_end;
