@@ -222,6 +222,7 @@ namespace mChat.Controls.mgsView	{
 							pos_y += cur_end;
 							line_start = pos_x;
 							cur_avail = _width;
+							cur_offset = pos_x;
 							cur_txt = string.Empty;
 							cur_line = string.Empty;
 							res[res.Count - 1].HOffset = cur_end;
@@ -240,6 +241,8 @@ namespace mChat.Controls.mgsView	{
 								j++;
 								char_size = g.MeasureString(first_char, _basefont);
 							}
+							if(char_size.Width > cur_avail & j > 1)
+								j--;
 
 							cur_line = cur_line + elem.Substring(0, j);
 							arr[iter] = elem.Substring(j);

@@ -125,7 +125,7 @@ namespace mChat.Controls.mgsView {
 				}
 				if(img_client.Width > 0) {
 					cur_size = g.MeasureString(cur_txt, _basefont);
-					int line = 0;
+					int line = -1;
 					if(cur_line != string.Empty) {
 						
 						if(cur_size.Height > cur_end) {
@@ -151,7 +151,7 @@ namespace mChat.Controls.mgsView {
 
 					}
 					else {
-						if(res.Count > 0)
+						if(line != -1)
 							res[line].HOffset = 0;
 					}
 					
@@ -204,6 +204,7 @@ namespace mChat.Controls.mgsView {
 							pos_y += cur_end;
 							line_start = pos_x;
 							cur_avail = _width;
+							cur_offset = pos_x;
 							cur_line = string.Empty;
 							cur_txt = string.Empty;
 							res[res.Count - 1].HOffset = cur_end;

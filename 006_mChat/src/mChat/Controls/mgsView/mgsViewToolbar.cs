@@ -112,7 +112,7 @@ namespace mChat.Controls.mgsView
 						eventdata.block.ClientRectangle.Left,
 						_parent.Height - sss - this.Height
 					);
-					btn.DropDownMenu.Show(this, pt);
+					btn.DropDownMenu.Show(_parent, pt);
 				}
 				else if (ButtonClick != null)
 				{
@@ -154,6 +154,15 @@ namespace mChat.Controls.mgsView
 			_parent.Controls.Remove(this);
 			_parent.Resize -= new EventHandler(_parent_Resize);
 			Dispose();
+		}
+
+		// The parent's Resize handler holds the toolbar, so the finalizer cannot run while the
+		// parent lives: Dispose unhooks it, and the base takes the toolbar off the parent.
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				_parent.Resize -= new EventHandler(_parent_Resize);
+			base.Dispose(disposing);
 		}
 
 		void _parent_Resize(object sender, EventArgs e)

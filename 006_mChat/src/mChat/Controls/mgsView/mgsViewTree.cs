@@ -119,7 +119,7 @@ namespace mChat.Controls.mgsView
                 _SelectedIndex = this.Nodes.GetIndex(_SelectedNode);
                 if (!_SelectedNode.Visible)
                 {
-                    int k = this.NextVisible(_SelectedIndex + 1);
+                    int k = this.NextVisible(_SelectedIndex);
                     if (k != -1)
                     {
                         _SelectedIndex = k;
@@ -323,6 +323,13 @@ namespace mChat.Controls.mgsView
                     eventdata.block.Selected = true;
                     refresh = true;
                 }
+                else if (call_event)
+                {
+                    // An icon click moves the highlight to the new node's text.
+                    this.UnSelectBlocks(true);
+                    this.SetBlocksSelectedStatus(true);
+                    refresh = true;
+                }
                 // Any click on a group with children toggles it. ImageIndex 0 is the collapsed
                 // icon tile and 1 the expanded one.
                 if (tn.HasChild)
@@ -493,9 +500,9 @@ namespace mChat.Controls.mgsView
         /// <summary>
         /// Places a node in column 1 or 2 of a multi-column layout, which Up and Down use to stay
         /// in their column. Column 2 needs a nonzero HOffset on the last block and a first block
-        /// starting neither at 0 nor at NodeFirstSpace. Example: HOffset 60, left 100,
-        /// NodeFirstSpace 10 gives 2, and the same node with left 10 gives 1. A node without blocks
-        /// is column 1.
+        /// starting neither at 0, at 2 (a top-level contact) nor at NodeFirstSpace. Example:
+        /// HOffset 60, left 100, NodeFirstSpace 10 gives 2, and the same node with left 10 gives 1.
+        /// A node without blocks is column 1.
         /// </summary>
         int GetColumn(int index)
         {
@@ -510,7 +517,7 @@ namespace mChat.Controls.mgsView
             }
             int col = ((widthstring > 0) ? 2 : 1);
             
-            if(leftpos==0|(leftpos==(this.items as mgsViewItemNodesCollection).NodeFirstSpace))
+            if(leftpos==0|leftpos==2|(leftpos==(this.items as mgsViewItemNodesCollection).NodeFirstSpace))
                col = 1;
             return col;
         }
@@ -684,7 +691,8 @@ namespace mChat.Controls.mgsView
                 if (_SelectedNode.IsGroup)
                     return;
                 mgsViewTreeNode newSelected = _SelectedNode.parent;
-                _SelectedNode = _SelectedNode.parent;
+                if (newSelected != null)
+                    this.SelectedNode = newSelected;
                 this.SetCollapsedStatus(newSelected);
                 
             }
