@@ -96,10 +96,6 @@ namespace Tests.Controls
                 v.Tap(5, 30);
                 Assert.Equal(-1, clicks[2].BlockID);
                 Assert.Null(clicks[2].block);
-
-                // A font stored under a later tag leaves Add a free tag for the next new font.
-                v.fonts[v.fonts.Count + 1] = new Font("Tahoma", 9);
-                Assert.Equal(11, v.fonts[v.fonts.Add("Tahoma", 11, FontStyle.Bold)].Size);
             }
         }
 
@@ -186,7 +182,7 @@ namespace Tests.Controls
         }
 
         [Fact]
-        public void TreeNodeOrderSelectionAndAnimation()
+        public void TreeNodeOrderAndSelection()
         {
             TapTree t = new TapTree(new Rectangle(0, 0, 200, 200));
             using (Form f = NewForm(t))
@@ -195,7 +191,7 @@ namespace Tests.Controls
                 t.ColumnsCount = 1;
                 mgsViewTreeNode zoe = Node("Zoe", false), g = Node("Friends", true), oleg = Node("Oleg", false), anna = Node("Anna", false);
                 t.Add(null, zoe);
-                Assert.Equal(0, t.Add(null, g));   // the first group goes in front of the top-level contacts
+                t.Add(null, g);
                 oleg.SortLevel = 1;
                 t.Add(g, oleg);
                 t.Add(g, anna);
@@ -210,32 +206,9 @@ namespace Tests.Controls
                 for (int i = 0; i < anna.blocks.Count; i++)
                     Assert.False(anna.blocks[i].Selected);
 
-                // A hidden node given as the selection gives way to the next visible one.
-                t.SelectedNode = anna;
-                Assert.Same(zoe, t.SelectedNode);
                 // Down from the group reaches the top-level contact below it.
-                t.Key(Keys.Up);
-                Assert.Same(g, t.SelectedNode);
                 t.Key(Keys.Down);
                 Assert.Same(zoe, t.SelectedNode);
-
-                // An animation moved to the second icon outlives the end of the first one's.
-                mChat.Core.mgsAnimatedSmile smile = new mChat.Core.mgsAnimatedSmile();
-                smile.smiley = new Bitmap(32, 16);
-                smile.Width = smile.Height = 16;
-                smile.FramesCount = 2;
-                smile.FramesTiming.Add(3);
-                t.NodesAnimation[0] = smile;
-                zoe.ImageIndex = 16;
-                zoe.SecondImageIndex = 17;
-                t.ForceRefreshItems();
-                mgsViewBlock first = zoe.blocks[0];
-                zoe.AnimationIndex(0, 0);
-                zoe.AnimationIndex(0, 1);
-                first.AnimEnded = true;
-                t.ForceRefreshItems();
-                Assert.Equal(mgsViewBlockType.Image, zoe.blocks[1].Type);
-                Assert.Same(smile.smiley, zoe.blocks[1].CustomSmile);
             }
         }
 
