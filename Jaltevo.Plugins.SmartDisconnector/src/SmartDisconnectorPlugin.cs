@@ -159,16 +159,16 @@ namespace Jaltevo.Plugins.SmartDisconnector
         #region Settings
         public mgsViewTreeSettings_Section StartConfig(mgsTab tabControl)
         {
-            mgsViewTreeSettings_Section dMoban = new mgsViewTreeSettings_Section();
-            dMoban.name = ConfigParser.Instance.GetLangValue("[plug.sdisconnect]section");
-            dMoban.value = new string[] 
+            mgsViewTreeSettings_Section section = new mgsViewTreeSettings_Section();
+            section.name = ConfigParser.Instance.GetLangValue("[plug.sdisconnect]section");
+            section.value = new string[] 
                 {
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconchecktimer", "[plug.sdisconnect]disconchecktimer", 10, mgsView.mgsViewControlTypes.Textbox,"60"),
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconvalue", "[plug.sdisconnect]disconvalue", 10, mgsView.mgsViewControlTypes.Textbox,"1"),
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_disconreason", "[plug.sdisconnect]disconreason", 10, mgsView.mgsViewControlTypes.Checkbox,"True"),
-                    ConfigParser.Instance.ConstructCItem(dMoban.name, "sdisconnect_smartdiscon", "[plug.sdisconnect]smartdiscon", 10, mgsView.mgsViewControlTypes.Checkbox,"False")
+                    ConfigParser.Instance.ConstructCItem(section.name, "sdisconnect_disconchecktimer", "[plug.sdisconnect]disconchecktimer", 10, mgsView.mgsViewControlTypes.Textbox,"60"),
+                    ConfigParser.Instance.ConstructCItem(section.name, "sdisconnect_disconvalue", "[plug.sdisconnect]disconvalue", 10, mgsView.mgsViewControlTypes.Textbox,"1"),
+                    ConfigParser.Instance.ConstructCItem(section.name, "sdisconnect_disconreason", "[plug.sdisconnect]disconreason", 10, mgsView.mgsViewControlTypes.Checkbox,"True"),
+                    ConfigParser.Instance.ConstructCItem(section.name, "sdisconnect_smartdiscon", "[plug.sdisconnect]smartdiscon", 10, mgsView.mgsViewControlTypes.Checkbox,"False")
                 };
-            return dMoban;
+            return section;
         }
         public mgsViewTreeSettings_Section MinimalConfig()
         {
