@@ -112,8 +112,7 @@ namespace Jaltevo.Plugins.SmartDisconnector
                                     BatteryChemistry = "\r\nChemistry: Zinc-Air";
                                     break;
                             }
-                            string BatteryTemperature = string.Empty;
-                            BatteryTemperature = "\r\nTemperature: " + (ps.BatteryTemperature / 10f) + "°C";
+                            string BatteryTemperature = "\r\nTemperature: " + (ps.BatteryTemperature / 10f) + "°C";
                             MessageBox.Show("Disconnected due to Low Battery Level (" + ps.BatteryLifePercent + "%)\r\n" + BatteryChemistry + BatteryTemperature + "\r\nBackup Battery: " + ps.BackupBatteryLifePercent + "%", "Smart Disconnector");
 
                         }
