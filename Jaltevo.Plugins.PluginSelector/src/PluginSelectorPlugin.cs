@@ -84,12 +84,12 @@ namespace Jaltevo.Plugins.PluginSelector
 
           try
           {
-            string ln1 = string.Empty;
+            string line = string.Empty;
 
-            while((ln1 = f.ReadLine()) != null)
+            while((line = f.ReadLine()) != null)
             {
-              if(ln1.Length > 0)
-                plginfo.Add(ln1);
+              if(line.Length > 0)
+                plginfo.Add(line);
             }
           }
           catch(System.Exception exc)
@@ -102,30 +102,29 @@ namespace Jaltevo.Plugins.PluginSelector
           }
         }
 
-        string nplugins = ConfigParser.Instance.settings_disabledplugins;
+        string disabledplugins = ConfigParser.Instance.settings_disabledplugins;
 
-        string[] curr = nplugins.Split(' ');
+        string[] dllnames = disabledplugins.Split(' ');
 
-        if(curr.Length > 0)
+        if(dllnames.Length > 0)
         {
-          for(int i=0; i<curr.Length; i++)
+          for(int i=0; i<dllnames.Length; i++)
           {
-            if(curr[i].Length > 0)
+            if(dllnames[i].Length > 0)
             {
-              string trim = curr[i];
-              string tr = trim.Trim(' ');
+              string dllname = dllnames[i].Trim(' ');
 
-              string pname = GetPluginName(plginfo, tr);
+              string pname = GetPluginName(plginfo, dllname);
 
-              _plugins[tr] = pname;
+              _plugins[dllname] = pname;
             }
           }
         }
 
-        mgsTabItem tp1 = tabControl.AddItem(ConfigParser.Instance.GetLangValue("[plug.selector]tabname"), Color.LightGray);
-        tp1.Tag = this;
+        mgsTabItem tab = tabControl.AddItem(ConfigParser.Instance.GetLangValue("[plug.selector]tabname"), Color.LightGray);
+        tab.Tag = this;
 
-        int width = 0;
+        int scrollwidth = 0;
 
         int top = 2;
 
@@ -134,53 +133,53 @@ namespace Jaltevo.Plugins.PluginSelector
         {
           VScrollBar vscrollbar = new VScrollBar();
 
-          width = vscrollbar.Width;
+          scrollwidth = vscrollbar.Width;
         }
 
         {
           _list = new ListView();
-          tp1.tabsheet.Controls.Add(_list);
+          tab.tabsheet.Controls.Add(_list);
           _list.Left = 2;
           _list.Top = top;
-          _list.Width = tp1.tabsheet.ClientRectangle.Width - 4;
-          _list.Height = tp1.tabsheet.ClientRectangle.Height - (50 * VGAFontSize);
+          _list.Width = tab.tabsheet.ClientRectangle.Width - 4;
+          _list.Height = tab.tabsheet.ClientRectangle.Height - (50 * VGAFontSize);
           _list.Activation = ItemActivation.TwoClick;
           _list.CheckBoxes = true;
           _list.FullRowSelect = true;
           _list.HeaderStyle = ColumnHeaderStyle.None;
           _list.View = View.Details;
-          _list.Columns.Add(ConfigParser.Instance.GetLangValue("[plug.selector]columnname"), _list.Width-width-2, HorizontalAlignment.Left);
+          _list.Columns.Add(ConfigParser.Instance.GetLangValue("[plug.selector]columnname"), _list.Width-scrollwidth-2, HorizontalAlignment.Left);
           _list.SelectedIndexChanged +=new EventHandler(list_SelectedIndexChanged);
 
           foreach(mChatPlugin p in Global.Plugins._plugins.Values)
           {
-            MyListViewItem l1 = new MyListViewItem();
-            l1.Text = p.Name();
-            l1.PluginDLLName = p.GetType().Module.Name;
-            l1.DefaultChecked = true;
-            l1.Checked = true;
+            MyListViewItem item = new MyListViewItem();
+            item.Text = p.Name();
+            item.PluginDLLName = p.GetType().Module.Name;
+            item.DefaultChecked = true;
+            item.Checked = true;
 
-            _list.Items.Add(l1);
+            _list.Items.Add(item);
           }
 
-          foreach(string tr in _plugins.Keys)
+          foreach(string dllname in _plugins.Keys)
           {
-            MyListViewItem l1 = new MyListViewItem();
-            l1.Text = (string)_plugins[tr];
-            l1.PluginDLLName = tr;
-            l1.DefaultChecked = false;
-            l1.Checked = false;
+            MyListViewItem item = new MyListViewItem();
+            item.Text = (string)_plugins[dllname];
+            item.PluginDLLName = dllname;
+            item.DefaultChecked = false;
+            item.Checked = false;
 
-            _list.Items.Add(l1);
+            _list.Items.Add(item);
           }
         }
 
         {
           _label = new Label();
-          tp1.tabsheet.Controls.Add(_label);
+          tab.tabsheet.Controls.Add(_label);
           _label.Left = 2;
           _label.Top = top + _list.Height;
-          _label.Width = tp1.tabsheet.ClientRectangle.Width - 4;
+          _label.Width = tab.tabsheet.ClientRectangle.Width - 4;
           _label.Height = 50 * VGAFontSize;
           _label.Text = ConfigParser.Instance.GetLangValue("[plug.selector]labelname");
         }
@@ -200,35 +199,35 @@ namespace Jaltevo.Plugins.PluginSelector
 
     public void ReadConfig()
     {
-      bool bchanged = false;
+      bool changed = false;
 
-      foreach(MyListViewItem lvi1 in _list.Items)
+      foreach(MyListViewItem item in _list.Items)
       {
-        if(lvi1.Checked != lvi1.DefaultChecked)
+        if(item.Checked != item.DefaultChecked)
         {
-          bchanged = true;
+          changed = true;
 
           break;
         }
       }
 
-      if(bchanged == true)
+      if(changed == true)
       {
-        System.Text.StringBuilder sb1 = new System.Text.StringBuilder(100);
+        System.Text.StringBuilder disabled = new System.Text.StringBuilder(100);
         System.Collections.ArrayList plginfo = new System.Collections.ArrayList();
 
-        foreach(MyListViewItem lvi1 in _list.Items)
+        foreach(MyListViewItem item in _list.Items)
         {
-          if(lvi1.Checked == false)
+          if(item.Checked == false)
           {
-            sb1.Append(lvi1.PluginDLLName + " ");
+            disabled.Append(item.PluginDLLName + " ");
 
-            plginfo.Add(lvi1.PluginDLLName);
-            plginfo.Add(lvi1.Text);
+            plginfo.Add(item.PluginDLLName);
+            plginfo.Add(item.Text);
           }
         }
 
-        ConfigParser.Instance.settings_disabledplugins = sb1.ToString();
+        ConfigParser.Instance.settings_disabledplugins = disabled.ToString();
 
         string fullfilename = ConfigParser.Instance.settings_apppath + "disabledplugins.txt";
 
