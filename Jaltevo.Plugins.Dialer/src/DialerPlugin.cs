@@ -141,17 +141,17 @@ namespace Jaltevo.Plugins.Dialer
 		public mChat.Controls.mgsViewTreeSettings_Section StartConfig(mgsTab tabControl)
 		{
 			DestinationInfoCollection coll = man.EnumDestinations();
-			string dent = string.Empty;
+			string descriptions = string.Empty;
 			foreach(DestinationInfo di in coll)
 			{
 				// Joins the descriptions with "|", so A, B and C become "A|B|C", and an empty list
 				// gives an empty string.
-				if(dent!=string.Empty) dent+="|";
-				dent+=di.description;
+				if(descriptions!=string.Empty) descriptions+="|";
+				descriptions+=di.description;
 			}
 			mgsViewTreeSettings_Section ret = new mgsViewTreeSettings_Section();
 			ret.name = ConfigParser.Instance.GetLangValue("[plug.dialer]sectname");
-			ret.value = new string[]{ConfigParser.Instance.ConstructCItem(ret.name,"dialer_connection","[plug.dialer]connection",30,mgsView.mgsViewControlTypes.Combobox,_connection+"|"+dent)};
+			ret.value = new string[]{ConfigParser.Instance.ConstructCItem(ret.name,"dialer_connection","[plug.dialer]connection",30,mgsView.mgsViewControlTypes.Combobox,_connection+"|"+descriptions)};
 
 			return ret;
 		}
