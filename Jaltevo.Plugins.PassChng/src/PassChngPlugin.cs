@@ -35,7 +35,7 @@ namespace Jaltevo.Plugins.PassChng
         {		
             if (bNExist)
             {
-                Global.NotifyQueue.OnAfterInitPlugins += new mChatEvent(Aht_onProtocolNotify);
+                Global.NotifyQueue.OnAfterInitPlugins += new mChatEvent(Aht_OnAfterInitPlugins);
                 bNExist = false;
             }
         }
@@ -91,8 +91,8 @@ namespace Jaltevo.Plugins.PassChng
             bindata.WriteWord(pck, Subtype);
             bindata.WriteWord(pck, 0);
             Random random = new Random();
-            ushort cvt_r = (ushort)random.Next(255);
-            bindata.WriteWord(pck, cvt_r);
+            ushort reqid = (ushort)random.Next(255);
+            bindata.WriteWord(pck, reqid);
             bindata.WriteWord(pck, Subtype);
         }
         public static void WriteString(MemoryStream pck, string Value)
@@ -133,19 +133,18 @@ namespace Jaltevo.Plugins.PassChng
                 return;
             }
 
-            ushort YopLen = (ushort)(15 + snewpass1.Length);
-            MemoryStream pck = new MemoryStream();
-            pck = cl.CreateFLAP(0x02);
+            ushort TlvLen = (ushort)(15 + snewpass1.Length);
+            MemoryStream pck = cl.CreateFLAP(0x02);
             SNACAppend(pck, 0x15, 0x02);
 
             bindata.WriteWord(pck, 0x01);
-            bindata.WriteWord(pck, YopLen);
+            bindata.WriteWord(pck, TlvLen);
 
-            bindata.WriteRWord(pck, (ushort)(YopLen - 2));
+            bindata.WriteRWord(pck, (ushort)(TlvLen - 2));
             uint IcqUIN = (uint)Convert.ToInt32(cl.loginUIN);
             bindata.WriteRDWord(pck, IcqUIN);
             bindata.WriteDWord(pck, 0xD0070200);
-            bindata.WriteWord(pck, (0x2E04));
+            bindata.WriteWord(pck, 0x2E04);
             bindata.WriteRWord(pck, (ushort)(snewpass1.Length + 1));
             WriteString(pck, snewpass1);
             pck.WriteByte(0x00);
@@ -155,9 +154,9 @@ namespace Jaltevo.Plugins.PassChng
             cl.PacketSend(pck);
         }
 
-        private void Aht_onProtocolNotify(object eventdata)
+        private void Aht_OnAfterInitPlugins(object eventdata)
         {
-            Global.NotifyQueue.OnAfterInitPlugins -= new mChatEvent(Aht_onProtocolNotify);
+            Global.NotifyQueue.OnAfterInitPlugins -= new mChatEvent(Aht_OnAfterInitPlugins);
 
             Object plugin = Global.InstalledProtocols["ICQ"];
             if (plugin == null)
@@ -202,9 +201,9 @@ namespace Jaltevo.Plugins.PassChng
                     MessageBox.Show(ConfigParser.Instance.GetLangValue("[plug.PassChng]Chngcomplete"));
                     ConfigParser.Instance["icq_password"] = snewpass1;
                     
-                    mChatProtocolPlugin plugin1 = (mChatProtocolPlugin)Global.InstalledProtocols["ICQ"];
-                    if (plugin1 != null)
-                       ((mChatPlugin)plugin1).Start();
+                    mChatProtocolPlugin icqPlugin = (mChatProtocolPlugin)Global.InstalledProtocols["ICQ"];
+                    if (icqPlugin != null)
+                       icqPlugin.Start();
                 }
             }
         }
@@ -215,13 +214,13 @@ namespace Jaltevo.Plugins.PassChng
 
             for (int i = 0; i < MForm.tabControl.Count; i++)
             {
-                object r = ((mgsTabItem)MForm.tabControl.GetItem(i)).Tag;
-                if (r != null)
+                object tag = MForm.tabControl.GetItem(i).Tag;
+                if (tag != null)
                 {
-                    if (r.GetType() == typeof(string))
+                    if (tag.GetType() == typeof(string))
                     {
-                        string v = (string)r;
-                        if (v == "Password-change tab")
+                        string tabName = (string)tag;
+                        if (tabName == "Password-change tab")
                         {
                             if (MForm.tabControl.SelectedIndex != i)
                             {
