@@ -31,7 +31,7 @@ namespace Jaltevo.Plugins.SearchEm
 			// after the first call.
 			if (bNExist == true)
 			{
-				Global.NotifyQueue.OnAfterInitPlugins += new mChatEvent(Aht_onProtocolNotify);
+				Global.NotifyQueue.OnAfterInitPlugins += new mChatEvent(Aht_OnAfterInitPlugins);
 				bNExist = false;
 			}
 		}
@@ -211,8 +211,7 @@ namespace Jaltevo.Plugins.SearchEm
 			if (bonlsearch)
 				uSnacSize += 5;
 
-			MemoryStream SearchQ = new MemoryStream();
-			SearchQ = cl.CreateFLAP(0x02);
+			MemoryStream SearchQ = cl.CreateFLAP(0x02);
 
 			SNACAppend(SearchQ, 0x15, 0x02);
 
@@ -363,9 +362,9 @@ namespace Jaltevo.Plugins.SearchEm
 			}
 		}
 
-		private void Aht_onProtocolNotify(object eventdata)
+		private void Aht_OnAfterInitPlugins(object eventdata)
 		{
-			Global.NotifyQueue.OnAfterInitPlugins -= new mChatEvent(Aht_onProtocolNotify);
+			Global.NotifyQueue.OnAfterInitPlugins -= new mChatEvent(Aht_OnAfterInitPlugins);
 
 			// Works only when the ICQ protocol plugin is installed. Otherwise no client is kept
 			// and no menu is added.
@@ -686,26 +685,26 @@ namespace Jaltevo.Plugins.SearchEm
 
 		void CreateSetParamsTab()
 		{
-			gsForm irc_form = (gsForm)mChat.Core.Global.MainForm;
+			gsForm MForm = (gsForm)mChat.Core.Global.MainForm;
 			// The tab is found by its Tag string, so opening it again just selects the existing
 			// tab and does not build a second one.
-			for (int i = 0; i < irc_form.tabControl.Count; i++)
+			for (int i = 0; i < MForm.tabControl.Count; i++)
 			{
-				object o = irc_form.tabControl.GetItem(i).Tag;
-				if (o != null && o.GetType() == typeof(string))
+				object tag = MForm.tabControl.GetItem(i).Tag;
+				if (tag != null && tag.GetType() == typeof(string))
 				{
-					string s = (string)o;
-					if (s == "Search tab")
+					string tabName = (string)tag;
+					if (tabName == "Search tab")
 					{
-						if (irc_form.tabControl.SelectedIndex != i)
-							irc_form.tabControl.SelectedIndex = i;
+						if (MForm.tabControl.SelectedIndex != i)
+							MForm.tabControl.SelectedIndex = i;
 						return;
 					}
 				}
 			}
 
             // Рисуем элементы управления Setparams
-			mgsTabItem tp = irc_form.tabControl.AddItem(ConfigParser.Instance.GetLangValue("[plug.SearchEm]params_tab"), Color.LightSkyBlue);
+			mgsTabItem tp = MForm.tabControl.AddItem(ConfigParser.Instance.GetLangValue("[plug.SearchEm]params_tab"), Color.LightSkyBlue);
 			tp.Tag = "Search tab";
 			// The control table is cleared because it only refers to the controls of the tab built
 			// now.
@@ -820,39 +819,39 @@ namespace Jaltevo.Plugins.SearchEm
 			lb.Width = Width - 2;
 			lb.Height *= zoom;
 
-            ComboBox glage = new ComboBox();
-			tp.tabsheet.Controls.Add(glage);
-			controls.Add("age", glage);
-			glage.Top = Y;
-			glage.Left = (2 + Width * 2);
-			glage.Width = Width - 4;
-			glage.Height *= zoom;
+            ComboBox agecombo = new ComboBox();
+			tp.tabsheet.Controls.Add(agecombo);
+			controls.Add("age", agecombo);
+			agecombo.Top = Y;
+			agecombo.Left = (2 + Width * 2);
+			agecombo.Width = Width - 4;
+			agecombo.Height *= zoom;
 			// Index 0 is the empty entry meaning no age filter. The indexes must stay in step with
 			// the switch in button_StartSearch.
-			glage.Items.Add("");//Заглушка
-			glage.Items.Add("13 - 17");
-			glage.Items.Add("18 - 22");
-			glage.Items.Add("23 - 29");
-			glage.Items.Add("30 - 39");
-			glage.Items.Add("40 - 49");
-			glage.Items.Add("50 - 59");
-			glage.Items.Add("60 - ∞");
-			glage.SelectedIndex = 0;
+			agecombo.Items.Add("");//Заглушка
+			agecombo.Items.Add("13 - 17");
+			agecombo.Items.Add("18 - 22");
+			agecombo.Items.Add("23 - 29");
+			agecombo.Items.Add("30 - 39");
+			agecombo.Items.Add("40 - 49");
+			agecombo.Items.Add("50 - 59");
+			agecombo.Items.Add("60 - ∞");
+			agecombo.SelectedIndex = 0;
 			Y += tb.Height;
 
-			ComboBox gl = new ComboBox();
-			tp.tabsheet.Controls.Add(gl);
-			controls.Add("gender", gl);
-			gl.Top = Y;
-			gl.Left = 2;
-			gl.Width = Width - 2;
-			gl.Height *= zoom;
+			ComboBox gendercombo = new ComboBox();
+			tp.tabsheet.Controls.Add(gendercombo);
+			controls.Add("gender", gendercombo);
+			gendercombo.Top = Y;
+			gendercombo.Left = 2;
+			gendercombo.Width = Width - 2;
+			gendercombo.Height *= zoom;
 			// The gender code sent is the selected index: 0 means no filter, 1 and 2 are the two
 			// genders.
-			gl.Items.Add("");
-			gl.Items.Add(ConfigParser.Instance.GetLangValue("[plug.SearchEm]gender2"));
-			gl.Items.Add(ConfigParser.Instance.GetLangValue("[plug.SearchEm]gender3"));
-			gl.SelectedIndex = 0;
+			gendercombo.Items.Add("");
+			gendercombo.Items.Add(ConfigParser.Instance.GetLangValue("[plug.SearchEm]gender2"));
+			gendercombo.Items.Add(ConfigParser.Instance.GetLangValue("[plug.SearchEm]gender3"));
+			gendercombo.SelectedIndex = 0;
 
 			cb = new CheckBox();
 			tp.tabsheet.Controls.Add(cb);
@@ -884,7 +883,7 @@ namespace Jaltevo.Plugins.SearchEm
 			buts.Height *= zoom;
 			buts.Click += new EventHandler(mSearchCancel_Click);
 
-			irc_form.tabControl.SelectedIndex = irc_form.tabControl.Count - 1;
+			MForm.tabControl.SelectedIndex = MForm.tabControl.Count - 1;
 		}
 
 		private void button_StartSearch(object sender, EventArgs args)
