@@ -120,10 +120,9 @@ namespace Jaltevo.Plugins.Icq {
 			ic.loginPass = ConfigParser.Instance.ReadConfigValue("icq_password", "");
 			ic.loginServer = ConfigParser.Instance.ReadConfigValue("icq_server", "login.icq.com");
 			ic.loginPort = ConfigParser.Instance.ReadConfigValue("icq_serverport", "5190");
-			string tmp = ic.loginServer;
 			// A server entry written as "host:port" overrides the separate port setting; any other
 			// number of colons leaves both values as read.
-			string[] splits = tmp.Split(new char[] { ':' });
+			string[] splits = ic.loginServer.Split(new char[] { ':' });
 			if(splits.Length == 2) {
 				ic.loginServer = splits[0];
 				ic.loginPort = splits[1];
@@ -165,17 +164,17 @@ namespace Jaltevo.Plugins.Icq {
 		}
 
 		private void NotifyQueue_OnProtocolNotify(object eventdata) {
-			mChatProtocolStatusMessage tmp = (mChatProtocolStatusMessage)eventdata;
+			mChatProtocolStatusMessage notice = (mChatProtocolStatusMessage)eventdata;
 			// Only status notices for this protocol drive the menu check marks.
-			if (tmp.protocol != GetProtocolID()) return;
-			if (tmp.status != mChatProtocolState.ChangeProtocolState) return;
+			if (notice.protocol != GetProtocolID()) return;
+			if (notice.status != mChatProtocolState.ChangeProtocolState) return;
 
-			this.CheckStatus(tmp.data);
+			this.CheckStatus(notice.data);
 		}
 
 		private void NotifyQueue_OnNetworkError(object eventdata) {
-			mChatNetworkErrorMessage tmp = (mChatNetworkErrorMessage)eventdata;
-			if (tmp.protocol != GetProtocolID()) return;
+			mChatNetworkErrorMessage error = (mChatNetworkErrorMessage)eventdata;
+			if (error.protocol != GetProtocolID()) return;
 			this.CheckStatus(mChatProtocolStatus.Offline);
 		}
 		
@@ -287,7 +286,7 @@ namespace Jaltevo.Plugins.Icq {
 			string automsg = ConfigParser.Instance.GetLangValue("[plug.icq]automsg");
 
 			section.name = ConfigParser.Instance.GetLangValue("ICQ");
-			string serv_item = ConfigParser.Instance.ConstructCItem(netsect, "icq_server", "[plug.icq]loginserver", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginServer.ToString());
+			string serv_item = ConfigParser.Instance.ConstructCItem(netsect, "icq_server", "[plug.icq]loginserver", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginServer);
 			
 			// Each non-empty line of this optional file becomes an extra combo box entry after the
 			// current server, joined with "|". Any read failure is logged and the plain edit box
@@ -331,13 +330,13 @@ namespace Jaltevo.Plugins.Icq {
 				ConfigParser.Instance.ConstructCItem(netsect, "icq_connect_timeout", "[plug.icq]icq_connect_timeout", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_connect_timeout.ToString()),
 				ConfigParser.Instance.ConstructCItem(netsect, "icq_enable_connect_timeout", "[plug.icq]icq_enable_connect_timeout", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_enable_connect_timeout.ToString()),
 
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, mgsView.mgsViewControlTypes.PasswordText, this.ic.settings_proxypass.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxylogin.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxyport.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxyaddress.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_password", "[plug.icq]settings_proxy_password", 30, mgsView.mgsViewControlTypes.PasswordText, this.ic.settings_proxypass),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_login", "[plug.icq]settings_proxy_login", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxylogin),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_port", "[plug.icq]settings_proxy_port", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxyport),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxy_address", "[plug.icq]settings_proxy_address", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.settings_proxyaddress),
 				ConfigParser.Instance.ConstructCItem(netsect, "icq_proxytype", "[plug.icq]proxytype", 30, mgsView.mgsViewControlTypes.Combobox, "socks5|socks5|http"),
 				ConfigParser.Instance.ConstructCItem(netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy", 10, mgsView.mgsViewControlTypes.Checkbox, this.ic.settings_connectviaproxy.ToString()),
-				ConfigParser.Instance.ConstructCItem(netsect, "icq_serverport", "[plug.icq]loginport", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginPort.ToString()),
+				ConfigParser.Instance.ConstructCItem(netsect, "icq_serverport", "[plug.icq]loginport", 30, mgsView.mgsViewControlTypes.Textbox, this.ic.loginPort),
 				serv_item,
 				ConfigParser.Instance.ConstructCItem(automsg, "icq_xstatus_message", "", 99, mgsView.mgsViewControlTypes.Textbox,  ConfigParser.Instance.ReadConfigValue("icq_xstatus_message","")),
 				ConfigParser.Instance.ConstructCItem(automsg, "", "[plug.icq]icq_xstatus_message", 1, mgsView.mgsViewControlTypes.Label,  ""),
@@ -369,7 +368,7 @@ namespace Jaltevo.Plugins.Icq {
 		private void CreateIcqMenu() {
 			// Only the exact string "True" selects the short menu; any other stored value gives
 			// the full one.
-			bool shortmenu = ConfigParser.Instance.ReadConfigValue("icq_short_menu", "True") == "True" ? true : false;
+			bool shortmenu = ConfigParser.Instance.ReadConfigValue("icq_short_menu", "True") == "True";
 			this.cm = new ContextMenu();
 
 			if (Global.RunningDevice != "MSP") {
@@ -588,9 +587,9 @@ namespace Jaltevo.Plugins.Icq {
 		private void menuExtras_Click(object sender, EventArgs e) {
 			// Asks the dialer plugin, when it is loaded, to bring up the data connection before
 			// registration begins.
-			mChatPlugin dpi = (mChatPlugin)Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
-			if(dpi != null) {
-				dpi.ProcessCommand("CONNECT");
+			mChatPlugin dialer = (mChatPlugin)Global.Plugins._plugins["Jaltevo.Plugins.Dialer.DialerPlugin"];
+			if(dialer != null) {
+				dialer.ProcessCommand("CONNECT");
 			}
 			Control usr = Global.MainForm.CreateUserArea(ConfigParser.Instance.GetLangValue("[plug.icq]newuin"));
 			if(usr == null) return;
@@ -601,10 +600,10 @@ namespace Jaltevo.Plugins.Icq {
 
 			int top = 0;
 			// VGA mode doubles control heights so they stay usable at the higher pixel density.
-			int k = ConfigParser.Instance.settings_vgamode ? 2 : 1;
+			int zoom = ConfigParser.Instance.settings_vgamode ? 2 : 1;
 
 			Label lbl = new Label();
-			lbl.Height = lbl.Height * k;
+			lbl.Height = lbl.Height * zoom;
 			lbl.Width = usr.ClientRectangle.Width - 2;
 			lbl.Location = new System.Drawing.Point(0, top);
 			lbl.Text = ConfigParser.Instance.GetLangValue("icq_enter_pass_for_newuin");
@@ -612,7 +611,7 @@ namespace Jaltevo.Plugins.Icq {
 			top += lbl.Height;
 
 			TextBox tb = new TextBox();
-			tb.Height = tb.Height * k;
+			tb.Height = tb.Height * zoom;
 			tb.Width = usr.ClientRectangle.Width - 2;
 			tb.Location = new System.Drawing.Point(0, top);
 			usr.Controls.Add(tb);
@@ -744,11 +743,11 @@ namespace Jaltevo.Plugins.Icq {
 				usr = (usr as mgsTabItem).tabsheet;
 
 			int top = 0;
-			int k = ConfigParser.Instance.settings_vgamode ? 2 : 1;
+			int zoom = ConfigParser.Instance.settings_vgamode ? 2 : 1;
 			ComboBox cb = new ComboBox();
 			cb.Location = new System.Drawing.Point(0, top);
 			cb.Width = usr.Width;
-			cb.Height = cb.Height * k;
+			cb.Height = cb.Height * zoom;
 			top += cb.Height;
 			cb.Items.Add(ConfigParser.Instance.GetLangValue("[plug.icq]list_visible"));
 			cb.Items.Add(ConfigParser.Instance.GetLangValue("[plug.icq]list_invisible"));
@@ -759,7 +758,7 @@ namespace Jaltevo.Plugins.Icq {
 			this.privacy_cb = cb;
 
 			TextBox tb = new TextBox();
-			tb.Height = tb.Height * k;
+			tb.Height = tb.Height * zoom;
 
 			ListBox lb = new ListBox();
 			lb.Location = new System.Drawing.Point(0, top);
@@ -787,12 +786,12 @@ namespace Jaltevo.Plugins.Icq {
 			this.privacy_lb.Height = this.privacy_tb.Top - (this.privacy_cb.Top + this.privacy_cb.Height);
 			usr.Resize += new EventHandler(ctrl_privacy_Resize);
 
-			ContextMenu cm = new ContextMenu();
+			ContextMenu lbmenu = new ContextMenu();
 			GSMenuItem itm = new GSMenuItem();
 			itm.Text = ConfigParser.Instance.GetLangValue("[plug.icq]list_delete");
 			itm.Click += new EventHandler(privacy_lb_delete_Click);
-			cm.MenuItems.Add(itm);
-			lb.ContextMenu = cm;
+			lbmenu.MenuItems.Add(itm);
+			lb.ContextMenu = lbmenu;
 		}
 		private void privacy_lb_delete_Click(object sender, EventArgs e) {
 			if (this.privacy_lb.SelectedItem == null) return;
@@ -872,7 +871,7 @@ namespace Jaltevo.Plugins.Icq {
 			return id;
 		}
 		private void select_xstatus_Click(object sender, EventArgs e) {
-			string[] text = new string[]  { 
+			string[] names = new string[]  { 
 				ConfigParser.Instance.GetLangValue("[plug.icq]xsNone"),
 				ConfigParser.Instance.GetLangValue("[plug.icq]xsAngry"),
 				ConfigParser.Instance.GetLangValue("[plug.icq]xsDuck"),
@@ -920,13 +919,13 @@ namespace Jaltevo.Plugins.Icq {
 
 			"*IMG0,6 *IMG1,6 *IMG2,6 *IMG3,6 *IMG4,6";
 
-			Global.MainForm.SetSelectByImagesMainStatus (text,ConfigParser.Instance.ReadConfigValue("icq_xstatus_message",string.Empty), select_images);
+			Global.MainForm.SetSelectByImagesMainStatus (names,ConfigParser.Instance.ReadConfigValue("icq_xstatus_message",string.Empty), select_images);
 			ComboBox cb = Global.MainForm.GetSelectComboBox();
 
 			// Indexes the display array by the stored extended status value, so any value at or
 			// above the array length (38 entries) read from config throws IndexOutOfRangeException
 			// here.
-			cb.Text = text[(int)this.ic.xstatus];
+			cb.Text = names[(int)this.ic.xstatus];
 
 			Global.MainForm.OnSelectImage += new mChatEvent(MainForm_OnSelectImage);
 			Global.MainForm.OnCloseSelectDialog += new mChatEvent(MainForm_OnCloseSelectDialog);
@@ -1053,11 +1052,11 @@ namespace Jaltevo.Plugins.Icq {
 			if (msg.DenyProtocolSend) return;
 			// Network text takes priority; the raw message text is used only when network text is
 			// empty.
-			string t = msg.networktext == string.Empty ? msg.msgtext : msg.networktext;
+			string text = msg.networktext == string.Empty ? msg.msgtext : msg.networktext;
 			// UTF-8 is used only when the contact's capability list contains the client's
 			// capability entry 11 and the user setting allows it.
-			bool ok = msg.tomsg.nsave["CapsList"].IndexOf(ic.capabilities_def[11]) == -1 ? false : true;
-			ic.SendMessage(msg.tomsg.ID, t, ok & ic.settings_use_utf8_if_possible);
+			bool peer_utf8 = msg.tomsg.nsave["CapsList"].IndexOf(ic.capabilities_def[11]) != -1;
+			ic.SendMessage(msg.tomsg.ID, text, peer_utf8 & ic.settings_use_utf8_if_possible);
 		}
 
 		private void NotifyQueue_OnAddContact(object eventdata) {
