@@ -160,24 +160,24 @@ namespace Jaltevo.Plugins.Icq
       this.GroupID = mChat.common.bindata.ReadWord(pck);
       this.ID = mChat.common.bindata.ReadWord(pck);
       this.Type = (icqSSIType)mChat.common.bindata.ReadWord(pck);
-      int TlvCount = mChat.common.bindata.ReadWord(pck);      
+      int TlvLength = mChat.common.bindata.ReadWord(pck);      
       
-      if (TlvCount>0)
+      if (TlvLength>0)
       {
         // The word read above is passed as the byte budget (maxbytes), not as a record count.
         // ToStream writes TLV.TotalLength in the same slot, so it counts bytes. For example,
         // records with 3 and 5 value bytes give 7 + 9 = 16.
-        this.TLV = new TLVList(pck, TlvCount, 0);
+        this.TLV = new TLVList(pck, TlvLength, 0);
       }
     }
 
     public void ToStream(System.IO.MemoryStream pck, System.Text.Encoding encoding)
     {
       byte[] NameUnicode = System.Text.Encoding.Unicode.GetBytes(this.Name);
-      byte[] Name = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, encoding, NameUnicode);
+      byte[] NameBytes = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, encoding, NameUnicode);
       // The length prefix counts encoded bytes, not characters.
-      mChat.common.bindata.WriteWord(pck, (ushort)Name.Length);
-      pck.Write(Name, 0, Name.Length);
+      mChat.common.bindata.WriteWord(pck, (ushort)NameBytes.Length);
+      pck.Write(NameBytes, 0, NameBytes.Length);
       mChat.common.bindata.WriteWord(pck, this.GroupID);
       mChat.common.bindata.WriteWord(pck, this.ID);
       mChat.common.bindata.WriteWord(pck, (ushort)this.Type);
@@ -390,9 +390,7 @@ namespace Jaltevo.Plugins.Icq
       byte b1 = this.value[offset];
       byte b2 = this.value[offset+1];
 
-      ushort val = (ushort)((((ushort)b1)*256)+b2);
-
-      return val;
+      return (ushort)((((ushort)b1)*256)+b2);
     }
 
     public void WriteWord(int offset, int word)
