@@ -208,7 +208,7 @@ namespace Jaltevo.Plugins.Icq
   public class SSI_ActionData
   {
     public SSI_Item item;
-    public SSI_Item child_item;
+    public SSI_Item parent_group;
 
     public int request_id;
     public icqSSI_Actions action;

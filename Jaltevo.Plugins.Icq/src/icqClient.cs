@@ -998,7 +998,7 @@ namespace Jaltevo.Plugins.Icq {
 		private void SsiSend(ushort subtype, SSI_Item it, icqSSI_Actions action, ContactItem ci, SSI_Item parent_group) {
 			SSI_ActionData ad = new SSI_ActionData();
 			ad.item = it;
-			ad.child_item = parent_group;
+			ad.parent_group = parent_group;
 			ad.action = action;
 			ad.ci = ci;
 			ad.isUpdate = subtype == 0x09;
@@ -1028,7 +1028,7 @@ namespace Jaltevo.Plugins.Icq {
 				// The buddy needs authorization: it is stored as awaiting it.
 				ad.item.TLV[(int)ServerSideInformationTLVType.AwaitingAuth] = new TLVData((int)ServerSideInformationTLVType.AwaitingAuth, 0);
 				ad.ci.options["AuthRequired"] = "True";
-				SsiSend(0x08, ad.item, icqSSI_Actions.AddContact, ad.ci, ad.child_item);
+				SsiSend(0x08, ad.item, icqSSI_Actions.AddContact, ad.ci, ad.parent_group);
 				return;
 			}
 			if (result != 0) {
