@@ -18,20 +18,20 @@ namespace Jaltevo.Plugins.MMP
 
 		public void GetServer()
 		{
-			Socket s = null;
+			Socket socket = null;
 			try
 			{
 				string ReceivedInfo = string.Empty;
 				IPHostEntry ipHostInfo = Dns.Resolve(this.ConnectServer);
 				IPEndPoint remoteEP = new IPEndPoint(ipHostInfo.AddressList[0], ConnectPort);
-				s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-				s.Connect(remoteEP);
+				socket = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				socket.Connect(remoteEP);
 				Byte[] buf = new Byte[256];
-				int r = s.Receive(buf, 0, buf.Length, SocketFlags.None);
-				s.Shutdown(SocketShutdown.Both);
-				s.Close();
+				int received = socket.Receive(buf, 0, buf.Length, SocketFlags.None);
+				socket.Shutdown(SocketShutdown.Both);
+				socket.Close();
 
-				if (r == 0)
+				if (received == 0)
 				{
 					if (this.OnNetworkError != null)
 						this.OnNetworkError(this, null);
@@ -39,15 +39,15 @@ namespace Jaltevo.Plugins.MMP
 					return;
 				}
 
-				ReceivedInfo = Encoding.ASCII.GetString(buf, 0, r).Replace("\n","");
+				ReceivedInfo = Encoding.ASCII.GetString(buf, 0, received).Replace("\n","");
 
 				if(OnGetRealServer != null)
 					this.OnGetRealServer(this, ReceivedInfo);
 			}
 			catch(Exception e)
 			{
-				if (s != null)
-					s.Close();
+				if (socket != null)
+					socket.Close();
 				if (this.OnNetworkError != null)
 					this.OnNetworkError(this, e);
 			}

@@ -14,22 +14,22 @@ namespace Jaltevo.Plugins.MMP
 
 		public void ConnectToServer()
 		{
-			Socket s = null;
+			Socket socket = null;
 			try
 			{
 				string[] addrParts = this.RealAddr.Split(new char[] { ':' });
 				IPAddress serverAddress = IPAddress.Parse(addrParts[0]);
 				IPEndPoint remoteEP = new IPEndPoint(serverAddress, Convert.ToInt32(addrParts[1]));
-				s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-				s.Connect(remoteEP);
+				socket = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+				socket.Connect(remoteEP);
 
 				if (this.OnServerConnect != null)
-					this.OnServerConnect(this, s);
+					this.OnServerConnect(this, socket);
 			}
 			catch(Exception e)
 			{
-				if (s != null)
-					s.Close();
+				if (socket != null)
+					socket.Close();
 				if (this.OnNetworkError != null)
 					this.OnNetworkError(this, e);
 			}

@@ -15,20 +15,20 @@ namespace Jaltevo.Plugins.MMP
 
 		private bool Receive(byte[] buf, int offset, int len)
 		{
-			int ptr = len;
-			int offs = 0;
+			int remaining = len;
+			int received = 0;
 
-			while (ptr > 0)
+			while (remaining > 0)
 			{
-				int CountReceived = ServerSocket.Receive(buf, offset + offs, ptr, SocketFlags.None);
+				int CountReceived = ServerSocket.Receive(buf, offset + received, remaining, SocketFlags.None);
 
 				if (CountReceived == 0)
 				{
 					return false;
 				}
 
-				ptr = ptr - CountReceived;
-				offs = offs + CountReceived;
+				remaining = remaining - CountReceived;
+				received = received + CountReceived;
 			}
 
 			return true;
@@ -132,14 +132,14 @@ namespace Jaltevo.Plugins.MMP
 
 		public ulong Read_ULONG(byte[] buf,ref int offset)
 		{
-			ulong rtn = (ulong)(this.Read_USHORT(buf,offset) + this.Read_USHORT(buf,offset + 2) * 65536u);
+			ulong value = (ulong)(this.Read_USHORT(buf,offset) + this.Read_USHORT(buf,offset + 2) * 65536u);
 			offset = offset + 4;
-			return rtn;
+			return value;
 		}
 
 		public ushort Read_USHORT(byte[] buf,int offset)
 		{
-			return (ushort)((int)buf[offset] + (int)buf[offset + 1] * 256);
+			return (ushort)(buf[offset] + buf[offset + 1] * 256);
 		}
 
 		public string Read_LPS(byte[] buf,int offset, ref ulong strlen)

@@ -40,7 +40,7 @@ namespace Jaltevo.Plugins.MMP
 
 		public void SendQueue()
 		{
-			MMPPacket p = null;
+			MMPPacket packet = null;
 
 			while(this.Enabled)
 			{
@@ -49,34 +49,34 @@ namespace Jaltevo.Plugins.MMP
 				{
 					if(this.packets.Count > 0)
 					{
-						p = (MMPPacket) this.packets[0];
+						packet = (MMPPacket) this.packets[0];
 						this.packets.RemoveAt(0);
 					}
 					else
-						p = null;
+						packet = null;
 				}
 				finally
 				{
 					Monitor.Exit(this.LockObj);
 				}
 
-				if(p == null)
+				if(packet == null)
 				{
 					System.Threading.Thread.Sleep(100);
 					continue;
 				}
 
-				byte[] buf = this.PreparePacketHeader(p);
+				byte[] buf = this.PreparePacketHeader(packet);
 
 				try
 				{
 
 					ServerSocket.Send(buf, 0, buf.Length, SocketFlags.None);
 
-					if (p.dlen > 0)
+					if (packet.dlen > 0)
 					{
-						ServerSocket.Send(p.packetdata, 0, (int)p.dlen, SocketFlags.None);
-						this.WritePackToLog(p.packetdata, p.seq, "data");
+						ServerSocket.Send(packet.packetdata, 0, (int)packet.dlen, SocketFlags.None);
+						this.WritePackToLog(packet.packetdata, packet.seq, "data");
 					}
 				}
 				catch(Exception e)
@@ -129,18 +129,18 @@ namespace Jaltevo.Plugins.MMP
 
 		private void Write_USHORT(byte[] buf, int offset, ushort Value)
 		{
-			byte v2 = (byte)((int) Value / 256);
-			byte v1 = (byte)((int) Value - (int) v2 * 256);
-			buf[offset] = v1;
-			buf[offset + 1] = v2;
+			byte high = (byte)(Value / 256);
+			byte low = (byte)(Value - high * 256);
+			buf[offset] = low;
+			buf[offset + 1] = high;
 		}
 
 		private void Write_ULONG(byte[] buf, int offset, ulong Value)
 		{
-			ushort v2 = (ushort)(Value / 65536);
-			ushort v1 = (ushort)((long)Value - (long)v2 * 65536);
-			this.Write_USHORT(buf, offset, (ushort)v1);
-			this.Write_USHORT(buf, offset + 2, (ushort)v2);
+			ushort high = (ushort)(Value / 65536);
+			ushort low = (ushort)((long)Value - (long)high * 65536);
+			this.Write_USHORT(buf, offset, low);
+			this.Write_USHORT(buf, offset + 2, high);
 		}
 	}
 }

@@ -20,7 +20,7 @@ namespace Jaltevo.Plugins.MMP
 
 			set
 			{
-				this._rep_counter = (int)(value / this._int_interval);
+				this._rep_counter = value / this._int_interval;
 			}
 		}
 

@@ -52,10 +52,10 @@ namespace Jaltevo.Plugins.MMP
 
 		public void AddLPS(string data)
 		{
-			byte[] aBytes3 = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(1251), Encoding.Unicode.GetBytes(data));
-			this.Write_ULONG((ulong) aBytes3.Length);
-			this._buf.Write(aBytes3, 0, aBytes3.Length );
-			this._packet.dlen += (ulong)(aBytes3.Length + 4);
+			byte[] aBytes = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(1251), Encoding.Unicode.GetBytes(data));
+			this.Write_ULONG((ulong) aBytes.Length);
+			this._buf.Write(aBytes, 0, aBytes.Length );
+			this._packet.dlen += (ulong)(aBytes.Length + 4);
 		}
 
 		public void AddUL(ulong data)
@@ -66,19 +66,19 @@ namespace Jaltevo.Plugins.MMP
  
 		private void Write_USHORT(ushort Value)
 		{
-			byte v2 = (byte)((int) Value / 256);
-			byte v1 = (byte)((int) Value - (int) v2 * 256);
-			this._buf.WriteByte(v1);
-			this._buf.WriteByte(v2);
+			byte high = (byte)(Value / 256);
+			byte low = (byte)(Value - high * 256);
+			this._buf.WriteByte(low);
+			this._buf.WriteByte(high);
 		}
 
 
 		private void Write_ULONG(ulong Value)
 		{
-			ushort v2 = (ushort)(Value / 65536);
-			ushort v1 = (ushort)((long)Value - (long)v2 * 65536);
-			this.Write_USHORT((ushort)v1);
-			this.Write_USHORT((ushort)v2);
+			ushort high = (ushort)(Value / 65536);
+			ushort low = (ushort)((long)Value - (long)high * 65536);
+			this.Write_USHORT(low);
+			this.Write_USHORT(high);
 		}
 
 
