@@ -95,22 +95,22 @@ namespace Jaltevo.Plugins.MMP
 		/// </summary>
 		public void Connect()
 		{
-			MMPClientRealServerGet s = new MMPClientRealServerGet();
-			s.OnGetRealServer += new MMPEvent(MMPClientRealServerGet_OnGetRealServer);
-			s.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
-			s.ConnectPort = ConnectPort;
-			s.ConnectServer = ConnectServer;
-			Thread thr = new Thread(new ThreadStart(s.GetServer));
+			MMPClientRealServerGet serverGet = new MMPClientRealServerGet();
+			serverGet.OnGetRealServer += new MMPEvent(MMPClientRealServerGet_OnGetRealServer);
+			serverGet.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
+			serverGet.ConnectPort = ConnectPort;
+			serverGet.ConnectServer = ConnectServer;
+			Thread thr = new Thread(new ThreadStart(serverGet.GetServer));
 			thr.Start();
 		}
 		private ulong sequence{get{return (++this._sequence);}}
 		private void MMPClientRealServerGet_OnGetRealServer(object Sender, object args)
 		{
-			MMPClientServerConnector s = new MMPClientServerConnector();
-			s.RealAddr = (string)args;
-			s.OnServerConnect += new MMPEvent(MMPClientServerConnector_OnServerConnect);
-			s.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
-			Thread thr = new Thread(new ThreadStart(s.ConnectToServer));
+			MMPClientServerConnector connector = new MMPClientServerConnector();
+			connector.RealAddr = (string)args;
+			connector.OnServerConnect += new MMPEvent(MMPClientServerConnector_OnServerConnect);
+			connector.OnNetworkError += new MMPEvent(ServerData_OnNetworkError);
+			Thread thr = new Thread(new ThreadStart(connector.ConnectToServer));
 			thr.Start();
 		}
 
@@ -158,8 +158,7 @@ namespace Jaltevo.Plugins.MMP
 
 		private void srvrecv_OnReceivePacket(object Sender, MMPPacket packet)
 		{
-			ulong msgtype = packet.msg;
-			switch(msgtype)
+			switch(packet.msg)
 			{
 				case CS_HELLO_ACK:
 					this.MRIM_CS_HELLO_ACK(packet);
@@ -222,10 +221,10 @@ namespace Jaltevo.Plugins.MMP
 		#region Protocol logic
 		private void MRIM_CS_HELLO_ACK(MMPPacket packet)
 		{
-			ulong ps = this.srvrecv.Read_ULONG(packet.packetdata, 0);
+			ulong pingPeriod = this.srvrecv.Read_ULONG(packet.packetdata, 0);
 			//got PingPeriod, subtract some seconds
-			ps = ps - (ulong)ka_offset;
-			this.srvtimer.Interval=(int)ps*1000;
+			pingPeriod = pingPeriod - (ulong)ka_offset;
+			this.srvtimer.Interval=(int)pingPeriod*1000;
 			if(!this._authentificated)
 			{
 				MMPClientPacketBuilder m = new MMPClientPacketBuilder(CS_LOGIN2,sequence);
@@ -424,12 +423,10 @@ namespace Jaltevo.Plugins.MMP
 				switch(mask[i])
 				{
 					case 'u':
-						ulong tempul = this.srvrecv.Read_ULONG(packet.packetdata, ref offset);
-						data.Add(tempul);
+						data.Add(this.srvrecv.Read_ULONG(packet.packetdata, ref offset));
 						break;
 					case 's':
-						string tempstr = this.srvrecv.Read_LPS(packet.packetdata, ref offset);
-						data.Add(tempstr);
+						data.Add(this.srvrecv.Read_LPS(packet.packetdata, ref offset));
 						break;
 					default:
 						continue;
@@ -481,13 +478,13 @@ namespace Jaltevo.Plugins.MMP
 			string content = this.srvrecv.Read_LPS(packet.packetdata, ref offset);
 			//NOTE: msgclass items are divided by \n also DateTime is divided by \n too...
 
-			int tmp1 = content.IndexOf('\n');
+			int msgfrom_end = content.IndexOf('\n');
 			int msgfrom_start = 6;
-			if(tmp1 < msgfrom_start)
+			if(msgfrom_end < msgfrom_start)
 				return;
-			int msgfrom_len = tmp1 - msgfrom_start;
+			int msgfrom_len = msgfrom_end - msgfrom_start;
 			string msgfrom = content.Substring(msgfrom_start, msgfrom_len);
-			int date_start = tmp1 + 7;
+			int date_start = msgfrom_end + 7;
 			if(date_start > content.Length)
 				return;
 
@@ -771,9 +768,9 @@ namespace Jaltevo.Plugins.MMP
 				
 				if (poscut!=0)
 				{
-					string cp = "mChat";
-					string mt = "Сообщение будет укорочено: \""+MessageCut+"\". Отправить?";
-					DialogResult iResult = MessageBox.Show(mt, cp, MessageBoxButtons.YesNo,
+					string mcaption = "mChat";
+					string mtext = "Сообщение будет укорочено: \""+MessageCut+"\". Отправить?";
+					DialogResult iResult = MessageBox.Show(mtext, mcaption, MessageBoxButtons.YesNo,
 						MessageBoxIcon.Question,MessageBoxDefaultButton.Button1);
 					if(iResult == DialogResult.No)
 						return;
