@@ -56,7 +56,7 @@ namespace Jaltevo.Plugins.MMP
 		public const ulong MRIM_CS_CONNECTION_PARAMS = 0x1014;
 		public const ulong MRIM_CS_USER_INFO = 0x1015;
 		public const ulong MRIM_CS_ADD_CONTACT = 0x1019;
-		public static ulong MRIM_CS_ADD_CONTACT_ACK = 0x101A;
+		public const ulong MRIM_CS_ADD_CONTACT_ACK = 0x101A;
 		public const ulong CONTACT_FLAG_REMOVED = 0x00000001;
 		public const ulong CONTACT_FLAG_GROUP = 0x00000002;
 		public const ulong CONTACT_FLAG_INVISIBLE = 0x00000004;
