@@ -140,8 +140,7 @@ namespace Jaltevo.Plugins.MSN
 		#region Core
 		private void receiver_OnReceivePacket (object Sender, MSNPacket packet)
 		{
-			string text1 = packet.command;
-			switch (text1)
+			switch (packet.command)
 			{
 				case "CHL":
 					this.Response_CHL (packet);
@@ -167,11 +166,11 @@ namespace Jaltevo.Plugins.MSN
 						this.OnChangeProtocolStatus (this, packet.parsed[2]);
 					break;
 				case "FLN":
-					MSNContact ff = new MSNContact ();
-					ff.passport = packet.parsed[1].Replace ("\r\n", "");
-					ff.status = packet.parsed[0];
+					MSNContact contact = new MSNContact ();
+					contact.passport = packet.parsed[1].Replace ("\r\n", "");
+					contact.status = packet.parsed[0];
 					if (OnChangeContactStatus != null)
-						OnChangeContactStatus (this, ff);
+						OnChangeContactStatus (this, contact);
 					break;
 			}
 
@@ -183,16 +182,16 @@ namespace Jaltevo.Plugins.MSN
 		{
 			string send_string = "QRY {0} {1} 32\r\n{2}";
 
-			MD5 md = MD5.Create ();
+			MD5 md5 = MD5.Create ();
 
 			string to_hash = packet.parsed[2].Replace ("\r\n", "") + "YOUR_CLIENT_KEY";
-			byte[] pssb = System.Text.Encoding.ASCII.GetBytes (to_hash);
-			byte[] hash = md.ComputeHash (pssb);
-			string res = "";
+			byte[] to_hash_bytes = System.Text.Encoding.ASCII.GetBytes (to_hash);
+			byte[] hash = md5.ComputeHash (to_hash_bytes);
+			string hex_hash = "";
 			for (int i = 0; i < hash.Length; i++)
-				res += this.ByteToHex (hash[i]);
+				hex_hash += this.ByteToHex (hash[i]);
 			send_string =
-				String.Format (send_string, this.sequence, "YOUR_CLIENT_ID", res);
+				String.Format (send_string, this.sequence, "YOUR_CLIENT_ID", hex_hash);
 			this.server_sender.Send (send_string);
 		}
 		#endregion
@@ -244,13 +243,13 @@ namespace Jaltevo.Plugins.MSN
 		public void SendMessage (string passport, string txt)
 		{
 			string send_string = "XFR {0} SB\r\n";
-			int i = this.sequence;
-			send_string = String.Format (send_string, i);
-			MSNMessageSend msa = new MSNMessageSend ();
-			msa.passport = passport;
-			msa.text = txt;
-			msa.transaction_id = i;
-			this.messages.Add (i, msa);
+			int transaction_id = this.sequence;
+			send_string = String.Format (send_string, transaction_id);
+			MSNMessageSend mss = new MSNMessageSend ();
+			mss.passport = passport;
+			mss.text = txt;
+			mss.transaction_id = transaction_id;
+			this.messages.Add (transaction_id, mss);
 			this.server_sender.Send (send_string);
 		}
 
@@ -258,13 +257,12 @@ namespace Jaltevo.Plugins.MSN
 		private void Parse_XFR_SB (MSNPacket packet)
 		{
 			// parse authorization info
-			MSNMessageSend sender = (MSNMessageSend) this.messages[packet.TransactionID];
-			if (sender == null)
+			MSNMessageSend mss = (MSNMessageSend) this.messages[packet.TransactionID];
+			if (mss == null)
 				return;
 
-			sender.auth_data = packet.parsed[5].Replace ("\r\n", "");
-			string serv_info = packet.parsed[3];
-			string[] server_params = serv_info.Split (':');
+			mss.auth_data = packet.parsed[5].Replace ("\r\n", "");
+			string[] server_params = packet.parsed[3].Split (':');
 
 			MSNClientServerConnector connector = new MSNClientServerConnector ();
 			connector.server = "";
@@ -272,7 +270,7 @@ namespace Jaltevo.Plugins.MSN
 			connector.port = System.Convert.ToInt32 (server_params[1]);
 			connector.OnServerConnect +=
 				new MSNEvent (sb_connector_OnServerConnect);
-			connector.ThreadData = sender;
+			connector.ThreadData = mss;
 			Thread thr = new Thread (new ThreadStart (connector.ConnectToServer));
 			thr.Start ();
 		}
@@ -294,10 +292,10 @@ namespace Jaltevo.Plugins.MSN
 			mss.receiver.ServerSocket = server_socket;
 			mss.receiver.OnReceivePacket += new MSNEventPacket (this.sb_recv_OnReceivePacket);
 
-			Thread thrr1 = new Thread (new ThreadStart (mss.receiver.StartReceiver));
-			mss.receiver.thread = thrr1;
-			mss.thread = thrr1;
-			thrr1.Start ();
+			Thread receiver_thread = new Thread (new ThreadStart (mss.receiver.StartReceiver));
+			mss.receiver.thread = receiver_thread;
+			mss.thread = receiver_thread;
+			receiver_thread.Start ();
 		}
 		#endregion
 
@@ -330,12 +328,12 @@ namespace Jaltevo.Plugins.MSN
 		private void sb_SendMessage (MSNMessageSend msend)
 		{
 			string send_string = "MSG {0} N {1}\r\n";
-			string text1 = "MIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Arial; EF=; CO=0; CS=0; PF=31\r\n\r\n{0}";
-			text1 = String.Format (text1, msend.text);
-			int stl = System.Text.Encoding.UTF8.GetByteCount (text1);
-			send_string = String.Format (send_string, msend.sequence, stl);
+			string body = "MIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Arial; EF=; CO=0; CS=0; PF=31\r\n\r\n{0}";
+			body = String.Format (body, msend.text);
+			int body_length = System.Text.Encoding.UTF8.GetByteCount (body);
+			send_string = String.Format (send_string, msend.sequence, body_length);
 			msend.sequence++;
-			msend.sender.SendUTF8 (send_string + text1);
+			msend.sender.SendUTF8 (send_string + body);
 			msend.sender.Send ("OUT\r\n");
 			msend.receiver.Close ();
 			this.messages.Remove (msend.transaction_id);
@@ -350,15 +348,13 @@ namespace Jaltevo.Plugins.MSN
 
 		private void Parse_RNG (MSNPacket packet)
 		{
-			string text1 = packet.text;
-			string[] words = text1.Split (' ');
-			string sa1 = words[2];
-			string[] cparams = sa1.Split (':');
+			string[] words = packet.text.Split (' ');
+			string[] server_params = words[2].Split (':');
 
 			MSNClientServerConnector connector = new MSNClientServerConnector ();
 			connector.server = "";
-			connector.server_ip = cparams[0];
-			connector.port = System.Convert.ToInt32 (cparams[1]);
+			connector.server_ip = server_params[0];
+			connector.port = System.Convert.ToInt32 (server_params[1]);
 			connector.OnServerConnect +=
 				new MSNEvent (rng_connector_OnServerConnect);
 			connector.ThreadData = words;
@@ -377,15 +373,15 @@ namespace Jaltevo.Plugins.MSN
 			rng_send.ServerSocket = rng_socket;
 			// each invitation keeps its own session: the receiver carries its sender
 			rng_recv.owner = rng_send;
-			int i1 = 1;
+			int transaction_id = 1;
 			string send_string = "ANS {0} {1} {2} {3}\r\n";
 			send_string = String.Format (send_string,
-				i1, this.passport, words[4], words[1]);
+				transaction_id, this.passport, words[4], words[1]);
 			rng_send.Send (send_string);
-			i1++;
-			Thread ss = new Thread (new ThreadStart (rng_recv.StartReceiver));
-			rng_recv.thread = ss;
-			ss.Start ();
+			transaction_id++;
+			Thread receiver_thread = new Thread (new ThreadStart (rng_recv.StartReceiver));
+			rng_recv.thread = receiver_thread;
+			receiver_thread.Start ();
 		}
 
 		private void rng_recv_OnReceivePacket (object Sender, MSNPacket packet)
@@ -412,8 +408,8 @@ namespace Jaltevo.Plugins.MSN
 		{
 			MSNMessage m = new MSNMessage ();
 			m.from = packet.parsed[1];
-			int i = packet.data.IndexOf ("\r\n\r\n");
-			m.text = packet.data.Substring (i + 4);
+			int header_end = packet.data.IndexOf ("\r\n\r\n");
+			m.text = packet.data.Substring (header_end + 4);
 			if (m.text == "")
 				return;
 
@@ -423,9 +419,9 @@ namespace Jaltevo.Plugins.MSN
 
 		private string ByteToHex (byte num)
 		{
-			byte byte1 = (byte) (num / (0x10));
-			byte byte2 = (byte) (num - (byte1 * (0x10)));
-			return this.NibbleToHex (byte1) + this.NibbleToHex (byte2);
+			byte high = (byte) (num / 0x10);
+			byte low = (byte) (num - (high * 0x10));
+			return this.NibbleToHex (high) + this.NibbleToHex (low);
 		}
 		private string NibbleToHex (byte nb)
 		{
