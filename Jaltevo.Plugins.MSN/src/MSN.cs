@@ -100,11 +100,11 @@ namespace Jaltevo.Plugins.MSN
             }
             // --------------------------
             // i initiate sign in
-            cvr = "USR {0} TWN I {1}\r\n";
-            cvr = string.Format(cvr, 
+            string usr = "USR {0} TWN I {1}\r\n";
+            usr = string.Format(usr, 
                                 owner.sequence, // TransactionID
                                 owner.passport);// passport
-            sender.Send(cvr);
+            sender.Send(usr);
             packet = receiver.SyncReceive();
             if (packet == null)
             {
@@ -173,12 +173,12 @@ namespace Jaltevo.Plugins.MSN
             DALoginUrl = owner.login_url;
             webRequest = System.Net.WebRequest.Create(DALoginUrl);
             webRequest.Headers.Add("Authorization:");		// Tricky...
-            string ss = "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in={0},pwd={1},{2}";
-            ss = string.Format(ss, 
+            string authorization = "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in={0},pwd={1},{2}";
+            authorization = string.Format(authorization, 
                                owner.passport.Replace("@", "%40"), 
                                owner.password, 
                                packet.parsed[4]);
-            webRequest.Headers["Authorization"] = ss;
+            webRequest.Headers["Authorization"] = authorization;
 
             // 3번 까지 연결 시도
             int repeat = 3;
@@ -193,7 +193,7 @@ namespace Jaltevo.Plugins.MSN
                     repeat--;
                     // a request is sent only once: the next try needs a new one
                     webRequest = System.Net.WebRequest.Create(DALoginUrl);
-                    webRequest.Headers["Authorization"] = ss;
+                    webRequest.Headers["Authorization"] = authorization;
                     continue;
                 }
                 break;
@@ -210,11 +210,11 @@ namespace Jaltevo.Plugins.MSN
                 webResponse.Close();
                 string[] stringres = stringResponse.Split('\'');
                 string tweenerChallenge = stringres[1];
-                string cvr = "USR {0} TWN S {1}\r\n";
-                cvr = string.Format(cvr, 
+                string usr = "USR {0} TWN S {1}\r\n";
+                usr = string.Format(usr, 
                                     owner.sequence, // TransactionID
                                     tweenerChallenge);
-                sender.Send(cvr);
+                sender.Send(usr);
                 packet = receiver.SyncReceive();
                 if (packet == null)
                 {
@@ -484,9 +484,9 @@ namespace Jaltevo.Plugins.MSN
         {
             try
             {
-                byte[] cvrPacket = Encoding.ASCII.GetBytes(text);
-                int sended = ServerSocket.Send(cvrPacket);
-                return (sended == cvrPacket.Length);
+                byte[] bytes = Encoding.ASCII.GetBytes(text);
+                int sent = ServerSocket.Send(bytes);
+                return (sent == bytes.Length);
             }
             catch
             {
@@ -496,9 +496,9 @@ namespace Jaltevo.Plugins.MSN
 
         public bool SendUTF8(string text)
         {
-            byte[] cvrPacket = Encoding.UTF8.GetBytes(text);
-            int sended = ServerSocket.Send(cvrPacket);
-            return (sended == cvrPacket.Length);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            int sent = ServerSocket.Send(bytes);
+            return (sent == bytes.Length);
         }
     }
 

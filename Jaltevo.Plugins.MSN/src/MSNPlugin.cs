@@ -100,15 +100,15 @@ namespace Jaltevo.Plugins.MSN
 
 		void msn_OnGetContactListElem (object Sender, object args)
 		{
-			MSNContact ci = (MSNContact) args;
-			ContactItem con = Global.Contacts.Find (ci.passport, GetProtocolID ());
+			MSNContact contact = (MSNContact) args;
+			ContactItem con = Global.Contacts.Find (contact.passport, GetProtocolID ());
 			if (con == null)
 			{
 				con = new ContactItem ();
 				con.options["Proto"] = GetProtocolID ();
 				con.owner = this;
-				con.ID = ci.passport;
-				con.DisplayName = ci.passport;
+				con.ID = contact.passport;
+				con.DisplayName = contact.passport;
 				con.options["AutoAdded"] = bool.TrueString;
 				Global.Contacts.Add (con);
 
@@ -140,18 +140,17 @@ namespace Jaltevo.Plugins.MSN
 
 		void msn_OnChangeContactStatus (object Sender, object args)
 		{
-			MSNContact ci = (MSNContact) args;
-			ContactItem con = Global.Contacts.Find (ci.passport, GetProtocolID ());
+			MSNContact contact = (MSNContact) args;
+			ContactItem con = Global.Contacts.Find (contact.passport, GetProtocolID ());
 			if (con == null)
 			{
 				return;
 			}
 
 			mChatProtocolStatus smStat = mChatProtocolStatus.Offline;
-			string stat = ci.status;
 			for (int i = 0; i < msn_status.Length; i++)
 			{
-				if (msn_status[i] == ci.status)
+				if (msn_status[i] == contact.status)
 				{
 					smStat = (mChatProtocolStatus) i;
 					break;
@@ -159,7 +158,7 @@ namespace Jaltevo.Plugins.MSN
 			}
 			if (con.DisplayName == con.ID)
 			{
-				con.DisplayName = ci.name;
+				con.DisplayName = contact.name;
 				mChatProtocolStatusMessage smsg = new mChatProtocolStatusMessage ();
 				smsg.status = mChatProtocolState.ContactsChanged;
 				Global.NotifyQueue.onProtocolNotify (smsg);
@@ -278,7 +277,7 @@ namespace Jaltevo.Plugins.MSN
 				Global.NotifyQueue.onProtocolNotify (smsg);
 			}
 
-			if ((int) mns.SCode == 0)
+			if (mns.SCode == mChatProtocolStatus.Offline)
 			{
 				msn.SrvDisconnect ();
 				return;
@@ -295,7 +294,7 @@ namespace Jaltevo.Plugins.MSN
 
 		private void CreateMSNMenu ()
 		{
-			System.Windows.Forms.ContextMenu ccm = new System.Windows.Forms.ContextMenu ();
+			System.Windows.Forms.ContextMenu popupMenu = new System.Windows.Forms.ContextMenu ();
 
 			mgsToolbarButton tb;
 			if (Global.RunningDevice != "MSP")
@@ -305,7 +304,7 @@ namespace Jaltevo.Plugins.MSN
 				tb.SectionName = "protocols";
 				tb.FunctionName = GetProtocolID ();
 				tb.ImageIndex = Global.GetStatusImageIndex (GetProtocolID (), GetProtocolID (), mChatProtocolStatus.Offline);
-				tb.DropDownMenu = ccm;
+				tb.DropDownMenu = popupMenu;
 				Global.MainToolBar.Insert (0, tb);
 			}
 
@@ -346,7 +345,7 @@ namespace Jaltevo.Plugins.MSN
 				}
 				else
 				{
-					ccm.MenuItems.Add (stmenu);
+					popupMenu.MenuItems.Add (stmenu);
 				}
 
 				_sid++;
