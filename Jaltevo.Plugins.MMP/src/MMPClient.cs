@@ -327,26 +327,26 @@ namespace Jaltevo.Plugins.MMP
 			string group_mask = this.srvrecv.Read_LPS(packet.packetdata, ref offset);
 			string fields_mask = this.srvrecv.Read_LPS(packet.packetdata, ref offset);
 
-			ArrayList tempList = new ArrayList();
+			ArrayList group_fields = new ArrayList();
 			ArrayList contact = new ArrayList();
 			Hashtable groupstable = new Hashtable();
 
 			//parse group info into temporary hashtable
 			for(ulong i=0;i<groups_number && offset<packet.packetdata.Length;i++)
 			{
-				ReadMask(group_mask,tempList,packet,ref offset);
-				if(tempList.Count<2 || !(tempList[0] is ulong) || !(tempList[1] is string))
+				ReadMask(group_mask,group_fields,packet,ref offset);
+				if(group_fields.Count<2 || !(group_fields[0] is ulong) || !(group_fields[1] is string))
 				{
-					tempList.Clear();
+					group_fields.Clear();
 					continue;
 				}
 				MMPClientContactGroup group = new MMPClientContactGroup();
-				group.name = (string)tempList[1];
-				group.id = (ulong)tempList[0];
+				group.name = (string)group_fields[1];
+				group.id = (ulong)group_fields[0];
 				while(groupstable[group.id]!=null)
 					group.id++;
 				groupstable.Add(group.id,group);
-				tempList.Clear();
+				group_fields.Clear();
 			}
 
 			while(offset<packet.packetdata.Length)//parse contact

@@ -417,10 +417,10 @@ namespace Jaltevo.Plugins.MSN
 				OnReceiveMessage (this, m);
 		}
 
-		private string ByteToHex (byte num)
+		private string ByteToHex (byte value)
 		{
-			byte high = (byte) (num / 0x10);
-			byte low = (byte) (num - (high * 0x10));
+			byte high = (byte) (value / 0x10);
+			byte low = (byte) (value - (high * 0x10));
 			return this.NibbleToHex (high) + this.NibbleToHex (low);
 		}
 		private string NibbleToHex (byte nb)
