@@ -61,7 +61,7 @@ namespace Jaltevo.Plugins.KeepAlive
 
 		#endregion
 
-		#region alerig
+		#region mChatConfigControlPlugin Members
 
 		public mgsViewTreeSettings_Section MinimalConfig()
 		{
