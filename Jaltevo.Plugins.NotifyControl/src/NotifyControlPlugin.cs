@@ -23,11 +23,11 @@ namespace Jaltevo.Plugins.NotifyControl
                 {
                     if (item.FunctionName == "INTF_SETTINGS")
                     {
-                        GSMenuItem cont = new GSMenuItem();
-                        cont.Text = ConfigParser.Instance.GetLangValue("[plug.ntfcontrol]menutext");
-                        cont.Tag = 0;
-                        item.DropDownMenu.MenuItems.Add(cont);
-                        CreateAndInitInterface(cont);
+                        GSMenuItem submenu = new GSMenuItem();
+                        submenu.Text = ConfigParser.Instance.GetLangValue("[plug.ntfcontrol]menutext");
+                        submenu.Tag = 0;
+                        item.DropDownMenu.MenuItems.Add(submenu);
+                        CreateAndInitInterface(submenu);
                     }
                     // This sits inside the loop, so ReloadConfig is subscribed once per toolbar
                     // button, and runs that many times per reload.
@@ -86,23 +86,23 @@ namespace Jaltevo.Plugins.NotifyControl
         }
         private void item_Click(object sender, EventArgs e)
         {
-            GSMenuItem sws = (GSMenuItem)sender;
+            GSMenuItem menuItem = (GSMenuItem)sender;
             // The checkmark flips first, and the value saved below is derived from the new state.
-            sws.Checked = !sws.Checked;
+            menuItem.Checked = !menuItem.Checked;
             // Tag identifies the setting: 1 notifications, 2 sound, 3 vibration; each is set as an
             // int when the item is created, so the cast holds.
-            if ((int)sws.Tag == 1)
+            if ((int)menuItem.Tag == 1)
             {
                 // Notifications are stored inverted: checked saves "False" to the disable key.
-                ConfigParser.Instance["interface_disableallnotify"] = (!sws.Checked).ToString();
+                ConfigParser.Instance["interface_disableallnotify"] = (!menuItem.Checked).ToString();
             }
-            if ((int)sws.Tag == 2)
+            if ((int)menuItem.Tag == 2)
             {
-                ConfigParser.Instance["interface_disable_all_sound"] = sws.Checked.ToString();
+                ConfigParser.Instance["interface_disable_all_sound"] = menuItem.Checked.ToString();
             }
-            if ((int)sws.Tag == 3)
+            if ((int)menuItem.Tag == 3)
             {
-                ConfigParser.Instance["vibration_enabled"] = sws.Checked.ToString();
+                ConfigParser.Instance["vibration_enabled"] = menuItem.Checked.ToString();
             }
         }
     }
