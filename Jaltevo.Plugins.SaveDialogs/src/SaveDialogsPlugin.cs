@@ -58,15 +58,15 @@ namespace Jaltevo.Plugins.SaveDialogs
                 return;
             }
             mChat.Core.Global.NotifyQueue.OnAfterInitPlugins -= new mChat.Core.mChatEvent(Aht_onProtocolNotify);
-            string sDecoded = mChat.Core.ConfigParser.Instance["SAVEDIALOGS_UINS"];
-            if (sDecoded == null)
+            string sSavedUins = mChat.Core.ConfigParser.Instance["SAVEDIALOGS_UINS"];
+            if (sSavedUins == null)
             {
                 return;
             }
-            if (sDecoded.Length > 0)
+            if (sSavedUins.Length > 0)
             {
                 Evteto.Interface.gsForm mf = (mChat.Core.Global.MainForm as Evteto.Interface.gsForm);
-                string[] uins = (sDecoded).Split(';');
+                string[] uins = sSavedUins.Split(';');
                 for (int i = 0; i < uins.Length; i++)
                 {
                     if (uins[i].Length > 0)
