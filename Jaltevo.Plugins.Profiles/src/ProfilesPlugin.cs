@@ -126,26 +126,26 @@ namespace Jaltevo.Plugins.Profiles {
 
 		private void SaveProfilesList() {
 			string p = ConfigParser.Instance.settings_apppath+"profiles.txt";
-			StreamWriter r = new StreamWriter( p, false, System.Text.Encoding.Unicode);
+			StreamWriter writer = new StreamWriter( p, false, System.Text.Encoding.Unicode);
 			try {
 				foreach( string st in _profiles.Values) {
-					r.WriteLine( st);
+					writer.WriteLine( st);
 				}
 			} catch {}
-			r.Close();
+			writer.Close();
 		}
 
 		private void ReadProfilesList() {
 			_profiles.Clear();
 			try {
 				string p = ConfigParser.Instance.settings_apppath + "profiles.txt";
-				StreamReader st = new StreamReader( p, System.Text.Encoding.Unicode);
-				string pname = st.ReadLine();
+				StreamReader reader = new StreamReader( p, System.Text.Encoding.Unicode);
+				string pname = reader.ReadLine();
 				while( pname != null) {
 					_profiles.Add( pname, pname);
-					pname = st.ReadLine();
+					pname = reader.ReadLine();
 				}
-				st.Close();
+				reader.Close();
 			} catch {}
 		}
 
@@ -168,9 +168,9 @@ namespace Jaltevo.Plugins.Profiles {
 			ConfigParser.Instance.Load();
 			ConfigParser.Instance["profiles_current"] = pname;
 			Global.Contacts.Load( ConfigParser.Instance.settings_apppath+pname+".cdb");
-			mChatProtocolStatusMessage p1 = new mChatProtocolStatusMessage();
-				p1.status = mChatProtocolState.ContactsChanged;
-			Global.NotifyQueue.onProtocolNotify( p1);
+			mChatProtocolStatusMessage statusMessage = new mChatProtocolStatusMessage();
+				statusMessage.status = mChatProtocolState.ContactsChanged;
+			Global.NotifyQueue.onProtocolNotify( statusMessage);
 			foreach( mChatPlugin p in Global.Plugins._plugins.Values) {
 				string fnm = ConfigParser.Instance.settings_apppath + @"Plugins\" + p.GetType().Assembly.GetName().Name + "." + ConfigParser.Instance["interface_langfile"];
 				ConfigParser.Instance.LoadLangDataFile( fnm);
@@ -219,9 +219,9 @@ namespace Jaltevo.Plugins.Profiles {
 				ChangeProfile( pname);
 				RefreshMenu();
 				Global.Contacts.Clear();
-				mChatProtocolStatusMessage p1 = new mChatProtocolStatusMessage();
-					p1.status = mChatProtocolState.ContactsChanged;
-				Global.NotifyQueue.onProtocolNotify( p1);
+				mChatProtocolStatusMessage statusMessage = new mChatProtocolStatusMessage();
+					statusMessage.status = mChatProtocolState.ContactsChanged;
+				Global.NotifyQueue.onProtocolNotify( statusMessage);
 			} else {
 				//switch profile
 				ConfigParser.Instance["profiles_current"] = pname;
