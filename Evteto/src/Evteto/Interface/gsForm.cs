@@ -438,7 +438,7 @@ namespace Evteto.Interface
 
             if (interface_show_tray_icon)
             {
-                IntPtr hTaskBarIcon = LoadIcon(GetModuleHandle(null), (UInt32)32512);    
+                IntPtr hTaskBarIcon = LoadIcon(GetModuleHandle(null), 32512);    
                 notifyIcon = new MyNotifyIcon();
                 notifyIcon.Click+=new EventHandler(notifyIcon_Click);
 
@@ -642,7 +642,7 @@ namespace Evteto.Interface
             // Internet code
             // UPDATE CHECK CODE
             string url = ConfigParser.Instance.ReadConfigValue("interface_update_url", "http://update.example/checkinstall.php")+"?os=wm&version=Jaltevo%20v"+vers;
-            string cache = (string)ConfigParser.Instance["update_id"];
+            string cache = ConfigParser.Instance["update_id"];
             if (cache!=null)
                 url+="&nocache="+cache;
             System.Net.WebRequest wr = System.Net.WebRequest.Create(url);
@@ -657,7 +657,7 @@ namespace Evteto.Interface
                     
                     string vers1 = new System.IO.StreamReader(data, System.Text.Encoding.ASCII).ReadToEnd();
                     r.Close();
-                    string[] sp = (string[])vers1.Split('|');
+                    string[] sp = vers1.Split('|');
                     if (sp.Length==2)
                     {
                         ConfigParser.Instance["update_id"]=sp[0];
@@ -1068,9 +1068,7 @@ namespace Evteto.Interface
             }
             if (msg.status==mChatProtocolState.ConnectingState)
             {
-                string stat_string = msg.message;
-                
-                this.DrawConnectStatus(ConfigParser.Instance.GetLangValue(stat_string));
+                this.DrawConnectStatus(ConfigParser.Instance.GetLangValue(msg.message));
             }
             if (msg.status==mChatProtocolState.ChangeProtocolState)
             {
@@ -2110,8 +2108,7 @@ namespace Evteto.Interface
             {
                 int clientW = this.ClientRectangle.Width;
                 int clientH = 0;
-                int toolBarHeight = 0;
-                toolBarHeight = this.toolBar.Height; // both toolbar types sit below the pages
+                int toolBarHeight = this.toolBar.Height; // both toolbar types sit below the pages
 
                 if (this.settings_ipanel_status)
                 {
@@ -2765,8 +2762,7 @@ namespace Evteto.Interface
                 }
             }
 
-            int cnt = this.tabControl.SelectedIndex;
-            this.tabControl.RemoveItem(cnt);
+            this.tabControl.RemoveItem(this.tabControl.SelectedIndex);
         }
 
         private void PasteTextToSendTB()
@@ -3462,8 +3458,7 @@ namespace Evteto.Interface
                 ntfy_text = ntfy_text.Substring(0,100);
             
             
-            string fmt = fmt_before_send;
-            string caption = String.Format(fmt, new object[]{HtmlEncode(msg.frommsg.DisplayName), HtmlEncode(ntfy_text), HtmlEncode(msg.frommsg.FullID), ConfigParser.Instance.GetLangValue("[nt]reply"), ConfigParser.Instance.GetLangValue("[nt]close")});
+            string caption = String.Format(fmt_before_send, new object[]{HtmlEncode(msg.frommsg.DisplayName), HtmlEncode(ntfy_text), HtmlEncode(msg.frommsg.FullID), ConfigParser.Instance.GetLangValue("[nt]reply"), ConfigParser.Instance.GetLangValue("[nt]close")});
                 
             n.InitialDuration=10;
             n.Text = caption;
@@ -3530,8 +3525,7 @@ namespace Evteto.Interface
 
         public override Control CreateUserArea(string areaname)
         {
-            mgsTabItem tiPage = this.tabControl.AddItem(areaname, Color.Silver);
-            return tiPage;
+            return this.tabControl.AddItem(areaname, Color.Silver);
         }
 
         public override void CloseUserArea(Control area)
