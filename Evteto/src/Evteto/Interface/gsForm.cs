@@ -334,9 +334,9 @@ namespace Evteto.Interface
             interface_evteto_login = ConfigParser.Instance.ReadConfigValue("interface_evteto_login", this.interface_evteto_login);
         }
 
-        private void SplashText(string text1)
+        private void SplashText(string text)
         {
-            Global.SplashText(text1);
+            Global.SplashText(text);
         }
 
         private void gsForm_Load(object sender, System.EventArgs e)
@@ -655,9 +655,9 @@ namespace Evteto.Interface
                 {
                     System.IO.Stream data = r.GetResponseStream();
                     
-                    string vers1 = new System.IO.StreamReader(data, System.Text.Encoding.ASCII).ReadToEnd();
+                    string reply = new System.IO.StreamReader(data, System.Text.Encoding.ASCII).ReadToEnd();
                     r.Close();
-                    string[] sp = vers1.Split('|');
+                    string[] sp = reply.Split('|');
                     if (sp.Length==2)
                     {
                         ConfigParser.Instance["update_id"]=sp[0];
@@ -690,11 +690,11 @@ namespace Evteto.Interface
                 string[] spl = vers.Split('.');
                 if (spl.Length!=2)
                     return 0;
-                int vp1 = spl[0].IndexOf('v');
-                if (vp1!=-1)
+                int vpos = spl[0].IndexOf('v');
+                if (vpos!=-1)
                 {
-                    vp1++;
-                    spl[0]=spl[0].Substring(vp1);
+                    vpos++;
+                    spl[0]=spl[0].Substring(vpos);
                 }
                 int v = int.Parse(spl[0]);
                 
@@ -744,18 +744,18 @@ namespace Evteto.Interface
             }
             if (ci.nsave["STATUS_BIRTHDAY"]=="True")
             {
-                string t1 = s.node.BeforeText;
-                t1 = t1.Replace("*IMG12,6","");
-                if (t1==String.Empty)
+                string before = s.node.BeforeText;
+                before = before.Replace("*IMG12,6","");
+                if (before==String.Empty)
                     s.node.BeforeText = "*IMG12,6";
                 else
                     s.node.BeforeText+=" *IMG12,6";
             }
             if (ci.options["AuthRequired"]==true.ToString())
             {
-                string t1 = s.node.BeforeText;
-                t1 = t1.Replace("*IMG14,6","");
-                if (t1==String.Empty)
+                string before = s.node.BeforeText;
+                before = before.Replace("*IMG14,6","");
+                if (before==String.Empty)
                     s.node.BeforeText = "*IMG14,6";
                 else
                     s.node.BeforeText+=" *IMG14,6";
@@ -953,8 +953,8 @@ namespace Evteto.Interface
                 {
                     if (tabControl.Selected.Tag.GetType()==typeof(ContactItem))
                     {
-                        ContactItem ci1 = (ContactItem)tabControl.Selected.Tag;
-                        if (ci1==c)
+                        ContactItem selected = (ContactItem)tabControl.Selected.Tag;
+                        if (selected==c)
                         {
                             iface.stb.Focus();
                         }
@@ -1180,8 +1180,8 @@ namespace Evteto.Interface
         void Check_Orient_Before_Draw()
         {
             string mode;
-            int nOldWidth = Screen.PrimaryScreen.Bounds.Width;
-            mode = nOldWidth.ToString()+"x"+Screen.PrimaryScreen.Bounds.Height.ToString();
+            int nWidth = Screen.PrimaryScreen.Bounds.Width;
+            mode = nWidth.ToString()+"x"+Screen.PrimaryScreen.Bounds.Height.ToString();
             if (mode!=last_mode)
             {
                 if (well_scr!=null)
@@ -1948,8 +1948,8 @@ namespace Evteto.Interface
             bool fWasChanged = false;
 
             // 1 column change
-            bool b1 = !(this._last_columns_count==ConfigParser.Instance.ReadIntValue("interface_columnscount",2));
-            if (b1)
+            bool columnsChanged = !(this._last_columns_count==ConfigParser.Instance.ReadIntValue("interface_columnscount",2));
+            if (columnsChanged)
             {
                 this.treeView.ColumnsCount = ConfigParser.Instance.ReadIntValue("interface_columnscount",2);
             }
@@ -2011,7 +2011,7 @@ namespace Evteto.Interface
             Convert.ToInt32(ConfigParser.Instance.ReadConfigValue("interface_taskbar_icon_position", "100"));
             this.CloseSettings();
             this.ReadSettings();
-            if (b1)
+            if (columnsChanged)
                 this.treeView.ForceRefreshItems();
             ConfigParser.Instance.Save();
 
@@ -2173,37 +2173,37 @@ namespace Evteto.Interface
 
         }
         
-        void ResizeLogPage(mgsTabItem owner1)
+        void ResizeLogPage(mgsTabItem tabItem)
         {
             bool showsend=false;
             try
             {
-                if (owner1.Text==ConfigParser.Instance.GetLangValue("[stb]caption"))
+                if (tabItem.Text==ConfigParser.Instance.GetLangValue("[stb]caption"))
                     return;
             }
             catch
             {
                 return;
             }
-            if (owner1.Tag.GetType()!=typeof(ContactItem))
+            if (tabItem.Tag.GetType()!=typeof(ContactItem))
                 return;
-            ContactItem owner = (ContactItem)owner1.Tag;
+            ContactItem owner = (ContactItem)tabItem.Tag;
             ContactIFace cif = (ContactIFace)owner["interface"];
             int qvga = ConfigParser.Instance.settings_vgamode ? 2 : 1;
-            Panel owner1sh = owner1.tabsheet;
+            Panel tabSheet = tabItem.tabsheet;
             int clientWidthHeight = 0;
             try
             {
                 int clientWidth = 0;
                 if ((this.settings_ipanel_status)|(ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false)))
                 {
-                    clientWidthHeight = owner1sh.ClientRectangle.Height - ConfigParser.Instance.ReadIntValue("interface_textboxheight", 32) * qvga - 2;
+                    clientWidthHeight = tabSheet.ClientRectangle.Height - ConfigParser.Instance.ReadIntValue("interface_textboxheight", 32) * qvga - 2;
                 }
                 else
                 {
-                    clientWidthHeight = owner1sh.ClientRectangle.Height;
+                    clientWidthHeight = tabSheet.ClientRectangle.Height;
                 }
-                clientWidth = owner1sh.ClientRectangle.Width;
+                clientWidth = tabSheet.ClientRectangle.Width;
                 cif.dialog.messagelog.InitControl(new Rectangle(0, 0, clientWidth, clientWidthHeight));
                 cif.dialog.messagelog.ScrollToMessage(0);
             }
@@ -2212,37 +2212,37 @@ namespace Evteto.Interface
             }
 
 
-            for (int i = 0; i < owner1sh.Controls.Count; i++)
+            for (int i = 0; i < tabSheet.Controls.Count; i++)
             {
                 // For TextBox Control
-                if (owner1sh.Controls[i] is TextBox)
+                if (tabSheet.Controls[i] is TextBox)
                 {
-                    TextBox nTextBox = (TextBox)owner1sh.Controls[i];
+                    TextBox nTextBox = (TextBox)tabSheet.Controls[i];
                     showsend = (this.settings_ipanel_status|ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox",false));
                     nTextBox.Visible = showsend;
-                    nTextBox.Top = owner1sh.ClientRectangle.Height - ConfigParser.Instance.ReadIntValue("interface_textboxheight", 32) * qvga - 2;
+                    nTextBox.Top = tabSheet.ClientRectangle.Height - ConfigParser.Instance.ReadIntValue("interface_textboxheight", 32) * qvga - 2;
                     nTextBox.Height = ConfigParser.Instance.ReadIntValue("interface_textboxheight", 32) * qvga + 1;
                     if (ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton", true))
                     {
-                        nTextBox.Width = owner1sh.ClientRectangle.Width - 55 * qvga;
+                        nTextBox.Width = tabSheet.ClientRectangle.Width - 55 * qvga;
                     }
                     else
                     {
-                        nTextBox.Width = owner1sh.ClientRectangle.Width - 2;
+                        nTextBox.Width = tabSheet.ClientRectangle.Width - 2;
                     }
                     if (nTextBox.Visible)
                         nTextBox.Focus();
                 }
-                else if (owner1sh.Controls[i] is Button)
+                else if (tabSheet.Controls[i] is Button)
                 {
-                    Button nButton = (Button)owner1sh.Controls[i];
+                    Button nButton = (Button)tabSheet.Controls[i];
                     nButton.Top = cif.stb.Top;
                     nButton.Height = cif.stb.Height;
                     showsend = ConfigParser.Instance.ReadBoolValue("interface_show_sendbutton",true);
                     if ((!this.settings_ipanel_status)&(!ConfigParser.Instance.ReadBoolValue("interface_always_show_inputbox", false)))
                         showsend=false;
                     nButton.Visible = showsend;
-                    nButton.Left = owner1sh.ClientRectangle.Width - 55 * qvga +2;
+                    nButton.Left = tabSheet.ClientRectangle.Width - 55 * qvga +2;
 
                 }
             }
@@ -2377,12 +2377,12 @@ namespace Evteto.Interface
                 ContactItem c = Global.Contacts.Find(uin);
                 if (c!=null)
                 {
-                    ContactIFace ci = (ContactIFace)c["interface"];
-                    if (ci.tb!=null)
+                    ContactIFace iface = (ContactIFace)c["interface"];
+                    if (iface.tb!=null)
                     {
                         this.BringToFront();
-                        this.tabControl.Selected = ci.tb;
-                        ci.stb.Focus();
+                        this.tabControl.Selected = iface.tb;
+                        iface.stb.Focus();
                     }
                 }
             }
@@ -2482,9 +2482,9 @@ namespace Evteto.Interface
             if (text==string.Empty)
                 return;
             
-            mgsEvtetoConnector url = new mgsEvtetoConnector(this.interface_evteto_login, this.interface_evteto_pass);
-            url.OnEvteto +=new mChatEvent(connector_OnEvteto);
-            url.StoreURL(text);
+            mgsEvtetoConnector connector = new mgsEvtetoConnector(this.interface_evteto_login, this.interface_evteto_pass);
+            connector.OnEvteto +=new mChatEvent(connector_OnEvteto);
+            connector.StoreURL(text);
 
         }
 
@@ -2573,20 +2573,20 @@ namespace Evteto.Interface
 			if (data.Length>0)
 			{
 				ct.stb.Text = null;
-				mChatMessage msg1 = new mChatMessage();
+				mChatMessage msg = new mChatMessage();
 				
-                msg1.tomsg = ci;
-                msg1.frommsg = new ContactItem();
-				msg1.frommsg.DisplayName = ConfigParser.Instance.ReadConfigValue("interface_logname", "You");
-				msg1.msgtext = data;
-				string ct1 = "";
+                msg.tomsg = ci;
+                msg.frommsg = new ContactItem();
+				msg.frommsg.DisplayName = ConfigParser.Instance.ReadConfigValue("interface_logname", "You");
+				msg.msgtext = data;
+				string time = "";
 				if(ConfigParser.Instance.ReadBoolValue("interface_showtime",true))
 				{
-					ct1 = System.DateTime.Now.ToShortTimeString();
+					time = System.DateTime.Now.ToShortTimeString();
 				}
-				msg1.msgtime = ct1;
-				msg1.direction = mChatMessageDirection.Outgoing;
-				Global.NotifyQueue.onSendingMessage(msg1);
+				msg.msgtime = time;
+				msg.direction = mChatMessageDirection.Outgoing;
+				Global.NotifyQueue.onSendingMessage(msg);
 				ct.stb.Focus();
 			}
 		}
@@ -3356,9 +3356,9 @@ namespace Evteto.Interface
 
         private void gsForm_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            int b = text_rect.Top+text_rect.Height;
-            int r = text_rect.Left+text_rect.Width;
-            if ((e.X>=text_rect.Left)&(e.X<=r)&(e.Y>=text_rect.Top)&(e.Y<=b))
+            int bottom = text_rect.Top+text_rect.Height;
+            int right = text_rect.Left+text_rect.Width;
+            if ((e.X>=text_rect.Left)&(e.X<=right)&(e.Y>=text_rect.Top)&(e.Y<=bottom))
             {
                 if (ConfigParser.Instance.isFirstRun)
                 {
