@@ -93,11 +93,11 @@ namespace Evteto.Interface
 			}
 		}
 		//---------------------------------
-		private void AddMessage(string msg, Color ForeColor, Color BackColor)
+		private void AddMessage(string msg, Color BackColor, Color ForeColor)
 		{
 			bool end = PositionIsEnd; 
 			
-			this._view.AddItem(msg,0,BackColor,ForeColor);
+			this._view.AddItem(msg,0,ForeColor,BackColor);
 			if (!this._view.ChangePositionAfterLastScroll || end) 
 				this._view.ForceScrollToEnd(true);
 		}
