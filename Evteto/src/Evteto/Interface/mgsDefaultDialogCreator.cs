@@ -14,8 +14,7 @@ namespace Evteto.Interface
 		//---------------------------------
 		public ImgsChatDialogControl OnNewDialogCreate(ContactItem owner)
 		{
-			mgsDefaultDialog dialog = new mgsDefaultDialog();
-			return dialog;
+			return new mgsDefaultDialog();
 		}
 	//---------------------------------
 	}
