@@ -192,11 +192,11 @@ namespace mChat.CfgView
 
         private void AddMainPage()
         {
-            string s1 = ConfigParser.Instance.GetLangValue("[s]mainsect");
-            string s2 = ConfigParser.Instance.GetLangValue("[s]dialogsect");
-            string s3 = ConfigParser.Instance.GetLangValue("[s]notifysect");
-            string s4 = ConfigParser.Instance.GetLangValue("[s]contsect");
-            string s5 = ConfigParser.Instance.GetLangValue("[s]evteto");
+            string main_sect = ConfigParser.Instance.GetLangValue("[s]mainsect");
+            string dialog_sect = ConfigParser.Instance.GetLangValue("[s]dialogsect");
+            string notify_sect = ConfigParser.Instance.GetLangValue("[s]notifysect");
+            string cont_sect = ConfigParser.Instance.GetLangValue("[s]contsect");
+            string evteto_sect = ConfigParser.Instance.GetLangValue("[s]evteto");
 
             // The skin option is the current skin followed by every folder name under Skins. For
             // current "default" with folders default and dark, the result is
@@ -216,55 +216,55 @@ namespace mChat.CfgView
             string[] dt = new string[]
             {
                 //main settings dialog
-                s1+"|"+"interface_view_pck_stat"+"|"+"[s]viewstat"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s4+"|"+"interface_disablegroups"+"|"+"[s]disablegroups"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s1+"|"+"interface_disablewelcomescreen"+"|"+"[s]disablewelcomescreen"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s1+"|"+"interface_logname"+"|"+"[s]logname"+"|"+"30"+"|"+((int)mgsViewControlTypes.Textbox).ToString()+"|"+"You",
-                s4+"|"+"interface_hide_empty_groups"+"|"+"[s]hideemptygroups"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s4+"|"+"interface_columnscount"+"|"+"[s]columncount"+"|"+"10"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"2|1|2",
-                s1+"|"+"interface_langfile"+"|"+"[s]langfile"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"english.lang|{0}",
-                s1+"|"+"interface_show_tray_icon"+"|"+"[s]show_tray_icon"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s4+"|"+"interface_cl_filter"+"|"+"[s]show_cl_filter"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s4+"|"+"interface_hideoffline"+"|"+"[s]hideoffline"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                main_sect+"|"+"interface_view_pck_stat"+"|"+"[s]viewstat"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                cont_sect+"|"+"interface_disablegroups"+"|"+"[s]disablegroups"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                main_sect+"|"+"interface_disablewelcomescreen"+"|"+"[s]disablewelcomescreen"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                main_sect+"|"+"interface_logname"+"|"+"[s]logname"+"|"+"30"+"|"+((int)mgsViewControlTypes.Textbox).ToString()+"|"+"You",
+                cont_sect+"|"+"interface_hide_empty_groups"+"|"+"[s]hideemptygroups"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                cont_sect+"|"+"interface_columnscount"+"|"+"[s]columncount"+"|"+"10"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"2|1|2",
+                main_sect+"|"+"interface_langfile"+"|"+"[s]langfile"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"english.lang|{0}",
+                main_sect+"|"+"interface_show_tray_icon"+"|"+"[s]show_tray_icon"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                cont_sect+"|"+"interface_cl_filter"+"|"+"[s]show_cl_filter"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                cont_sect+"|"+"interface_hideoffline"+"|"+"[s]hideoffline"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
 
                 //dialog settings
-                s2+"|"+"interface_always_show_inputbox"+"|"+"[s]alwaysshowinputbox"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s2+"|"+"interface_show_sendbutton"+"|"+"[s]showsendbutton"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                ConfigParser.Instance.ConstructCItem(s2, "interface_use_shift_combo", "interface_use_shift_combo", 10, mgsViewControlTypes.Checkbox, this.parent.interface_use_shift_combo.ToString()),
-                s2+"|"+"interface_send_by_enter"+"|"+"[s]usedenter"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s2+"|"+"interface_send_by_denter"+"|"+"[s]use_double_enter"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s2+"|"+"interface_textboxheight"+"|"+"[s]textboxheight"+"|"+"10"+"|"+((int)mgsViewControlTypes.Textbox).ToString()+"|"+"32",
-                s2+"|"+"interface_showtime"+"|"+"[s]showtime"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s2+"|"+"interface_viewstyle_current"+"|"+"[s]viewstyle"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"default|{0}",
-                s2+"|"+"interface_hide_protocols_in_dialog_mode"+"|"+"[s]hideprotbutton"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                dialog_sect+"|"+"interface_always_show_inputbox"+"|"+"[s]alwaysshowinputbox"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                dialog_sect+"|"+"interface_show_sendbutton"+"|"+"[s]showsendbutton"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                ConfigParser.Instance.ConstructCItem(dialog_sect, "interface_use_shift_combo", "interface_use_shift_combo", 10, mgsViewControlTypes.Checkbox, this.parent.interface_use_shift_combo.ToString()),
+                dialog_sect+"|"+"interface_send_by_enter"+"|"+"[s]usedenter"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                dialog_sect+"|"+"interface_send_by_denter"+"|"+"[s]use_double_enter"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                dialog_sect+"|"+"interface_textboxheight"+"|"+"[s]textboxheight"+"|"+"10"+"|"+((int)mgsViewControlTypes.Textbox).ToString()+"|"+"32",
+                dialog_sect+"|"+"interface_showtime"+"|"+"[s]showtime"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                dialog_sect+"|"+"interface_viewstyle_current"+"|"+"[s]viewstyle"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"default|{0}",
+                dialog_sect+"|"+"interface_hide_protocols_in_dialog_mode"+"|"+"[s]hideprotbutton"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
 
                 //notify settings
-                s3+"|"+"interface_disableallnotify"+"|"+"[s]disableallnotify"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s3+"|"+"interface_enablestatusnotify"+"|"+"[s]enablestatusnotify"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s3+"|"+"interface_onlyactivesnotify"+"|"+"[s]onlyactivesnotify"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
-                s3+"|"+"interface_sounds_incoming"+"|"+"[s]playsound_incoming"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"|{0}",
-                s3+"|"+"interface_playsound"+"|"+"[s]playsound"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s3+"|"+"interface_sounds_gotonline"+"|"+"[s]playsound_gotonline_file"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"|{0}",
-                s3+"|"+"interface_playsound_gotonline"+"|"+"[s]playsound_gotonline"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                notify_sect+"|"+"interface_disableallnotify"+"|"+"[s]disableallnotify"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                notify_sect+"|"+"interface_enablestatusnotify"+"|"+"[s]enablestatusnotify"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                notify_sect+"|"+"interface_onlyactivesnotify"+"|"+"[s]onlyactivesnotify"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
+                notify_sect+"|"+"interface_sounds_incoming"+"|"+"[s]playsound_incoming"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"|{0}",
+                notify_sect+"|"+"interface_playsound"+"|"+"[s]playsound"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                notify_sect+"|"+"interface_sounds_gotonline"+"|"+"[s]playsound_gotonline_file"+"|"+"30"+"|"+((int)mgsViewControlTypes.Combobox).ToString()+"|"+"|{0}",
+                notify_sect+"|"+"interface_playsound_gotonline"+"|"+"[s]playsound_gotonline"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"False",
 
                 //cont settings
-                s4+"|"+"interface_show_xstatus"+"|"+"[s]show_xstatus_ico"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                s4+"|"+"interface_show_clientico"+"|"+"[s]showclientico"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
-                ConfigParser.Instance.ConstructCItem(s4, "interface_show_xstatus_and_client", "interface_show_xstatus_and_client", 10, mgsViewControlTypes.Checkbox, this.parent.interface_show_xstatus_and_client.ToString()),
-                ConfigParser.Instance.ConstructCItem(s4, "interface_override_status_by_xstatus", "interface_override_status_by_xstatus", 10, mgsViewControlTypes.Checkbox, this.parent.interface_override_status_by_xstatus.ToString()),
-                ConfigParser.Instance.ConstructCItem(s2, "interface_animate_smileys", "interface_animate_smileys", 10, mgsViewControlTypes.Checkbox, ConfigParser.Instance.ReadConfigValue("interface_animate_smileys", "True")),
+                cont_sect+"|"+"interface_show_xstatus"+"|"+"[s]show_xstatus_ico"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                cont_sect+"|"+"interface_show_clientico"+"|"+"[s]showclientico"+"|"+"10"+"|"+((int)mgsViewControlTypes.Checkbox).ToString()+"|"+"True",
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_show_xstatus_and_client", "interface_show_xstatus_and_client", 10, mgsViewControlTypes.Checkbox, this.parent.interface_show_xstatus_and_client.ToString()),
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_override_status_by_xstatus", "interface_override_status_by_xstatus", 10, mgsViewControlTypes.Checkbox, this.parent.interface_override_status_by_xstatus.ToString()),
+                ConfigParser.Instance.ConstructCItem(dialog_sect, "interface_animate_smileys", "interface_animate_smileys", 10, mgsViewControlTypes.Checkbox, ConfigParser.Instance.ReadConfigValue("interface_animate_smileys", "True")),
 
                 //app settings
-                ConfigParser.Instance.ConstructCItem(s1, "interface_codepage", "interface_codepage", 20, mgsViewControlTypes.Textbox, ConfigParser.Instance.settings_codepage.ToString()),
-                ConfigParser.Instance.ConstructCItem(s4, "interface_save_autoadded", "interface_save_autoadded", 10, mgsViewControlTypes.Checkbox, this.parent.interface_save_autoadded.ToString()),
-                ConfigParser.Instance.ConstructCItem(s4, "interface_showcounters", "interface_showcounters", 10, mgsViewControlTypes.Checkbox, this.parent.interface_showcounters.ToString()),
-                ConfigParser.Instance.ConstructCItem(s4, "interface_collapse_groups", "interface_collapse_groups", 10, mgsViewControlTypes.Checkbox, this.parent.interface_collapse_groups.ToString()),
-                ConfigParser.Instance.ConstructCItem(s1, "interface_currentskin", "interface_currentskin", 30, mgsViewControlTypes.Combobox, mycurskin),
-                ConfigParser.Instance.ConstructCItem(s4, "interface_sort_by_status", "interface_sort_by_status", 10, mgsViewControlTypes.Checkbox, this.parent.interface_sort_by_status.ToString()),
-                ConfigParser.Instance.ConstructCItem(s4, "interface_sort_by_event", "interface_sort_by_event", 10, mgsViewControlTypes.Checkbox, this.parent.interface_sort_by_event.ToString()),
+                ConfigParser.Instance.ConstructCItem(main_sect, "interface_codepage", "interface_codepage", 20, mgsViewControlTypes.Textbox, ConfigParser.Instance.settings_codepage.ToString()),
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_save_autoadded", "interface_save_autoadded", 10, mgsViewControlTypes.Checkbox, this.parent.interface_save_autoadded.ToString()),
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_showcounters", "interface_showcounters", 10, mgsViewControlTypes.Checkbox, this.parent.interface_showcounters.ToString()),
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_collapse_groups", "interface_collapse_groups", 10, mgsViewControlTypes.Checkbox, this.parent.interface_collapse_groups.ToString()),
+                ConfigParser.Instance.ConstructCItem(main_sect, "interface_currentskin", "interface_currentskin", 30, mgsViewControlTypes.Combobox, mycurskin),
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_sort_by_status", "interface_sort_by_status", 10, mgsViewControlTypes.Checkbox, this.parent.interface_sort_by_status.ToString()),
+                ConfigParser.Instance.ConstructCItem(cont_sect, "interface_sort_by_event", "interface_sort_by_event", 10, mgsViewControlTypes.Checkbox, this.parent.interface_sort_by_event.ToString()),
 
-                ConfigParser.Instance.ConstructCItem(s5, "interface_evteto_pass", "interface_evteto_pass", 30, mgsViewControlTypes.PasswordText, this.parent.interface_evteto_pass),
-                ConfigParser.Instance.ConstructCItem(s5, "interface_evteto_login", "interface_evteto_login", 30, mgsViewControlTypes.Textbox, this.parent.interface_evteto_login),
+                ConfigParser.Instance.ConstructCItem(evteto_sect, "interface_evteto_pass", "interface_evteto_pass", 30, mgsViewControlTypes.PasswordText, this.parent.interface_evteto_pass),
+                ConfigParser.Instance.ConstructCItem(evteto_sect, "interface_evteto_login", "interface_evteto_login", 30, mgsViewControlTypes.Textbox, this.parent.interface_evteto_login),
             };
 
             // Row 6 is the language file row, and rows 22 and 24 are the two sound file rows.
