@@ -240,8 +240,7 @@ namespace mChat.Interface
 			// A null parent makes the node a top-level row. The returned value is the list index,
 			// which matches the node's tree position.
 			this._tree.Add(null,item._node);
-			int returnvalue = this._elems.Add(item);
-			return returnvalue;
+			return this._elems.Add(item);
 		}
 
 		public void Remove(int pos) {
