@@ -12,7 +12,7 @@ namespace Jaltevo.Plugins.SaveDialogs
         public void Start()
         {
             mChat.Core.Global.NotifyQueue.OnAfterInitPlugins +=
-                new mChat.Core.mChatEvent(Aht_onProtocolNotify);
+                new mChat.Core.mChatEvent(Aht_OnAfterInitPlugins);
         }
 
         public string Name()
@@ -46,7 +46,7 @@ namespace Jaltevo.Plugins.SaveDialogs
         }
 
 
-        private void Aht_onProtocolNotify(object eventdata)
+        private void Aht_OnAfterInitPlugins(object eventdata)
         {
             if (eventdata == null)
             {
@@ -57,7 +57,7 @@ namespace Jaltevo.Plugins.SaveDialogs
             {
                 return;
             }
-            mChat.Core.Global.NotifyQueue.OnAfterInitPlugins -= new mChat.Core.mChatEvent(Aht_onProtocolNotify);
+            mChat.Core.Global.NotifyQueue.OnAfterInitPlugins -= new mChat.Core.mChatEvent(Aht_OnAfterInitPlugins);
             string sSavedUins = mChat.Core.ConfigParser.Instance["SAVEDIALOGS_UINS"];
             if (sSavedUins == null)
             {
