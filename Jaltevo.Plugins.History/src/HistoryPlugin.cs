@@ -134,12 +134,12 @@ namespace Jaltevo.Plugins.History
 			{
 				int lindx = orw.LastIndexOf("\\");
 				if (lindx < 0) lindx = orw.LastIndexOf("/");
-				string _psw = orw.Substring(lindx + 1);
+				string progname = orw.Substring(lindx + 1);
 
-				int ind = _psw.LastIndexOf(".");
-				if (ind >= 0) _psw = _psw.Substring(0, ind);
+				int ind = progname.LastIndexOf(".");
+				if (ind >= 0) progname = progname.Substring(0, ind);
 
-				itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith) + " " + _psw;
+				itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith) + " " + progname;
 			}
 			else
 			{
@@ -226,12 +226,12 @@ namespace Jaltevo.Plugins.History
 							{
 								int lindx = orw.LastIndexOf("\\");
 								if (lindx < 0) lindx = orw.LastIndexOf("/");
-								string _psw = orw.Substring(lindx + 1);
+								string progname = orw.Substring(lindx + 1);
 
-								int ind = _psw.LastIndexOf(".");
-								if (ind >= 0) _psw = _psw.Substring(0, ind);
+								int ind = progname.LastIndexOf(".");
+								if (ind >= 0) progname = progname.Substring(0, ind);
 
-								itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith) + " " + _psw;
+								itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith) + " " + progname;
 							}
 							else
 							{
@@ -286,26 +286,26 @@ namespace Jaltevo.Plugins.History
 
 				bool filestodelete = false;
 
-				bool issettodelete1 = false;
-				bool issettodelete2 = false;
+				bool deletetxt = false;
+				bool deleteidx = false;
 
 				long fsum = 0;
 
 				if (File.Exists(fl))
 				{
-					issettodelete1 = true;
-                    FileInfo fi1 = new FileInfo(fl);
-					fsum += fi1.Length;
+					deletetxt = true;
+                    FileInfo fileinfo = new FileInfo(fl);
+					fsum += fileinfo.Length;
 				}
 
 				if (File.Exists(fi))
 				{
-					issettodelete2 = true;
-                    FileInfo fi1 = new FileInfo(fi);
-					fsum += fi1.Length;
+					deleteidx = true;
+                    FileInfo fileinfo = new FileInfo(fi);
+					fsum += fileinfo.Length;
 				}
 
-				if (issettodelete1 || issettodelete2)
+				if (deletetxt || deleteidx)
 				{
 					filestodelete = true;
 				}
@@ -321,12 +321,12 @@ namespace Jaltevo.Plugins.History
 
 					if (dr == DialogResult.Yes)
 					{
-						if (issettodelete1)
+						if (deletetxt)
 						{
 							File.Delete(fl);
 						}
 
-						if (issettodelete2)
+						if (deleteidx)
 						{
 							File.Delete(fi);
 						}
@@ -352,7 +352,7 @@ namespace Jaltevo.Plugins.History
 				bool filestodelete = false;
 
 				long fsum = 0;
-				long fawestd = 0;
+				long fsumcond = 0;
 
 				string[] filelist = Directory.GetFiles(dirn);
 
@@ -360,13 +360,13 @@ namespace Jaltevo.Plugins.History
 				{
 					if (fn.ToLower().EndsWith(".txt") || (fn.ToLower().EndsWith(".idx")))
 					{
-                        FileInfo fi1 = new FileInfo(fn);
-						fawestd += fi1.Length;
+                        FileInfo fileinfo = new FileInfo(fn);
+						fsumcond += fileinfo.Length;
 
 						if ((fn.ToLower() != fl.ToLower()) && (fn.ToLower() != fi.ToLower()))
 						{
 							filestodelete = true;
-							fsum += fi1.Length;
+							fsum += fileinfo.Length;
 						}
 					}
 				}
@@ -374,7 +374,7 @@ namespace Jaltevo.Plugins.History
 				if (filestodelete)
 				{
 					DialogResult dr = MessageBox.Show(ConfigParser.Instance.GetLangValue("[plug.hist]allexcept") + " «" +
-						ci.DisplayName + "» (" + ConfigParser.Instance.GetLangValue("[plug.hist]bytes") + ": " + fsum + "/" + fawestd +
+						ci.DisplayName + "» (" + ConfigParser.Instance.GetLangValue("[plug.hist]bytes") + ": " + fsum + "/" + fsumcond +
 						"). " + ConfigParser.Instance.GetLangValue("[plug.hist]delshure"),
 						"History - Delete", MessageBoxButtons.YesNo,
 						MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
@@ -421,8 +421,8 @@ namespace Jaltevo.Plugins.History
 					if (fn.ToLower().EndsWith(".txt") || fn.ToLower().EndsWith(".idx"))
 					{
 						filestodelete = true;
-                        FileInfo fi1 = new FileInfo(fn);
-						fsum += fi1.Length;
+                        FileInfo fileinfo = new FileInfo(fn);
+						fsum += fileinfo.Length;
 
 					}
 				}
@@ -650,34 +650,34 @@ namespace Jaltevo.Plugins.History
 		{
 			if (!_load) return;
 
-			ContactItem csi = (ContactItem)eventdata;
-			LoadHistoryIntoDialog(csi, _msgcount);
+			ContactItem ci = (ContactItem)eventdata;
+			LoadHistoryIntoDialog(ci, _msgcount);
 		}
 
 		void NotifyQueue_OnReceiveMessage(object eventdata)
 		{
-			mChatMessage csi = (mChatMessage)eventdata;
-			if (csi.DenyWriteToHistory) return;
+			mChatMessage message = (mChatMessage)eventdata;
+			if (message.DenyWriteToHistory) return;
 
-			if (csi.type != mChatMessageType.None) return;
+			if (message.type != mChatMessageType.None) return;
 
-			LogMess(true, csi.frommsg, csi.msgtext);
+			LogMess(true, message.frommsg, message.msgtext);
 		}
 
 		void NotifyQueue_OnOutgoingMessage(object eventdata)
 		{
-			mChatMessage csi = (mChatMessage)eventdata;
-			if (csi.DenyWriteToHistory) return;
+			mChatMessage message = (mChatMessage)eventdata;
+			if (message.DenyWriteToHistory) return;
 
-			LogMess(false, csi.tomsg, csi.msgtext);
+			LogMess(false, message.tomsg, message.msgtext);
 		}
 
-		void LogMess(bool direct, ContactItem ci, string msg)
+		void LogMess(bool incoming, ContactItem ci, string msg)
 		{
 			if (!_write) return;
 
 			string _dd = ">";
-			if (direct)
+			if (incoming)
 			{
 				_dd = "<";
 			}
@@ -704,26 +704,26 @@ namespace Jaltevo.Plugins.History
 					}
 
 					_dd = DateTime.Now.ToString() + _dd;
-					byte[] t1 = Encoding.UTF8.GetBytes(_dd);
-					f.Write(t1, 0, t1.Length);
-					flen = t1.Length;
+					byte[] headbytes = Encoding.UTF8.GetBytes(_dd);
+					f.Write(headbytes, 0, headbytes.Length);
+					flen = headbytes.Length;
 
 					_dd = msg + "\r\n";
-					byte[] t2 = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(_dd));
-					f.Write(t2, 0, t2.Length);
-					flen += t2.Length;
+					byte[] textbytes = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(_dd));
+					f.Write(textbytes, 0, textbytes.Length);
+					flen += textbytes.Length;
 				}
 				else
 				{
 					_dd = DateTime.Now.ToString() + _dd;
-					byte[] t1 = Encoding.ASCII.GetBytes(_dd);
-					f.Write(t1, 0, t1.Length);
-					flen = t1.Length;
+					byte[] headbytes = Encoding.ASCII.GetBytes(_dd);
+					f.Write(headbytes, 0, headbytes.Length);
+					flen = headbytes.Length;
 
 					_dd = msg + "\r\n";
-					byte[] t2 = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), Encoding.Unicode.GetBytes(_dd));
-					f.Write(t2, 0, t2.Length);
-					flen += t2.Length;
+					byte[] textbytes = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), Encoding.Unicode.GetBytes(_dd));
+					f.Write(textbytes, 0, textbytes.Length);
+					flen += textbytes.Length;
 				}
 
 				f.Close();
@@ -751,42 +751,41 @@ namespace Jaltevo.Plugins.History
 		public mgsViewTreeSettings_Section StartConfig(mgsTab tabControl)
 		{
 			wasUTF8 = ConfigParser.Instance.ReadBoolValue(configpath_utf8hi, false);
-			mgsViewTreeSettings_Section bhead1 = new mgsViewTreeSettings_Section();
-			bhead1.name = ConfigParser.Instance.GetLangValue(plugname);
-			mgsViewTreeSettings_Section bp = bhead1;
+			mgsViewTreeSettings_Section section = new mgsViewTreeSettings_Section();
+			section.name = ConfigParser.Instance.GetLangValue(plugname);
 
-            bp.value = new string[] {
-                ConfigParser.Instance.ConstructCItem(bhead1.name,
+            section.value = new string[] {
+                ConfigParser.Instance.ConstructCItem(section.name,
                     configpath_ropenwith,
                     lang_ropenwith,
                     40,
                     mChat.Controls.mgsView.mgsViewControlTypes.Textbox,
                     ""),
-                ConfigParser.Instance.ConstructCItem(bhead1.name,
+                ConfigParser.Instance.ConstructCItem(section.name,
                     configpath_utf8pr,
                     lang_utf8pr,
                     10,
                     mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     "True"),
-				ConfigParser.Instance.ConstructCItem(bhead1.name,
+				ConfigParser.Instance.ConstructCItem(section.name,
                     configpath_utf8hi,
                     lang_utf8hi,
                     10,
                     mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     "False"),
-				ConfigParser.Instance.ConstructCItem(bhead1.name,
+				ConfigParser.Instance.ConstructCItem(section.name,
                     configpath_wrhist,
                     lang_wrhist,
                     10,
                     mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     ConfigParser.Instance.ReadBoolValue(configpath_wrhist, true).ToString()),
-				ConfigParser.Instance.ConstructCItem(bhead1.name,
+				ConfigParser.Instance.ConstructCItem(section.name,
                     configpath_rdhist,
                     lang_rdhist,
                     10,
                     mChat.Controls.mgsView.mgsViewControlTypes.Checkbox,
                     ConfigParser.Instance.ReadBoolValue(configpath_rdhist, true).ToString()),
-				ConfigParser.Instance.ConstructCItem(bhead1.name,
+				ConfigParser.Instance.ConstructCItem(section.name,
                     configpath_rdcoun,
                     lang_rdcoun,
                     10,
@@ -794,14 +793,12 @@ namespace Jaltevo.Plugins.History
                     ConfigParser.Instance.ReadConfigValue(configpath_rdcoun, "10"))
 			};
 
-			return bhead1;
+			return section;
 		}
 
 		public mgsViewTreeSettings_Section MinimalConfig()
 		{
-			mgsViewTreeSettings_Section ret = new mgsViewTreeSettings_Section();
-
-			return ret;
+			return new mgsViewTreeSettings_Section();
 		}
 
 		public void ReadConfig()
@@ -821,12 +818,12 @@ namespace Jaltevo.Plugins.History
 			{
 				int lindx = orw.LastIndexOf("\\");
 				if (lindx < 0) lindx = orw.LastIndexOf("/");
-				string _psw = orw.Substring(lindx + 1);
+				string progname = orw.Substring(lindx + 1);
 
-				int ind = _psw.LastIndexOf(".");
-				if (ind >= 0) _psw = _psw.Substring(0, ind);
+				int ind = progname.LastIndexOf(".");
+				if (ind >= 0) progname = progname.Substring(0, ind);
 
-				itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith) + " " + _psw;
+				itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith) + " " + progname;
 			}
 			else
 			{
