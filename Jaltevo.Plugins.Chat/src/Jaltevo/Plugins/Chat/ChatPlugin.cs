@@ -89,8 +89,7 @@ namespace Jaltevo.Plugins.Chat
             try
             {
                 mChat.Core.ContactIFace iface = (cont["interface"] as mChat.Core.ContactIFace);
-                Control stb = (Control)iface.stb;
-                stb.ContextMenu = mChat.Core.TextContextMenu.Menu;
+                iface.stb.ContextMenu = mChat.Core.TextContextMenu.Menu;
             }
             catch (Exception)
             {
@@ -167,9 +166,8 @@ namespace Jaltevo.Plugins.Chat
                 e_index = index;
             }
 
-            Color a, b;
-            a = b = used_bitmap.GetPixel(0, 0);
-            smileys_attr.SetColorKey(a, b);
+            Color transparent = used_bitmap.GetPixel(0, 0);
+            smileys_attr.SetColorKey(transparent, transparent);
 
             g.DrawImage(used_bitmap, new Rectangle(x, y, width, height), e_index * width, 0, width, height, GraphicsUnit.Pixel, smileys_attr);
 
@@ -236,13 +234,13 @@ namespace Jaltevo.Plugins.Chat
 
         void ApplyOptions(bool reformat_text)
         {
-            ApplyToCIDelegate del = new ApplyToCIDelegate(
+            ApplyToCIDelegate configure_chat = new ApplyToCIDelegate(
                 delegate(NewChatDialog dialog)
                 {
                     dialog.ConfigureChat(reformat_text);
                 }
             );
-            ForeachDialog(del);
+            ForeachDialog(configure_chat);
         }
 
         public void ForeachDialog(ApplyToCIDelegate func)
@@ -251,8 +249,8 @@ namespace Jaltevo.Plugins.Chat
 
             foreach (string key in mChat.Core.Global.Contacts.Items.Keys)
             {
-                mChat.Core.ContactItem tmpci = mChat.Core.Global.Contacts.Items[key] as mChat.Core.ContactItem;
-                mChat.Core.ContactIFace iface = (mChat.Core.ContactIFace)tmpci["interface"];
+                mChat.Core.ContactItem ci = mChat.Core.Global.Contacts.Items[key] as mChat.Core.ContactItem;
+                mChat.Core.ContactIFace iface = (mChat.Core.ContactIFace)ci["interface"];
                 if (iface != null && iface.dialog != null && iface.dialog.messagelog != null)
                     if(iface.dialog.messagelog.GetType()==typeof(NewChatDialog))
                         if ((curr_dialog = iface.dialog.messagelog as NewChatDialog) != null)
@@ -264,20 +262,20 @@ namespace Jaltevo.Plugins.Chat
         {
             if (stage == OptionsStage.Writing) //создание конфигурации
             {
-                string t = mChat.Core.ConfigParser.Instance.GetLangValue("[plug.newchat]" + caption);
+                string title = mChat.Core.ConfigParser.Instance.GetLangValue("[plug.newchat]" + caption);
                 switch (type)
                 {
                     case OptType.Sector:
-                        opt_tree.addHeader(t);
+                        opt_tree.addHeader(title);
                         break;
                     case OptType.Integer:
-                        opt_tree.addInt(name, t, mChat.Core.ConfigParser.Instance.ReadIntValue(name, 0));
+                        opt_tree.addInt(name, title, mChat.Core.ConfigParser.Instance.ReadIntValue(name, 0));
                         break;
                     case OptType.Boolean:
-                        opt_tree.addBool(name, t, mChat.Core.ConfigParser.Instance.ReadBoolValue(name, false));
+                        opt_tree.addBool(name, title, mChat.Core.ConfigParser.Instance.ReadBoolValue(name, false));
                         break;
                     case OptType.Color:
-                        opt_tree.addColor(name, t, mChat.Core.ConfigParser.Instance.ReadColorValue(name, Color.White));
+                        opt_tree.addColor(name, title, mChat.Core.ConfigParser.Instance.ReadColorValue(name, Color.White));
                         break;
                 }
             }
@@ -305,9 +303,6 @@ namespace Jaltevo.Plugins.Chat
 
         public mChat.Controls.mgsViewTreeSettings_Section StartConfig(mChat.Controls.mgsTab tab_control)
         {
-            Color black = Color.White;
-            black.ToString();
-
             preset_values = new Hashtable();
             last_font_size = mChat.Core.ConfigParser.Instance.ReadIntValue("newchat_font_size", 0);
             last_use_smiles = mChat.Core.ConfigParser.Instance.ReadBoolValue("newchat_use_smiles", false);
@@ -367,8 +362,8 @@ namespace Jaltevo.Plugins.Chat
 
         void TabItemResized(object sender, EventArgs e)
         {
-            mChat.Controls.mgsTabItem TBI = sender as mChat.Controls.mgsTabItem;
-            opt_tree.Height = TBI.tabsheet.ClientRectangle.Height - opt_tree.Top;
+            mChat.Controls.mgsTabItem tabitem = sender as mChat.Controls.mgsTabItem;
+            opt_tree.Height = tabitem.tabsheet.ClientRectangle.Height - opt_tree.Top;
         }
 
         public mChat.Controls.mgsViewTreeSettings_Section MinimalConfig()

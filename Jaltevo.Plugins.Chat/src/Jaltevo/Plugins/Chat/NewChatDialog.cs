@@ -22,10 +22,10 @@ namespace Jaltevo.Plugins.Chat
 		private static void ChatControl_SaveLink(object sender, EventArgs e)
 		{
 			string link = (string)sender;
-			EvtetoEvent se = new EvtetoEvent();
-			se.Command = "StoreURL";
-			se.ParamString = link;
-			Global.NotifyQueue.onProtocolNotify(se);
+			EvtetoEvent store_url = new EvtetoEvent();
+			store_url.Command = "StoreURL";
+			store_url.ParamString = link;
+			Global.NotifyQueue.onProtocolNotify(store_url);
 		}
 
 		public void SetSmiles(ChatSmilesData smiles)
@@ -109,14 +109,14 @@ namespace Jaltevo.Plugins.Chat
 		void ScrollToBottomIfNeeded(int last_data_height)
 		{
             
-			bool test = false;
+			bool at_bottom = false;
 			int curr_height = control.GetGrHeight();
 			
-			test |= curr_height > last_data_height;
-			if (!test)
-				test |= last_data_height - curr_height - control.ScrollPos < 4;
+			at_bottom |= curr_height > last_data_height;
+			if (!at_bottom)
+				at_bottom |= last_data_height - curr_height - control.ScrollPos < 4;
 
-			if (test)
+			if (at_bottom)
 			{
 				control.CurrentIndex = control.Count - 1;
 				control.ScrollToBottom();
