@@ -49,7 +49,7 @@ namespace ExtControls
 		Brush out_brush = null;
 		Brush sys_info_brush = null;
 		Brush auth_brush = null;
-		Brush hist_inc_bush = null;
+		Brush hist_inc_brush = null;
 		Brush hist_out_brush = null;
 		Brush sel_brush = null;
 
@@ -87,7 +87,7 @@ namespace ExtControls
 		//Left properties:
 		static bool support_context_menu = true;
 		//context menu:
-		enum ContestMenuMode { Text, Link }
+		enum ContextMenuMode { Text, Link }
 		static MenuItem mni_clear_all = new MenuItem();
 		static MenuItem mni_copy = new MenuItem();
 		static MenuItem mni_copy_link = new MenuItem();
@@ -99,11 +99,11 @@ namespace ExtControls
 		static ChatControl cont_menu_control = null;
 		static ChatControl last_shown_control = null;
 		static string last_link_address = "";
-		static Thread anim_smiles_tread = null;
+		static Thread anim_smiles_thread = null;
 		static object synchro_object = new object();
 
 
-		static ContestMenuMode curr_cm_mode = ContestMenuMode.Text;
+		static ContextMenuMode curr_cm_mode = ContextMenuMode.Text;
 
 		static ChatControl()
 		{
@@ -142,11 +142,11 @@ namespace ExtControls
 
 		static void EvtPopup(object sender, EventArgs e)
 		{
-			curr_cm_mode = ChatControl.ContestMenuMode.Text;
-			Point mp = Control.MousePosition;
-			Point mp2 = cont_menu_control.PointToClient(mp);
+			curr_cm_mode = ChatControl.ContextMenuMode.Text;
+			Point mouse_pos = Control.MousePosition;
+			Point client_pos = cont_menu_control.PointToClient(mouse_pos);
 
-			cont_menu_control.DoMouseClick(mp2.X, mp2.Y, true);
+			cont_menu_control.DoMouseClick(client_pos.X, client_pos.Y, true);
 		
 			cont_menu_control.ConfigureContextMenu(curr_cm_mode);
 		}
@@ -164,12 +164,12 @@ namespace ExtControls
 		static void EvtOpenLink(object sender, EventArgs e)
 		{
 			string link = last_link_address;
-			string tmp = last_link_address.ToLower();
-			if (!tmp.StartsWith("http://") &&
-				!tmp.StartsWith("https://") &&
-				!tmp.StartsWith("mailto:"))
+			string lower_link = last_link_address.ToLower();
+			if (!lower_link.StartsWith("http://") &&
+				!lower_link.StartsWith("https://") &&
+				!lower_link.StartsWith("mailto:"))
 			{
-				if (tmp.IndexOf('@') != -1)
+				if (lower_link.IndexOf('@') != -1)
 				{
 					link = "mailto:" + last_link_address;
 				}
@@ -184,11 +184,11 @@ namespace ExtControls
 		static void EvtSaveLink(object sender, EventArgs e)
 		{
 			string link = last_link_address;
-			string tmp = last_link_address.ToLower();
-			if (tmp.IndexOf("http://") == -1 &&
-				tmp.IndexOf("https://") == -1 &&
-				tmp.IndexOf("mailto:") == -1 &&
-				tmp.IndexOf('@') != -1)
+			string lower_link = last_link_address.ToLower();
+			if (lower_link.IndexOf("http://") == -1 &&
+				lower_link.IndexOf("https://") == -1 &&
+				lower_link.IndexOf("mailto:") == -1 &&
+				lower_link.IndexOf('@') != -1)
 			{
 				link = "mailto:" + last_link_address;
 			}
@@ -214,7 +214,7 @@ namespace ExtControls
 				}
 			}
 			catch (Exception ) { }
-			anim_smiles_tread = null;
+			anim_smiles_thread = null;
 		}
 
 		static void SmilesThreadQuant()
@@ -296,9 +296,9 @@ namespace ExtControls
 			Controls.Add(scroll_bar);
 			scroll_bar.ValueChanged += new EventHandler(ScrollBarValueChanged);
 
-			int x = Screen.PrimaryScreen.Bounds.Width;
-			int y = Screen.PrimaryScreen.Bounds.Height;
-			horiz_ident = ( x < y ? x : y ) / 120;
+			int screen_width = Screen.PrimaryScreen.Bounds.Width;
+			int screen_height = Screen.PrimaryScreen.Bounds.Height;
+			horiz_ident = ( screen_width < screen_height ? screen_width : screen_height ) / 120;
 
 			border_width = 0;
 			use_delim = true;
@@ -497,8 +497,8 @@ namespace ExtControls
 			{
 				if (items.Count!=0)
 				{
-					Message lm = items[items.Count - 1];
-					if (lm.Type==type)
+					Message last_msg = items[items.Count - 1];
+					if (last_msg.Type==type)
 					{
 						new_msg = false;
 					}
@@ -660,12 +660,12 @@ namespace ExtControls
 
 		public void CopyText()
 		{
-			string tmp = GetSelectedText();
-			if (tmp == null)
+			string text = GetSelectedText();
+			if (text == null)
 			{
 				return;
 			}
-			Clipboard.SetDataObject(tmp);
+			Clipboard.SetDataObject(text);
 		}
 
 		public string GetSelectedText()
@@ -820,14 +820,14 @@ namespace ExtControls
 			int i_hit_index = GetItemByYCrd(y);
 			CurrentIndex = i_hit_index; //if = -1 - no change of CurrentIndex
 
-			int _y = y + scroll_bar.Value;
+			int data_y = y + scroll_bar.Value;
 
 			if (i_hit_index != -1 && sel_type == ChatSelectType.Text &&
 				! popup_menu)
 			{
 				Graphics gr = CreateGraphics();
 				bool on_text = items[i_hit_index].CalcSelData(
-					gr, x, _y - coords1[i_hit_index], this, ref click_sel_pos);
+					gr, x, data_y - coords1[i_hit_index], this, ref click_sel_pos);
 				gr.Dispose();
 
 				if (on_text)
@@ -926,12 +926,12 @@ namespace ExtControls
 			last_ctrl_width = Width;
 
 			//smile animation tred
-			if (anim_smiles_tread == null)
+			if (anim_smiles_thread == null)
 			{
-				anim_smiles_tread = new Thread(new ThreadStart(AnimSmilesThread));
-				anim_smiles_tread.Priority = ThreadPriority.Lowest;
-				anim_smiles_tread.IsBackground = true;
-				anim_smiles_tread.Start();		
+				anim_smiles_thread = new Thread(new ThreadStart(AnimSmilesThread));
+				anim_smiles_thread.Priority = ThreadPriority.Lowest;
+				anim_smiles_thread.IsBackground = true;
+				anim_smiles_thread.Start();		
 			}
 		}
 
@@ -978,7 +978,7 @@ namespace ExtControls
 
 
 
-		///=========== SmileyGraphicsData methods ==============
+		///=========== ChatGrData methods ==============
 		Brush ChatGrData.GetSelectionBrush()
 		{
 			return sel_brush;
@@ -1056,7 +1056,7 @@ namespace ExtControls
 			
 				case ChatMessageType.HistIncoming:
 				{
-					return hist_inc_bush;
+					return hist_inc_brush;
 				}
 				case ChatMessageType.HistOutgoing:
 				{
@@ -1072,8 +1072,7 @@ namespace ExtControls
 
 		public void AddVisibleObject(int left, int top, int right, int bottom, string text, ChatControlObj.OnClickD on_click)
 		{
-			ChatControlObj obj = new ChatControlObj(left, top, right, bottom, text, on_click);
-			visible_objects.Add(obj);
+			visible_objects.Add(new ChatControlObj(left, top, right, bottom, text, on_click));
 		}
 
 		public void OnShowText(int left, int top, int x, int y, string text)
@@ -1092,35 +1091,35 @@ namespace ExtControls
 				return;
 			}
 
-			SizeF sf = g.MeasureString(hint_text, text_font);
-			int width = (int)(sf.Width + 1);
-			int height = (int)(sf.Height + 1);
+			SizeF text_size = g.MeasureString(hint_text, text_font);
+			int width = (int)(text_size.Width + 1);
+			int height = (int)(text_size.Height + 1);
 
-			int width2 = width + 4;
-			int height2 = height + 4;
+			int box_width = width + 4;
+			int box_height = height + 4;
 
 			int gr_width = GetGrWidth();
 			int gr_height = GetGrHeight();
 
-			if (hint_point.X + width2 >= gr_width)
+			if (hint_point.X + box_width >= gr_width)
 			{
-				hint_point.X = gr_width - width2 - 1;
+				hint_point.X = gr_width - box_width - 1;
 			}
 
-			if (hint_point.Y + height2 >= gr_height)
+			if (hint_point.Y + box_height >= gr_height)
 			{
-				hint_point.Y = gr_height - height2 - 1;
+				hint_point.Y = gr_height - box_height - 1;
 			}
 
-			g.FillRectangle(ExtGraphics.hint_bush, hint_point.X, hint_point.Y, width2, height2);
-			g.DrawRectangle(ExtGraphics.blackPen, hint_point.X, hint_point.Y, width2, height2);
+			g.FillRectangle(ExtGraphics.hint_brush, hint_point.X, hint_point.Y, box_width, box_height);
+			g.DrawRectangle(ExtGraphics.blackPen, hint_point.X, hint_point.Y, box_width, box_height);
 
 			g.DrawString(
 				hint_text,
 				text_font,
 				ExtGraphics.blackBrush,
-				hint_point.X + (width2 - width) / 2,
-				hint_point.Y + (height2 - height) / 2);
+				hint_point.X + (box_width - width) / 2,
+				hint_point.Y + (box_height - height) / 2);
 		}
 
 		public void OnLinkHit(int left, int top, int x, int y, string text)
@@ -1132,7 +1131,7 @@ namespace ExtControls
 			
 
 			cont_menu_control = this;
-			curr_cm_mode = ContestMenuMode.Link;
+			curr_cm_mode = ContextMenuMode.Link;
 			last_mouse_x = last_mouse_y = -1;
 		}
 
@@ -1170,9 +1169,9 @@ namespace ExtControls
 		int GetItemByYCrd(int y)
 		{
 			int ind1, ind2;
-			int _y = y + scroll_bar.Value;
+			int data_y = y + scroll_bar.Value;
 
-			bool res = GetItemIndexes(_y, _y, out ind1, out ind2);
+			bool res = GetItemIndexes(data_y, data_y, out ind1, out ind2);
 
 			if (!res)
 			{
@@ -1183,7 +1182,7 @@ namespace ExtControls
 			{
 				int c1 = coords1[i];
 				int c2 = coords2[i];
-				if (c1 <= _y && _y < c2)
+				if (c1 <= data_y && data_y < c2)
 				{
 					return i;
 				}
@@ -1195,7 +1194,7 @@ namespace ExtControls
 		void ProcessMouseMove(int x, int y)
 		{
 			int i_hit_index = GetItemByYCrd(y);
-			int _y = y + scroll_bar.Value;
+			int data_y = y + scroll_bar.Value;
 
 			if (i_hit_index != -1)
 			{
@@ -1203,7 +1202,7 @@ namespace ExtControls
 
 				Graphics gr = CreateGraphics();
 				bool on_text = items[i_hit_index].CalcSelData(
-					gr, x, _y - coords1[i_hit_index], this, ref sel_point);
+					gr, x, data_y - coords1[i_hit_index], this, ref sel_point);
 				gr.Dispose();
 
 				if (on_text)
@@ -1237,14 +1236,14 @@ namespace ExtControls
 			Invalidate();
 		}
 
-		void ConfigureContextMenu(ContestMenuMode type)
+		void ConfigureContextMenu(ContextMenuMode type)
 		{			
-			mni_copy.Enabled = (type == ContestMenuMode.Text);
-			mni_clear_all.Enabled = (type == ContestMenuMode.Text);
+			mni_copy.Enabled = (type == ContextMenuMode.Text);
+			mni_clear_all.Enabled = (type == ContextMenuMode.Text);
 
-			mni_copy_link.Enabled = (type == ContestMenuMode.Link);
-			mni_open_link.Enabled = (type == ContestMenuMode.Link);
-			mni_save_link.Enabled = (type == ContestMenuMode.Link);
+			mni_copy_link.Enabled = (type == ContextMenuMode.Link);
+			mni_open_link.Enabled = (type == ContextMenuMode.Link);
+			mni_save_link.Enabled = (type == ContextMenuMode.Link);
 		}
 
 		void ReformatTextInternal(bool force)
@@ -1323,7 +1322,7 @@ namespace ExtControls
 			sys_info_brush = ExtGraphics.createBrush(sys_info_brush, ColorValues[ChatColorType.SysInfoBack]);
 			auth_brush = ExtGraphics.createBrush(auth_brush, ColorValues[ChatColorType.AuthReq]);
 			sel_brush = ExtGraphics.createBrush(sel_brush, ColorValues[ChatColorType.Selection]);
-			hist_inc_bush = ExtGraphics.createBrush(hist_inc_bush, ColorValues[ChatColorType.HistInc]);
+			hist_inc_brush = ExtGraphics.createBrush(hist_inc_brush, ColorValues[ChatColorType.HistInc]);
 			hist_out_brush = ExtGraphics.createBrush(hist_out_brush, ColorValues[ChatColorType.HistOutg]);
 
 			delim_pen = ExtGraphics.createPen(delim_pen, ColorValues[ChatColorType.Delim]);
@@ -1439,11 +1438,7 @@ namespace ExtControls
 
                 Rectangle r = new Rectangle(0, 0, GetGrWidth(), GetGrHeight());
 
-                int num_items = items.Count;
-
                 int scroll_pos = scroll_bar.Value;
-
-                int crd = border_width;
 
                 int ind1, ind2;
                 int y1 = 0;
@@ -1481,7 +1476,7 @@ namespace ExtControls
 
                         msg.GetHeight(g, this);
 
-                        g.FillRectangle(((ChatGrData)this).GetBackBrush(msg.Type), border_width, y1, gr_width, y2 - y1);
+                        g.FillRectangle(GetBackBrush(msg.Type), border_width, y1, gr_width, y2 - y1);
 
                         msg.Paint(g, border_width + horiz_ident, y1 + indent_size, this, ref sel, r, i);
 

@@ -11,7 +11,7 @@ namespace ExtControls
 		const string font_name = "Tahoma";
 
 		public static Brush link_brush = new SolidBrush(Color.Blue);
-		public static Brush hint_bush = new SolidBrush(Color.LightYellow);
+		public static Brush hint_brush = new SolidBrush(Color.LightYellow);
 		public static Brush blackBrush = new SolidBrush(Color.Black);
 		public static Pen blackPen = new Pen(Color.Black);
 
