@@ -92,10 +92,10 @@ namespace ExtControls
 					height = 0;
 					for (int i = index; i < count; i++)
 					{
-						Element e1 = elements[i];
-						int h = e1.GetHeight(g, grData, type);
+						Element line_el = elements[i];
+						int h = line_el.GetHeight(g, grData, type);
 						if (h > height) height = h;
-						if (e1.CrLf) break;
+						if (line_el.CrLf) break;
 					}
 				}
 				int stringw = el.GetWidth(g, grData, type);
@@ -150,10 +150,10 @@ namespace ExtControls
 					height = 0;
 					for (int i = index; i < count; i++)
 					{
-						Element e1 = elements[i];
-						int h = e1.GetHeight(g, gr_data, type);
+						Element line_el = elements[i];
+						int h = line_el.GetHeight(g, gr_data, type);
 						if (h > height) height = h;
-						if (e1.CrLf) break;
+						if (line_el.CrLf) break;
 					}
 				}
 
@@ -192,8 +192,8 @@ namespace ExtControls
 					selected = begin_b ? end_b : false;
 				}
 
-				int height1 = el.GetHeight(g, gr_data, type);
-				int width1  = el.GetWidth(g, gr_data, type);
+				int el_height = el.GetHeight(g, gr_data, type);
+				int el_width = el.GetWidth(g, gr_data, type);
 
 				bool out_of_rect = boundsy + height < clip_rect.Top || boundsy > clip_rect.Bottom;
 				if (!out_of_rect)
@@ -201,7 +201,7 @@ namespace ExtControls
 					if (selected)
 					{
 						if (begin == -1 && end == -1)
-							g.FillRectangle(gr_data.GetSelectionBrush(), boundsx, boundsy, width1, height);
+							g.FillRectangle(gr_data.GetSelectionBrush(), boundsx, boundsy, el_width, height);
 						else
 						{
 							int bx, ex;
@@ -212,13 +212,13 @@ namespace ExtControls
 							if (end != -1)
 								ex = boundsx + el.PosToCoord(g, gr_data, end, type);
 							else
-								ex = boundsx + width1;
+								ex = boundsx + el_width;
 
 							g.FillRectangle(gr_data.GetSelectionBrush(), bx, boundsy, ex - bx, height);
 						}
 					}
 
-					el.Paint(g, boundsx, boundsy + (height - height1) / 2, gr_data, type, selected);
+					el.Paint(g, boundsx, boundsy + (height - el_height) / 2, gr_data, type, selected);
 				}
 				// calc bounds for next element
 				if (el.CrLf)
@@ -257,15 +257,14 @@ namespace ExtControls
 		}
 
 		
-		private void AddImageInternal(string text, int index, int img_width, int img_height,
+		private void AddImageInternal(string text, int image_index, int img_width, int img_height,
 			Graphics g, int width, ChatGrData gr_data, Element.ElType elem_type, int corr_index)
 		{
 			int lastlinew = GetLastLineWidth(width, g, gr_data);
 			if (img_width >= lastlinew)
 				AddLF(false);
 
-			Element t = new ImageElement(text, false, Element.Pos.Normal, Element.ElType.Other, img_width, img_height, index, corr_index);
-			this.elements.Add(t);
+			this.elements.Add(new ImageElement(text, false, Element.Pos.Normal, Element.ElType.Other, img_width, img_height, image_index, corr_index));
 
 			stored_height = -1;
 		}
@@ -309,16 +308,15 @@ namespace ExtControls
 				if (curchar == ' ' || atend)
 				{
 					if (atend) i++;
-					string t = text.Substring(begin, i - begin);
-					SizeF sz = g.MeasureString(t, font);
+					string chunk = text.Substring(begin, i - begin);
+					SizeF sz = g.MeasureString(chunk, font);
 					int w = (int)(sz.Width + 0.5f);
 					if (w > lastw)
 					{
 						if (tokenidx != -1)
 						{
 							string strpart = text.Substring(begin, tokenidx - begin);
-							TextElement e1 = new TextElement(strpart, alt_text, true, Element.Pos.Normal, elem_type);
-							elements.Add(e1);
+							elements.Add(new TextElement(strpart, alt_text, true, Element.Pos.Normal, elem_type));
 
 							begin    = tokenidx;
 							i        = tokenidx;
@@ -339,12 +337,11 @@ namespace ExtControls
 						{
 							while (i >= begin)
 							{
-								string t1 = text.Substring(begin, i - begin);
-								int w1 = (int)(g.MeasureString(t1, font).Width + 0.5f);
-								if (w1 <= lastw || i == begin + 1)
+								string part = text.Substring(begin, i - begin);
+								int part_w = (int)(g.MeasureString(part, font).Width + 0.5f);
+								if (part_w <= lastw || i == begin + 1)
 								{
-									TextElement e2 = new TextElement(t1, alt_text, true, Element.Pos.Concat, elem_type);
-									elements.Add(e2);
+									elements.Add(new TextElement(part, alt_text, true, Element.Pos.Concat, elem_type));
 
 									begin    = i;
 									lastchar = curchar;
@@ -361,20 +358,19 @@ namespace ExtControls
 			}
 
 			string last = text.Substring(begin, text.Length - begin);
-			TextElement e = new TextElement(last, alt_text, false, Element.Pos.Normal, elem_type);
-			elements.Add(e);
+			elements.Add(new TextElement(last, alt_text, false, Element.Pos.Normal, elem_type));
 
 			stored_height = -1;
 		}
 
-		public void AddLF(bool true_value)
+		public void AddLF(bool hard_break)
 		{
 			int count = elements.Count;
 			if (count == 0)
 				return;
 
 			Element last = elements[count - 1];
-			last.Position = true_value ? Element.Pos.ClRf : Element.Pos.Normal;
+			last.Position = hard_break ? Element.Pos.ClRf : Element.Pos.Normal;
 			last.CrLf     = true;
 
 			stored_height = -1;
@@ -390,8 +386,8 @@ namespace ExtControls
 				return;
 			}
 
-			int index;
-			int smile_begin, img_width, img_height, corr_index;
+			int smile_begin;
+			int image_index, img_width, img_height, corr_index;
 			string smile;
 
 			int idx = 0;
@@ -400,19 +396,19 @@ namespace ExtControls
 
 			while (idx < text.Length)
 			{
-				bool found = smiles.FindSmile(text, idx, out smile_begin, out index, out smile, out img_width, out img_height, out corr_index);
+				bool found = smiles.FindSmile(text, idx, out image_index, out smile_begin, out smile, out img_width, out img_height, out corr_index);
 				if (!found)
 					break;
 
-				if (index != idx)
+				if (smile_begin != idx)
 				{
-					string s = text.Substring(idx, index - idx);
+					string s = text.Substring(idx, smile_begin - idx);
 					AddTextInternal(s, alt_text, g, width, gr_data, elem_type, font);
 				}
 
-				AddImageInternal(smile, smile_begin, img_width, img_height, g, width, gr_data, elem_type, corr_index);
+				AddImageInternal(smile, image_index, img_width, img_height, g, width, gr_data, elem_type, corr_index);
 
-				idx = index + smile.Length;
+				idx = smile_begin + smile.Length;
 			}
 
 			if (idx < text.Length)
@@ -469,12 +465,12 @@ namespace ExtControls
 
 			for (; inext < len; inext++)
 			{
-				char a = text[inext];
-				if (!IsURLChar(a))
+				char ch = text[inext];
+				if (!IsURLChar(ch))
 					break;
 				if (prev == '.')
 					dom_ok = true;
-				prev = a;
+				prev = ch;
 			}
 
 			if (dom_ok && iprev != index)
@@ -510,12 +506,12 @@ namespace ExtControls
 				FindLinkWithProt(lowtext, "mailto:",      prev_index, out begins[2], out ends[2]);
 				FindMailLink(lowtext, prev_index, out begins[3], out ends[3]);
 
-				bool ok = true;
+				bool none_found = true;
 				for (int i = 0; i < 4; i++)
 					if (begins[i] != -1)
-						ok = false;
+						none_found = false;
 				
-				if (ok)
+				if (none_found)
 					break;
 
 				// получаем ссылку, которая начинается раньше
@@ -523,10 +519,10 @@ namespace ExtControls
 				int min_idx = -1;
 				for (int i = 0; i < 4; i++)
 				{
-					int e = begins[i];
-					if (e != -1 && e < min)
+					int begin = begins[i];
+					if (begin != -1 && begin < min)
 					{
-						min = e;
+						min = begin;
 						min_idx = i;
 					}
 				}
@@ -571,12 +567,12 @@ namespace ExtControls
 				int index = text.IndexOf('\r', begin);
 				int str_len = (index == -1 ? text.Length : index) - begin;
 
-				string t = text.Substring(begin, str_len);
+				string line = text.Substring(begin, str_len);
 
 				if (smiles_enabled)
-					AddTextWithSmiles(t, alt_text, g, width, gr_data, elem_type, font);
+					AddTextWithSmiles(line, alt_text, g, width, gr_data, elem_type, font);
 				else
-					AddTextInternal(t, alt_text, g, width, gr_data, elem_type, font);
+					AddTextInternal(line, alt_text, g, width, gr_data, elem_type, font);
 
 				if (index == -1)
 					break;
@@ -726,7 +722,7 @@ namespace ExtControls
 			width = height  = -1;
 		}
 
-		private void CalcDimentions(Graphics g, ChatGrData gr_data, ChatMessageType mess_type)
+		private void CalcDimensions(Graphics g, ChatGrData gr_data, ChatMessageType mess_type)
 		{
 			SizeF sz = g.MeasureString(text, gr_data.GetElemFont(mess_type, Type));
 			width  = (int)(sz.Width + 0.5f);
@@ -747,14 +743,14 @@ namespace ExtControls
 		public override int GetHeight(Graphics g, ChatGrData gr_data, ChatMessageType mess_type)
 		{
 			if (height == -1)
-				CalcDimentions(g, gr_data, mess_type);
+				CalcDimensions(g, gr_data, mess_type);
 			return height;
 		}
 
 		public override int GetWidth(Graphics g, ChatGrData gr_data, ChatMessageType mess_type)
 		{
 			if (width == -1)
-				CalcDimentions(g, gr_data, mess_type);
+				CalcDimensions(g, gr_data, mess_type);
 			return width;
 		}
 

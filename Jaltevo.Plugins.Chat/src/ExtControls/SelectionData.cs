@@ -16,55 +16,55 @@ namespace ExtControls
             return 0;
         }
 
-        private static bool IsEqualIntern(SelectionData v1, SelectionData v2)
+        private static bool IsEqualIntern(SelectionData lhs, SelectionData rhs)
         {
             return (
-                v1.message == v2.message &&
-                v1.elem == v2.elem &&
-                v1.pos == v2.pos
+                lhs.message == rhs.message &&
+                lhs.elem == rhs.elem &&
+                lhs.pos == rhs.pos
             );
         }
 
 
-        private static bool IsLessIntern(SelectionData v1, SelectionData v2)
+        private static bool IsLessIntern(SelectionData lhs, SelectionData rhs)
         {
-            if (v1.message < v2.message)
+            if (lhs.message < rhs.message)
                 return true;
-            else if (v1.message > v2.message)
+            else if (lhs.message > rhs.message)
                 return false;
 
-            if (v1.elem < v2.elem)
+            if (lhs.elem < rhs.elem)
                 return true;
-            else if (v1.elem > v2.elem)
+            else if (lhs.elem > rhs.elem)
                 return false;
 
-            if (v1.pos < v2.pos)
+            if (lhs.pos < rhs.pos)
                 return true;
-            else if (v1.pos > v2.pos)
+            else if (lhs.pos > rhs.pos)
                 return false;
 
             return false;
         }
 
 
-        static public bool operator <(SelectionData v1, SelectionData v2)
+        static public bool operator <(SelectionData lhs, SelectionData rhs)
         {
-            return IsLessIntern(v1, v2);
+            return IsLessIntern(lhs, rhs);
         }
 
-        static public bool operator >(SelectionData v1, SelectionData v2)
+        static public bool operator >(SelectionData lhs, SelectionData rhs)
         {
-            return IsLessIntern(v2, v1);
+            return IsLessIntern(rhs, lhs);
         }
 
-        static public bool operator ==(SelectionData v1, SelectionData v2)
+        static public bool operator ==(SelectionData lhs, SelectionData rhs)
         {
-            return IsEqualIntern(v1, v2);
+            return IsEqualIntern(lhs, rhs);
         }
 
-        static public bool operator !=(SelectionData v1, SelectionData v2)
+        static public bool operator !=(SelectionData lhs, SelectionData rhs)
         {
-            return !IsEqualIntern(v1, v2);
+            return !IsEqualIntern(lhs, rhs);
         }
     }
 }
