@@ -182,7 +182,7 @@ namespace Tests.Chat
 
             Boot.Ui(() => c.DeleteMessage(29));   // the current message, in the selection
             Assert.EndsWith("line 28", Boot.Ui(() => c.GetSelectedText()));
-            int narrow = Boot.Ui(() => ((Control)Field(c, "scroll_bar")).Width + 2 * (int)Field(c, "horiz_ident") + 3);
+            int narrow = Boot.Ui(() => ((Control)Field(c, "scroll_bar")).Width + 2 * (int)Field(c, "horiz_indent") + 3);
             Boot.Ui(() => { c.Width = narrow; c.AddMessage(ChatMessageType.Incoming, "12:00", "Alice", "wide", false, false); });   // narrower than one letter
             Assert.Equal(30, c.Count);
             Assert.Empty(Boot.Errors);

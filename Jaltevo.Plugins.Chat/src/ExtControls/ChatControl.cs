@@ -68,7 +68,7 @@ namespace ExtControls
 		bool text_changed = false;
 
 		int indent_size;
-		int horiz_ident;
+		int horiz_indent;
 
 		int last_mouse_x = 0;
 		int last_mouse_y = 0;
@@ -298,11 +298,11 @@ namespace ExtControls
 
 			int screen_width = Screen.PrimaryScreen.Bounds.Width;
 			int screen_height = Screen.PrimaryScreen.Bounds.Height;
-			horiz_ident = ( screen_width < screen_height ? screen_width : screen_height ) / 120;
+			horiz_indent = ( screen_width < screen_height ? screen_width : screen_height ) / 120;
 
 			border_width = 0;
 			use_delim = true;
-			indent_size = horiz_ident;
+			indent_size = horiz_indent;
 
 			ColorValues[ChatColorType.DefaultText] = Color.Black;
 			ColorValues[ChatColorType.IncomingText] = Color.Black;
@@ -486,7 +486,7 @@ namespace ExtControls
 		{
 			Graphics gr = CreateGraphics();
 
-			int cl_width = GetGrWidth() - 2 * horiz_ident;
+			int cl_width = GetGrWidth() - 2 * horiz_indent;
 
 			hint_text = null;
 
@@ -1269,7 +1269,7 @@ namespace ExtControls
 		void ReFillText()
 		{
 			Graphics gr = CreateGraphics();
-			int max_width = GetGrWidth() - 2 * horiz_ident;
+			int max_width = GetGrWidth() - 2 * horiz_indent;
 			foreach (Message msg in items)
 			{
 				msg.RefillText(gr, text_font, header_font, max_width, this, last_smiles_enabled);
@@ -1478,7 +1478,7 @@ namespace ExtControls
 
                         g.FillRectangle(GetBackBrush(msg.Type), border_width, y1, gr_width, y2 - y1);
 
-                        msg.Paint(g, border_width + horiz_ident, y1 + indent_size, this, ref sel, r, i);
+                        msg.Paint(g, border_width + horiz_indent, y1 + indent_size, this, ref sel, r, i);
 
                         if (i == curr_item_index)
                         {
