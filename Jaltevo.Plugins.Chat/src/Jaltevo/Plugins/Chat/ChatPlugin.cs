@@ -62,9 +62,9 @@ namespace Jaltevo.Plugins.Chat
 
         mChat.Core.ImgsChatDialogControl OnNewDialogCreate(mChat.Core.ContactItem owner)
         {
-            NewChatDialog _result = new NewChatDialog();
-            _result.SetSmiles(curr_smiles);
-            return _result;
+            NewChatDialog dialog = new NewChatDialog();
+            dialog.SetSmiles(curr_smiles);
+            return dialog;
         }
 
         #endregion
@@ -103,13 +103,13 @@ namespace Jaltevo.Plugins.Chat
             smiles_data.Clear();
 
             String smilesList = mChat.Core.ConfigParser.Instance.settings_smileys;
-            string[] smile_data = smilesList.Split(new char[] { ' ' });
+            string[] smile_tokens = smilesList.Split(new char[] { ' ' });
             int utSmileHeight = mChat.Core.ConfigParser.Instance.smileys.Height;
 
-            for (int i = 0; i < smile_data.Length; i += 2)
+            for (int i = 0; i < smile_tokens.Length; i += 2)
             {
-                int index = Convert.ToInt32(smile_data[i + 1]);
-                string smile_text = smile_data[i].Replace("_", " ");
+                int index = Convert.ToInt32(smile_tokens[i + 1]);
+                string smile_text = smile_tokens[i].Replace("_", " ");
 
                 if (optSmilesAnimated)
                 {
@@ -153,29 +153,29 @@ namespace Jaltevo.Plugins.Chat
 
         void OnPaintSmile(Graphics g, int index, int x, int y, int width, int height, int frame_index)
         {
-            int e_index = 0;
+            int cell_index = 0;
             Bitmap used_bitmap = null;
             if (optSmilesAnimated)
             {
                 used_bitmap = mChat.Core.ConfigParser.Instance.animated_smileys[index].smiley;
-                e_index = frame_index;
+                cell_index = frame_index;
             }
             else
             {
                 used_bitmap = mChat.Core.ConfigParser.Instance.smileys;
-                e_index = index;
+                cell_index = index;
             }
 
             Color transparent = used_bitmap.GetPixel(0, 0);
             smileys_attr.SetColorKey(transparent, transparent);
 
-            g.DrawImage(used_bitmap, new Rectangle(x, y, width, height), e_index * width, 0, width, height, GraphicsUnit.Pixel, smileys_attr);
+            g.DrawImage(used_bitmap, new Rectangle(x, y, width, height), cell_index * width, 0, width, height, GraphicsUnit.Pixel, smileys_attr);
 
         }
 
         void SetDefaultConfigValues()
         {
-            string[] v = new string[] {
+            string[] defaults = new string[] {
                 "newchat_font_size", "9",
                 "newchat_concat_mess", "True",
                 "newchat_use_smiles", "True",
@@ -199,11 +199,11 @@ namespace Jaltevo.Plugins.Chat
                 "newchat_out_hback_color2", mChat.Core.Utils.ColorToString(Color.FromArgb(13684975))
             };
 
-            int len = v.Length / 2;
+            int len = defaults.Length / 2;
 
             for (int i = 0; i < len; i++)
-                if (mChat.Core.ConfigParser.Instance[v[i * 2]] == null)
-                    mChat.Core.ConfigParser.Instance[v[i * 2]] = v[i * 2 + 1];
+                if (mChat.Core.ConfigParser.Instance[defaults[i * 2]] == null)
+                    mChat.Core.ConfigParser.Instance[defaults[i * 2]] = defaults[i * 2 + 1];
         }
 
         #endregion
