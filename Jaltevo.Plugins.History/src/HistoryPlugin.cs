@@ -590,12 +590,12 @@ namespace Jaltevo.Plugins.History
 		
 		void LoadHistoryIntoDialog(ContactItem ci, int msgcount)
 		{
-			History h = new History(ReplaceProhibitedSymbols(ci.ID));
+			History history = new History(ReplaceProhibitedSymbols(ci.ID));
 
 			ContactItem me = new ContactItem();
 			me.DisplayName = ConfigParser.Instance.ReadConfigValue("interface_logname", "You");
 
-			int totalcount = h.Count;
+			int totalcount = history.Count;
 			int startfromrec = msgcount;
 			if (totalcount < startfromrec) startfromrec = 0;
 			else startfromrec = totalcount - startfromrec;
@@ -605,16 +605,16 @@ namespace Jaltevo.Plugins.History
 				m.direction = mChatMessageDirection.HistIncoming;
 				m.frommsg = ci;
 				m.tomsg = ci;
-				string mstr = h[i];
-				int indx1 = mstr.IndexOf('<');
-				int indx2 = mstr.IndexOf('>');
-				if ((indx1 != -1) || (indx2 != -1))
+				string mstr = history[i];
+				int inindx = mstr.IndexOf('<');
+				int outindx = mstr.IndexOf('>');
+				if ((inindx != -1) || (outindx != -1))
 				{
 					int indx = -1;
-					if ((indx1 == -1) || (indx2 == -1))
-						indx = indx1 == -1 ? indx2 : indx1;
+					if ((inindx == -1) || (outindx == -1))
+						indx = inindx == -1 ? outindx : inindx;
 					else
-						indx = indx1 < indx2 ? indx1 : indx2;
+						indx = inindx < outindx ? inindx : outindx;
 					if (indx != -1)
 					{
 						m.msgtime = mstr.Substring(0, indx);
@@ -643,7 +643,7 @@ namespace Jaltevo.Plugins.History
 				}
 			}
 
-			h.CloseHistory();
+			history.CloseHistory();
 		}
 
 		void NotifyQueue_OnAfterCreateContactDialog(object eventdata)
@@ -676,10 +676,10 @@ namespace Jaltevo.Plugins.History
 		{
 			if (!_write) return;
 
-			string _dd = ">";
+			string part = ">";
 			if (incoming)
 			{
-				_dd = "<";
+				part = "<";
 			}
 
 			FileStream f = null;
@@ -703,25 +703,25 @@ namespace Jaltevo.Plugins.History
 						fpos += utf8pre.Length;
 					}
 
-					_dd = DateTime.Now.ToString() + _dd;
-					byte[] headbytes = Encoding.UTF8.GetBytes(_dd);
+					part = DateTime.Now.ToString() + part;
+					byte[] headbytes = Encoding.UTF8.GetBytes(part);
 					f.Write(headbytes, 0, headbytes.Length);
 					flen = headbytes.Length;
 
-					_dd = msg + "\r\n";
-					byte[] textbytes = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(_dd));
+					part = msg + "\r\n";
+					byte[] textbytes = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(part));
 					f.Write(textbytes, 0, textbytes.Length);
 					flen += textbytes.Length;
 				}
 				else
 				{
-					_dd = DateTime.Now.ToString() + _dd;
-					byte[] headbytes = Encoding.ASCII.GetBytes(_dd);
+					part = DateTime.Now.ToString() + part;
+					byte[] headbytes = Encoding.ASCII.GetBytes(part);
 					f.Write(headbytes, 0, headbytes.Length);
 					flen = headbytes.Length;
 
-					_dd = msg + "\r\n";
-					byte[] textbytes = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), Encoding.Unicode.GetBytes(_dd));
+					part = msg + "\r\n";
+					byte[] textbytes = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), Encoding.Unicode.GetBytes(part));
 					f.Write(textbytes, 0, textbytes.Length);
 					flen += textbytes.Length;
 				}
