@@ -851,11 +851,9 @@ namespace ExtControls
 				BufferedInvalidate();
 			}
 
-			bool res = false;
 			foreach (ChatControlObj ob in visible_objects)
 			{
-				res = ob.DoHit(x, y);
-				if (res)
+				if (ob.DoHit(x, y))
 				{
 					break;
 				}
@@ -1171,9 +1169,7 @@ namespace ExtControls
 			int ind1, ind2;
 			int data_y = y + scroll_bar.Value;
 
-			bool res = GetItemIndexes(data_y, data_y, out ind1, out ind2);
-
-			if (!res)
+			if (!GetItemIndexes(data_y, data_y, out ind1, out ind2))
 			{
 				return -1;
 			}

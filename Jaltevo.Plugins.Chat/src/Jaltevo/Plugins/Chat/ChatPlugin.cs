@@ -115,8 +115,8 @@ namespace Jaltevo.Plugins.Chat
                 {
                     mChat.Core.mgsAnimatedSmile anim_smile = mChat.Core.ConfigParser.Instance.animated_smileys[index];
                     smiles_data.AddCorr(smile_text, index, anim_smile.Width, anim_smile.Height);
-                    foreach (int t in anim_smile.FramesTiming)
-                        smiles_data.AddPeriod(100 * t);
+                    foreach (int timing in anim_smile.FramesTiming)
+                        smiles_data.AddPeriod(100 * timing);
                 }
                 else
                     smiles_data.AddCorr(smile_text, index, utSmileHeight, utSmileHeight);
