@@ -75,25 +75,25 @@ namespace Jaltevo.Plugins.History
 						}
 						//---------- testing for presence of separator item ----------
 
-						GSMenuItem bhead1 = new GSMenuItem();
-						bhead1.Text = ConfigParser.Instance.GetLangValue(plugname);
-						bhead1.Tag = 0;
-						tb.DropDownMenu.MenuItems.Add(bhead1);
+						GSMenuItem bhead = new GSMenuItem();
+						bhead.Text = ConfigParser.Instance.GetLangValue(plugname);
+						bhead.Tag = 0;
+						tb.DropDownMenu.MenuItems.Add(bhead);
 
 						GSMenuItem bhistload = new GSMenuItem();
 						bhistload.Text = ConfigParser.Instance.GetLangValue("[plug.hist]load_all_history");
 						bhistload.Tag = 0;
 						bhistload.Click += new EventHandler(load_all_history_click);
-						bhead1.MenuItems.Add(bhistload);
+						bhead.MenuItems.Add(bhistload);
 
 						itemopenwith = new GSMenuItem();
 						itemopenwith.Text = ConfigParser.Instance.GetLangValue(lang_ropenwith);
 						itemopenwith.Click += new EventHandler(open_with_click);
-						bhead1.MenuItems.Add(itemopenwith);
+						bhead.MenuItems.Add(itemopenwith);
 
 						GSMenuItem bhistdel = new GSMenuItem();
 						bhistdel.Text = ConfigParser.Instance.GetLangValue("[plug.hist]delete_history");
-						bhead1.MenuItems.Add(bhistdel);
+						bhead.MenuItems.Add(bhistdel);
 
 						GSMenuItem bhdel = new GSMenuItem();
 						bhdel.Text = ConfigParser.Instance.GetLangValue("[plug.hist]delete_this");
