@@ -20,11 +20,11 @@ namespace mChat.common
         /// </summary>
         public static void WriteRWord(System.IO.MemoryStream pck,  System.UInt16 Value) 
         {
-            byte b2 = (byte)(Value / 256);
-            byte b = (byte)(Value - b2 * 256);
+            byte high = (byte)(Value / 256);
+            byte low = (byte)(Value - high * 256);
             byte[] w = new byte[2];
-            w[1] = b2;
-            w[0] = b;
+            w[1] = high;
+            w[0] = low;
             pck.Write(w, 0, 2);
         }
 
@@ -33,11 +33,11 @@ namespace mChat.common
         /// </summary>
         public static void WriteWord(System.IO.MemoryStream pck, System.UInt16 Value) 
         {
-            byte b = (byte)(Value / 256);
-            byte b2 = (byte)(Value - b * 256);
+            byte high = (byte)(Value / 256);
+            byte low = (byte)(Value - high * 256);
             byte[] w = new byte[2];
-            w[0] = b;
-            w[1] = b2;
+            w[0] = high;
+            w[1] = low;
             pck.Write(w, 0, 2);
         }
 
@@ -45,11 +45,11 @@ namespace mChat.common
         {
             // The cast keeps only the low eight bits of Value/256, so the layout holds for values
             // 0 to 65535.
-            byte b = (byte)(Value / 256);
-            byte b2 = (byte)(Value - b * 256);
+            byte high = (byte)(Value / 256);
+            byte low = (byte)(Value - high * 256);
             byte[] w = new byte[2];
-            w[0] = b;
-            w[1] = b2;
+            w[0] = high;
+            w[1] = low;
             pck.Write(w, 0, 2);
         }
 
@@ -114,10 +114,9 @@ namespace mChat.common
         public static System.UInt16 ReadWord(System.IO.MemoryStream pck) 
         {
             // At the end of the stream, ReadByte returns -1, which the byte cast turns into 255.
-            byte b = (byte)pck.ReadByte();
-            byte b2 = (byte)pck.ReadByte();
-            System.UInt16 Value = (System.UInt16)(b * 256 + b2);
-            return Value;
+            byte high = (byte)pck.ReadByte();
+            byte low = (byte)pck.ReadByte();
+            return (System.UInt16)(high * 256 + low);
         }
 
         /// <summary>
@@ -125,10 +124,9 @@ namespace mChat.common
         /// </summary>
         public static System.UInt16 ReadWord(byte[] value, int offset)
         {
-            byte b = (byte)value[offset];
-            byte b2 = (byte)value[offset + 1];
-            System.UInt16 Value = (System.UInt16)(b * 256 + b2);
-            return Value;
+            byte high = value[offset];
+            byte low = value[offset + 1];
+            return (System.UInt16)(high * 256 + low);
         }
 
         /// <summary>
@@ -136,10 +134,9 @@ namespace mChat.common
         /// </summary>
         public static System.UInt16 ReadRWord(System.IO.MemoryStream pck) 
         {
-            byte b = (byte)pck.ReadByte();
-            byte b2 = (byte)pck.ReadByte();
-            System.UInt16 Value = (System.UInt16)(b2 * 256 + b);
-            return Value;
+            byte low = (byte)pck.ReadByte();
+            byte high = (byte)pck.ReadByte();
+            return (System.UInt16)(high * 256 + low);
         }
 
         /// <summary>
@@ -153,8 +150,7 @@ namespace mChat.common
             byte len = (byte)pck.ReadByte();
             byte[] Value = new byte[len];
             pck.Read(Value, 0, len);
-            string s = Encoding.ASCII.GetString(Value, 0, len); 
-            return s;
+            return Encoding.ASCII.GetString(Value, 0, len);
         }
 
         public static string ReadWString(MemoryStream pck)
@@ -165,8 +161,8 @@ namespace mChat.common
             string s = "";
             byte[] Value = new byte[(int)len];
             pck.Read(Value, 0, (int)len);
-            byte[] a = Encoding.Convert(Encoding.UTF8, Encoding.Unicode, Value);
-            s = Encoding.Unicode.GetString(a, 0, (int)a.Length);
+            byte[] unicode = Encoding.Convert(Encoding.UTF8, Encoding.Unicode, Value);
+            s = Encoding.Unicode.GetString(unicode, 0, unicode.Length);
             return s;
         }
 
@@ -175,18 +171,16 @@ namespace mChat.common
         /// </summary>
         public static uint ReadUint(MemoryStream pck)
         {
-            System.UInt16 b = ReadWord(pck);
-            System.UInt16 b2 = ReadWord(pck);
-            uint res = (uint)(b * 65536 + b2);
-            return res;
+            System.UInt16 high = ReadWord(pck);
+            System.UInt16 low = ReadWord(pck);
+            return (uint)(high * 65536 + low);
         }
 
         public static uint ReadUint(byte[] value, int offset)
         {
-            System.UInt16 b = ReadWord(value, offset);
-            System.UInt16 b2 = ReadWord(value, offset+2);
-            uint res = (uint)(b * 65536 + b2);
-            return res;
+            System.UInt16 high = ReadWord(value, offset);
+            System.UInt16 low = ReadWord(value, offset+2);
+            return (uint)(high * 65536 + low);
         }
 
         public static String ReadWNTS(MemoryStream pck)
@@ -199,8 +193,8 @@ namespace mChat.common
             {
                 byte[] Value = new byte[(int)len - 1];
                 pck.Read(Value, 0, (int)len - 1);
-                byte[] a = Encoding.Convert(Encoding.GetEncoding(mChat.Core.ConfigParser.Instance.settings_codepage), Encoding.Unicode, Value);
-                s = Encoding.Unicode.GetString(a, 0, (int)a.Length);
+                byte[] unicode = Encoding.Convert(Encoding.GetEncoding(mChat.Core.ConfigParser.Instance.settings_codepage), Encoding.Unicode, Value);
+                s = Encoding.Unicode.GetString(unicode, 0, unicode.Length);
             }
             // The terminator is skipped even when len is 0 or 1 and no text was read.
             pck.Seek(1, System.IO.SeekOrigin.Current);
@@ -219,8 +213,8 @@ namespace mChat.common
             {
                 byte[] Value = new byte[(int)len];
                 pck.Read(Value, 0, (int)len);
-                byte[] a = Encoding.Convert(Encoding.GetEncoding(mChat.Core.ConfigParser.Instance.settings_codepage), Encoding.Unicode, Value);
-                s = Encoding.Unicode.GetString(a, 0, (int)a.Length);
+                byte[] unicode = Encoding.Convert(Encoding.GetEncoding(mChat.Core.ConfigParser.Instance.settings_codepage), Encoding.Unicode, Value);
+                s = Encoding.Unicode.GetString(unicode, 0, unicode.Length);
             }
             return s;
         }
@@ -233,9 +227,9 @@ namespace mChat.common
         public static string ByteToHex(byte num) 
         {
             // For example, 175 splits into 10 and 15, which gives "AF".
-            byte a = (byte)(num / 16);
-            byte b = (byte)(num - a * 16);
-            return (bindata.NibbleToHex(a) + bindata.NibbleToHex(b)); 
+            byte high = (byte)(num / 16);
+            byte low = (byte)(num - high * 16);
+            return (bindata.NibbleToHex(high) + bindata.NibbleToHex(low)); 
         }
 
 /// <summary>
@@ -246,9 +240,9 @@ namespace mChat.common
         public static string IntToHex(System.UInt16 num) 
         {
             // For example, 4660 splits into the bytes 0x12 and 0x34, which gives "1234".
-            byte a = (byte)(num / 256);
-            byte b = (byte)(num - a * 256);			
-            return (bindata.ByteToHex(a) + bindata.ByteToHex(b)); 
+            byte high = (byte)(num / 256);
+            byte low = (byte)(num - high * 256);			
+            return (bindata.ByteToHex(high) + bindata.ByteToHex(low)); 
         }
 
 /// <summary>
@@ -261,16 +255,16 @@ namespace mChat.common
             // Logs 16 bytes per line, each line starting with its offset as four hex digits. For
             // example, 20 bytes give a "0000" line of 16 bytes and a "0010" line of 4 bytes.
             UInt16 i = 0;
-            UInt16 a = 0;
+            UInt16 inLine = 0;
             string str = bindata.IntToHex(i) + " ";
             while (i < length)
             {
                 str = str + bindata.ByteToHex(buf[i]) + " ";
                 i = (System.UInt16)(i + 1);
-                a = (System.UInt16)(a + 1);
-                if (a == 16)
+                inLine = (System.UInt16)(inLine + 1);
+                if (inLine == 16)
                 {
-                    a = 0;
+                    inLine = 0;
                     mChat.Core.ConfigParser.Instance.Log(str);
                     str = bindata.IntToHex(i) + " ";
                 }
