@@ -101,7 +101,7 @@ namespace mChat.Core
 			//determine which device
 			RunningDevice = "PPC";
 			//determine which language used by application
-			string language = ConfigParser.Instance.ReadConfigValue("interface_interfacelibrary","Jaltevo.Interface.PPC.dll");
+			string interfaceLibrary = ConfigParser.Instance.ReadConfigValue("interface_interfacelibrary","Jaltevo.Interface.PPC.dll");
 			Bitmap splashbmp=ConfigParser.Instance.SkinData.getImage("splash_logo");
 			if (splashbmp!=null)
 				splash.SetSplashImage(splashbmp);
@@ -126,12 +126,12 @@ namespace mChat.Core
 			// the missing path and LoadFrom throws into the catch below.
 			if (!File.Exists(fn))
 			{
-				string[] fd=Directory.GetFiles(ConfigParser.Instance.settings_apppath,"Evteto.Interface.*.dll");
-				if (fd.Length>0)
+				string[] found=Directory.GetFiles(ConfigParser.Instance.settings_apppath,"Evteto.Interface.*.dll");
+				if (found.Length>0)
 				{
-					FileInfo fif=new FileInfo(fd[0]);
-					ConfigParser.Instance["interface_interfacelibrary"]=fif.Name;
-					fn=ConfigParser.Instance.settings_apppath+fif.Name;
+					FileInfo library=new FileInfo(found[0]);
+					ConfigParser.Instance["interface_interfacelibrary"]=library.Name;
+					fn=ConfigParser.Instance.settings_apppath+library.Name;
 				}
 			}
 			SplashText("Load interface library...");

@@ -28,12 +28,12 @@ namespace mChat.Core
 
 		public void LoadPlugins2()
 		{
-			DateTime t1=DateTime.Now;
+			DateTime started=DateTime.Now;
 			// The disabled list is space-separated, and the empty entries left by repeated spaces
 			// are skipped below. An entry disables a file when it occurs anywhere in the
 			// lower-cased full path, so "foo" disables "...\Plugins\X.Foo.dll".
 			string[] DisabledPlugins = ConfigParser.Instance.settings_disabledplugins.Split(new Char[] { ' ' });
-			Hashtable tmpplugins=new Hashtable();
+			Hashtable assemblies=new Hashtable();
 			bool disableit=false;
 			try
 			{
@@ -56,7 +56,7 @@ namespace mChat.Core
 					{
 						Assembly ab = System.Reflection.Assembly.LoadFrom(fn);
 						ConfigParser.Instance.Log("[plugin] "+fn + " load ok");
-						tmpplugins.Add(fn,ab);
+						assemblies.Add(fn,ab);
 						// The language file sits beside the DLL: "X.dll" with the default
 						// "english.lang" becomes "X.english.lang".
 						ConfigParser.Instance.LoadLangDataFile(fn.Replace(".dll","."+ConfigParser.Instance.ReadConfigValue("interface_langfile","english.lang")));
@@ -71,7 +71,7 @@ namespace mChat.Core
 				// Every assembly is loaded before any plug-in is created. Any exception while
 				// scanning or starting the types of one assembly abandons the rest of its types,
 				// but other assemblies still run.
-				foreach(Assembly ab in tmpplugins.Values)
+				foreach(Assembly ab in assemblies.Values)
 				{
 					try
 					{
@@ -86,11 +86,11 @@ namespace mChat.Core
 							{
 								if(x == typeof(mChatProtocolPlugin))
 								{
-									mChatProtocolPlugin tmpplugin = (mChatProtocolPlugin)ab.CreateInstance(mtype.FullName);
-									_plugins.Add(mtype.FullName,tmpplugin);
-									tmpplugin.Start();
+									mChatProtocolPlugin protocol = (mChatProtocolPlugin)ab.CreateInstance(mtype.FullName);
+									_plugins.Add(mtype.FullName,protocol);
+									protocol.Start();
 									// The same "ST_"+ID prefix as LoadPlugins, which GetStatusImageIndex uses.
-									ConfigParser.Instance.SkinData.LoadIcons(tmpplugin.GetProtocolID(),"ST_"+tmpplugin.GetProtocolID());
+									ConfigParser.Instance.SkinData.LoadIcons(protocol.GetProtocolID(),"ST_"+protocol.GetProtocolID());
 									generalplugin=true;
 								}
 								if(generalplugin==false)
@@ -118,16 +118,16 @@ namespace mChat.Core
 			{
 				// This block runs after the try/catch whether or not an exception was logged,
 				// recording the load times and announcing that plug-ins are ready.
-				DateTime t2=DateTime.Now;
-				ConfigParser.Instance.ALog("begin: "+t1.ToString());
-				ConfigParser.Instance.ALog("end: "+t2.ToString());
+				DateTime finished=DateTime.Now;
+				ConfigParser.Instance.ALog("begin: "+started.ToString());
+				ConfigParser.Instance.ALog("end: "+finished.ToString());
 				Global.NotifyQueue.onAfterInitPlugins(null);
 			}
 		}
 		public void LoadPlugins()
 		{            
 			string[] DisabledPlugins = ConfigParser.Instance.settings_disabledplugins.Split(new Char[] { ' ' });
-			Hashtable tmpplugins=new Hashtable();
+			Hashtable assemblies=new Hashtable();
 			bool disableit=false;
 			try
 			{
@@ -149,7 +149,7 @@ namespace mChat.Core
 					{
 						Assembly ab = System.Reflection.Assembly.LoadFrom(fn);
 						ConfigParser.Instance.Log("[plugin] "+fn + " load ok");
-						tmpplugins.Add(fn,ab);
+						assemblies.Add(fn,ab);
 						ConfigParser.Instance.LoadLangDataFile(fn.Replace(".dll","."+ConfigParser.Instance.ReadConfigValue("interface_langfile","english.lang")));
 
 					}
@@ -159,7 +159,7 @@ namespace mChat.Core
 					}
 					
 				}
-				foreach(Assembly ab in tmpplugins.Values)
+				foreach(Assembly ab in assemblies.Values)
 				{
 					// The entry class name comes from the module name. For example,
 					// "Jaltevo.Plugins.Foo.dll" gives "Jaltevo.Plugins.Foo.FooPlugin".
