@@ -203,21 +203,21 @@ namespace mChat.Core {
         try {
           if (File.Exists(file)) {
             FileInfo fi = new FileInfo(file);
-            System.Drawing.Icon bmp = new Icon(file);
+            System.Drawing.Icon icon = new Icon(file);
             char[] sp = { '.' };
             // The key uses the file name up to its first dot, in upper case. "online.ico" in
             // section "Contacts" registers as "Contacts_ONLINE", or as prefix_ONLINE when a prefix
             // is given.
-            string[] sp3 = fi.Name.Split(sp);
-            string fn = "";
-            if (sp3.Length >= 1)
-              fn = sp3[0].ToUpper();
+            string[] nameParts = fi.Name.Split(sp);
+            string name = "";
+            if (nameParts.Length >= 1)
+              name = nameParts[0].ToUpper();
 
             if (prefix == String.Empty) {
-              Global.Images.AddIcon(bmp, section + "_" + fn);
+              Global.Images.AddIcon(icon, section + "_" + name);
             }
             else {
-              Global.Images.AddIcon(bmp, prefix + "_" + fn);
+              Global.Images.AddIcon(icon, prefix + "_" + name);
             }
           }
         }
@@ -231,12 +231,12 @@ namespace mChat.Core {
     /// Clears the old values first. If the file cannot be opened or its first line cannot be read,
     /// the method returns with no values and OnLoadSkin is not raised.
     /// </summary>
-    public void LoadSkinFromFile(string skin_name) {
+    public void LoadSkinFromFile(string fileName) {
       this.values.Clear();
       StreamReader sr;
       string str = null;
       try {
-        sr = new StreamReader(skin_name, System.Text.Encoding.Unicode);
+        sr = new StreamReader(fileName, System.Text.Encoding.Unicode);
         str = sr.ReadLine();
       }
       catch (Exception) {
