@@ -15,23 +15,23 @@ namespace mChat.Core
         /// </summary>
         public static System.Drawing.Color ColorFromString(string colorstr)
         {
-            string[] a = colorstr.Split(',');
+            string[] parts = colorstr.Split(',');
 
-            if (a.Length < 3)
+            if (parts.Length < 3)
                 return System.Drawing.Color.White;
 
             try
             {
                 // The hex path is chosen by the first component only. All three components are
                 // then converted.
-                if (a[0].StartsWith("0x", System.StringComparison.InvariantCultureIgnoreCase))
+                if (parts[0].StartsWith("0x", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    a[0] = Utils.StringHexToStringDecimal(a[0]);
-                    a[1] = Utils.StringHexToStringDecimal(a[1]);
-                    a[2] = Utils.StringHexToStringDecimal(a[2]);
+                    parts[0] = Utils.StringHexToStringDecimal(parts[0]);
+                    parts[1] = Utils.StringHexToStringDecimal(parts[1]);
+                    parts[2] = Utils.StringHexToStringDecimal(parts[2]);
                 }
 
-                return System.Drawing.Color.FromArgb(Convert.ToInt32(a[0]), Convert.ToInt32(a[1]), Convert.ToInt32(a[2]));
+                return System.Drawing.Color.FromArgb(Convert.ToInt32(parts[0]), Convert.ToInt32(parts[1]), Convert.ToInt32(parts[2]));
             }
             catch
             {
@@ -47,12 +47,12 @@ namespace mChat.Core
         {
             if (!hex.StartsWith("0x", System.StringComparison.InvariantCultureIgnoreCase))
                 return hex;
-            string hex1 = hex.ToLower().Replace("0x", "");
-            if (hex1.Length != 2)
+            string digits = hex.ToLower().Replace("0x", "");
+            if (digits.Length != 2)
                 return "0";
 
-            int res = Utils.HexCodeToInt(hex1[0]) * 16 + Utils.HexCodeToInt(hex1[1]);
-            return res.ToString(); ;
+            int res = Utils.HexCodeToInt(digits[0]) * 16 + Utils.HexCodeToInt(digits[1]);
+            return res.ToString();
         }
 
         /// <summary>

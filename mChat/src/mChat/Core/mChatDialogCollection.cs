@@ -31,15 +31,15 @@ namespace mChat.Core
         /// <summary>
         /// Gets dialogs by index
         /// </summary>
-        /// <param name="index"></param>
+        /// <param name="contact"></param>
         /// <returns></returns>
-        public mChatDialog this[ContactItem index]
+        public mChatDialog this[ContactItem contact]
         {
             get
             {
                 // Lookup uses the contact's ID, not the ContactItem instance; an ID with no dialog
                 // gives null.
-                object o = _elems[index.ID];
+                object o = _elems[contact.ID];
                 if (o != null)
                 {
                     return (mChatDialog)o;

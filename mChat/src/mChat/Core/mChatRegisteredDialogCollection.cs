@@ -34,11 +34,11 @@ namespace mChat.Core
             _elems.Add(name, dialoginfo);
         }
 
-        public void Add(string name, mgsDialogCreate dialoginfo)
+        public void Add(string name, mgsDialogCreate creator)
         {
             // Stored as a hidden entry, so it is created by name but not offered as a view style.
             _elems.Remove(name);
-            _elems.Add(name, new mChatDialogInfo { DialogCreator = dialoginfo, Hidden = true });
+            _elems.Add(name, new mChatDialogInfo { DialogCreator = creator, Hidden = true });
         }
 
         public ImgsChatDialogControl CreateDialog(string name, ContactItem owner)
@@ -55,9 +55,7 @@ namespace mChat.Core
                 throw new Exception();
             }
 
-            ImgsChatDialogControl control;
-            control = dialoginfo.DialogCreator.Invoke(owner);
-            return control;
+            return dialoginfo.DialogCreator.Invoke(owner);
         }
     }
 }

@@ -38,10 +38,10 @@ namespace mChat.Core
         public Rectangle GetRectByIndex(int index)
         {
 
-            int py = index / _image_line_count;
-            int aidx = index - py * _image_line_count;
+            int row = index / _image_line_count;
+            int column = index - row * _image_line_count;
 
-            return new Rectangle(_ImageSize * aidx, _ImageSize * py, _ImageSize, _ImageSize);
+            return new Rectangle(_ImageSize * column, _ImageSize * row, _ImageSize, _ImageSize);
 
         }
 

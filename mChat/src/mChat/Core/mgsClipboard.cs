@@ -21,8 +21,7 @@ namespace mChat.Core
 				// DataFormats.Text.
 				if (do_clipboard.GetDataPresent(DataFormats.UnicodeText))
 				{
-					string data = (string)do_clipboard.GetData(DataFormats.UnicodeText);
-					return data;
+					return (string)do_clipboard.GetData(DataFormats.UnicodeText);
 				}
 				return string.Empty;
 			}

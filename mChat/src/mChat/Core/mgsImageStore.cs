@@ -71,7 +71,7 @@ namespace mChat.Core
             }
 
             _indexes.Clear();
-            Hashtable bs = new Hashtable();
+            Hashtable bitmaps = new Hashtable();
             int maxheight = 0;
             int totwidth = 0;
             Bitmap bmp;
@@ -83,7 +83,7 @@ namespace mChat.Core
                     maxheight = bmp.Height;
                 }
                 totwidth += bmp.Width;
-                bs.Add(file, bmp);
+                bitmaps.Add(file, bmp);
             }
 
             _image = new Bitmap(totwidth, maxheight);
@@ -91,7 +91,7 @@ namespace mChat.Core
             {
                 // Images are placed in Hashtable enumeration order, which need not match the order
                 // of the file list, so positions follow that order.
-                IDictionaryEnumerator iterator = bs.GetEnumerator();
+                IDictionaryEnumerator iterator = bitmaps.GetEnumerator();
                 int offset = 0;
                 while (iterator.MoveNext())
                 {
