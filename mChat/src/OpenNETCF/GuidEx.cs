@@ -38,18 +38,17 @@ namespace OpenNETCF {
             new RNGCryptoServiceProvider().GetBytes(guidbytes);
             MakeValidRandomGuid(guidbytes);
             
-            Guid randomGuid = new System.Guid(guidbytes);
-            return randomGuid;
+            return new System.Guid(guidbytes);
         }
 
         private static void MakeValidRandomGuid(byte[] guidbytes) {
             // Set the variant
-            guidbytes[8] &= ((byte)Const.VariantByteMask);
-            guidbytes[8] |= ((byte)(((int)Const.GuidVariant.Standard) << Const.VariantByteShift));
+            guidbytes[Const.VariantByte] &= ((byte)Const.VariantByteMask);
+            guidbytes[Const.VariantByte] |= ((byte)(((int)Const.GuidVariant.Standard) << Const.VariantByteShift));
 
             // Set the version
-            guidbytes[7] &= ((byte)Const.VersionByteMask);
-            guidbytes[7] |= (byte)(((int)Const.GuidVersion.Random) << Const.VersionByteShift);
+            guidbytes[Const.VersionByte] &= ((byte)Const.VersionByteMask);
+            guidbytes[Const.VersionByte] |= (byte)(((int)Const.GuidVersion.Random) << Const.VersionByteShift);
         }
 
         public static Guid NewTicksGuid() {
@@ -58,7 +57,7 @@ namespace OpenNETCF {
             long fileTime = now.ToUniversalTime().ToFileTime();
 
             // Take the high 32 bits and add an offset
-            uint timeLow = (((uint)(fileTime >> 32)) + (uint)1338356);
+            uint timeLow = (((uint)(fileTime >> 32)) + 1338356);
 
             // Get milliseconds since boot
             int timeMid = System.Environment.TickCount;
@@ -74,8 +73,7 @@ namespace OpenNETCF {
             randomBytes[4] = (byte)(timeMid >> 8);
             randomBytes[5] = (byte)(timeMid);
 
-            Guid uniqueGuid = new Guid((int)fileTime, (short)timeLow, (short)(((uint)(timeLow | 0x10000000) >> 16)), randomBytes);
-            return uniqueGuid;
+            return new Guid((int)fileTime, (short)timeLow, (short)((timeLow | 0x10000000) >> 16), randomBytes);
         }
         
         public static Guid NewOleGuid() {
