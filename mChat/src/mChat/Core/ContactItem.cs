@@ -39,16 +39,16 @@ namespace mChat.Core
 			{
 				// The key includes Proto and ID, so values stored before either one changes can no
 				// longer be found.
-				string name1 = options["Proto"] + "\\" + ID + "\\" +  name;
-				return extdata[name1];
+				string key = options["Proto"] + "\\" + ID + "\\" +  name;
+				return extdata[key];
 			}
 			set
 			{
-				string name1 = options["Proto"] + "\\" + ID + "\\" + name;
+				string key = options["Proto"] + "\\" + ID + "\\" + name;
 				// Remove comes first because Hashtable.Add throws on an existing key, so a second
 				// set replaces the value.
-				extdata.Remove(name1);
-				extdata.Add(name1, value);
+				extdata.Remove(key);
+				extdata.Add(key, value);
 			}
 		}
 		
@@ -147,10 +147,10 @@ namespace mChat.Core
 
 		public void LoadFromString(string data)
 		{
-			string [] dr = data.Split('|');
-			foreach(string r in dr)
+			string [] entries = data.Split('|');
+			foreach(string entry in entries)
 			{
-				string [] op =  r.Split('=');
+				string [] op =  entry.Split('=');
 				// Pieces without exactly one "=", such as the single empty piece from empty input,
 				// are skipped.
 				if(op.Length == 2)

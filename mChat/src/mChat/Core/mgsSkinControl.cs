@@ -142,10 +142,10 @@ namespace mChat.Core {
       string Str = this[keyname];
       if (Str == String.Empty) return new Font("Tahoma", 8, FontStyle.Regular);
       char[] spl = { ',' };
-      string[] ar = Str.Split(spl);
-      if (ar.Length != 3) return new Font("Tahoma", 8, FontStyle.Regular);
+      string[] parts = Str.Split(spl);
+      if (parts.Length != 3) return new Font("Tahoma", 8, FontStyle.Regular);
       FontStyle fs = FontStyle.Regular;
-      switch (ar[2]) {
+      switch (parts[2]) {
         case "Bold":
           fs = FontStyle.Bold;
           break;
@@ -158,7 +158,7 @@ namespace mChat.Core {
       }
       // The size is parsed with double.Parse under the current culture, so a malformed size
       // throws.
-      return new Font(ar[0], (float)(double.Parse(ar[1])), fs);
+      return new Font(parts[0], (float)(double.Parse(parts[1])), fs);
     }
 
     /// <summary>
@@ -234,21 +234,21 @@ namespace mChat.Core {
     public void LoadSkinFromFile(string fileName) {
       this.values.Clear();
       StreamReader sr;
-      string str = null;
+      string line = null;
       try {
         sr = new StreamReader(fileName, System.Text.Encoding.Unicode);
-        str = sr.ReadLine();
+        line = sr.ReadLine();
       }
       catch (Exception) {
         return;
       }
       string[] spl = null;
       char[] spl1 = { '=' };
-      while (str != null) {
-        str = str.Trim();
+      while (line != null) {
+        line = line.Trim();
         // A line with no '=' (an empty one included) holds no value and is skipped.
-        if (str.IndexOf('=') >= 0) {
-          spl = str.Split(spl1);
+        if (line.IndexOf('=') >= 0) {
+          spl = line.Split(spl1);
           // Only the first '=' separates the key, so "a=b=c" stores key "a" with value "b=c".
           if (spl.Length > 2) {
             for (int i = 2; i < spl.Length; i++) {
@@ -259,7 +259,7 @@ namespace mChat.Core {
           this.values.Remove(spl[0]);
           this.values.Add(spl[0], spl[1]);
         }
-        str = sr.ReadLine();
+        line = sr.ReadLine();
       }
       sr.Close();
       if (this.OnLoadSkin != null) this.OnLoadSkin.Invoke(null);
