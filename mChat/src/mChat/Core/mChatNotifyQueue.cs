@@ -38,9 +38,9 @@ namespace mChat.Core
 		private void PostMessage(object eventdata,mChatEvent target)
 		{
 			if (target==null) return;
-			Delegate[] dl = target.GetInvocationList();
+			Delegate[] handlers = target.GetInvocationList();
 			mChatEvent MyNotifier;
-			foreach (Delegate d in dl)
+			foreach (Delegate d in handlers)
 			{
 				MyNotifier = (mChatEvent)d;
 				try

@@ -164,8 +164,8 @@ namespace mChat.Core
 					// The entry class name comes from the module name. For example,
 					// "Jaltevo.Plugins.Foo.dll" gives "Jaltevo.Plugins.Foo.FooPlugin".
 					string mname=ab.ManifestModule.Name.Replace(".dll","");
-					string[] dm=mname.Split('.');
-					mname=mname+"."+dm[dm.Length-1]+"Plugin";
+					string[] nameParts=mname.Split('.');
+					mname=mname+"."+nameParts[nameParts.Length-1]+"Plugin";
 					try
 					{
 						// CreateInstance returns null when that type is absent, which is logged as
