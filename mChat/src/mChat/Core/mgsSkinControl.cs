@@ -142,10 +142,10 @@ namespace mChat.Core {
       string Str = this[keyname];
       if (Str == String.Empty) return new Font("Tahoma", 8, FontStyle.Regular);
       char[] spl = { ',' };
-      string[] ar = Str.Split(spl);
-      if (ar.Length != 3) return new Font("Tahoma", 8, FontStyle.Regular);
+      string[] parts = Str.Split(spl);
+      if (parts.Length != 3) return new Font("Tahoma", 8, FontStyle.Regular);
       FontStyle fs = FontStyle.Regular;
-      switch (ar[2]) {
+      switch (parts[2]) {
         case "Bold":
           fs = FontStyle.Bold;
           break;
@@ -158,7 +158,7 @@ namespace mChat.Core {
       }
       // The size is parsed with double.Parse under the current culture, so a malformed size
       // throws.
-      return new Font(ar[0], (float)(double.Parse(ar[1])), fs);
+      return new Font(parts[0], (float)(double.Parse(parts[1])), fs);
     }
 
     /// <summary>
@@ -203,21 +203,21 @@ namespace mChat.Core {
         try {
           if (File.Exists(file)) {
             FileInfo fi = new FileInfo(file);
-            System.Drawing.Icon bmp = new Icon(file);
+            System.Drawing.Icon icon = new Icon(file);
             char[] sp = { '.' };
             // The key uses the file name up to its first dot, in upper case. "online.ico" in
             // section "Contacts" registers as "Contacts_ONLINE", or as prefix_ONLINE when a prefix
             // is given.
-            string[] sp3 = fi.Name.Split(sp);
-            string fn = "";
-            if (sp3.Length >= 1)
-              fn = sp3[0].ToUpper();
+            string[] nameParts = fi.Name.Split(sp);
+            string name = "";
+            if (nameParts.Length >= 1)
+              name = nameParts[0].ToUpper();
 
             if (prefix == String.Empty) {
-              Global.Images.AddIcon(bmp, section + "_" + fn);
+              Global.Images.AddIcon(icon, section + "_" + name);
             }
             else {
-              Global.Images.AddIcon(bmp, prefix + "_" + fn);
+              Global.Images.AddIcon(icon, prefix + "_" + name);
             }
           }
         }
@@ -231,24 +231,24 @@ namespace mChat.Core {
     /// Clears the old values first. If the file cannot be opened or its first line cannot be read,
     /// the method returns with no values and OnLoadSkin is not raised.
     /// </summary>
-    public void LoadSkinFromFile(string skin_name) {
+    public void LoadSkinFromFile(string fileName) {
       this.values.Clear();
       StreamReader sr;
-      string str = null;
+      string line = null;
       try {
-        sr = new StreamReader(skin_name, System.Text.Encoding.Unicode);
-        str = sr.ReadLine();
+        sr = new StreamReader(fileName, System.Text.Encoding.Unicode);
+        line = sr.ReadLine();
       }
       catch (Exception) {
         return;
       }
       string[] spl = null;
       char[] spl1 = { '=' };
-      while (str != null) {
-        str = str.Trim();
+      while (line != null) {
+        line = line.Trim();
         // A line with no '=' (an empty one included) holds no value and is skipped.
-        if (str.IndexOf('=') >= 0) {
-          spl = str.Split(spl1);
+        if (line.IndexOf('=') >= 0) {
+          spl = line.Split(spl1);
           // Only the first '=' separates the key, so "a=b=c" stores key "a" with value "b=c".
           if (spl.Length > 2) {
             for (int i = 2; i < spl.Length; i++) {
@@ -259,7 +259,7 @@ namespace mChat.Core {
           this.values.Remove(spl[0]);
           this.values.Add(spl[0], spl[1]);
         }
-        str = sr.ReadLine();
+        line = sr.ReadLine();
       }
       sr.Close();
       if (this.OnLoadSkin != null) this.OnLoadSkin.Invoke(null);
