@@ -80,7 +80,6 @@ namespace mChat.Controls {
       bool is_group = false;
       if (this._SelectedNode != null) {
         is_group = this._SelectedNode.IsGroup;
-        bool fl = this._SelectedNode.Collapsed;
       }
       else
         return;
@@ -139,20 +138,20 @@ namespace mChat.Controls {
         case mgsViewControlTypes.Color:
           break;
         default:
-          mgsViewTreeSettings_TextBox tt = new mgsViewTreeSettings_TextBox();
+          mgsViewTreeSettings_TextBox editor = new mgsViewTreeSettings_TextBox();
           if (dt.ControlStyle == mgsViewControlTypes.Combobox) {
             // For combo boxes the editor covers the block before the last one, and StartEdit later
             // widens it by the control block's width. Text and password editors cover only the
             // last block.
-            tt.block = dt.node.blocks[dt.node.blocks.Count - 2];
+            editor.block = dt.node.blocks[dt.node.blocks.Count - 2];
           }
           else {
-            tt.block = dt.node.blocks[dt.node.blocks.Count - 1];
+            editor.block = dt.node.blocks[dt.node.blocks.Count - 1];
           }
-          tt.dt = dt;
-          tt.parent = this;
-          tt.StartEdit(dt.ControlStyle);
-          this._current_control = tt;
+          editor.dt = dt;
+          editor.parent = this;
+          editor.StartEdit(dt.ControlStyle);
+          this._current_control = editor;
           break;
       }
     }
@@ -202,32 +201,30 @@ namespace mChat.Controls {
     /// "G|k|c|50|3|x|x|y" gives a combo box with entries x and y. With fewer than five fields, or a
     /// non-numeric [3], an exception is thrown.
     /// </summary>
-    public void AddSettingsNode(string dt) {
-      string value = dt;
+    public void AddSettingsNode(string descriptor) {
       char[] separat = { '|' };
-      string[] tr = value.Split(separat);
+      string[] fields = descriptor.Split(separat);
       // Descriptors that name the same group caption share one group node, found by its translated
       // caption. A new group starts collapsed.
-      mgsViewTreeNode par = this.Nodes.FindByCaption(ConfigParser.Instance.GetLangValue(tr[0]), true);
-      mgsViewTreeNode nd, par_node;
+      mgsViewTreeNode par = this.Nodes.FindByCaption(ConfigParser.Instance.GetLangValue(fields[0]), true);
+      mgsViewTreeNode nd;
       mgsViewTreeSettingsData data;
       if (par == null) {
         par = new mgsViewTreeNode();
         par.IsGroup = true;
-        par.Text = ConfigParser.Instance.GetLangValue(tr[0]);
+        par.Text = ConfigParser.Instance.GetLangValue(fields[0]);
         par.Collapsed = true;
         par.ImageIndex = 0;
         this.Nodes.Add(par);
       }
-      par_node = par;
       nd = new mgsViewTreeNode();
-      nd.Text = ConfigParser.Instance.GetLangValue(tr[2]);
+      nd.Text = ConfigParser.Instance.GetLangValue(fields[2]);
       data = new mgsViewTreeSettingsData();
-      data.value = tr;
+      data.value = fields;
       data.node = nd;
       // A code other than "1" to "5" leaves ControlStyle at the value mgsViewTreeSettingsData
       // starts with.
-      switch (tr[4]) {
+      switch (fields[4]) {
         case "1":
           data.ControlStyle = mgsViewControlTypes.Checkbox;
           break;
@@ -244,19 +241,19 @@ namespace mChat.Controls {
           data.ControlStyle = mgsViewControlTypes.PasswordText;
           break;
       }
-      data.percent = int.Parse(tr[3]);
+      data.percent = int.Parse(fields[3]);
       // The stored configuration value wins. The default in [5] is read only when the config has
       // no value for the key.
-      data.selected_value = ConfigParser.Instance[tr[1]];
+      data.selected_value = ConfigParser.Instance[fields[1]];
       if (data.selected_value == null)
-        data.selected_value = tr[5];
+        data.selected_value = fields[5];
       nd.Tag = data;
-      this.Add(par_node, nd);
+      this.Add(par, nd);
     }
 
-    public void AddSettingsNode(string[] dt) {
-      foreach (string pr in dt) {
-        this.AddSettingsNode(pr);
+    public void AddSettingsNode(string[] descriptors) {
+      foreach (string descriptor in descriptors) {
+        this.AddSettingsNode(descriptor);
       }
     }
 
@@ -286,7 +283,7 @@ namespace mChat.Controls {
     /// Set while tb_LostFocus runs, so a LostFocus raised during the control's removal does not
     /// commit a second time.
     /// </summary>
-    private bool flag = false;
+    private bool committing = false;
 
     /// <summary>
     /// Creates the control for the option type and places it over block. Its height comes from the
@@ -362,9 +359,9 @@ namespace mChat.Controls {
     /// then it is disposed and nulled. The parent is repainted to show the new value.
     /// </summary>
     private void tb_LostFocus(object sender, EventArgs e) {
-      if (this.flag)
+      if (this.committing)
         return;
-      this.flag = true;
+      this.committing = true;
       this.parent.Controls.Remove(this.tb);
       // Passwords are shown as the same number of asterisks, so "abc" is shown as "***", while
       // selected_value keeps the real text.
@@ -377,12 +374,12 @@ namespace mChat.Controls {
       this.tb = null;
       this.parent.Invalidate();
       this.parent.TabStop = true;
-      this.flag = false;
+      this.committing = false;
     }
 
-    private string GetPassChar(string dt) {
+    private string GetPassChar(string text) {
       string st = String.Empty;
-      for (int i = 0; i < dt.Length; i++) {
+      for (int i = 0; i < text.Length; i++) {
         st += "*";
       }
       return st;
