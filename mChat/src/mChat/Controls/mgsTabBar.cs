@@ -122,18 +122,14 @@ namespace mChat.Controls
 					//user requested image index of -1 i.e. no image
 					imageindex = -1;
 					CalculateWidth();
-					int dwidth = width - oldwidth;
-					ChangedEventArgs cea = new ChangedEventArgs(dwidth);
-					OnItemResized(cea);
+					OnItemResized(new ChangedEventArgs(width - oldwidth));
 					return;
 				}
 				if ((_TabIcons != null) && (value < _TabIcons.Count))
 				{
 					imageindex = value;
 					CalculateWidth();	//recalculate width with icon
-					int dwidth = width - oldwidth;
-					ChangedEventArgs cea = new ChangedEventArgs(dwidth);
-					OnItemResized(cea);
+					OnItemResized(new ChangedEventArgs(width - oldwidth));
 				}
 				//otherwise, refuse the specified image index for being out of range
 			}
@@ -162,11 +158,11 @@ namespace mChat.Controls
 			{
 				if(value == true)
 				{
-					myTimer_Tick(true);
+					SetFlash(true);
 				}
 				else
 				{
-					this.myTimer_Tick(false);
+					this.SetFlash(false);
 					flash = false;
 				}
 			}
@@ -199,9 +195,7 @@ namespace mChat.Controls
 
 				PrepareText();
 				CalculateWidth();
-				int dwidth = width - oldwidth;
-				ChangedEventArgs cea = new ChangedEventArgs(dwidth);
-				OnItemResized(cea);
+				OnItemResized(new ChangedEventArgs(width - oldwidth));
 			}
 		}
 
@@ -240,9 +234,7 @@ namespace mChat.Controls
 				{
 					PrepareText();
 					CalculateWidth();
-					int dwidth = width - oldwidth;
-					ChangedEventArgs cea = new ChangedEventArgs(dwidth);
-					OnItemResized(cea);
+					OnItemResized(new ChangedEventArgs(width - oldwidth));
 				}
 			}
 		}
@@ -384,9 +376,9 @@ namespace mChat.Controls
 		}
 		
 		/// <summary>
-		/// Despite the name, no timer drives this; it stores the flag and requests a repaint.
+		/// No timer drives this; it stores the flag and requests a repaint.
 		/// </summary>
-		private void myTimer_Tick(bool letsflash_it)
+		private void SetFlash(bool letsflash_it)
 		{
 			if(letsflash_it == false) flash = false;
 			else flash = true;
