@@ -143,10 +143,10 @@ namespace mChat.Controls
             }
             // In VGA mode the bar's width is doubled, from 43 to 86 pixels, and it stays anchored
             // to the right edge.
-            int b = 1;
+            int vga = 1;
             if (mChat.Core.ConfigParser.Instance.settings_vgamode)
-                b = 2;
-            vs.Bounds = new Rectangle(ClientSize.Width - 43*b, contents.Top + sbSize / 2, 43*b, sbSize);
+                vga = 2;
+            vs.Bounds = new Rectangle(ClientSize.Width - 43*vga, contents.Top + sbSize / 2, 43*vga, sbSize);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace mChat.Controls
 
         private void scrollbar_ValueChanged(object o, EventArgs e)
         {
-            if (o == vs || o == vs)
+            if (o == vs)
             {
                 // For example, a Value of 40 puts the strip at Left -40, hiding its first 40
                 // pixels.
@@ -224,10 +224,10 @@ namespace mChat.Controls
                 Graphics gr = Graphics.FromImage(bit);
                 gr.Clear(this.BackColor);
                 Pen pn = new Pen(Color.Black);
-                // Add gives the panel and the contents the same height, so a1 is usually 0 and the
+                // Add gives the panel and the contents the same height, so lineY is usually 0 and the
                 // line is drawn along the top edge.
-                int a1 = this.Height - contents.Height;
-                gr.DrawLine(pn, 0, a1,(int)(Width),a1);
+                int lineY = this.Height - contents.Height;
+                gr.DrawLine(pn, 0, lineY,Width,lineY);
 
                 e.Graphics.DrawImage(bit, 0, 0);
                 bit.Dispose();
