@@ -44,15 +44,15 @@ namespace mChat.Controls
             return null;
         }
 
-        private mChatEvent bm;
+        private mChatEvent selectImageHandlers;
         /// <summary>
         /// Subscribing and unsubscribing lock on the form instance so concurrent changes to the
         /// handler list are serialized.
         /// </summary>
         public virtual event mChatEvent OnSelectImage
         {
-            add { lock (this) { bm += value; } }
-            remove { lock (this) { bm -= value; } }
+            add { lock (this) { selectImageHandlers += value; } }
+            remove { lock (this) { selectImageHandlers -= value; } }
         }
 
         /// <summary>
@@ -61,15 +61,15 @@ namespace mChat.Controls
         /// </summary>
         public void onSelectImage(object eventdata)
         {
-            if (bm != null)
-                bm(eventdata);
+            if (selectImageHandlers != null)
+                selectImageHandlers(eventdata);
         }
 
-        private mChatEvent bn;
+        private mChatEvent closeSelectDialogHandlers;
         public virtual event mChatEvent OnCloseSelectDialog
         {
-            add { lock (this) { bn += value; } }
-            remove { lock (this) { bn -= value; } }
+            add { lock (this) { closeSelectDialogHandlers += value; } }
+            remove { lock (this) { closeSelectDialogHandlers -= value; } }
         }
 
         /// <summary>
@@ -78,8 +78,8 @@ namespace mChat.Controls
         /// </summary>
         public void onCloseSelectDialog(object eventdata)
         {
-            if (bn != null)
-                bn(eventdata);
+            if (closeSelectDialogHandlers != null)
+                closeSelectDialogHandlers(eventdata);
         }
 
         public virtual Control CreateUserArea(string areaname)
