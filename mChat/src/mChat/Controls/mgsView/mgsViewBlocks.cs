@@ -54,8 +54,7 @@ namespace mChat.Controls.mgsView
 
         public virtual int Add(mgsViewBlock block)
         {
-            int i = _elems.Add(block);
-            return i;
+            return _elems.Add(block);
         }
 
         /// <summary>
@@ -89,12 +88,12 @@ namespace mChat.Controls.mgsView
         public Color SelectedBackColor = Color.White;
         public Color SelectedForeColor = Color.Red;
         private bool _selected = false;
-        private Color bk;
-        private Color fk;
+        private Color unselected_back;
+        private Color unselected_fore;
 
         /// <summary>
         /// The colour swap runs only when the state really changes, so setting true twice still
-        /// keeps the original colours in bk and fk for the later restore.
+        /// keeps the original colours in unselected_back and unselected_fore for the later restore.
         /// </summary>
         public bool Selected
         {
@@ -107,15 +106,15 @@ namespace mChat.Controls.mgsView
 
                 if (value && !_selected)
                 {
-                    bk = BackColor;
-                    fk = ForeColor;
+                    unselected_back = BackColor;
+                    unselected_fore = ForeColor;
                     ForeColor = SelectedForeColor;
                     BackColor = SelectedBackColor;
                 }
                 else if (!value && _selected)
                 {
-                    ForeColor = fk;
-                    BackColor = bk;
+                    ForeColor = unselected_fore;
+                    BackColor = unselected_back;
                 }
                 _selected = value;
 
@@ -175,19 +174,19 @@ namespace mChat.Controls.mgsView
             set
             {
                 _animEnded = value;
-                if (_animEnded && bl != null)
-                    bl(this, null);
+                if (_animEnded && animation_end != null)
+                    animation_end(this, null);
             }
         }
-        private event EventHandler bl;
+        private event EventHandler animation_end;
         /// <summary>
         /// Add and remove are serialized with a lock on the block, but the handler is invoked
         /// outside that lock.
         /// </summary>
         public event EventHandler OnAnimationEnd
         {
-            add { lock (this) { bl += value; } }
-            remove { lock (this) { bl -= value; } }
+            add { lock (this) { animation_end += value; } }
+            remove { lock (this) { animation_end -= value; } }
         }
     }
 }
