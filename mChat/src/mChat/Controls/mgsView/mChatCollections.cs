@@ -175,26 +175,26 @@ namespace mChat.Controls.mgsView {
     /// laid out.
     /// </summary>
     public void RecalcItems_1(ref ImgsViewBlockCollection blocks, ref mgsViewTemplateCollection templates, ref mgsViewFontCollection fonts) {
-      mgsViewTreeNodesCollection nd = (blocks as mgsViewNodeCollection).Values;
+      mgsViewTreeNodesCollection nodes = (blocks as mgsViewNodeCollection).Values;
 
-      for (int i = 0; i < nd.Count; i++) {
-        mgsViewTreeNode nd1 = nd[i];
-        if (!nd1.Visible) continue;
-        if (!nd1.IsGroup) {
-          if (nd1.Level == 0)
-            templates[TemplateID].CalcModule(new object[] { 2, nd1 }, ref blocks, ref templates, ref fonts);
+      for (int i = 0; i < nodes.Count; i++) {
+        mgsViewTreeNode node = nodes[i];
+        if (!node.Visible) continue;
+        if (!node.IsGroup) {
+          if (node.Level == 0)
+            templates[TemplateID].CalcModule(new object[] { 2, node }, ref blocks, ref templates, ref fonts);
           else
-            templates[TemplateID].CalcModule(new object[] { NodeFirstSpace, nd1 }, ref blocks, ref templates, ref fonts);
+            templates[TemplateID].CalcModule(new object[] { NodeFirstSpace, node }, ref blocks, ref templates, ref fonts);
         }
         else {
           if (this.HideEmptyGroup) {
-            if (nd1.VisibleChildCount > 0)
-              templates[TemplateID].CalcModule(new object[] { nd1 }, ref blocks, ref templates, ref fonts);
+            if (node.VisibleChildCount > 0)
+              templates[TemplateID].CalcModule(new object[] { node }, ref blocks, ref templates, ref fonts);
             else
-              nd1.blocks.Clear();
+              node.blocks.Clear();
           }
           else
-            templates[TemplateID].CalcModule(new object[] { nd1 }, ref blocks, ref templates, ref fonts);
+            templates[TemplateID].CalcModule(new object[] { node }, ref blocks, ref templates, ref fonts);
         }
       }
       (blocks as mgsViewNodeCollection).cache_bad = true;
@@ -205,47 +205,47 @@ namespace mChat.Controls.mgsView {
     /// single-node modules as RecalcItems_1.
     /// </summary>
     public void RecalcItems_2(ref ImgsViewBlockCollection blocks, ref mgsViewTemplateCollection templates, ref mgsViewFontCollection fonts) {
-      mgsViewTreeNodesCollection nd = (blocks as mgsViewNodeCollection).Values;
+      mgsViewTreeNodesCollection nodes = (blocks as mgsViewNodeCollection).Values;
 
-      for (int i = 0; i < nd.Count; i++) {
-        mgsViewTreeNode nd1 = nd[i];
-        if (!nd1.Visible) continue;
-        if (!nd1.IsGroup) {
-          mgsViewTreeNode nd2 = null;
+      for (int i = 0; i < nodes.Count; i++) {
+        mgsViewTreeNode node = nodes[i];
+        if (!node.Visible) continue;
+        if (!node.IsGroup) {
+          mgsViewTreeNode partner = null;
           int j = i + 1;
           // The scan stops at the first visible node after i; j reaches the end when there is none.
-          for (; j < nd.Count; j++) {
-            nd2 = nd[j];
-            if (nd2.Visible) break;
+          for (; j < nodes.Count; j++) {
+            partner = nodes[j];
+            if (partner.Visible) break;
           }
           // A leaf pairs only with a following leaf at the same or a deeper level. For example,
-          // leaves at indexes 3 and 5 at level 1, with index 4 hidden, give {16, nd[3], nd[5]}.
-          if (j < nd.Count && !nd2.IsGroup && nd2.Level >= nd1.Level) {
-            if (nd1.Level == 0)
-              templates[TemplateID].CalcModule(new object[] { 2, nd1, nd2 }, ref blocks, ref templates, ref fonts);
+          // leaves at indexes 3 and 5 at level 1, with index 4 hidden, give {16, nodes[3], nodes[5]}.
+          if (j < nodes.Count && !partner.IsGroup && partner.Level >= node.Level) {
+            if (node.Level == 0)
+              templates[TemplateID].CalcModule(new object[] { 2, node, partner }, ref blocks, ref templates, ref fonts);
             else
-              templates[TemplateID].CalcModule(new object[] { NodeFirstSpace, nd1, nd2 }, ref blocks, ref templates, ref fonts);
+              templates[TemplateID].CalcModule(new object[] { NodeFirstSpace, node, partner }, ref blocks, ref templates, ref fonts);
             // Moving i to the partner's index, followed by the loop's i++, keeps the partner from
             // being laid out again.
             i = j;
             continue;
           }
         }
-        if (nd1.IsGroup) {
+        if (node.IsGroup) {
           if (this.HideEmptyGroup) {
-            if (nd1.VisibleChildCount > 0)
-              templates[TemplateID].CalcModule(new object[] { nd1 }, ref blocks, ref templates, ref fonts);
+            if (node.VisibleChildCount > 0)
+              templates[TemplateID].CalcModule(new object[] { node }, ref blocks, ref templates, ref fonts);
             else
-              nd1.blocks.Clear();
+              node.blocks.Clear();
           }
           else
-            templates[TemplateID].CalcModule(new object[] { nd1 }, ref blocks, ref templates, ref fonts);
+            templates[TemplateID].CalcModule(new object[] { node }, ref blocks, ref templates, ref fonts);
         }
         else {
-          if (nd1.Level == 0)
-            templates[TemplateID].CalcModule(new object[] { 2, nd1 }, ref blocks, ref templates, ref fonts);
+          if (node.Level == 0)
+            templates[TemplateID].CalcModule(new object[] { 2, node }, ref blocks, ref templates, ref fonts);
           else
-            templates[TemplateID].CalcModule(new object[] { NodeFirstSpace, nd1 }, ref blocks, ref templates, ref fonts);
+            templates[TemplateID].CalcModule(new object[] { NodeFirstSpace, node }, ref blocks, ref templates, ref fonts);
         }
       }
       (blocks as mgsViewNodeCollection).cache_bad = true;
