@@ -30,13 +30,13 @@ namespace mChat.Controls.mgsView
 
             int text_width = _width / count - column_space;
             int j = 0;
-            int tmp_col_w = 0;
-            int tmp_idx = 0;
+            int first_col_width = 0;
+            int block_index = 0;
             #region Размеры к бокам
             if (values[0].GetType() == typeof(int))
             {
-                tmp_col_w = (int)(values[0]);
-                text_width = (_width - tmp_col_w) / (count - 1) - column_space;
+                first_col_width = (int)(values[0]);
+                text_width = (_width - first_col_width) / (count - 1) - column_space;
                 j = 1;
             }
             #endregion
@@ -52,12 +52,12 @@ namespace mChat.Controls.mgsView
 
             for (int i = j; i < count; i++)
             {
-                String tmp = "";
-                if (values[i].GetType() == typeof(String)) tmp = (String)values[i];
+                String text = "";
+                if (values[i].GetType() == typeof(String)) text = (String)values[i];
                 if (values[i].GetType() == typeof(mgsViewTreeNode))
                 {
                     mgsViewTreeNode sNode = (mgsViewTreeNode)(values[i]);
-                    tmp += sNode.FullText;
+                    text += sNode.FullText;
                     rBlocks = sNode.blocks;
                     conNode = sNode;
                     rBlocks.Clear();
@@ -67,17 +67,17 @@ namespace mChat.Controls.mgsView
                     {
                         // Дополнительный контрол.
                         setting_node = (mgsViewTreeSettingsData)(sNode.Tag);
-                        float tmp_col_d = (text_width / 100f) * setting_node.percent;
-                        text_width = text_width - (int)(tmp_col_d);
+                        float control_width = (text_width / 100f) * setting_node.percent;
+                        text_width = text_width - (int)(control_width);
                         max_text_w = text_width;
                     }
                     #endregion
                 }
 
 
-                tmp = TagProcess(tmp);
+                text = TagProcess(text);
 
-                string[] words = tmp.Split(new char[] {' '});
+                string[] words = text.Split(new char[] {' '});
                 int k = 0;
                 offset_w = (i - j) * (text_width + column_space);
                 text2Measure = "";
@@ -95,9 +95,9 @@ namespace mChat.Controls.mgsView
                             {
                                 max_text_h = (int)size.Height;
                             }
-                            int tmp_idx1 = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
-                            rBlocks[tmp_idx1].HOffset = 0;
-                            rBlocks[tmp_idx1].owner = conNode;
+                            int text_index = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
+                            rBlocks[text_index].HOffset = 0;
+                            rBlocks[text_index].owner = conNode;
                             offset_w += (int)size.Width;
                             max_text_w -= (int)size.Width;
                             text2Measure = string.Empty;
@@ -111,8 +111,8 @@ namespace mChat.Controls.mgsView
                     }
                     #endregion
                 
-                    Rectangle tmp_rt = CheckImage(word.Trim());
-                    if (tmp_rt.Width > 0)
+                    Rectangle image_rect = CheckImage(word.Trim());
+                    if (image_rect.Width > 0)
                     {
                         size = g.MeasureString(text2Measure, _basefont);
                         #region Collect de Mesure
@@ -122,9 +122,9 @@ namespace mChat.Controls.mgsView
                             {
                                 max_text_h = (int)size.Height;
                             }
-                            tmp_idx = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
-                            rBlocks[tmp_idx].HOffset = 0;
-                            rBlocks[tmp_idx].owner = conNode;
+                            block_index = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
+                            rBlocks[block_index].HOffset = 0;
+                            rBlocks[block_index].owner = conNode;
                             offset_w += (int)size.Width;
                             text2Measure = string.Empty;
                             max_text_w -= (int)size.Width;
@@ -138,13 +138,13 @@ namespace mChat.Controls.mgsView
                                 rBlocks[l].ClientRectangle.Height = max_text_h;
                             }
                         }
-                        tmp_idx = AddBlock(rBlocks, word, offset_w, 0, images_height, images_height);
-                        rBlocks[tmp_idx].ImageRectangle = tmp_rt;
-                        rBlocks[tmp_idx].Type = mgsViewBlockType.Image;
-                        rBlocks[tmp_idx].HOffset = 0;
-                        rBlocks[tmp_idx].owner = conNode;
+                        block_index = AddBlock(rBlocks, word, offset_w, 0, images_height, images_height);
+                        rBlocks[block_index].ImageRectangle = image_rect;
+                        rBlocks[block_index].Type = mgsViewBlockType.Image;
+                        rBlocks[block_index].HOffset = 0;
+                        rBlocks[block_index].owner = conNode;
                         offset_w += images_height + after_image_space;
-                        max_text_w -= tmp_rt.Width + after_image_space;
+                        max_text_w -= image_rect.Width + after_image_space;
                         k++;
                         continue;
                     }
@@ -180,16 +180,16 @@ namespace mChat.Controls.mgsView
                             rBlocks[l].ClientRectangle.Height = max_text_h;
                         }
                     }
-                    tmp_idx = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
-                    rBlocks[tmp_idx].HOffset = 0;
-                    rBlocks[tmp_idx].owner = conNode;
-                    rBlocks[tmp_idx].ForeColor = Color.FromArgb(75, 90, 100);
+                    block_index = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
+                    rBlocks[block_index].HOffset = 0;
+                    rBlocks[block_index].owner = conNode;
+                    rBlocks[block_index].ForeColor = Color.FromArgb(75, 90, 100);
                     offset_w += (int)size.Width;
                     max_text_w -= (int)size.Width;
-                    tmp_idx = AddBlock(rBlocks, "", offset_w, 0, max_text_h, max_text_w);
+                    block_index = AddBlock(rBlocks, "", offset_w, 0, max_text_h, max_text_w);
                     offset_w += max_text_w;
-                    rBlocks[tmp_idx].HOffset = 0;
-                    rBlocks[tmp_idx].owner = conNode;
+                    rBlocks[block_index].HOffset = 0;
+                    rBlocks[block_index].owner = conNode;
                     #endregion
                 }
             }
@@ -206,17 +206,17 @@ namespace mChat.Controls.mgsView
                     #region Чекбокс
                     case mgsViewControlTypes.Checkbox:
                         {
-                            tmp_idx = AddBlock(rBlocks, "", offset_w, 0, max_text_h, max_text_w);
-                            int tmp_hoff = (max_text_w - ImagesHeight) / 2;
+                            block_index = AddBlock(rBlocks, "", offset_w, 0, max_text_h, max_text_w);
+                            int image_offset = (max_text_w - ImagesHeight) / 2;
                             String val_sel = (setting_node.selected_value == "True"? "*IMG14,0": "*IMG15,0");
-                            Rectangle tmp_img2bttn = CheckImage(val_sel);
-                            rBlocks[tmp_idx].OffsetLeft = tmp_hoff;
-                            rBlocks[tmp_idx].ImageRectangle = tmp_img2bttn;
-                            rBlocks[tmp_idx].Type = mgsViewBlockType.Image;
-                            rBlocks[tmp_idx].Text = "CHECKBOX";
-                            rBlocks[tmp_idx].owner = setting_node;
+                            Rectangle button_image = CheckImage(val_sel);
+                            rBlocks[block_index].OffsetLeft = image_offset;
+                            rBlocks[block_index].ImageRectangle = button_image;
+                            rBlocks[block_index].Type = mgsViewBlockType.Image;
+                            rBlocks[block_index].Text = "CHECKBOX";
+                            rBlocks[block_index].owner = setting_node;
 
-                            setting_node.control_block = rBlocks[tmp_idx];
+                            setting_node.control_block = rBlocks[block_index];
 
                         }
                         break;
@@ -225,26 +225,26 @@ namespace mChat.Controls.mgsView
                     case mgsViewControlTypes.Combobox:
                         {
                             max_text_w -= this.ImagesHeight;
-                            tmp_idx = AddBlock(rBlocks, collected2value, offset_w, 0, max_text_h, max_text_w);
-                            rBlocks[tmp_idx].OffsetLeft = 2;
-                            rBlocks[tmp_idx].HOffset = 0;
+                            block_index = AddBlock(rBlocks, collected2value, offset_w, 0, max_text_h, max_text_w);
+                            rBlocks[block_index].OffsetLeft = 2;
+                            rBlocks[block_index].HOffset = 0;
                             
                             offset_w = offset_w + max_text_w;
-                            rBlocks[tmp_idx].owner = conNode;
-                            rBlocks[tmp_idx].style = mgsViewBlockStyle.Bordered;
-                            rBlocks[tmp_idx].BackColor = Color.White;
-                            rBlocks[tmp_idx].FillBlock = true;
+                            rBlocks[block_index].owner = conNode;
+                            rBlocks[block_index].style = mgsViewBlockStyle.Bordered;
+                            rBlocks[block_index].BackColor = Color.White;
+                            rBlocks[block_index].FillBlock = true;
 
-                            tmp_idx = AddBlock(rBlocks, "", offset_w, 0, max_text_h, this.ImagesHeight);
-                            Rectangle tmp_img2bttn = CheckImage("*IMG15,2");
-                            rBlocks[tmp_idx].OffsetLeft = 0;
-                            rBlocks[tmp_idx].ImageRectangle = tmp_img2bttn;
-                            rBlocks[tmp_idx].Type = mgsViewBlockType.Image;
-                            rBlocks[tmp_idx].Text = "COMBOBOX";
-                            rBlocks[tmp_idx].owner = setting_node;
-                            rBlocks[tmp_idx].style = mgsViewBlockStyle.Bordered;
+                            block_index = AddBlock(rBlocks, "", offset_w, 0, max_text_h, this.ImagesHeight);
+                            Rectangle button_image = CheckImage("*IMG15,2");
+                            rBlocks[block_index].OffsetLeft = 0;
+                            rBlocks[block_index].ImageRectangle = button_image;
+                            rBlocks[block_index].Type = mgsViewBlockType.Image;
+                            rBlocks[block_index].Text = "COMBOBOX";
+                            rBlocks[block_index].owner = setting_node;
+                            rBlocks[block_index].style = mgsViewBlockStyle.Bordered;
 
-                            setting_node.control_block = rBlocks[tmp_idx];
+                            setting_node.control_block = rBlocks[block_index];
 
                         }
                         break;
@@ -252,30 +252,30 @@ namespace mChat.Controls.mgsView
                     #region Textbox
                     case mgsViewControlTypes.Textbox:
                         {
-                            tmp_idx = AddBlock(rBlocks, collected2value, offset_w, 0, max_text_h, max_text_w);
-                            rBlocks[tmp_idx].style = mgsViewBlockStyle.Bordered;
-                            rBlocks[tmp_idx].OffsetLeft = 2;
-                            rBlocks[tmp_idx].owner = setting_node;
-                            rBlocks[tmp_idx].OffsetLeft = 3;
-                            rBlocks[tmp_idx].Type = mgsViewBlockType.Custom;
-                            rBlocks[tmp_idx].BackColor = Color.White;
-                            rBlocks[tmp_idx].FillBlock = true;
-                            setting_node.control_block = rBlocks[tmp_idx];
+                            block_index = AddBlock(rBlocks, collected2value, offset_w, 0, max_text_h, max_text_w);
+                            rBlocks[block_index].style = mgsViewBlockStyle.Bordered;
+                            rBlocks[block_index].OffsetLeft = 2;
+                            rBlocks[block_index].owner = setting_node;
+                            rBlocks[block_index].OffsetLeft = 3;
+                            rBlocks[block_index].Type = mgsViewBlockType.Custom;
+                            rBlocks[block_index].BackColor = Color.White;
+                            rBlocks[block_index].FillBlock = true;
+                            setting_node.control_block = rBlocks[block_index];
                         }
                         break;
                     #endregion
                     #region Textbox с паролем
                     case mgsViewControlTypes.PasswordText:
                         {
-                            tmp_idx = AddBlock(rBlocks, GetPassChar(collected2value), offset_w, 0, max_text_h, max_text_w);
-                            rBlocks[tmp_idx].style = mgsViewBlockStyle.Bordered;
-                            rBlocks[tmp_idx].OffsetLeft = 2;
-                            rBlocks[tmp_idx].owner = setting_node;
-                            rBlocks[tmp_idx].OffsetLeft = 3;
-                            rBlocks[tmp_idx].Type = mgsViewBlockType.Custom;
-                            rBlocks[tmp_idx].BackColor = Color.White;
-                            rBlocks[tmp_idx].FillBlock = true;
-                            setting_node.control_block = rBlocks[tmp_idx];
+                            block_index = AddBlock(rBlocks, GetPassChar(collected2value), offset_w, 0, max_text_h, max_text_w);
+                            rBlocks[block_index].style = mgsViewBlockStyle.Bordered;
+                            rBlocks[block_index].OffsetLeft = 2;
+                            rBlocks[block_index].owner = setting_node;
+                            rBlocks[block_index].OffsetLeft = 3;
+                            rBlocks[block_index].Type = mgsViewBlockType.Custom;
+                            rBlocks[block_index].BackColor = Color.White;
+                            rBlocks[block_index].FillBlock = true;
+                            setting_node.control_block = rBlocks[block_index];
 
                         }
                         break;
@@ -283,12 +283,12 @@ namespace mChat.Controls.mgsView
                     #region Colorpicker
                     case mgsViewControlTypes.Color:
                         {
-                            tmp_idx = AddBlock(rBlocks, "", offset_w, 0, max_text_h, max_text_w);
+                            block_index = AddBlock(rBlocks, "", offset_w, 0, max_text_h, max_text_w);
 
-                            rBlocks[tmp_idx].BackColor = Utils.ColorFromString(collected2value);
-                            rBlocks[tmp_idx].OffsetLeft = 2;
-                            rBlocks[tmp_idx].owner = setting_node;
-                            setting_node.control_block = rBlocks[tmp_idx];
+                            rBlocks[block_index].BackColor = Utils.ColorFromString(collected2value);
+                            rBlocks[block_index].OffsetLeft = 2;
+                            rBlocks[block_index].owner = setting_node;
+                            setting_node.control_block = rBlocks[block_index];
                         }
                         break;
                         #endregion
@@ -301,10 +301,10 @@ namespace mChat.Controls.mgsView
             return rBlocks;
         }
 
-        private string GetPassChar(string dt)
+        private string GetPassChar(string text)
         {
             string ret = string.Empty;
-            for (int i = 0; i < dt.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
                 ret += "*";
             }
@@ -327,8 +327,8 @@ namespace mChat.Controls.mgsView
             }
             if (word.IndexOf("*IMG") == 0)
             {
-                string tmp = word.Substring(4);
-                string[] data = tmp.Split(new char[]{','});
+                string cell = word.Substring(4);
+                string[] data = cell.Split(new char[]{','});
                 int x = Convert.ToInt32(data[0]);
                 int y = Convert.ToInt32(data[1]);
                 
