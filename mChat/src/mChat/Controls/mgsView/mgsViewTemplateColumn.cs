@@ -20,7 +20,7 @@ namespace mChat.Controls.mgsView {
 			int count_to = values.Length;
 
 			int i = 0;
-			int i2 = 0;
+			int col_index = 0;
 			int avail_width = 0;
 
 			if(count_to == 0)
@@ -44,14 +44,14 @@ namespace mChat.Controls.mgsView {
 			SizeF cur_size = new SizeF(0, 0);
 			string line = string.Empty;
 			int cur_end = 0;
-			for(i2 = start_from; i2 < count_to; i2++) {
+			for(col_index = start_from; col_index < count_to; col_index++) {
 				mgsViewTreeNode node = null;
 				string cur_txt = "";
-				if(values[i2].GetType() == typeof(string)) {
-					cur_txt = (string)values[i2];
+				if(values[col_index].GetType() == typeof(string)) {
+					cur_txt = (string)values[col_index];
 				}
-				if(values[i2].GetType() == typeof(mgsViewTreeNode)) {
-					mgsViewTreeNode nd = (mgsViewTreeNode)values[i2];
+				if(values[col_index].GetType() == typeof(mgsViewTreeNode)) {
+					mgsViewTreeNode nd = (mgsViewTreeNode)values[col_index];
 					cur_txt += nd.FullText;
 					coll = nd.blocks;
 					node = nd;
@@ -63,11 +63,11 @@ namespace mChat.Controls.mgsView {
 
 				string[] arr = cur_txt.Split(' ');
 				int j = 0;
-				start_offset = ((i2 - start_from) * (avail_width + column_space));
-				if(i2 == start_from)
+				start_offset = ((col_index - start_from) * (avail_width + column_space));
+				if(col_index == start_from)
 					start_offset += first_col_limit;
 
-				if(i2 == count_to - 1)	col_width = this._width - start_offset;
+				if(col_index == count_to - 1)	col_width = this._width - start_offset;
 				else col_width = avail_width;
 
 				line = string.Empty;
@@ -80,9 +80,9 @@ namespace mChat.Controls.mgsView {
 							if(cur_size.Height > cur_end)
 								cur_end = (int)cur_size.Height;
 
-							int num = AddBlock(coll, line, start_offset, 0, cur_end, (int)cur_size.Width);
-							coll[num].HOffset = 0;
-							coll[num].owner = node;
+							int block_index = AddBlock(coll, line, start_offset, 0, cur_end, (int)cur_size.Width);
+							coll[block_index].HOffset = 0;
+							coll[block_index].owner = node;
 							start_offset += (int)cur_size.Width;
 							col_width -= (int)cur_size.Width;
 							line = string.Empty;
@@ -97,15 +97,15 @@ namespace mChat.Controls.mgsView {
 					Rectangle img_client = CheckImage(elem.Trim());
                     if(img_client.Width > 0) {
 						cur_size = g.MeasureString(line, _basefont);
-						int num = 0;
+						int block_index = 0;
 
 						if(line != string.Empty) {
 							if(cur_size.Height > cur_end)
 								cur_end = (int)cur_size.Height;
 
-							num = AddBlock(coll, line, start_offset, 0, cur_end, (int)cur_size.Width);
-							coll[num].HOffset = 0;
-							coll[num].owner = node;
+							block_index = AddBlock(coll, line, start_offset, 0, cur_end, (int)cur_size.Width);
+							coll[block_index].HOffset = 0;
+							coll[block_index].owner = node;
 							start_offset += (int)cur_size.Width;
 							line = string.Empty;
 							col_width -= (int)cur_size.Width;
@@ -116,11 +116,11 @@ namespace mChat.Controls.mgsView {
 								coll[za].ClientRectangle.Height = cur_end;
 							}
 						}
-						num = AddBlock(coll, elem, start_offset, 0, images_height, images_height);
-						coll[num].ImageRectangle = img_client;
-						coll[num].Type = mgsViewBlockType.Image;
-						coll[num].HOffset = 0;
-						coll[num].owner = node;
+						block_index = AddBlock(coll, elem, start_offset, 0, images_height, images_height);
+						coll[block_index].ImageRectangle = img_client;
+						coll[block_index].Type = mgsViewBlockType.Image;
+						coll[block_index].HOffset = 0;
+						coll[block_index].owner = node;
 						start_offset += images_height + after_image_space;
 						col_width -= img_client.Width + after_image_space;
 
@@ -151,14 +151,14 @@ namespace mChat.Controls.mgsView {
 							coll[c].ClientRectangle.Height = cur_end;
 						}
 					}
-					int num = AddBlock(coll, line, start_offset, 0, cur_end, (int)cur_size.Width);
-					coll[num].HOffset = 0;
-					coll[num].owner = node;
+					int block_index = AddBlock(coll, line, start_offset, 0, cur_end, (int)cur_size.Width);
+					coll[block_index].HOffset = 0;
+					coll[block_index].owner = node;
 					col_width -= (int)cur_size.Width;
 
-					num = AddBlock(coll, "", start_offset + (int)cur_size.Width, 0, cur_end, col_width);
-					coll[num].HOffset = 0;
-					coll[num].owner = node;
+					block_index = AddBlock(coll, "", start_offset + (int)cur_size.Width, 0, cur_end, col_width);
+					coll[block_index].HOffset = 0;
+					coll[block_index].owner = node;
 				}
 				if(node != null)
 					node.RestoreAnimation();
