@@ -7,7 +7,7 @@ namespace mChat.Controls.mgsView {
 		protected int images_height = 16;
         protected int images_space = 4;
         public int images_rows = 1;
-        ImageResolver resolv = new ImageResolver();
+        ImageResolver resolver = new ImageResolver();
         
         public mgsViewTemplateStringSmileys() {
 
@@ -41,13 +41,13 @@ namespace mChat.Controls.mgsView {
 		}
 
         private string ProcessSpaceSmileys(string txt) {
-            return resolv.ReplaceSmileys(txt);
+            return resolver.ReplaceSmileys(txt);
 		}
 
 		public override ImgsViewBlockCollection CalcModule(object[] values, ref ImgsViewBlockCollection res, ref mgsViewTemplateCollection templ, ref mgsViewFontCollection fonts) { 
 			DefaultFontID = fonts.Add(DefaultFont.Name, DefaultFont.Size, FontStyle.Regular);
 			DefaultFont = fonts[DefaultFontID];
-			images_height = (int)((owner as mgsView).Images.Height / images_rows);
+			images_height = (owner as mgsView).Images.Height / images_rows;
 			string s = string.Empty;
 
 			if(values[0].GetType() == typeof(string)) {
@@ -72,7 +72,6 @@ namespace mChat.Controls.mgsView {
 
 			int i = res.Count;
 			string[] arr = s.Split(' ');
-            int count_arr = arr.Length;
 			int iter = 0;
 			string cur_line = string.Empty, cur_txt = string.Empty;
 			int cur_offset = 0;
@@ -100,8 +99,8 @@ namespace mChat.Controls.mgsView {
 							cur_end = (int)(cur_size.Height);
 						}
 						
-						int index1 = AddBlock(res, cur_line, line_start, pos_y, cur_end, _width - line_start);
-						res[index1].HOffset = 0;
+						int block_index = AddBlock(res, cur_line, line_start, pos_y, cur_end, _width - line_start);
+						res[block_index].HOffset = 0;
 						line_start += (int)cur_size.Width;
 						cur_avail = _width - line_start;
 						cur_offset = line_start;
@@ -117,22 +116,22 @@ namespace mChat.Controls.mgsView {
 
 				int img_pos = -1;
 				Rectangle img_client = CheckImage(elem, ref img_pos);
-                mChat.Core.mgsAnimatedSmile animsm = null;
+                mChat.Core.mgsAnimatedSmile animated_smile = null;
 				if(img_pos != -1) {
-                    animsm = mChat.Core.ConfigParser.Instance.animated_smileys[img_pos];
-                    if(animsm != null)
-                        img_client = new Rectangle(0, 0, animsm.Width, animsm.Height);
+                    animated_smile = mChat.Core.ConfigParser.Instance.animated_smileys[img_pos];
+                    if(animated_smile != null)
+                        img_client = new Rectangle(0, 0, animated_smile.Width, animated_smile.Height);
 				}
 				if(img_client.Width > 0) {
 					cur_size = g.MeasureString(cur_txt, _basefont);
-					int line = -1;
+					int block_index = -1;
 					if(cur_line != string.Empty) {
 						
 						if(cur_size.Height > cur_end) {
 							cur_end = (int)(cur_size.Height);
 						}
 
-						line = AddBlock(res, cur_line, line_start, pos_y, cur_end, (int)cur_size.Width + 1);
+						block_index = AddBlock(res, cur_line, line_start, pos_y, cur_end, (int)cur_size.Width + 1);
 						
 						line_start += (int)cur_size.Width;
 						cur_line = string.Empty;
@@ -151,8 +150,8 @@ namespace mChat.Controls.mgsView {
 
 					}
 					else {
-						if(line != -1)
-							res[line].HOffset = 0;
+						if(block_index != -1)
+							res[block_index].HOffset = 0;
 					}
 					
 					if(cur_end < img_client.Height) {
@@ -162,16 +161,16 @@ namespace mChat.Controls.mgsView {
 						}
 					}
 
-					line = AddBlock(res, "", line_start, pos_y, cur_end, img_client.Width);
-					res[line].ImageRectangle = img_client;
-					res[line].Type = mgsViewBlockType.Image;
-					res[line].HOffset = 0;
-					res[line].Text = elem;
+					block_index = AddBlock(res, "", line_start, pos_y, cur_end, img_client.Width);
+					res[block_index].ImageRectangle = img_client;
+					res[block_index].Type = mgsViewBlockType.Image;
+					res[block_index].HOffset = 0;
+					res[block_index].Text = elem;
 					line_start += img_client.Width;
 
                     if(img_pos != -1) {
-                        if(animsm != null) {
-                            SetAnimateProperties(res[line], animsm);
+                        if(animated_smile != null) {
+                            SetAnimateProperties(res[block_index], animated_smile);
                         }
                     }
 
@@ -302,7 +301,7 @@ namespace mChat.Controls.mgsView {
 			if(word.IndexOf("*IMG") == 0 && TryParseImageCell(word, out x, out y)) {
 				return new Rectangle(images_height * x, images_height * y, images_height, images_height);
 			}
-            sindex = resolv.CheckWord(word.Trim());
+            sindex = resolver.CheckWord(word.Trim());
 
 			if(sindex == -1)
 				return new Rectangle(0, 0, 0, 0);
@@ -315,7 +314,7 @@ namespace mChat.Controls.mgsView {
             if(word.IndexOf("*IMG") == 0 && TryParseImageCell(word, out x, out y)) {
 				return new Rectangle(images_height * x, images_height * y, images_height, images_height);
 			}
-            int sindex = resolv.CheckWord(word.Trim());
+            int sindex = resolver.CheckWord(word.Trim());
             if(sindex == -1)
                 return new Rectangle(0, 0, 0, 0);
 
@@ -340,15 +339,15 @@ namespace mChat.Controls.mgsView {
             return x >= 0 && y >= 0;
         }
 
-        private void SetAnimateProperties(mgsViewBlock block, mChat.Core.mgsAnimatedSmile ansm) {
+        private void SetAnimateProperties(mgsViewBlock block, mChat.Core.mgsAnimatedSmile smile) {
 
-            block.CustomSmile = ansm.smiley;
-            block.TotalFrames = ansm.FramesCount;
+            block.CustomSmile = smile.smiley;
+            block.TotalFrames = smile.FramesCount;
             block.CurrentFrame = 0;
-            block.CurrentFrameTime = (int)ansm.FramesTiming[block.CurrentFrame];
-            block.FrameHeight = ansm.Height;
-            block.FrameWidth = ansm.Width;
-            block.FramesTiming = ansm.FramesTiming;
+            block.CurrentFrameTime = (int)smile.FramesTiming[block.CurrentFrame];
+            block.FrameHeight = smile.Height;
+            block.FrameWidth = smile.Width;
+            block.FramesTiming = smile.FramesTiming;
         }
 	}
 }
