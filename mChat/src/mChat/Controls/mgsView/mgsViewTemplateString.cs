@@ -138,7 +138,6 @@ namespace mChat.Controls.mgsView	{
 			
 			int i = res.Count;
 			string[] arr = s.Split(' ');
-			int c = arr.Length;
 			int iter = 0;
 			string cur_line = string.Empty, cur_txt = string.Empty;
 			int cur_offset = 0;
@@ -167,8 +166,8 @@ namespace mChat.Controls.mgsView	{
 							cur_end = (int)cur_size.Height;
 						}
 						
-						int index1 = AddBlock(res, cur_line, line_start, pos_y, cur_end, _width - line_start);
-						res[index1].HOffset = 0;
+						int block_index = AddBlock(res, cur_line, line_start, pos_y, cur_end, _width - line_start);
+						res[block_index].HOffset = 0;
 						line_start += (int)cur_size.Width;
 						cur_avail = _width - line_start;
 						cur_offset = line_start;
