@@ -29,34 +29,34 @@ namespace mChat.Controls.mgsView
 
         public ImgsViewBlockCollection CalcModule(object[] values, ref ImgsViewBlockCollection coll, ref mgsViewTemplateCollection templ, ref mgsViewFontCollection fonts)
         {
-            mgsViewToolbarButton b = (mgsViewToolbarButton)values[0];
-            if (!b.Visible) return coll;
+            mgsViewToolbarButton button = (mgsViewToolbarButton)values[0];
+            if (!button.Visible) return coll;
 
-            mgsViewBlock bl = new mgsViewBlock();
-            bl.Type = mgsViewBlockType.Image;
-            bl.owner = b;
+            mgsViewBlock block = new mgsViewBlock();
+            block.Type = mgsViewBlockType.Image;
+            block.owner = button;
 
-            bl.BackColor = backColor;
-            bl.ForeColor = foreColor;
+            block.BackColor = backColor;
+            block.ForeColor = foreColor;
 
             int imgsize = ConfigParser.Instance.settings_vgamode ? 32 : 16;
 
-            int row = b.ImageIndex / column_images;
-            int column = b.ImageIndex - row * column_images;
+            int row = button.ImageIndex / column_images;
+            int column = button.ImageIndex - row * column_images;
 
 
-            int offs = 0;
+            int left = 0;
             for (int i = 0; i < coll.Count; i++)
             {
-                offs += coll[i].ClientRectangle.Width;
+                left += coll[i].ClientRectangle.Width;
             }
-            bl.ClientRectangle = new Rectangle(offs, 0, imgsize + image_space + image_space, PHeight);
-            bl.OffsetLeft = image_space;
-            bl.OffsetTop = (PHeight - imgsize) / 2;
+            block.ClientRectangle = new Rectangle(left, 0, imgsize + image_space + image_space, PHeight);
+            block.OffsetLeft = image_space;
+            block.OffsetTop = (PHeight - imgsize) / 2;
 
-            bl.ImageRectangle = new Rectangle(column * imgsize, row * imgsize, imgsize, imgsize);
+            block.ImageRectangle = new Rectangle(column * imgsize, row * imgsize, imgsize, imgsize);
 
-            coll.Add(bl);
+            coll.Add(block);
 			
             return coll;
         }

@@ -106,11 +106,11 @@ namespace mChat.Controls.mgsView
 					// Menu height is estimated as one menu row per item so the menu opens just
 					// above the toolbar: 3 items at row height 26, parent height 268 and toolbar
 					// height 29 give y 161.
-					int sss = OpenNETCF.Windows.Forms.SystemInformationEx.MenuHeight;
-					sss *= btn.DropDownMenu.MenuItems.Count;
+					int menu_height = OpenNETCF.Windows.Forms.SystemInformationEx.MenuHeight;
+					menu_height *= btn.DropDownMenu.MenuItems.Count;
 					Point pt = new Point(
 						eventdata.block.ClientRectangle.Left,
-						_parent.Height - sss - this.Height
+						_parent.Height - menu_height - this.Height
 					);
 					btn.DropDownMenu.Show(_parent, pt);
 				}
