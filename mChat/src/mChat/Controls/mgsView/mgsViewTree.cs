@@ -594,7 +594,7 @@ namespace mChat.Controls.mgsView
             bool select = false;
             // True for downward moves; passed to CheckScrollAfterChangeSelected as the scroll
             // direction.
-            bool back=false;
+            bool down=false;
             // Left on an expanded group collapses it and Right on a collapsed group expands it. In
             // every other case they move to the previous or next visible node, ignoring columns.
             if (e.KeyCode == Keys.Left & Group_Selected & !(Group_Collapsed))
@@ -620,7 +620,7 @@ namespace mChat.Controls.mgsView
                 if (toselect != -1)
                 {
                     select = true;
-                    back = true;
+                    down = true;
                 }
             }
             else if(e.KeyCode == Keys.Left)
@@ -667,7 +667,7 @@ namespace mChat.Controls.mgsView
                 
             else if(e.KeyCode==Keys.Down)
             {
-                // Downward mirror of Up, with back set so the scroll check moves down.
+                // Downward mirror of Up, with down set so the scroll check moves down.
                 toselect = NextVisible(this._SelectedIndex);
                 if (toselect != -1)
                 {
@@ -677,7 +677,7 @@ namespace mChat.Controls.mgsView
                         if ((GetColumn(toselect) == column)|this.Nodes[toselect].IsGroup)
                         {
                             select = true;
-                            back = true;
+                            down = true;
                             break;
                         }
                         toselect = NextVisible(toselect);
@@ -705,7 +705,7 @@ namespace mChat.Controls.mgsView
                 this._SelectedNode = this.Nodes[toselect];
                 this._SelectedIndex = toselect;
                 this.SetBlocksSelectedStatus(true);
-                if (!this.CheckScrollAfterChangeSelected(back))
+                if (!this.CheckScrollAfterChangeSelected(down))
                     this.Invalidate();
                 return;
             }
