@@ -213,8 +213,8 @@ namespace mChat.Controls.mgsView
                 
                 // For a child, walks back to the nearest node one level up, its group, and
                 // decrements that group's ChildCount.
-                int parent_index = this.GetIndex(node);
-                for(int i = parent_index-1;i>=0;i--)
+                int node_index = this.GetIndex(node);
+                for(int i = node_index-1;i>=0;i--)
                 {
                     mgsViewTreeNode test=this[i];
                     if (test.Level == node.Level - 1)
