@@ -259,7 +259,7 @@ namespace mChat.Controls
 				t.LCoord = new Point(t.LCoord.X + delta, t.LCoord.Y);
 			}
 			strip.contents.Width = Math.Max(0, strip.contents.Width + delta);
-			strip.vs.Maximum = Math.Max(0, strip.vs.Maximum + delta);
+			strip.hs.Maximum = Math.Max(0, strip.hs.Maximum + delta);
 			strip.CheckScrollBars();
 		}
 
@@ -268,16 +268,16 @@ namespace mChat.Controls
 		/// </summary>
 		private void ScrollToItem(mgsTabItem item)
 		{
-			if (!strip.vs.Visible)
+			if (!strip.hs.Visible)
 				return;
-			int visw = strip.ClientSize.Width - strip.vs.Width;
-			int v = strip.vs.Value;
+			int visw = strip.ClientSize.Width - strip.hs.Width;
+			int v = strip.hs.Value;
 			if (item.LCoord.X < v)
 				v = item.LCoord.X;
 			else if (item.LCoord.X + item.Width > v + visw)
 				v = item.LCoord.X + item.Width - visw;
-			int maxv = Math.Max(0, strip.vs.Maximum - strip.vs.LargeChange + 1);
-			strip.vs.Value = Math.Max(0, Math.Min(v, maxv));
+			int maxv = Math.Max(0, strip.hs.Maximum - strip.hs.LargeChange + 1);
+			strip.hs.Value = Math.Max(0, Math.Min(v, maxv));
 		}
 
 		private void item_RefreshItem(object sender, EventArgs e)

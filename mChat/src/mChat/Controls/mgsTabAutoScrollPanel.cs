@@ -21,19 +21,19 @@ namespace mChat.Controls
         /// <summary>
         /// The horizontal scrollbar. Its Value is the number of pixels the strip is shifted left.
         /// </summary>
-        public HScrollBar vs;
+        public HScrollBar hs;
         private int inset = 0;
-        private bool enableVScrolling = true;
+        private bool enableHScrolling = true;
 
         public mgsTabAutoScrollPanel()
         {
-            vs = new HScrollBar();
-            vs.Parent = this;
-            vs.Width = 10;
-            vs.Visible = false;
-            vs.ValueChanged += new System.EventHandler(this.scrollbar_ValueChanged);
-            vs.Minimum = 0;
-            vs.Maximum = 0;
+            hs = new HScrollBar();
+            hs.Parent = this;
+            hs.Width = 10;
+            hs.Visible = false;
+            hs.ValueChanged += new System.EventHandler(this.scrollbar_ValueChanged);
+            hs.Minimum = 0;
+            hs.Maximum = 0;
 
             contents = new mgsTabPanelEx();
             contents.Parent = this;
@@ -44,7 +44,7 @@ namespace mChat.Controls
         {
             try
             {
-                vs.Dispose();
+                hs.Dispose();
                 contents.Dispose();
                 base.Dispose( disposing );
             }
@@ -52,14 +52,14 @@ namespace mChat.Controls
             
         }
 
-        public bool EnableVScrolling
+        public bool EnableHScrolling
         {
             get{
-                return this.enableVScrolling;
+                return this.enableHScrolling;
             }
             set
             {
-                this.enableVScrolling = value;
+                this.enableHScrolling = value;
             }
         }
 
@@ -83,14 +83,14 @@ namespace mChat.Controls
         {
             if (this.Parent != null && this.Parent.Visible)
             {
-                if (enableVScrolling)
+                if (enableHScrolling)
                 {
                     if ( contents.Size.Width > this.ClientSize.Width)
                     {
-                        if (!vs.Visible)
+                        if (!hs.Visible)
                         {
-                            vs.Visible = true;
-                            vs.Maximum = vs.Maximum + 50;
+                            hs.Visible = true;
+                            hs.Maximum = hs.Maximum + 50;
                             UpdateSize();
                             UpdateItems();
                         }
@@ -99,7 +99,7 @@ namespace mChat.Controls
                     {
                         if (contents.Size.Width < this.ClientSize.Width )
                         {
-                            vs.Visible = false;
+                            hs.Visible = false;
                             contents.Left = 0;
                             contents.topX = 0;
                             UpdateSize();
@@ -112,17 +112,17 @@ namespace mChat.Controls
             else
                 if (this.Parent != null && !this.Parent.Visible)
                 {
-                    if (enableVScrolling)
+                    if (enableHScrolling)
                     {
                         if (contents.Size.Width > this.ClientSize.Width)
                         {
-                            vs.Visible = true;
+                            hs.Visible = true;
                             UpdateSize();
                             UpdateItems();
                         }
                         else
                         {
-                            vs.Visible = false;
+                            hs.Visible = false;
                             UpdateSize();
                             UpdateItems();
                         }
@@ -146,7 +146,7 @@ namespace mChat.Controls
             int vga = 1;
             if (mChat.Core.ConfigParser.Instance.settings_vgamode)
                 vga = 2;
-            vs.Bounds = new Rectangle(ClientSize.Width - 43*vga, contents.Top + sbSize / 2, 43*vga, sbSize);
+            hs.Bounds = new Rectangle(ClientSize.Width - 43*vga, contents.Top + sbSize / 2, 43*vga, sbSize);
         }
 
         /// <summary>
@@ -165,12 +165,12 @@ namespace mChat.Controls
             // Places the panel at the parent's bottom edge, with the height of the last tab added.
             this.Location = new System.Drawing.Point(0, Parent.Height - c.Height);
             contents.Location = new Point(0, 0);
-            vs.Maximum = contents.Size.Width - 1;
-            if (vs.Visible)
+            hs.Maximum = contents.Size.Width - 1;
+            if (hs.Visible)
             {
                 // When the bar is already visible, extra scroll range is added beyond the last
                 // pixel.
-                vs.Maximum += 65;
+                hs.Maximum += 65;
             }
             this.contents.Add(c);
             Invalidate();
@@ -182,8 +182,8 @@ namespace mChat.Controls
         {
             // Setting Value to 0 raises ValueChanged when the value changes, which moves the
             // contents back to Left 0.
-            vs.Value = 0;
-            if (!EnableVScrolling)
+            hs.Value = 0;
+            if (!EnableHScrolling)
                 contents.Width = ClientSize.Width;
         }
 
@@ -198,8 +198,8 @@ namespace mChat.Controls
             {
                 // One page click scrolls by one visible width. An arrow click scrolls by 50
                 // pixels.
-                vs.LargeChange = ClientSize.Width;
-                vs.SmallChange = 50;
+                hs.LargeChange = ClientSize.Width;
+                hs.SmallChange = 50;
             }
             CheckScrollBars();
             
@@ -207,12 +207,12 @@ namespace mChat.Controls
 
         private void scrollbar_ValueChanged(object o, EventArgs e)
         {
-            if (o == vs)
+            if (o == hs)
             {
                 // For example, a Value of 40 puts the strip at Left -40, hiding its first 40
                 // pixels.
-                contents.Left = -vs.Value;
-                contents.topX = vs.Value;
+                contents.Left = -hs.Value;
+                contents.topX = hs.Value;
             }
         }
 
