@@ -212,10 +212,10 @@ namespace mChat.Controls
         /// </summary>
         private void mgsToolbar_ButtonClickCustom(object sender, EventArgs e)
         {
-            mgsViewToolbarButton etbb = (mgsViewToolbarButton)sender;
+            mgsViewToolbarButton clicked = (mgsViewToolbarButton)sender;
             if (ButtonClick != null)
             {
-                ButtonClick(this, (mgsToolbarButton)etbb.Tag);
+                ButtonClick(this, (mgsToolbarButton)clicked.Tag);
             }
         }
         private void mgsToolbar_ButtonClickStandart(object sender, ToolBarButtonClickEventArgs e)
@@ -259,17 +259,17 @@ namespace mChat.Controls
             get 
             {
                 // 25 is returned only if _type is neither enum value.
-                int hh = 25;
+                int height = 25;
                 switch (_type)
                 {
                     case mgsToolbarType.Custom:
-                        hh = (toolbar as mgsViewToolbar).Height;
+                        height = (toolbar as mgsViewToolbar).Height;
                         break;
                     case mgsToolbarType.Standart:
-                        hh = (toolbar as ToolBar).Bounds.Height;
+                        height = (toolbar as ToolBar).Bounds.Height;
                         break;
                 }
-                return hh;
+                return height;
             }
         }
 
