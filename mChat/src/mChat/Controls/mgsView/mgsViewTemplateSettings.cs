@@ -29,7 +29,7 @@ namespace mChat.Controls.mgsView
             }
 
             int text_width = _width / count - column_space;
-            int j = 0;
+            int start_from = 0;
             int first_col_width = 0;
             int block_index = 0;
             #region Размеры к бокам
@@ -37,20 +37,20 @@ namespace mChat.Controls.mgsView
             {
                 first_col_width = (int)(values[0]);
                 text_width = (_width - first_col_width) / (count - 1) - column_space;
-                j = 1;
+                start_from = 1;
             }
             #endregion
 
             int offset_w = 0;
             int max_text_w = text_width - 2;
-            int m = rBlocks.Count;
+            int first_block = rBlocks.Count;
             SizeF size = new SizeF();
             String text2Measure = string.Empty;
             int max_text_h = images_height;
             mgsViewTreeSettingsData setting_node = null;
             mgsViewTreeNode conNode = null;
 
-            for (int i = j; i < count; i++)
+            for (int i = start_from; i < count; i++)
             {
                 String text = "";
                 if (values[i].GetType() == typeof(String)) text = (String)values[i];
@@ -61,7 +61,7 @@ namespace mChat.Controls.mgsView
                     rBlocks = sNode.blocks;
                     conNode = sNode;
                     rBlocks.Clear();
-                    m = 0;
+                    first_block = 0;
                     #region Установки
                     if (!sNode.IsGroup)
                     {
@@ -79,7 +79,7 @@ namespace mChat.Controls.mgsView
 
                 string[] words = text.Split(new char[] {' '});
                 int k = 0;
-                offset_w = (i - j) * (text_width + column_space);
+                offset_w = (i - start_from) * (text_width + column_space);
                 text2Measure = "";
                 while (k < words.Length)
                 {
@@ -133,9 +133,9 @@ namespace mChat.Controls.mgsView
                         if(max_text_h < images_height)
                         {
                             max_text_h = images_height;
-                            for (int l = m; l < rBlocks.Count; l++)
+                            for (int b = first_block; b < rBlocks.Count; b++)
                             {
-                                rBlocks[l].ClientRectangle.Height = max_text_h;
+                                rBlocks[b].ClientRectangle.Height = max_text_h;
                             }
                         }
                         block_index = AddBlock(rBlocks, word, offset_w, 0, images_height, images_height);
@@ -175,9 +175,9 @@ namespace mChat.Controls.mgsView
                     if (size.Height > max_text_h)
                     {
                         max_text_h = (int)size.Height;
-                        for (int l = m; l < rBlocks.Count; l++)
+                        for (int b = first_block; b < rBlocks.Count; b++)
                         {
-                            rBlocks[l].ClientRectangle.Height = max_text_h;
+                            rBlocks[b].ClientRectangle.Height = max_text_h;
                         }
                     }
                     block_index = AddBlock(rBlocks, text2Measure, offset_w, 0, max_text_h, (int)size.Width);
