@@ -378,9 +378,9 @@ namespace mChat.Controls
 		/// <summary>
 		/// No timer drives this; it stores the flag and requests a repaint.
 		/// </summary>
-		private void SetFlash(bool letsflash_it)
+		private void SetFlash(bool enable)
 		{
-			if(letsflash_it == false) flash = false;
+			if(enable == false) flash = false;
 			else flash = true;
 			this.OnRefreshItem(System.EventArgs.Empty);
 		}
