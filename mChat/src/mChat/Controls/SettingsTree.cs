@@ -206,22 +206,22 @@ namespace mChat.Controls {
       string[] fields = descriptor.Split(separat);
       // Descriptors that name the same group caption share one group node, found by its translated
       // caption. A new group starts collapsed.
-      mgsViewTreeNode par = this.Nodes.FindByCaption(ConfigParser.Instance.GetLangValue(fields[0]), true);
-      mgsViewTreeNode nd;
+      mgsViewTreeNode group_node = this.Nodes.FindByCaption(ConfigParser.Instance.GetLangValue(fields[0]), true);
+      mgsViewTreeNode node;
       mgsViewTreeSettingsData data;
-      if (par == null) {
-        par = new mgsViewTreeNode();
-        par.IsGroup = true;
-        par.Text = ConfigParser.Instance.GetLangValue(fields[0]);
-        par.Collapsed = true;
-        par.ImageIndex = 0;
-        this.Nodes.Add(par);
+      if (group_node == null) {
+        group_node = new mgsViewTreeNode();
+        group_node.IsGroup = true;
+        group_node.Text = ConfigParser.Instance.GetLangValue(fields[0]);
+        group_node.Collapsed = true;
+        group_node.ImageIndex = 0;
+        this.Nodes.Add(group_node);
       }
-      nd = new mgsViewTreeNode();
-      nd.Text = ConfigParser.Instance.GetLangValue(fields[2]);
+      node = new mgsViewTreeNode();
+      node.Text = ConfigParser.Instance.GetLangValue(fields[2]);
       data = new mgsViewTreeSettingsData();
       data.value = fields;
-      data.node = nd;
+      data.node = node;
       // A code other than "1" to "5" leaves ControlStyle at the value mgsViewTreeSettingsData
       // starts with.
       switch (fields[4]) {
@@ -247,8 +247,8 @@ namespace mChat.Controls {
       data.selected_value = ConfigParser.Instance[fields[1]];
       if (data.selected_value == null)
         data.selected_value = fields[5];
-      nd.Tag = data;
-      this.Add(par, nd);
+      node.Tag = data;
+      this.Add(group_node, node);
     }
 
     public void AddSettingsNode(string[] descriptors) {
