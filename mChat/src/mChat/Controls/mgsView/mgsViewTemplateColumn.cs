@@ -51,10 +51,9 @@ namespace mChat.Controls.mgsView {
 					cur_txt = (string)values[col_index];
 				}
 				if(values[col_index].GetType() == typeof(mgsViewTreeNode)) {
-					mgsViewTreeNode nd = (mgsViewTreeNode)values[col_index];
-					cur_txt += nd.FullText;
-					coll = nd.blocks;
-					node = nd;
+					node = (mgsViewTreeNode)values[col_index];
+					cur_txt += node.FullText;
+					coll = node.blocks;
 					coll.Clear();
 					i = 0;
 				}
