@@ -100,7 +100,7 @@ namespace mChat.Core
 
 			//determine which device
 			RunningDevice = "PPC";
-			//determine which language used by application
+			//determine which interface library used by application
 			string interfaceLibrary = ConfigParser.Instance.ReadConfigValue("interface_interfacelibrary","Jaltevo.Interface.PPC.dll");
 			Bitmap splashbmp=ConfigParser.Instance.SkinData.getImage("splash_logo");
 			if (splashbmp!=null)
